@@ -1,0 +1,9 @@
+namespace Obronex.Meter;
+
+internal static class CompassCaptureGate
+{
+    /// <summary>
+    /// Set while the in-game menu is open so screen capture can pause.
+    /// </summary>
+    internal static bool MenuOpen;
+}
