@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using OpenCvSharp;
-using Tesseract;
 
 namespace Obronex.Meter;
 

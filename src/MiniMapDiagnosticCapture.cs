@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using OpenCvSharp;
+using System.IO;
 
 namespace Obronex.Meter;
 

@@ -1,4 +1,5 @@
 using System.Net; using System.Net.Http; using System.Text; using System.Text.Json; using System.Text.RegularExpressions;
+using System.IO;
 
 namespace Obronex.Meter;
 /// <summary>

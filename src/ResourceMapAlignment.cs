@@ -1,6 +1,7 @@
 using OpenCvSharp;
 using OpenCvSharp.Features2D;
 using OpenCvSharp.Flann;
+using System.IO;
 
 namespace Obronex.Meter;
 
