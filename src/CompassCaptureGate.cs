@@ -1,6 +1,6 @@
 namespace Obronex.Meter;
 
-internal static class CompassCaptureGate
+internal static partial class CompassCaptureGate
 {
     /// <summary>
     /// Set while the in-game menu is open so screen capture can pause.

@@ -8,7 +8,7 @@ using System.Runtime.Versioning;
 namespace Obronex.Meter;
 
 [SupportedOSPlatform("windows")]
-public static class GameTrackerCapture
+public static partial class GameTrackerCapture
 {
     private delegate bool EnumProc(nint hwnd, nint param);
     [StructLayout(LayoutKind.Sequential)] private struct Rect{public int Left,Top,Right,Bottom;}

@@ -160,7 +160,7 @@ public partial class MainWindow : Window
     }
   }
 
-  private sealed class HistoryFilter
+  private sealed class HistorySearchFilter
   {
     public MainWindow window;
 

@@ -73,7 +73,6 @@ public partial class MainWindow : Window
     SettingsWindow? activeSettings;
     MeterRuntime? autosaveHistoryRuntime;
     long autosaveHistoryRevision;
-    bool autosaveHistoryRefreshing;
     LiveRelease? pendingRelease;
     UpdateWindow? updateWindow;
     string? postponedVersion;

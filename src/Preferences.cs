@@ -4,7 +4,7 @@ using AionDpsMeter.Core.Models;
 
 namespace Obronex.Meter;
 
-public sealed class MeterPreferences
+public sealed partial class MeterPreferences
 {
     public int RoutineCompactVersion { get; set; } = 0;
     public int RadarSetupVersion { get; set; } = 0;
@@ -376,7 +376,7 @@ public sealed class MeterPreferences
     public double Width { get; set; } = 360;
     public double Height { get; set; } = 180;
 }
-public static class Regions
+public static partial class Regions
 {
     internal static string? TestRoot;
     /// <summary>
