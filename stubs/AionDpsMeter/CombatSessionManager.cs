@@ -6,7 +6,8 @@ namespace AionDpsMeter.Services.Services.Session;
 /// <summary>
 /// The library builds per-target sessions from decoded packets; this program feeds it none (the native
 /// engine builds the live snapshots), so no session is ever active here: Tick and GetActiveTargetSession
-/// answer null, and completing or resetting has nothing to act on. Past sessions come from the history.
+/// answer null, and completing, resetting or setting PvP cooldowns has nothing to act on. Past sessions
+/// come from the history.
 /// </summary>
 public sealed class CombatSessionManager(ICombatHistoryStore history)
 {
