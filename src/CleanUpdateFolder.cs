@@ -1,4 +1,5 @@
 using Obronex.Meter.Radar;
+using System.IO;
 namespace Obronex.Meter;
 
 /// <summary>

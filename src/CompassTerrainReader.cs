@@ -1,5 +1,6 @@
 using OpenCvSharp;
 using System.Text.Json;
+using System.IO;
 namespace Obronex.Meter;
 /// <summary>
 /// Only one read runs at a time. Results from superseded frames are discarded.
@@ -87,11 +88,11 @@ internal sealed class CompassTerrainReader:IDisposable
     var has=frame.Candidates.TryGetValue(p.Key,out var item);
     if(!has||item.Source is not("npc-spawn" or "movement")||!NearbyRadar.Fresh(item,now))return null;
     var located=axes.Map(id,item.X,item.Y);if(located==null)return null;
-    var projected=CompassGeometry.Apply(placement.Matrix,located.Value.x,located.Value.y);
+    var projected=CompassGeometry.Apply(placement.Matrix,located.Value.X,located.Value.Y);
     // Image angle: 0 points right and positive turns downward, since y grows down.
     var absolute=Math.Atan2(projected.Item2-color.Height/2.0,projected.Item1-color.Width/2.0);
     // Native units are divided by 100, so 2500 apart reports 25.
-    var distance=double.Hypot(item.X-own.Value.x,item.Y-own.Value.y)/100.0;
+    var distance=double.Hypot(item.X-own.Value.X,item.Y-own.Value.Y)/100.0;
     // With a camera yaw the bearing is relative and wrapped by Delta. Otherwise it is the screen
     // angle and DirectionKnown is false.
     return new PetCompassBearing(p.Key,NearbyRadar.Name(p.Value),camera is double yaw ? PetCameraHeading.Delta(yaw-absolute-Math.PI/2) : absolute,distance,p.Value){DirectionKnown=camera!=null};

@@ -202,7 +202,7 @@ internal sealed class GameMenuDetector : IDisposable
             var template = Scaled(mail, new Size(width, height));
             var scores = hudScores;
             Cv2.MatchTemplate(area, template, scores, TemplateMatchModes.CCoeffNormed);
-            Cv2.MinMaxLoc(scores, out _, out var score);
+            Cv2.MinMaxLoc(scores, out double _, out double score);
             if (score >= threshold) return true;
         }
         return false;

@@ -30,8 +30,8 @@ sealed partial class GuildWorkspaceView: Grid, IDisposable
  <ControlTemplate.Triggers><Trigger Property=""IsExpanded"" Value=""True""><Setter TargetName=""Body"" Property=""Visibility"" Value=""Visible""/></Trigger></ControlTemplate.Triggers>
 </ControlTemplate>");
     var expanderStyle=new Style(typeof(Expander));
-    expanderStyle.Setters.Add(new Setter(TemplateProperty,template));
-    expanderStyle.Setters.Add(new Setter(FontSizeProperty,11d));
+    expanderStyle.Setters.Add(new Setter(Control.TemplateProperty,template));
+    expanderStyle.Setters.Add(new Setter(Control.FontSizeProperty,11d));
     // Keyed by type, so every Expander inside this grid picks up the style implicitly unless it
     // sets its own Style.
     Resources[typeof(Expander)]=expanderStyle;

@@ -104,7 +104,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         internal async Task SaveAsync()
         {
             // The delegate fields are filled once with ??= and reused on later saves.
-            await cxw.cxu.Api("/api/games/aion2/guild/events/composition", "POST",
+            await cxw.view.Api("/api/games/aion2/guild/events/composition", "POST",
                 new ar<string, au<string, av<string, string>[]>[]>(S(cxw.e, "id", ""), editors.Select(cxz ??= GroupPayload).ToArray()));
         }
 

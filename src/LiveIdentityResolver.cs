@@ -50,7 +50,7 @@ internal static class LiveIdentityResolver
     };
 
     internal static LiveCharacterIdentity? Resolve(string? selfName, long classId, int level, int server,
-        LiveCharacterIdentity? manual, string? linkedName, string? linkedClass)
+        LiveCharacterIdentity? manual = null, string? linkedName = null, string? linkedClass = null)
     {
         // Without a name from the game, the manual identity is used only when no server is known
         // (0) or it matches the same server.

@@ -189,7 +189,7 @@ public partial class MainWindow : Window
             // replace its sample instead of adding to the count; demo and browsed data are left
             // out.
             sessionCombats[current.SessionId] = new LiveCombatSample(
-                current.SessionId.ToString(), players.Sum(p => p.Stats.TotalDamage), current.Duration.TotalSeconds);
+                current.SessionId.ToString(), players.Sum(p => p.Damage), current.Duration.TotalSeconds);
         }
         var totalDamage = sessionCombats.Values.Sum(c => c.Damage);
         var totalSeconds = sessionCombats.Values.Sum(c => c.Seconds);
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
                 // Update checks are spaced 15 minutes apart, while the timer keeps re-offering a
                 // pending release on every tick.
                 nextUpdateCheck = DateTime.UtcNow.AddMinutes(15);
-                await CheckUpdate(false);
+                await CheckForUpdate(false);
             }
             OfferPendingUpdate();
         };
@@ -636,7 +636,7 @@ public partial class MainWindow : Window
     {
         if (root != null) return;
         StartGameLifecycle();
-        _ = ConfigureGameLaunch();
+        _ = ApplyLaunchWithGame();
     }
 
     public void OpenWorkspace()

@@ -35,7 +35,7 @@ public partial class MainWindow
             // throws.
             if (sending || closed) return;
             sending = true;
-            UpdateDiscordViews();
+            window.UpdateDiscordViews();
             try
             {
                 var channel = destinationPicker.Channel;
@@ -84,7 +84,7 @@ public partial class MainWindow
             finally
             {
                 sending = false;
-                if (!closed) UpdateDiscordViews();
+                if (!closed) window.UpdateDiscordViews();
             }
         }
         internal async Task InitializeConnection()
@@ -110,7 +110,7 @@ public partial class MainWindow
             }
             finally
             {
-                if (!closed) UpdateDiscordViews();
+                if (!closed) window.UpdateDiscordViews();
             }
         }
     }

@@ -296,7 +296,7 @@ public partial class MainWindow : Window
     }
   }
 
-  private async Task RefreshDiscord()
+  private async Task RefreshDiscordAccount()
   {
     // This avoids overlapping refreshes and does nothing without a token or after companion
     // shutdown has been requested.

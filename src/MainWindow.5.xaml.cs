@@ -11,7 +11,7 @@ namespace Obronex.Meter;
 
 public partial class MainWindow
 {
-    private async Task RefreshSiteCharacter(Func<string, Task<JsonDocument>>? source, bool forcePublic)
+    private async Task RefreshSiteCharacter(Func<string, Task<JsonDocument>>? source = null, bool forcePublic = false)
     {
         // Only one refresh runs at a time. Without a companion token or an account there is
         // nothing to fetch, and nothing is fetched once the companion lifetime is cancelled.

@@ -243,7 +243,7 @@ public partial class MainWindow : Window
         // Per-card state: loading suppresses the SelectionChanged handler while update sets the
         // picker; shownChoices and shownRevision avoid rebuilding the detail views when nothing
         // changed.
-        var loading = false; IReadOnlyList<SiteCharacterChoice>? shownChoices = null; long? shownRevision = null;
+        var loading = false; IReadOnlyList<SiteCharacterChoice>? shownChoices = null; string? shownRevision = null;
         // A manual choice overrides automatic matching: it bumps the generation, saves the id for
         // the account and reloads from the site.
         picker.SelectionChanged += (_, _) => { if (!loading && picker.SelectedValue is string id && id.Length > 0) { characterGeneration++; characterId = id; siteCharacter = null; shownRevision = null; preferences.SiteCharacters[characterAccount] = id; preferences.Save(root); _ = RefreshSiteCharacter(); } };

@@ -12,7 +12,7 @@ internal sealed class MenuGrayFrame(Mat source) : IDisposable
     private readonly Mat? converted = CreateGrayImage(source);
 
     /// <summary>Matrice prête à traiter, quel que soit le format renvoyé par la capture.</summary>
-    internal Mat Image { get; } = source.Channels() == 1 ? source : converted!;
+    internal Mat Image => source.Channels() == 1 ? source : converted!;
 
     static Mat? CreateGrayImage(Mat source)
     {

@@ -7,6 +7,7 @@ using AionDpsMeter.Services.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Logging;
+using System.IO;
 
 namespace Obronex.Meter;
 
@@ -32,7 +33,7 @@ public sealed class MeterRuntime : IDisposable
     /// <summary>
     /// Both bounds are inclusive. With no capture, the list is empty.
     /// </summary>
-    public IReadOnlyList<(long Tick, int Milliseconds)> PingHistory(long startMs, long endMs) => a2tools?.PingHistory.Where(p => p.Tick >= startMs && p.Tick <= endMs).ToArray() ?? [];
+    public IReadOnlyList<(long Tick, int Milliseconds)> PingHistory(long startMs, long endMs) => a2tools?.PingHistory.Where(p => p.TimestampMs >= startMs && p.TimestampMs <= endMs).ToArray() ?? [];
     internal Func<PublicCharacterSnapshot?>? PersonalMetadataProvider;
     internal bool RefreshPersonalMetadata() => PersonalCombatMetadata.Apply(a2tools?.Current, LiveIdentity, PersonalMetadataProvider?.Invoke(), DateTimeOffset.UtcNow);
     public string Source => source;

@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using OpenCvSharp;
 using System.IO;
+using System.IO.Compression;
 
 namespace Obronex.Meter;
 

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using AionDpsMeter.Core.GameData.Services;
+using System.IO;
 
 namespace Obronex.Meter;
 

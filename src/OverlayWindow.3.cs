@@ -78,7 +78,7 @@ public sealed partial class OverlayWindow : Window
         {var card=new StackPanel();card.Children.Add(new TextBlock{Text=item.Item1,FontSize=8,Foreground=Brush("#9DB1CF")});card.Children.Add(new TextBlock{Text=CompactNumber(item.Item2),FontSize=item.index==0?17:15,FontWeight=FontWeights.Bold,Foreground=Brush(item.index==2?"#FF929D":"#EAF1FF")});var block=OverlayUi.Card(card);block.Margin=new Thickness(item.index==0?0:2,0,item.index==2?0:2,0);block.Padding=new Thickness(4);Grid.SetColumn(block,item.index);hero.Children.Add(block);}
         rows.Children.Add(hero);
         if(players.Count<=1)rows.Children.Add(new TextBlock{Text=$"{user.DisplayName} · {DeathMetric(user)} mort(s)",FontSize=10,Foreground=Brush("#AABCD6"),Margin=new Thickness(0,0,0,3)});
-        var head=Columns();bet(head,1,"COMPÉTENCE","#DCE5F1",false);bet(head,2,"DÉGÂTS","#DCE5F1",false);bet(head,3,"CRIT.","#DCE5F1",false);bet(head,4,"Nº","#DCE5F1",false);bet(head,5,"PART","#DCE5F1",false);rows.Children.Add(head);
+        var head=Columns();AddTableCell(head,1,"COMPÉTENCE","#DCE5F1",false);AddTableCell(head,2,"DÉGÂTS","#DCE5F1",false);AddTableCell(head,3,"CRIT.","#DCE5F1",false);AddTableCell(head,4,"Nº","#DCE5F1",false);AddTableCell(head,5,"PART","#DCE5F1",false);rows.Children.Add(head);
         // The maximum is at least 1 so that the bar ratio never divides by zero, even when every
         // skill has zero damage or the list is empty.
         var max=Math.Max(1L,skills.Select(s=>s.TotalDamage).DefaultIfEmpty(0).Max());
@@ -87,7 +87,7 @@ public sealed partial class OverlayWindow : Window
             var line=Columns();line.Children.Add(new Image{Source=CombatSkillIcons.Local(skill.SkillId)??PvpSkillCatalog.Icon((int)skill.SkillId),Width=16,Height=16,VerticalAlignment=VerticalAlignment.Center});
             // The share is the skill's damage over the user's total, for example 2,500 of 10,000
             // shows 25 %; it falls back to 0 when the total is zero.
-            bet(line,1,FrenchSkillNames.Display(skill.SkillId,skill.SkillName,"Compétence non traduite"),"#DCE5F1",true);bet(line,2,CompactNumber(skill.TotalDamage),"#FF929D",false);bet(line,3,$"{skill.CriticalRate:0.#} %","#DCE5F1",false);bet(line,4,skill.HitCount.ToString(),"#DCE5F1",false);bet(line,5,$"{(user.Damage>0?skill.TotalDamage*100.0/user.Damage:0):0.#} %","#81D9B3",false);
+            AddTableCell(line,1,FrenchSkillNames.Display(skill.SkillId,skill.SkillName,"Compétence non traduite"),"#DCE5F1",true);AddTableCell(line,2,CompactNumber(skill.TotalDamage),"#FF929D",false);AddTableCell(line,3,$"{skill.CriticalRate:0.#} %","#DCE5F1",false);AddTableCell(line,4,skill.HitCount.ToString(),"#DCE5F1",false);AddTableCell(line,5,$"{(user.Damage>0?skill.TotalDamage*100.0/user.Damage:0):0.#} %","#81D9B3",false);
             // Bar fill is relative to the top skill, so the strongest skill always fills the whole
             // bar.
             var pulse=LiveCombatVisuals.Surface(skill.TotalDamage/(double)max,ClassTint(user.Class),24,true,11);pulse.Children.Add(line);pulse.Margin=new Thickness(0,0,0,2);rows.Children.Add(pulse);

@@ -146,7 +146,7 @@ public sealed partial class OverlayWindow
                 // The new mode is saved to the preferences file before the toolbar and size are
                 // refreshed, so the choice is kept across restarts.
                 sizeMode = mode;
-                preferences = preferences with { OverlaySizeMode = mode };
+                preferences.OverlayMode = mode;
                 preferences.Save(preferencesFile);
                 RefreshToolbar();
                 ApplyConfiguredSize();
@@ -175,7 +175,7 @@ public sealed partial class OverlayWindow
         AddMenuItem(menu, "Partager le combat", ShareFight);
         AddMenuItem(menu, "Réinitialiser le combat", ResetFight);
         foreach (string tab in new[] { "Critiques", "Timeline", "Groupe", "Analyse" })
-            AddMenuItem(menu, tab, () => ActivateTab(tab));
+            AddMenuItem(menu, tab, () => SelectTab(tab));
         AddMenuItem(menu, "Historique / session", ShowHistory);
         menu.Items.Add(new Separator());
         AddMenuItem(menu, "Réduire sur le jeu", ToggleGameBar);
@@ -203,7 +203,7 @@ public sealed partial class OverlayWindow
         // tabs.
         if (activeTab != "PvP") return;
         foreach (var (_, item) in pvpCooldownLabels)
-            item.Label.Text = PvpCooldownText(item.Ability, now);
+            item.Label.Text = PvpCooldownText(item.Skill, now);
     }
 
     internal IReadOnlyDictionary<int, string> DisplayedPvpCooldowns =>

@@ -71,7 +71,7 @@ internal static class PetMiniMapBlips
         var crop=new Rect(Math.Max(0,box.X-1),Math.Max(0,box.Y-1),Math.Min(image.Width,box.Right+1)-Math.Max(0,box.X-1),Math.Min(image.Height,box.Bottom+1)-Math.Max(0,box.Y-1));
         using var local=new Mat(mask,crop);using var distance=new Mat();Cv2.DistanceTransform(local,distance,DistanceTypes.L2,DistanceTransformMasks.Mask3);
         // Pixels equal to their 3x3 dilated maximum are local peaks of distance to the background.
-        using var dilated=new Mat();Cv2.Dilate(distance,dilated,null,iterations:1);using var peaks=new Mat();Cv2.Compare(distance,dilated,peaks,CmpType.GE);
+        using var dilated=new Mat();Cv2.Dilate(distance,dilated,null,iterations:1);using var peaks=new Mat();Cv2.Compare(distance,dilated,peaks,CmpTypes.GE);
         // Only peaks 1.4–4.5 scale units from the background survive, which is the inscribed
         // radius of one blip.
         using var size=new Mat();Cv2.InRange(distance,new Scalar(1.4*scale),new Scalar(4.5*scale),size);Cv2.BitwiseAnd(peaks,size,peaks);
@@ -118,7 +118,7 @@ internal static class PetMiniMapBlips
         // rejected, since 200 < 202.3.
         Cv2.InRange(image,new Scalar(0,0,165),new Scalar(109,119,255),structuralSignal);
         // Float conversion keeps 1.7×green from saturating at 255.
-        green.ConvertTo(weightedGreen,MatType.CV_32FC1,1.7);red.ConvertTo(weightedRed,MatType.CV_32FC1,1);Cv2.Compare(weightedRed,weightedGreen,hotter,CmpType.GT);Cv2.BitwiseAnd(structuralSignal,hotter,structuralSignal);
+        green.ConvertTo(weightedGreen,MatType.CV_32FC1,1.7);red.ConvertTo(weightedRed,MatType.CV_32FC1,1);Cv2.Compare(weightedRed,weightedGreen,hotter,CmpTypes.GT);Cv2.BitwiseAnd(structuralSignal,hotter,structuralSignal);
         var result=new Mat();Cv2.BitwiseOr(bright,structuralSignal,result);
         Cv2.Rectangle(result,new Rect(0,0,image.Width,8),Scalar.Black,-1);
         Cv2.Rectangle(result,new Rect(Math.Max(0,image.Width-80),image.Height-22,Math.Min(80,image.Width),22),Scalar.Black,-1);

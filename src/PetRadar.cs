@@ -90,7 +90,7 @@ internal static class PetRadar
             Probe = probe.ToArray()
         };
         // Vitals are read last because spawn times from the probe filter them.
-        next.Vitals = ReadVitals(root, result, probe);
+        next = next with { Vitals = ReadVitals(root, result, probe) };
         return next;
     }
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using AionDpsMeter.Core.Models;
+using System.IO;
 
 namespace Obronex.Meter;
 

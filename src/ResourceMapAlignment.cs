@@ -272,7 +272,7 @@ internal sealed class ResourceMapAlignment : IDisposable
                 (int)(size.Width * 0.62), (int)(size.Height * 0.7))
             : new Rect(8, 8, size.Width - 16, size.Height - 16);
         using var crop = new Mat(screen, roi);
-        crop.MeanStdDev(out _, out var variation);
+        Cv2.MeanStdDev(crop, out _, out var variation);
         // A nearly flat crop (standard deviation under 5) can't be located by correlation.
         if (variation.Val0 < 5) return null;
         var border = new Size(size.Width + 160, size.Height + 160);
@@ -317,7 +317,7 @@ internal sealed class ResourceMapAlignment : IDisposable
         // Corners are taken only inside the correlated region and scaled back to full resolution
         // below.
         var corners = Cv2.GoodFeaturesToTrack(screen, 180, 0.025, 8, mask, 5, false, 0.04);
-        return bestTransform.Value with { TrackingPoints = corners.Select(p => new Point2f(
+        return bestTransform with { TrackingPoints = corners.Select(p => new Point2f(
             (float)(p.X / factor), (float)(p.Y / factor))).ToArray() };
     }
 
@@ -330,7 +330,7 @@ internal sealed class ResourceMapAlignment : IDisposable
         // Crops 10 px from the left, top and right and 24 px from the bottom (10 + 24 = 34).
         var crop = new Rect(10, 10, image.Width - 20, image.Height - 34);
         using var view = new Mat(image, crop);
-        view.MeanStdDev(out _, out var texture);
+        Cv2.MeanStdDev(view, out _, out var texture);
         if (texture.Val0 < 8) return null;
         using var reference = new Mat();
         Cv2.Resize(terrain, reference, new Size(768, 768), 0, 0, InterpolationFlags.Linear);
@@ -366,7 +366,7 @@ internal sealed class ResourceMapAlignment : IDisposable
                 Math.Min(response.Width, peak.X + exclude + 1) - Math.Max(0, peak.X - exclude),
                 Math.Min(response.Height, peak.Y + exclude + 1) - Math.Max(0, peak.Y - exclude)),
                 Scalar.All(-1), -1);
-            Cv2.MinMaxLoc(runnerMask, out _, out var secondMaximum);
+            Cv2.MinMaxLoc(runnerMask, out double _, out double secondMaximum);
             best = maximum; bestZoom = zoom; runner = secondMaximum; location = peak;
         }
         for (var zoom = 0.2; zoom <= 1.4; zoom += 0.04) Try(zoom);
