@@ -14,16 +14,16 @@ internal sealed class EventAlertGate
         {
             if (entry == LiveEvents.ShopReset && !settings.ShugoShopResetAlert) continue;
             if (!settings.EventAlerts || settings.DisabledEvents.Contains(entry.Label)) continue;
-            var (active, delay) = LiveEvents.Window(entry, now);
+            var (active, delay) = LiveEvents.Window(entry, now, settings.TimerRegion);
             // For an active window, the opening time is recovered by subtracting the duration from
             // the time remaining.
             DateTime opening = active ? now + delay - TimeSpan.FromMinutes(entry.Duration) : now + delay;
             // Started events are announced only within 60 seconds of opening. Upcoming events are
             // announced once they fall inside the lead time.
             bool current = active ? (now - opening).TotalSeconds <= 60 : delay.TotalMinutes <= settings.EventLeadMinutes;
-            // The key is built from the label and the opening ticks, so each occurrence of a
-            // recurring event is announced once.
-            string key = entry.Label + "|" + opening.Ticks;
+            // The key is built from the label, the notice kind and the opening ticks, so each
+            // occurrence of a recurring event is announced once as upcoming and once as started.
+            string key = entry.Label + "|" + active + "|" + opening.Ticks;
             if (!current || !sent.Add(key)) continue;
             found.Add(new(entry, opening, active));
         }

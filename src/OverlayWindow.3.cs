@@ -132,7 +132,7 @@ public sealed partial class OverlayWindow : Window
     internal bool DpsIdentityPending{get;set;}
     private static object HeaderIcon(string text)
     {
-        var paths=new Dictionary<string,string>{["Ⅱ"]="M7,5 L7,19 M17,5 L17,19",["▶"]="M8,4 L19,12 L8,20 Z",["↺"]="M4,8 A9,9 0 1 1 3,14 M3,3 L3,8 L8,8 M12,7 L12,12 L16,14",["−"]="M5,12 L19,12",["×"]="M6,6 L18,18 M18,6 L6,18",["⚙"]="M12,3 L14,3 L15,6 L18,7 L21,6 L22,10 L19,12 L19,15 L21,17 L18,21 L15,19 L12,20 L10,22 L6,20 L7,17 L5,14 L2,13 L3,9 L6,8 L8,5 Z M15,12 A3,3 0 1 1 9,12 A3,3 0 1 1 15,12"};
+        var paths=new Dictionary<string,string>{["Ⅱ"]="M7,5 L7,19 M17,5 L17,19",["▶"]="M8,4 L19,12 L8,20 Z",["↺"]="M4,8 A9,9 0 1 1 3,14 M3,3 L3,8 L8,8 M12,7 L12,12 L16,14",["−"]="M5,12 L19,12",["□"]="M5,5 L19,5 L19,19 L5,19 Z",["×"]="M6,6 L18,18 M18,6 L6,18",["⚙"]="M12,3 L14,3 L15,6 L18,7 L21,6 L22,10 L19,12 L19,15 L21,17 L18,21 L15,19 L12,20 L10,22 L6,20 L7,17 L5,14 L2,13 L3,9 L6,8 L8,5 Z M15,12 A3,3 0 1 1 9,12 A3,3 0 1 1 15,12"};
         // An unknown glyph falls back to the play icon; the close glyph alone gets a reddish
         // stroke.
         var path=new System.Windows.Shapes.Path{Data=Geometry.Parse(paths.GetValueOrDefault(text,paths["▶"])),Stroke=Brush(text=="×"?"#D7909B":"#AEBCCA"),StrokeThickness=1.7,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,StrokeLineJoin=PenLineJoin.Round};

@@ -33,17 +33,20 @@ static class LiveEvents
 {
     public static readonly LiveEvent[] All =
     [
-        new("Faille", "✧", "#73DCC1", 0, 60, [1,4,7,10,13,16,19,22]),
+        new("Faille", "✧", "#73DCC1", 0, 60, [2,5,8,11,14,17,20,23]),
         new("Shugo", "✦", "#EBCB80", 0, 10),
-        new("Beritra", "♜", "#C399EC", 30, 10),
+        new("Beritra", "♜", "#C399EC", 30, 15),
     ];
 
     public static readonly LiveEvent ShopReset = new("Reset boutique shugo", "✦", "#EBCB80", 0, 1);
 
     // Start times from the previous day to two days ahead, so an opening in
     // progress across midnight is still found.
-    internal static (bool Active, TimeSpan Remaining) Window(LiveEvent entry, DateTime now)
+    internal static (bool Active, TimeSpan Remaining) Window(LiveEvent entry, DateTime now, string region)
     {
+        // The hours are those of the region's timer catalogue (OverlaySchedules), so they are
+        // counted on the region's clock, whatever the PC's time zone.
+        now = TimeZoneInfo.ConvertTime(now, OverlaySchedules.Zone(region));
         // Four days are built, the previous day through two days ahead, each at the listed hours
         // plus Minute.
         var starts = Enumerable.Range(-1, 4)

@@ -159,27 +159,27 @@ public sealed partial class OverlayWindow
         {
             MenuItem profile = new() { Header = name };
             MenuItem load = new() { Header = "Charger" };
-            load.Click += (_, _) => ApplyProfile(name);
+            load.Click += (_, _) => LoadDisplayProfile(name);
             MenuItem save = new() { Header = "Enregistrer l’affichage actuel" };
-            save.Click += (_, _) => { SaveProfile(name); SetStatusNotification($"Profil « {name} » enregistré."); };
+            save.Click += (_, _) => { SaveDisplayProfile(name); SetStatusNotification($"Profil « {name} » enregistré."); };
             profile.Items.Add(load); profile.Items.Add(save); profiles.Items.Add(profile);
         }
         menu.Items.Add(profiles);
         AddMenuItem(menu, "Paramètres", () => MessageBox.Show(this, "Les paramètres persistants d’AionLive (chemins de dump et préférences locales) seront câblés ici.", "Obronex AionLive", MessageBoxButton.OK, MessageBoxImage.Information));
         // The labels for capture and lock are fixed when the menu is built, from the state at that
         // time.
-        AddMenuItem(menu, capturePaused ? "Reprendre la capture" : "Mettre la capture en pause", PauseResumeCapture);
+        AddMenuItem(menu, capturePaused ? "Reprendre la capture" : "Mettre la capture en pause", RequestPause);
         AddMenuItem(menu, positionLocked ? "Déverrouiller la fenêtre" : "Verrouiller la fenêtre", ToggleLock);
         AddMenuItem(menu, "Souris traversante · Ctrl + Alt + " + preferences.ClickThroughKey, ToggleClickThrough);
         menu.Items.Add(new Separator());
         AddMenuItem(menu, "Partager le combat", ShareFight);
-        AddMenuItem(menu, "Réinitialiser le combat", ResetFight);
+        AddMenuItem(menu, "Réinitialiser le combat", RequestReset);
         foreach (string tab in new[] { "Critiques", "Timeline", "Groupe", "Analyse" })
             AddMenuItem(menu, tab, () => SelectTab(tab));
         AddMenuItem(menu, "Historique / session", ShowHistory);
         menu.Items.Add(new Separator());
         AddMenuItem(menu, "Réduire sur le jeu", ToggleGameBar);
-        AddMenuItem(menu, "Quitter AionLive", QuitOverlay, true);
+        AddMenuItem(menu, "Quitter AionLive", ToolbarQuit, true);
         return menu;
     }
 
