@@ -39,6 +39,85 @@ public sealed class LiveNavigation : Window
     double bestDps;
 
     public event Action<string>? ShareGuildRequested;
+
+    /// <summary>
+    /// The route guide window for a route handed over by obronex.fr (FromLink). sample gives the
+    /// live combat totals the route's DPS is taken from; the session and the map opacity are saved
+    /// in settingsRoot, the profile folder when null.
+    /// </summary>
+    public LiveNavigation(LiveRoute route, Func<LiveCombatSample?> sample, string? settingsRoot = null)
+    {
+        this.route = route; this.sample = sample; this.settingsRoot = settingsRoot;
+        progress = new LiveProgress();
+        savePath = Path.Combine(settingsRoot ?? Regions.Root, "live-route-session.json");
+        mode = "Complet";
+        Title = "AionLive · Itinéraire"; Icon = UiAssets.Brand; Width = 420; Height = 660; MinWidth = 320; MinHeight = 200;
+        WindowStyle = WindowStyle.None; AllowsTransparency = true; Background = Brushes.Transparent; Topmost = true; ShowInTaskbar = false;
+        TextBlock Text(double size = 11) => new() { FontSize = size, Foreground = Brushes.AliceBlue, TextWrapping = TextWrapping.Wrap, Margin = new(0, 2, 0, 2) };
+        summary = Text(13); summary.FontWeight = FontWeights.SemiBold;
+        (routeState, clock, performance, note, opacityLabel) = (Text(), Text(), Text(), Text(10), Text(10));
+        routeMap = new WorldMapView { Height = 300, Margin = new(0, 6, 0, 6) };
+        routeProgress = new ProgressBar { Height = 5, Minimum = 0, Maximum = route.Points.Count, Margin = new(0, 4, 0, 4) };
+        previous = Button("◀ Précédente", () => SelectObjective(progress.Step - 1));
+        next = Button("Étape validée ▶", Advance);
+        pause = Button("Pause", () => { Accrue(); progress.Status = progress.Status == "paused" ? "running" : "paused"; Refresh(); });
+        stop = Button("Terminer", () => { Accrue(); progress.Status = "finished"; Refresh(); });
+        controls = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var button in new[] { previous, next, pause, stop }) controls.Children.Add(button);
+        var tools = new WrapPanel();
+        foreach (var button in new[] { Button("Fiche Obronex", OpenEntity), Button("Zoom +", () => ZoomMap(1.25)), Button("Zoom −", () => ZoomMap(0.8)) }) tools.Children.Add(button);
+        opacitySlider = new Slider { Minimum = 25, Maximum = 100 };
+        opacitySlider.ValueChanged += (_, e) => { Opacity = e.NewValue / 100; opacityLabel.Text = $"Opacité · {e.NewValue:0} %"; if (loaded) { opacitySave.Stop(); opacitySave.Start(); } };
+        opacitySave.Tick += (_, _) => { opacitySave.Stop(); SaveOpacity(); };
+        body = new StackPanel();
+        foreach (UIElement part in new UIElement[] { summary, routeState, routeProgress, clock, performance, routeMap, controls, tools, opacityLabel, opacitySlider, note }) body.Children.Add(part);
+        var header = new DockPanel { Margin = new(0, 0, 0, 6) };
+        var close = OverlayUi.Action("×", Close); DockPanel.SetDock(close, Dock.Right); header.Children.Add(close);
+        var title = new TextBlock { Text = "Itinéraire", FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, Cursor = Cursors.SizeAll, VerticalAlignment = VerticalAlignment.Center };
+        header.Children.Add(title);
+        OverlayWidget.Drag(this, title, () => false, null);
+        var modes = new ComboBox { ItemsSource = new[] { "Complet", "Navigation", "Performance", "Compact" }, SelectedIndex = 0, Margin = new(0, 0, 0, 6) };
+        OverlayUi.Input(modes);
+        modes.SelectionChanged += (_, _) => { mode = (string)modes.SelectedItem; RenderMode(); };
+        var root = new DockPanel { Margin = new(12) };
+        DockPanel.SetDock(header, Dock.Top); root.Children.Add(header);
+        DockPanel.SetDock(modes, Dock.Top); root.Children.Add(modes);
+        root.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        Content = new Border { Child = root, CornerRadius = new(12), Background = LiveGlass.Surface() };
+        SetMapOpacity(MapOverlayPreferences.Load(settingsRoot));
+        timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        timer.Tick += (_, _) => { Accrue(); ShowTimes(); };
+        Closed += (_, _) => { timer.Stop(); opacitySave.Stop(); Accrue(); Save(); };
+        elapsed.Start();
+        timer.Start();
+        Refresh();
+        ShowTimes();
+        loaded = true;
+    }
+
+    /// <summary>
+    /// Validates the current step and goes to the next; after the last step a new lap starts, or
+    /// the route finishes once its laps (0 for no limit) are done.
+    /// </summary>
+    void Advance()
+    {
+        Accrue();
+        if (!progress.Validated.Contains(progress.Step)) progress.Validated.Add(progress.Step);
+        if (progress.Step + 1 < route.Points.Count) progress.Step++;
+        else if (progress.Laps == 0 || progress.Lap < progress.Laps) { progress.Lap++; progress.Step = 0; progress.Validated.Clear(); }
+        else progress.Status = "finished";
+        progress.StepMs = 0;
+        Refresh();
+    }
+
+    void ShowTimes()
+    {
+        clock.Text = $"Étape {TimeSpan.FromMilliseconds(progress.StepMs):mm\\:ss} · total {TimeSpan.FromMilliseconds(progress.ElapsedMs):hh\\:mm\\:ss}";
+        var damage = combats.Values.Sum(c => c.Damage);
+        var seconds = combats.Values.Sum(c => c.Seconds);
+        performance.Text = seconds > 0 ? $"{MeterMath.DpsLabel(damage / seconds)} DPS sur la route · meilleur intervalle {MeterMath.DpsLabel(bestDps)} DPS" : "DPS de la route · en attente de dégâts";
+    }
+
     public int CurrentStep { get { return progress.Step; } }
     public void SelectObjective(int point)
     {
