@@ -156,9 +156,11 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             var disclosure = new Expander
             {
                 Header = "Détails · groupes et participants",
+                Content = details,
                 Foreground = OverlayUi.Color("#B8C8DF"),
                 Margin = new Thickness(0, 8, 0, 0),
             };
+            eventDisclosures[id] = disclosure;
             // builtDetails stops repeated Expanded events from reloading. It is reset on failure
             // so that opening the disclosure again retries.
             var builtDetails = false;
@@ -321,5 +323,222 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         // The format groups thousands and keeps up to three decimals. For example, 12345.5 becomes
         // "12,345.5" and 3000 becomes "3,000", with separators from the current culture.
         return label + " " + value.ToString("#,0.###");
+    }
+
+    /// <summary>
+    /// Missing, non-numeric and non-finite values read as 0, so they sort last and fall outside
+    /// the activity window.
+    /// </summary>
+    private static double MemberNumber(JsonElement e, string key) =>
+        double.TryParse(S(e, key), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? value : 0;
+
+    private static double MemberGs(JsonElement m) => MemberNumber(m, "gearScore");
+
+    private void RenderOverview()
+    {
+        var members = Rows(P(guild, "members"));
+        var events = Rows(P(guild, "events"));
+        content.Children.Add(OverlayUi.Heading(S(guild, "name"), S(guild, "server") + " · " + S(guild, "tag") + " · " + members.Length + " membres"));
+        var tiles = new WrapPanel();
+        foreach (var (label, value) in new[] { ("Membres", members.Length), ("Sorties ouvertes", events.Count(e => S(e, "status") == "open")), ("Mes inscriptions", events.Count(e => Rows(P(e, "signups")).Any(s => Yes(s, "isMe")))) })
+        {
+            var tile = new StackPanel { MinWidth = 110 };
+            tile.Children.Add(OverlayUi.Label(label));
+            tile.Children.Add(new TextBlock { Text = value.ToString(), FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = OverlayUi.Color("#E2CA91") });
+            tiles.Children.Add(GuildCard(tile).With(c => { c.Padding = new Thickness(10, 6, 10, 6); c.Margin = new Thickness(0, 0, 6, 6); }));
+        }
+        content.Children.Add(tiles);
+        var mine = Rows(P(rosterData, "rosters")).Where(IsAssigned).Select(r => S(r, "name")).ToArray();
+        content.Children.Add(OverlayUi.Label(mine.Length > 0 ? "Tes rosters · " + string.Join(", ", mine) : "Tu n’es placé dans aucun roster pour le moment."));
+        content.Children.Add(OverlayUi.Heading("Prochaines sorties", "Les trois prochains événements de la guilde."));
+        // Cancelled events and events without a readable date are left out; the soonest come first.
+        var upcoming = events.Where(e => S(e, "status") != "cancelled" && EventStart(e) != DateTimeOffset.MaxValue && EventStart(e) > DateTimeOffset.UtcNow).OrderBy(EventStart).Take(3).ToArray();
+        if (upcoming.Length == 0) content.Children.Add(OverlayUi.Card(OverlayUi.Label("Aucune sortie prévue.")));
+        else RenderCompactEvents(upcoming);
+    }
+
+    /// <summary>
+    /// One month at a time, weeks starting on Monday; events are placed on their local calendar
+    /// day and the chosen day's events are listed below the grid.
+    /// </summary>
+    private void RenderCalendar()
+    {
+        var culture = System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
+        var month = new DateTime(calendarDay.Year, calendarDay.Month, 1);
+        var byDay = Rows(P(guild, "events")).Where(e => EventStart(e) != DateTimeOffset.MaxValue).GroupBy(e => EventStart(e).ToLocalTime().Date).ToDictionary(g => g.Key, g => g.OrderBy(EventStart).ToArray());
+        void Show(DateTime day) { calendarDay = day; content.Children.Clear(); renderedEvents.Clear(); RenderCalendar(); }
+        var bar = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+        var previous = OverlayUi.Action("‹", () => Show(month.AddMonths(-1)));
+        var next = OverlayUi.Action("›", () => Show(month.AddMonths(1)));
+        DockPanel.SetDock(previous, Dock.Left); DockPanel.SetDock(next, Dock.Right);
+        bar.Children.Add(previous); bar.Children.Add(next);
+        bar.Children.Add(new TextBlock { Text = culture.TextInfo.ToTitleCase(month.ToString("MMMM yyyy", culture)), FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = OverlayUi.Color("#E2CA91"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
+        content.Children.Add(bar);
+        var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 7 };
+        foreach (var name in new[] { "lun.", "mar.", "mer.", "jeu.", "ven.", "sam.", "dim." })
+            grid.Children.Add(new TextBlock { Text = name, FontSize = 10, Foreground = OverlayUi.Color("#9DADC6"), HorizontalAlignment = HorizontalAlignment.Center });
+        for (var blank = 0; blank < ((int)month.DayOfWeek + 6) % 7; blank++) grid.Children.Add(new Border());
+        for (var day = month; day.Month == month.Month; day = day.AddDays(1))
+        {
+            var picked = day;
+            var count = byDay.GetValueOrDefault(day)?.Length ?? 0;
+            var cell = OverlayUi.Action(day.Day + (count > 0 ? " · " + count : ""), () => Show(picked), day == calendarDay.Date);
+            cell.Margin = new Thickness(2); cell.Height = 32; cell.Padding = new Thickness(0);
+            if (day == DateTime.Today) cell.BorderBrush = OverlayUi.Color("#D9BC75");
+            grid.Children.Add(cell);
+        }
+        content.Children.Add(grid);
+        content.Children.Add(OverlayUi.Heading(calendarDay.ToString("dddd d MMMM", culture), "Sorties prévues ce jour."));
+        if (Can("manageEvents")) content.Children.Add(OverlayUi.Action("+ Créer un événement ce jour", CreateEvent));
+        var selected = byDay.GetValueOrDefault(calendarDay.Date) ?? [];
+        if (selected.Length == 0) content.Children.Add(OverlayUi.Label("Aucune sortie ce jour."));
+        else RenderCompactEvents(selected);
+    }
+
+    /// <summary>
+    /// The members view carries each member's history; the guild curve is the daily mean of the
+    /// members read that day, and the gains compare each member's first and last reading.
+    /// </summary>
+    private async Task RenderProgress(int version)
+    {
+        var live = await Api("/api/games/aion2/guild?view=members");
+        if (version != revision) return;
+        var histories = Rows(P(P(live, "guild"), "members")).Select(m => (Member: m, History: PresentMember(m).History ?? [])).ToArray();
+        content.Children.Add(OverlayUi.Heading("Évolution de la guilde", "Moyenne quotidienne des relevés réels des membres · 90 jours."));
+        var charts = new WrapPanel();
+        foreach (var (title, color, select) in new (string, string, Func<CharacterProgressPoint, double?>)[] { ("Gear Score moyen", "#EBCF8C", p => p.GearScore), ("Puissance moyenne", "#8AAEE8", p => p.CombatPower) })
+        {
+            var points = histories.SelectMany(h => h.History)
+                .Where(p => DateTime.TryParse(p.Day, System.Globalization.CultureInfo.InvariantCulture, out _) && select(p) is double v && double.IsFinite(v) && v >= 0)
+                .GroupBy(p => DateTime.Parse(p.Day, System.Globalization.CultureInfo.InvariantCulture).Date)
+                .Select(g => new ProgressPoint(g.Key, g.Average(p => select(p)!.Value)));
+            charts.Children.Add(new ProgressChart(title, points, color) { Width = 280, Margin = new Thickness(0, 0, 10, 8) });
+        }
+        content.Children.Add(charts);
+        content.Children.Add(OverlayUi.Heading("Meilleures progressions", "Gear Score gagné entre le premier et le dernier relevé."));
+        static double? Gain(CharacterProgressPoint[] history)
+        {
+            var values = history.Select(p => p.GearScore).OfType<double>().Where(v => double.IsFinite(v) && v >= 0).ToArray();
+            return values.Length < 2 ? null : values[^1] - values[0];
+        }
+        var gains = histories.Select(h => (h.Member, Gain: Gain(h.History))).Where(x => x.Gain is not null).OrderByDescending(x => x.Gain).Take(10).ToArray();
+        if (gains.Length == 0) content.Children.Add(OverlayUi.Label("Pas encore assez de relevés."));
+        foreach (var (member, gain) in gains)
+            content.Children.Add(OverlayUi.Card(OverlayUi.Label(S(member, "name") + " · " + MemberClass(member) + " · " + (gain >= 0 ? "+" : "") + gain!.Value.ToString("#,0.###") + " GS")));
+    }
+
+    /// <summary>
+    /// The relay editor is a form: editing holds back the 30-second refresh so a half-made choice
+    /// is not redrawn.
+    /// </summary>
+    private async Task RenderRaid(int version)
+    {
+        var relay = await Api("/api/guild-relay?game=aion2");
+        if (version != revision) return;
+        var state = P(relay, "state");
+        content.Children.Add(OverlayUi.Heading("Discord Raid", Yes(state, "enabled") ? "Relais vocal actif · l’enregistrement l’arrête." : "Relais vocal arrêté."));
+        var panel = new StackPanel();
+        RelayConfig(panel, P(relay, "options"), P(relay, "config"), state);
+        content.Children.Add(panel);
+        editing = true;
+    }
+
+    private void RenderNativeMembers()
+    {
+        var scope = new ka { view = this, members = Rows(P(guild, "members")) };
+        content.Children.Add(OverlayUi.Heading("Membres", "Clique sur un membre pour son évolution et ses inscriptions."));
+        var tools = new WrapPanel();
+        scope.search = new TextBox { Text = memberSearch, MaxLength = 60, Width = 180, Margin = new Thickness(0, 3, 8, 6), ToolTip = "Nom ou classe" };
+        OverlayUi.Input(scope.search);
+        scope.sort = Combo([("gs", "Gear Score"), ("cp", "Puissance"), ("activity", "Activité"), ("ludra", "Ludra"), ("raid", "Raid artefact"), ("name", "Nom")], memberSort);
+        scope.role = Combo([("all", "Tous"), ("active", "Actifs · 7 jours"), ("staff", "Encadrement"), ("me", "Moi")], memberScope);
+        tools.Children.Add(scope.search); tools.Children.Add(scope.sort); tools.Children.Add(scope.role);
+        content.Children.Add(tools);
+        scope.count = OverlayUi.Label("");
+        content.Children.Add(scope.count);
+        scope.list = new ListBox
+        {
+            Background = System.Windows.Media.Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            ItemTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse(
+                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:local=\"clr-namespace:Obronex.Meter;assembly=Obronex.Meter\">" +
+                "<Border Background=\"#1A2639\" CornerRadius=\"10\" Padding=\"8\" Margin=\"0,0,0,5\"><Grid><Grid.ColumnDefinitions><ColumnDefinition Width=\"44\"/><ColumnDefinition Width=\"*\"/><ColumnDefinition Width=\"130\"/><ColumnDefinition Width=\"Auto\"/></Grid.ColumnDefinitions>" +
+                "<Grid Width=\"34\" Height=\"34\" VerticalAlignment=\"Center\" HorizontalAlignment=\"Left\"><Ellipse Fill=\"{Binding Accent}\"/><TextBlock Text=\"{Binding Initials}\" Foreground=\"White\" FontWeight=\"SemiBold\" HorizontalAlignment=\"Center\" VerticalAlignment=\"Center\"/><local:GuildAvatarImage Width=\"34\" Height=\"34\"/></Grid>" +
+                "<StackPanel Grid.Column=\"1\" VerticalAlignment=\"Center\"><TextBlock Text=\"{Binding Name}\" Foreground=\"#EDF3FF\" FontWeight=\"SemiBold\" TextTrimming=\"CharacterEllipsis\"/><TextBlock Text=\"{Binding Detail}\" Foreground=\"#A9BAD4\" FontSize=\"10\"/>" +
+                "<TextBlock FontSize=\"10\" Foreground=\"#8FA3C1\" TextTrimming=\"CharacterEllipsis\"><Run Text=\"{Binding Role, Mode=OneWay}\" Foreground=\"{Binding Accent}\"/><Run Text=\" · DKP \"/><Run Text=\"{Binding Dkp, Mode=OneWay}\"/><Run Text=\" · \"/><Run Text=\"{Binding Ludra, Mode=OneWay}\"/><Run Text=\" · \"/><Run Text=\"{Binding Raid, Mode=OneWay}\"/></TextBlock></StackPanel>" +
+                "<StackPanel Grid.Column=\"2\" VerticalAlignment=\"Center\"><TextBlock Text=\"{Binding Gear}\" Foreground=\"#EBCF8C\" FontSize=\"10\"/><TextBlock Text=\"{Binding Power}\" Foreground=\"#8AAEE8\" FontSize=\"10\"/><local:GuildMemberSparkline Height=\"26\" Margin=\"0,3,0,0\"/></StackPanel>" +
+                "<Button Grid.Column=\"3\" Tag=\"manage-member\" Content=\"Gérer\" Visibility=\"{Binding ManageVisibility}\" Margin=\"8,0,0,0\" Padding=\"8,2\" VerticalAlignment=\"Center\"/></Grid></Border></DataTemplate>")
+        };
+        ScrollViewer.SetHorizontalScrollBarVisibility(scope.list, ScrollBarVisibility.Disabled);
+        scope.fit = scope.OnScrollSizeChanged;
+        scope.search.TextChanged += scope.OnSearchChanged;
+        scope.sort.SelectionChanged += scope.OnSortChanged;
+        scope.role.SelectionChanged += scope.OnRoleChanged;
+        // The manage button is caught before the list selects the row, so it never opens the
+        // profile.
+        scope.list.PreviewMouseLeftButtonDown += scope.OnListClick;
+        scope.list.SelectionChanged += scope.OnSelectionChanged;
+        scope.list.Loaded += scope.OnLoaded;
+        scope.list.Unloaded += scope.OnUnloaded;
+        content.Children.Add(scope.list);
+        scope.Refresh();
+    }
+
+    /// <summary>
+    /// Only the fields the user may change are offered and sent, under the keys the members list
+    /// carries.
+    /// </summary>
+    private void EditMember(JsonElement member)
+    {
+        Form("Gérer " + S(member, "name"), panel =>
+        {
+            var name = Can("renameMembers") ? Field(panel, "Nom affiché", S(member, "name"), 60) : null;
+            ComboBox? memberClass = null, role = null;
+            if (Can("editMemberClass"))
+            {
+                panel.Children.Add(OverlayUi.Label("Classe"));
+                panel.Children.Add(memberClass = Combo(ClassSections, LiveIdentityResolver.ClassLabel(S(member, "class"))));
+            }
+            if (Can("manageRoles"))
+            {
+                panel.Children.Add(OverlayUi.Label("Rang dans la guilde"));
+                panel.Children.Add(role = Combo([("member", "Membre"), ("moderator", "Modérateur"), ("admin", "Administrateur"), ("deputy", "Adjoint")], S(member, "access_role", "member")));
+            }
+            panel.Children.Add(Action("Enregistrer le membre", async () =>
+            {
+                var change = new Dictionary<string, object?> { ["user"] = S(member, "user") };
+                if (name is not null) change["name"] = name.Text.Trim();
+                if (memberClass is not null) change["class"] = Choice(memberClass);
+                if (role is not null) change["access_role"] = Choice(role);
+                await Mutate("/api/games/aion2/guild/member", change, "PUT");
+                selectedMember = null;
+            }, true));
+        });
+    }
+
+    /// <summary>
+    /// Reads the event again from the server before showing it: "build" opens the group
+    /// composition, the details fill the event's disclosure in place. With rerender the result
+    /// replaces the page and errors go to the status line; without it errors reach the caller.
+    /// </summary>
+    private async Task RenderGuildEventSecure(string view, string action, string id, bool rerender = true)
+    {
+        var version = revision;
+        try
+        {
+            var reply = await Api("/api/games/aion2/guild?view=" + Encode(view) + "&action=" + Encode(action) + "&id=" + Encode(id));
+            if (version != revision) return;
+            var e = Rows(P(P(reply, "guild"), "events")).FirstOrDefault(x => S(x, "id") == id);
+            if (e.ValueKind != JsonValueKind.Object) throw new InvalidOperationException("Événement introuvable.");
+            if (view == "build") EditEventGroups(e);
+            else if (rerender) { content.Children.Clear(); renderedEvents.Clear(); RenderCompactEvents([e]); }
+            else if (eventDisclosures.TryGetValue(id, out var disclosure))
+                new EventCard { id = id, details = new StackPanel(), signups = Rows(P(e, "signups")), disclosure = disclosure, detailKey = S(guild, "id") + ":" + id, entry = new EventEntry { e = e, view = this } }.BuildDetails();
+        }
+        catch (Exception x) when (rerender && x is not OperationCanceledException)
+        {
+            if (version == revision) status.Text = x.Message;
+        }
     }
 }

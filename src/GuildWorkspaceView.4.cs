@@ -12,7 +12,7 @@ namespace Obronex.Meter;
 
 internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 {
-    void ApplySelectorVisual(ComboBox picker)
+    static void ApplySelectorVisual(ComboBox picker)
     {
         picker.ToolTip = Role(Choice(picker));
         AutomationProperties.SetName(picker, "Rôle · " + Role(Choice(picker)));
@@ -230,7 +230,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 JsonElement previous = P(group, "members");
                 JsonElement entry = previous.ValueKind == JsonValueKind.Array && position < previous.GetArrayLength() ? previous[position] : default;
                 var player = Combo(choices, S(entry, "playerId", ""));
-                var job = Combo(new[] { ("", "Jobs non filtrés") }.Concat(jobs.Select(j => (j.Id, j.Name))), S(entry, "job", ""));
+                var job = Combo(new[] { ("", "Jobs non filtrés") }.Concat(ClassSections.Select(j => (j.Id, j.Name))), S(entry, "job", ""));
                 var instance = new TextBox { Style = (Style)FindResource("TextBoxStyle"), Text = S(entry, "displayedJob", "") };
                 ApplyToolTip(instance, UiPhrasing.TooltipDisplayedJob);
                 // Les raid leaders pointent ce champ pour révéler la personnalisation via le clic droit.
@@ -343,7 +343,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 : dirty
                     ? "Brouillon local enregistré automatiquement · navigation rapide."
                     : "Brouillon local disponible · modifie pour le conserver.";
-            RosterDrafts.Save(
+            GuildRosterDrafts.Save(S(guild, "id", ""), MyUser,
                 new Dictionary<string, object?>
                 {
                     ["id"] = editableRosterId.Length == 0 ? "guild_user_" + MyUser : editableRosterId,
@@ -372,7 +372,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             // Groups that need the DPS preset are checked before the roster is sent.
             if (editors.Select(ReadTab).Any(rows => RosterTrackerEditor.RequiresDpsPreset(members, rows)))
             {
-                var preferences = DictionaryValue(par, "preferences");
+                var preferences = P(par, "preferences");
                 string? preset = RaidTrackingPresets.Detect(preferences);
                 IReadOnlyList<string> disabled = RaidTrackingPresets.ZeroThreshold(preferences);
                 // The save stops when no preset is detected or when any threshold is zero. The
@@ -411,4 +411,49 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             await Page("guild-roster");
         }, true));
     }
+
+    // Used by GuildRoster only: the roster members, the tracking options and the values its form
+    // sends.
+    JsonElement members => P(rosterData, "members");
+    JsonElement par;
+    readonly TextBox id = new();
+    string rosterVersion => S(Rows(P(rosterData, "rosters")).FirstOrDefault(r => S(r, "id") == editableRosterId), "version");
+    static string ActiveGameId => "aion2";
+    Dictionary<string, (string Name, string ClassName)> menuPlayers =>
+        Rows(members).GroupBy(m => S(m, "id")).ToDictionary(g => g.Key, g => (S(g.First(), "name"), MemberClass(g.First())));
+
+    static void ApplyToolTip(FrameworkElement target, string text)
+    {
+        target.ToolTip = text;
+        AutomationProperties.SetHelpText(target, text);
+    }
+
+    static string Position(int position) => (position + 1).ToString();
+
+    /// <summary>
+    /// The state of every field of the open form, in tree order: text, chosen value, and the
+    /// selected ids of a list.
+    /// </summary>
+    string DraftSignature()
+    {
+        var parts = new List<string>();
+        void Walk(object node)
+        {
+            if (node is TextBox text) parts.Add(text.Text);
+            else if (node is ComboBox combo) parts.Add(Choice(combo));
+            else if (node is ListBox list) parts.Add(string.Join(",", list.SelectedItems.OfType<Option>().Select(o => o.Id)));
+            if (node is DependencyObject parent) foreach (var child in LogicalTreeHelper.GetChildren(parent)) Walk(child);
+        }
+        Walk(content);
+        return string.Join("|", parts);
+    }
+
+    static RosterTab ReadTab((TextBox Label, List<(ComboBox Player, ComboBox Job, TextBox Instance)> Fields) editor) =>
+        new(editor.Label.Text.Trim(), editor.Fields.Select(f => new RosterTabMember(Choice(f.Player), Choice(f.Job), f.Instance.Text.Trim())).ToArray());
+
+    JsonElement GuildElement(string key) => key == "active" ? guild : P(guild, key);
+
+    async Task TrackingOptions(string gameId) => par = await Api("/api/games/" + gameId + "/guild/tracking");
+
+    Task Page(string name) => Navigate(name.StartsWith("guild-", StringComparison.Ordinal) ? name["guild-".Length..] : name);
 }

@@ -2,13 +2,179 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace Obronex.Meter;
 
 sealed partial class GuildWorkspaceView : Grid, IDisposable
 {
+    /// <summary>
+    /// The roster editor: a switcher between the guild's rosters, the name, the group cards beside
+    /// the players, the reserve, the local draft and the save button. A resumed draft reopens the
+    /// editor on the stored draft.
+    /// </summary>
+    private void EditRoster(JsonElement roster, bool restoring, bool resumeDraft = false)
+    {
+        var editor = new ir { cwd = new RosterEditScope { roster = roster, cvz = this }, timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) } };
+        editor.recovery = GuildRosterDrafts.Load(S(guild, "id"), MyUser);
+        if (resumeDraft && editor.recovery.ValueKind == JsonValueKind.Object)
+        {
+            editor.Discard();
+            return;
+        }
+        editing = true;
+        var current = editableRosterId = S(roster, "id");
+        content.Children.Clear();
+        var panel = new StackPanel();
+        content.Children.Add(panel);
+        panel.Children.Add(OverlayUi.Heading(current.Length > 0 ? "Modifier le roster" : "Nouveau roster", "Glisse un joueur sur une place, ou clique sur le joueur puis sur la place."));
+        var switcher = new WrapPanel();
+        var rosters = Rows(P(rosterData, "rosters"));
+        if (rosters.Length > 0)
+        {
+            var choice = Combo(rosters.Select(r => (S(r, "id"), S(r, "name", "Roster"))), current);
+            if (current.Length == 0) choice.SelectedIndex = -1;
+            // Refusing to leave puts the switcher back on the open roster, which then matches and
+            // does nothing.
+            choice.SelectionChanged += (_, _) =>
+            {
+                var next = rosters.FirstOrDefault(r => S(r, "id") == Choice(choice));
+                if (next.ValueKind != JsonValueKind.Object || S(next, "id") == current) return;
+                if (!editor.DraftChanged() || Confirm("Quitter les changements non enregistrés ?")) EditRoster(next, false);
+                else choice.SelectedValue = current;
+            };
+            switcher.Children.Add(choice);
+        }
+        switcher.Children.Add(OverlayUi.Action("+ Nouveau roster", () => { if (!editor.DraftChanged() || Confirm("Quitter les changements non enregistrés ?")) EditRoster(default, false); }));
+        if (current.Length > 0) Mutate(switcher, "Supprimer", "/api/games/aion2/roster", new ay<string>(current), "DELETE", true);
+        panel.Children.Add(switcher);
+        editor.name = Field(panel, "Nom du roster", S(roster, "name", "Nouveau roster"), 60);
+        editor.groups = GroupCards();
+        var members = Rows(P(guild, "members"));
+        editor.choices = new[] { ("", "Place libre"), ("__guest__", "＋ Joueur fictif") }.Concat(members.Select(m => (S(m, "user"), S(m, "name", "Membre")))).ToArray();
+        panel.Children.Add(AssignmentLayout(editor.groups, members, id => editor.selectedPlayer = id));
+        foreach (var group in Rows(P(roster, "groups"))) editor.AddGroup(group);
+        if (editor.editors.Count == 0) editor.AddEmptyGroup();
+        var tools = new WrapPanel();
+        tools.Children.Add(OverlayUi.Action("+ Ajouter un groupe", editor.AddEmptyGroup));
+        tools.Children.Add(OverlayUi.Action("Retirer le dernier groupe", editor.RemoveLastGroup));
+        panel.Children.Add(tools);
+        editor.reserve = new ListBox { ItemsSource = members.Select(m => new Option(S(m, "user"), S(m, "name", "Membre"))).ToArray(), DisplayMemberPath = "Label", SelectionMode = SelectionMode.Multiple, MaxHeight = 150, Background = OverlayUi.Color("#192638"), Foreground = Brushes.White };
+        var reserved = Rows(P(roster, "reserve")).Select(x => x.ToString()).ToHashSet();
+        foreach (var option in editor.reserve.Items.OfType<Option>().Where(o => reserved.Contains(o.Id)).ToArray()) editor.reserve.SelectedItems.Add(option);
+        panel.Children.Add(new Expander { Header = "Remplaçants · sélection multiple", Content = editor.reserve, Foreground = OverlayUi.Color("#D5E1F4"), Margin = new Thickness(0, 8, 0, 8) });
+        editor.draftStatus = OverlayUi.Label("Brouillon local automatique · enregistre pour publier la composition.");
+        panel.Children.Add(editor.draftStatus);
+        // A restored draft never matches its opening state, so it is written again as the current
+        // draft.
+        editor.originalDraft = editor.persisted = (restoring ? "restored|" : "") + editor.DraftSignature();
+        if (!restoring && editor.recovery.ValueKind == JsonValueKind.Object)
+        {
+            var draft = new DraftTools { editor = editor, tools = new WrapPanel() };
+            draft.tools.Children.Add(OverlayUi.Action("Reprendre le brouillon local", editor.Discard, true));
+            draft.tools.Children.Add(OverlayUi.Action("Supprimer le brouillon", draft.DiscardDraft));
+            panel.Children.Insert(1, draft.tools);
+        }
+        panel.Children.Add(Action("Enregistrer le roster", editor.Save, true));
+        editor.timer.Tick += editor.OnTimerTick;
+        panel.Unloaded += editor.OnUnloaded;
+        editor.timer.Start();
+    }
+
+    private void EditEventGroups(JsonElement e) =>
+        Form("Composer les groupes · " + S(e, "name"), panel => new CompositionBuilder { e = e, view = this }.Build(panel));
+
+    /// <summary>
+    /// The players on the left can be dragged onto a place, or clicked to pick them for the next
+    /// place clicked; the groups scroll on the right.
+    /// </summary>
+    private FrameworkElement AssignmentLayout(Panel groups, JsonElement[] people, Action<string> select)
+    {
+        var layout = new Grid();
+        layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
+        layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var list = new StackPanel();
+        list.Children.Add(OverlayUi.Label("Joueurs"));
+        foreach (var person in people)
+        {
+            var id = S(person, "user", S(person, "id"));
+            var chip = new Border { Background = OverlayUi.Color("#24334B"), CornerRadius = new CornerRadius(7), Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 0, 6, 4), Cursor = Cursors.Hand, Child = OverlayUi.Label(S(person, "name", id)), ToolTip = "Glisse sur une place, ou clique puis clique sur la place" };
+            chip.MouseLeftButtonDown += (_, _) => select(id);
+            chip.MouseMove += (_, e) => { if (e.LeftButton == MouseButtonState.Pressed) DragDrop.DoDragDrop(chip, new DataObject("Obronex.GuildPlayer", id), DragDropEffects.Move); };
+            list.Children.Add(chip);
+        }
+        layout.Children.Add(new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 420, Margin = new Thickness(0, 0, 8, 0) });
+        var right = GroupScroll(groups);
+        Grid.SetColumn(right, 1);
+        layout.Children.Add(right);
+        return layout;
+    }
+
+    /// <summary>
+    /// A place takes a dragged player, and while a player is picked a click places them instead of
+    /// opening the list.
+    /// </summary>
+    private static void BindPlayerDrop(ComboBox target, Func<string> selected, Action<string> assign)
+    {
+        target.AllowDrop = true;
+        target.DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent("Obronex.GuildPlayer") ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true; };
+        target.Drop += (_, e) => { if (e.Data.GetData("Obronex.GuildPlayer") is string id) { assign(id); e.Handled = true; } };
+        target.PreviewMouseLeftButtonDown += (_, e) => { if (selected() is { Length: > 0 } id) { assign(id); e.Handled = true; } };
+    }
+
+    /// <summary>
+    /// The role glyph stands for the label, so the display path is cleared before the template is
+    /// set.
+    /// </summary>
+    private static ComboBox RolePicker(string role)
+    {
+        var picker = Combo([("tank", "Tank"), ("support", "Support"), ("heal", "Soin"), ("dps", "DPS")], role);
+        picker.DisplayMemberPath = "";
+        picker.ItemTemplate = GuildRoleGlyph.Template;
+        picker.MinWidth = 0;
+        picker.Margin = new Thickness(0, 2, 6, 2);
+        picker.SelectionChanged += (_, _) => ApplySelectorVisual(picker);
+        ApplySelectorVisual(picker);
+        return picker;
+    }
+
+    private sealed class RosterEditScope
+    {
+        public JsonElement roster;
+        public GuildWorkspaceView cvz = null!;
+    }
+
     private sealed partial class ir
     {
+        public RosterEditScope cwd = null!;
+        public List<(TextBox, List<(ComboBox Role, ComboBox Person, TextBox Guest)>)> editors = new();
+        public (string, string)[] choices = [];
+        public UniformGrid groups = null!;
+        public string selectedPlayer = "";
+        public TextBox name = null!;
+        public ListBox reserve = null!;
+        public string originalDraft = "", persisted = "";
+        public bool saved;
+        public TextBlock draftStatus = null!;
+        public DispatcherTimer timer = null!;
+        public JsonElement recovery;
+
+        /// <summary>
+        /// A player holds one place per group: the same player elsewhere in the target's group is
+        /// freed first, and the pick is cleared once placed.
+        /// </summary>
+        internal void cwh(ComboBox target, string id)
+        {
+            var lookup = new SlotLookup { target = target };
+            foreach (var slot in editors.First(lookup.HoldsTarget).Item2)
+                if (slot.Item2 != target && Choice(slot.Item2) == id) slot.Item2.SelectedValue = "";
+            target.SelectedValue = id;
+            selectedPlayer = "";
+        }
+
         internal void AddGroup(JsonElement group)
         {
             // Groups are capped at 20. Past that, AddGroup does nothing and gives no message.
@@ -246,13 +412,13 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
                 return;
             }
             foreach (var group in Rows(P(P(e, "roster"), "groups")))
-                scope.cye(group);
+                scope.AddGroup(group);
 
             var tools = new WrapPanel();
-            tools.Children.Add(OverlayUi.Action("+ Ajouter un groupe", scope.cyg, false));
-            tools.Children.Add(OverlayUi.Action("Retirer le dernier groupe", scope.cyh, false));
+            tools.Children.Add(OverlayUi.Action("+ Ajouter un groupe", scope.AddEmptyGroup, false));
+            tools.Children.Add(OverlayUi.Action("Retirer le dernier groupe", scope.RemoveLastGroup, false));
             panel.Children.Add(tools);
-            panel.Children.Add(view.Action("Enregistrer la composition", scope.cyi, true));
+            panel.Children.Add(view.Action("Enregistrer la composition", scope.SaveAsync, true));
         }
     }
 
@@ -268,6 +434,9 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         public JsonElement[] roles = [];
         public System.Windows.Controls.Primitives.UniformGrid groups = null!;
         public CompositionBuilder builder = null!;
+        public Func<(TextBox, List<(string, ComboBox)>), au<string, av<string, string>[]>>? cxz;
+        public Func<(string, ComboBox), bool>? cxx;
+        public Func<(string, ComboBox), av<string, string>>? cxy;
 
         internal bool IsSignedUp(JsonElement m) => ids.Contains(S(m, "user"));
 

@@ -104,8 +104,8 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         internal async Task SaveAsync()
         {
             // The delegate fields are filled once with ??= and reused on later saves.
-            await cxw.view.Api("/api/games/aion2/guild/events/composition", "POST",
-                new ar<string, au<string, av<string, string>[]>[]>(S(cxw.e, "id", ""), editors.Select(cxz ??= GroupPayload).ToArray()));
+            await builder.view.Api("/api/games/aion2/guild/events/composition", "POST",
+                new ar<string, au<string, av<string, string>[]>[]>(S(builder.e, "id", ""), editors.Select(cxz ??= GroupPayload).ToArray()));
         }
 
         internal au<string, av<string, string>[]> GroupPayload((TextBox, List<(string, ComboBox)>) g)

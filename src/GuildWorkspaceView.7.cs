@@ -22,13 +22,13 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         /// </summary>
         internal void Refresh()
         {
-            dam.memberSearch = search.Text;
-            dam.memberSort = Choice(sort);
-            dam.memberScope = Choice(role);
+            view.memberSearch = search.Text;
+            view.memberSort = Choice(sort);
+            view.memberScope = Choice(role);
             IEnumerable<JsonElement> source = members.Where(Matches);
-            // "name" sorts A to Z. Any other choice sorts by dar, highest first, and equal keys
+            // "name" sorts A to Z. Any other choice sorts by SortValue, highest first, and equal keys
             // fall back to name so the order is stable.
-            IEnumerable<JsonElement> source2 = ((dam.memberSort == "name") ? source.OrderBy((JsonElement m) => S(m, "name", "")) : source.OrderByDescending(dar).ThenBy((JsonElement m) => S(m, "name", "")));
+            IEnumerable<JsonElement> source2 = ((view.memberSort == "name") ? source.OrderBy((JsonElement m) => S(m, "name", "")) : source.OrderByDescending(SortValue).ThenBy((JsonElement m) => S(m, "name", "")));
             list.ItemsSource = source2.Select(ToRow).ToArray();
             count.Text = $"{source2.Count()} / {members.Length} membres · inscriptions passées sur 90 jours";
         }
@@ -40,7 +40,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             bool flag = (S(m, "name", "") + " " + S(m, "class", "") + " " + MemberClass(m)).Contains(search.Text, StringComparison.OrdinalIgnoreCase);
             if (flag)
             {
-                string memberScope = dam.memberScope;
+                string memberScope = view.memberScope;
                 string text = memberScope;
                 bool flag2;
                 switch (text)
@@ -89,7 +89,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             {
                 Ludra = "Ludra · " + S(P(m, "participation"), "ludra", "0"),
                 Raid = "Raid artefact · " + S(P(m, "participation"), "raidArtefact", "0"),
-                ManageVisibility = (dam.Can("renameMembers") || dam.Can("editMemberClass") || dam.Can("manageRoles")) ? Visibility.Visible : Visibility.Collapsed
+                ManageVisibility = (view.Can("renameMembers") || view.Can("editMemberClass") || view.Can("manageRoles")) ? Visibility.Visible : Visibility.Collapsed
             };
         }
 
@@ -122,7 +122,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 ev.Handled = true;
                 // Single throws if no member, or more than one, has this user value. Rows are
                 // therefore expected to map one-to-one to members by user.
-                dam.EditMember(members.Single((JsonElement m) => S(m, "user", "") == row.User));
+                view.EditMember(members.Single((JsonElement m) => S(m, "user", "") == row.User));
             }
         }
 
@@ -130,10 +130,10 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         {
             // Selection is ignored while a load is in progress, so a second Load does not start
             // over it.
-            if (list.SelectedItem is MemberRow memberRow && !dam.busy)
+            if (list.SelectedItem is MemberRow memberRow && !view.busy)
             {
-                dam.selectedMember = memberRow.User;
-                dam.Load();
+                view.selectedMember = memberRow.User;
+                view.Load();
             }
         }
     }

@@ -7,6 +7,76 @@ using System.Linq;
 namespace Obronex.Meter;
 internal sealed partial class GuildWorkspaceView:Grid,IDisposable
 {
+readonly StackPanel content=new();
+readonly StackPanel header=new(){VerticalAlignment=VerticalAlignment.Center,MaxWidth=240};
+readonly WrapPanel navigation=new();
+readonly TextBlock status=OverlayUi.Label("");
+readonly ScrollViewer scroll=new(){VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
+readonly System.Windows.Threading.DispatcherTimer refresh=new(){Interval=TimeSpan.FromSeconds(30)};
+readonly Func<CancellationToken,Task<JsonDocument>> session;
+readonly Action connect;
+/// <summary>
+/// Set by automation to answer every Api call in place of the guild client.
+/// </summary>
+internal Func<string,string,object?,CancellationToken,Task<JsonElement>>? fixture;
+CancellationTokenSource? lifetime;
+NativeGuildClient? client;
+JsonElement guild,rosterData;
+string tab="overview",error="",eventFilter="open",editableRosterId="",memberSearch="",memberSort="gs",memberScope="all";
+string? selectedMember,requestedEvent;
+bool busy,editing;
+int revision;
+DateTime calendarDay=DateTime.Today;
+readonly List<string> renderedEvents=new();
+readonly Dictionary<string,bool> expandedRosters=new(),expandedEvents=new();
+readonly Dictionary<string,Expander> eventDisclosures=new();
+/// <summary>
+/// Tabs on the top row with the guild name on the right, the status line below and the tab content
+/// in the scroller; loading follows Loaded and stops on Unloaded.
+/// </summary>
+internal GuildWorkspaceView(Func<CancellationToken,Task<JsonDocument>> session,Action connect)
+{
+ this.session=session;this.connect=connect;
+ InstallDisclosureStyle();
+ Resources["TextBoxStyle"]=new Style(typeof(TextBox)){Setters={new Setter(MinHeightProperty,30d),new Setter(Control.ForegroundProperty,OverlayUi.Color("#EDF3FF")),new Setter(Control.BackgroundProperty,OverlayUi.Color("#192638"))}};
+ RowDefinitions.Add(new(){Height=GridLength.Auto});RowDefinitions.Add(new(){Height=GridLength.Auto});RowDefinitions.Add(new(){Height=new(1,GridUnitType.Star)});
+ var top=new DockPanel();DockPanel.SetDock(header,Dock.Right);top.Children.Add(header);top.Children.Add(navigation);Children.Add(top);
+ status.FontSize=10;status.Margin=new(2,0,2,6);SetRow(status,1);Children.Add(status);
+ scroll.Content=content;SetRow(scroll,2);Children.Add(scroll);
+ refresh.Tick+=OnTick;Loaded+=OnSync;Unloaded+=OnReset;
+}
+/// <summary>
+/// Loaded may fire again while the view is already running; only a stopped view starts.
+/// </summary>
+void Start(){if(lifetime is not null)return;lifetime=new();client=new NativeGuildClient(session);refresh.Start();_=Load();}
+/// <summary>
+/// The JSON helpers accept any element, including default: a missing key or a non-object gives the
+/// fallback, strings come unquoted and numbers or booleans as their raw text.
+/// </summary>
+static string S(JsonElement e,string key,string fallback=""){var v=P(e,key);return v.ValueKind switch{JsonValueKind.String=>v.GetString()??fallback,JsonValueKind.Undefined or JsonValueKind.Null=>fallback,_=>v.GetRawText()};}
+static JsonElement P(JsonElement e,string key)=>e.ValueKind==JsonValueKind.Object&&e.TryGetProperty(key,out var v)?v:default;
+static JsonElement[] Rows(JsonElement e)=>e.ValueKind==JsonValueKind.Array?e.EnumerateArray().ToArray():[];
+static bool Yes(JsonElement e,string key)=>P(e,key).ValueKind==JsonValueKind.True;
+/// <summary>
+/// Rights come with the guild as permissions flags; they only shape the interface, the server
+/// checks them again.
+/// </summary>
+bool Can(string right)=>Yes(P(guild,"permissions"),right);
+bool CanRaid=>Can("raid");
+static string Role(string role)=>role switch{"tank"=>"Tank","heal"=>"Soin","support"=>"Support","dps"=>"DPS","auto"=>"Automatique",""=>"Rôle libre",_=>role};
+static string RoleIcon(string role)=>role switch{"tank"=>"🛡","heal"=>"✚","support"=>"✦","dps"=>"⚔",_=>"•"};
+static string Encode(string value)=>Uri.EscapeDataString(value);
+static Border GuildCard(UIElement child)=>new(){Background=OverlayUi.Color("#1A2639"),BorderBrush=OverlayUi.Color("#34455F"),BorderThickness=new(1),CornerRadius=new(12),Padding=new(12),Margin=new(0,0,0,8),Child=child};
+static System.Windows.Controls.Primitives.UniformGrid GroupCards()=>new(){Columns=2};
+/// <summary>
+/// Group cards scroll sideways; the wheel is handed to the page so the inner scroller never traps
+/// it.
+/// </summary>
+ScrollViewer GroupScroll(Panel panel){var viewer=new ScrollViewer{Content=panel,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Disabled};viewer.PreviewMouseWheel+=(_,e)=>{scroll.ScrollToVerticalOffset(scroll.VerticalOffset-e.Delta);e.Handled=true;};return viewer;}
+/// <summary>
+/// The reply's warning, when there is one, is shown before the caller goes on.
+/// </summary>
+async Task Mutate(string path,object data,string method="POST"){var r=await Api(path,method,data);if(S(r,"warning","").Length>0)LiveMessageBox.Show(S(r,"warning",""),"AionLive",MessageBoxButton.OK,MessageBoxImage.None,MessageBoxResult.None,MessageBoxOptions.None);}
 /// <summary>
 /// Bumping revision first makes every in-flight Load or Run see a stale version and drop its
 /// results; the cancel, dispose and clear steps then leave the view empty with no client, so Start
@@ -113,7 +183,7 @@ void Form(string title,Action<StackPanel> fill){editing=true;content.Children.Cl
 /// after today. The date must match dd/MM/yyyy HH:mm exactly; otherwise ParseExact throws and Run
 /// shows the message in the status line.
 /// </summary>
-void CreateEvent(){if(!Can("manageEvents"))return;Form("Nouvel événement",panel=>{var name=Field(panel,"Nom de la sortie","",60);var description=Field(panel,"Description","",1000);var initial=(tab=="calendar"&&calendarDay>DateTime.Today?calendarDay:DateTime.Today.AddDays(1)).AddHours(21);var date=Field(panel,"Date et heure locales · jj/mm/aaaa hh:mm",initial.ToString("dd/MM/yyyy HH:mm"),20);var type=Combo([("Raid","Raid · équilibré par GS"),("Ludra","Ludra · manuel"),("Abysse","Abysse · automatique")]);panel.Children.Add(type);panel.Children.Add(OverlayUi.Label("Raid : groupes équilibrés par GS et par rôle. Ludra : composition manuelle. Abysse : groupes selon les inscriptions."));var roster=Combo(new[]{("","Sans roster prédéfini")}.Concat(Rows(P(rosterData,"rosters")).Select(r=>(S(r,"id",""),S(r,"name","")))));panel.Children.Add(roster);panel.Children.Add(Action("Créer l’événement",async()=>{var parsed=DateTime.ParseExact(date.Text,"dd/MM/yyyy HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.AssumeLocal);var payload=new{guildId=S(guild,"id",""),date=parsed.ToString("yyyy-MM-dd"),time=parsed.ToString("HH:mm"),name=name.Text,description=description.Text,type=Choice(type),roster=Choice(roster)};var result=await Api("/api/games/aion2/guilds/events?guildId="+Encode(payload.guildId),"POST",payload);if(Yes(result,"ok"))tab="events";},true));});}
+void CreateEvent(){if(!Can("manageEvents"))return;Form("Nouvel événement",panel=>{var name=Field(panel,"Nom de la sortie","",60);var description=Field(panel,"Description","",1000);var initial=(tab=="calendar"&&calendarDay>DateTime.Today?calendarDay:DateTime.Today.AddDays(1)).AddHours(21);var date=Field(panel,"Date et heure locales · jj/mm/aaaa hh:mm",initial.ToString("dd/MM/yyyy HH:mm"),20);var type=Combo([("Raid","Raid · équilibré par GS"),("Ludra","Ludra · manuel"),("Abysse","Abysse · automatique")]);panel.Children.Add(type);panel.Children.Add(OverlayUi.Label("Raid : groupes équilibrés par GS et par rôle. Ludra : composition manuelle. Abysse : groupes selon les inscriptions."));var roster=Combo(new[]{("","Sans roster prédéfini")}.Concat(Rows(P(rosterData,"rosters")).Select(r=>(S(r,"id",""),S(r,"name","")))));panel.Children.Add(roster);panel.Children.Add(Action("Créer l’événement",async()=>{var parsed=DateTime.ParseExact(date.Text,"dd/MM/yyyy HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.AssumeLocal);var payload=new{guildId=S(guild,"id",""),date=parsed.ToString("yyyy-MM-dd"),time=parsed.ToString("HH:mm"),name=name.Text,description=description.Text,type=Choice(type),roster=Choice(roster)};var result=await Api("/api/games/aion2/guild/events?guildId="+Encode(payload.guildId),"POST",payload);if(Yes(result,"ok"))tab="events";},true));});}
 
 string MyUser=>S(Rows(P(guild,"members")).FirstOrDefault(m=>Yes(m,"isMe")),"user","");
 /// <summary>
