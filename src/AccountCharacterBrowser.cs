@@ -48,6 +48,14 @@ sealed partial class AccountCharacterBrowser : StackPanel
     Unloaded += (_, _) => Stop();
   }
   internal void RefreshSelected() => _ = Load(true);
+  /// <summary>The characters the picker offers.</summary>
+  internal IReadOnlyList<SiteCharacterChoice> Characters => picker.ItemsSource as IReadOnlyList<SiteCharacterChoice> ?? [];
+  /// <summary>Takes the account's current characters again, keeping the selection when it still exists.</summary>
+  internal Task Initialize()
+  {
+    Start();
+    return Task.CompletedTask;
+  }
   internal void Reset()
   {
     Stop();

@@ -24,6 +24,15 @@ internal static partial class GuildRosterDrafts
             Directory.CreateDirectory(Path.GetDirectoryName(path)!); string tmp = path + ".tmp"; File.WriteAllText(tmp, json);
             File.Move(tmp, path, overwrite: true); return true; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
+    /// <summary>
+    /// The stored draft, or an undefined element when there is none or it cannot be read.
+    /// </summary>
+    internal static JsonElement Load(string guild, string user)
+    {
+        string? path = FileName(guild, user); if (path is null) return default;
+        try { using var document = JsonDocument.Parse(File.ReadAllText(path)); return document.RootElement.Clone(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return default; }
+    }
     internal static void Clear(string guild, string user) { string? path = FileName(guild, user); if (path is null) return;
         try { File.Delete(path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } }
 }

@@ -363,7 +363,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         {
             var tools = new WrapPanel();
             tools.Children.Add(OverlayUi.Action("Reprendre le brouillon local", () => EditRoster(roster, false, true), false));
-            tools.Children.Add(OverlayUi.Action("Supprimer le brouillon", () => GuildRosterDrafts.Delete(S(GuildElement("active"), "id", ""), MyUser), false));
+            tools.Children.Add(OverlayUi.Action("Supprimer le brouillon", () => GuildRosterDrafts.Clear(S(GuildElement("active"), "id", ""), MyUser), false));
             panel.Children.Insert(0, tools);
         }
         panel.Children.Add(Action("Enregistrer le roster", async () =>
@@ -403,7 +403,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             saved = true;
             // Après une vraie assignation, le fichier local n'est plus une version probable
             // de travail. Une nouvelle modification en recrée un brouillon.
-            GuildRosterDrafts.Delete(S(GuildElement("active"), "id", ""), MyUser);
+            GuildRosterDrafts.Clear(S(GuildElement("active"), "id", ""), MyUser);
             persisted = DraftSignature();
             // Assignment progress for the roster is cleared only after a successful PUT, before
             // the page reloads.

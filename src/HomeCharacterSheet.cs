@@ -32,6 +32,19 @@ internal sealed partial class HomeCharacterSheet : StackPanel
         return leftSlots.Contains(slot);
     }
 
+    /// <summary>
+    /// The first painted sheet fades and slides in; a sheet already painted appears as it is.
+    /// </summary>
+    internal void AnimateIn(bool firstPaint)
+    {
+        if (!firstPaint) return;
+        var duration = TimeSpan.FromMilliseconds(280);
+        var slide = new TranslateTransform(0, 10);
+        RenderTransform = slide;
+        BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, duration));
+        slide.BeginAnimation(TranslateTransform.YProperty, new System.Windows.Media.Animation.DoubleAnimation(10, 0, duration) { EasingFunction = new System.Windows.Media.Animation.CubicEase() });
+    }
+
     internal void AttachSummary(OverlayWidget widget)
     {
     }

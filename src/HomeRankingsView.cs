@@ -185,16 +185,6 @@ internal sealed class HomeRankingsView : HomeSiteView {
         Grid.SetRow(grid, 2); Children.Add(grid);
     }
 
-    /// <summary>
-    /// Every user-supplied part is escaped. A page below 1 is clamped to 1, and an empty class or
-    /// search is still sent as an empty parameter. Example: page 0, "power", "eu", "", "Ka Li"
-    /// gives "...metric=power&amp;area=eu&amp;page=1&amp;class=&amp;q=Ka%20Li".
-    /// </summary>
-    internal static string PathFor(int page, string metric, string area, string classKey, string search) =>
-        "https://obronex.fr/api/games/aion2/rankings?source=characters&edition=global&metric=" +
-        Uri.EscapeDataString(metric) + "&area=" + Uri.EscapeDataString(area) +
-        "&page=" + Math.Max(1, page) + "&class=" + Uri.EscapeDataString(classKey) + "&q=" + Uri.EscapeDataString(search);
-
     protected override async Task Read(CancellationToken token, Func<bool> current)
     {
         // This counter lets RefreshAutomatically skip a tick while any read is still running. It
@@ -221,7 +211,7 @@ internal sealed class HomeRankingsView : HomeSiteView {
                 "", "Gladiator", "Templar", "Assassin", "Ranger", "Sorcerer",
                 "Elementalist", "Cleric", "Chanter", "Fighter"
             }[Math.Max(0, classes.SelectedIndex)];
-            string url = PathFor(page, metricValue, areaValue, classValue, query.Text);
+            string url = PublicRankingCache.PathFor(page, metricValue, areaValue, classValue, query.Text);
             lastRankingUrl = url;
             using JsonDocument document = JsonDocument.Parse(await dataCache.Get(url, token));
             // A newer reload may have started while this one awaited. Only the current read may

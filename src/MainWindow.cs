@@ -423,7 +423,7 @@ public partial class MainWindow : Window
         var choose = OverlayUi.Action("Choisir le salon", () => ChooseDiscordDestination(owner), false);
         actions.Children.Add(choose);
         var unlink = OverlayUi.Action("Déconnecter", async () => {
-            try { await DiscordLink.Disconnect(Site, companionToken); CompanionCredentials.ClearToken(root); companionToken = ""; }
+            try { await DiscordLink.Disconnect(Site, companionToken); CompanionCredentials.Clear(root); companionToken = ""; }
             catch { }
             UpdateDiscordViews();
         }, false); actions.Children.Add(unlink);

@@ -38,3 +38,15 @@ internal sealed record SiteCharacter(string Id, string Name, string ClassLabel, 
         && uri.IsDefaultPort && uri.UserInfo.Length == 0 && value.Length <= 1000
         && uri.Host is "profileimg.plaync.com" or "tw.ncsoft.com" or "aion2.plaync.com";
 }
+
+/// <summary>
+/// One equipped item: its slot key (weapon, ring2…), the slot label, the item and its upgrades.
+/// </summary>
+internal sealed record SiteCharacterItem(string Slot, string Label, string Name, string Icon, int Enchant, int Exceed, int Surpass);
+
+internal sealed record SiteCharacterSkill(string Name, string Icon, int Rank, int Specializations);
+
+/// <summary>
+/// A pet, wings or a title.
+/// </summary>
+internal sealed record SiteCharacterExtra(string Name, string Icon, int Level, int Enchant);
