@@ -597,7 +597,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<JsonDocument> CompanionRequest(string path, object? data = null, CancellationToken cancellationToken = default)
+    internal async Task<JsonDocument> CompanionRequest(string path, object? data = null, CancellationToken cancellationToken = default)
     {
         if (companionToken is null) throw new InvalidOperationException("Connecte ton compte depuis Session → Connecter à Obronex.");
         using var request = new HttpRequestMessage(data is null ? HttpMethod.Get : HttpMethod.Post,
