@@ -409,6 +409,7 @@ public partial class MainWindow : Window
         // Language and palette are set before InitializeComponent so the XAML is built with them.
         LiveLanguage.Set(preferences.Language);
         LivePalette.Set(preferences.ColorPalette);
+        OverlayStreamCompatibility.Enabled = preferences.StreamCompatibility;
         InitializeComponent();
         Icon = UiAssets.Brand;
         Background = new SolidColorBrush(Color.FromRgb(11, 18, 32));
