@@ -1,10 +1,11 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using AionDpsMeter.Core.Models;
+using System.IO;
 
 namespace Obronex.Meter;
 
-public sealed class MeterPreferences
+public sealed partial class MeterPreferences
 {
     public int RoutineCompactVersion { get; set; } = 0;
     public int RadarSetupVersion { get; set; } = 0;
@@ -376,7 +377,7 @@ public sealed class MeterPreferences
     public double Width { get; set; } = 360;
     public double Height { get; set; } = 180;
 }
-public static class Regions
+public static partial class Regions
 {
     internal static string? TestRoot;
     /// <summary>
