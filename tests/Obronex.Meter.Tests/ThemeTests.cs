@@ -1,4 +1,7 @@
 using System.Buffers.Binary;
+using AionDpsMeter.Core.Models;
+using AionDpsMeter.Services.Models;
+using AionDpsMeter.Services.Services.Session;
 using Obronex.Meter;
 using Xunit;
 
@@ -33,5 +36,37 @@ public class ThemeTests
         }
         Assert.Equal(loudest, EventAlertSound.Wave(250));
         Assert.All(Enumerable.Range(0, count), i => Assert.Equal(0, Sample(EventAlertSound.Wave(-5), i)));
+    }
+
+    [Fact]
+    public void TargetHealthShowsAPercentOnlyForAKnownMaximumNotBelowTheCurrentValue()
+    {
+        var target = new HistorySessionSnapshot { TargetHpCurrent = 2500, TargetHpTotal = 10000, TargetHpMaximumKnown = true };
+        Assert.Equal(25, TargetHealthDisplay.From(target).Percent);
+        target.TargetHpMaximumKnown = false;
+        Assert.Null(TargetHealthDisplay.From(target).Percent);
+        target.TargetHpMaximumEstimated = true;
+        target.TargetHpCurrent = 12000;
+        Assert.Null(TargetHealthDisplay.From(target).Percent);
+        target.TargetHpCurrent = -1;
+        Assert.Equal("PV de la cible · indisponibles", TargetHealthDisplay.From(target).Text);
+        Assert.Null(TargetHealthDisplay.From(null).Percent);
+    }
+
+    [Fact]
+    public void PersonalCombatNeedsAUserHitOnTheCurrentTarget()
+    {
+        var fight = new HistorySessionSnapshot
+        {
+            TargetId = 7,
+            State = SessionState.Capturing,
+            PlayerStats = [new PlayerStats { PlayerId = 1, IsUser = true, TotalDamage = 100 }],
+            HitsByPlayer = new Dictionary<long, IEnumerable<CombatHit>> { [1] = [new CombatHit { TargetEntity = new GameEntity { Id = 8 } }] }
+        };
+        Assert.False(TargetHealthDisplay.IsPersonalCombat(fight));
+        fight.TargetId = 8;
+        Assert.True(TargetHealthDisplay.IsPersonalCombat(fight));
+        fight.State = SessionState.Reset;
+        Assert.False(TargetHealthDisplay.IsPersonalCombat(fight));
     }
 }
