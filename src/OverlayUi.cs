@@ -99,6 +99,7 @@ internal static class OverlayUi
             "<ContentPresenter Margin=\"{TemplateBinding Padding}\" IsHitTestVisible=\"False\" VerticalAlignment=\"{TemplateBinding VerticalContentAlignment}\" Content=\"{TemplateBinding SelectionBoxItem}\" ContentTemplate=\"{TemplateBinding SelectionBoxItemTemplate}\" ContentStringFormat=\"{TemplateBinding SelectionBoxItemStringFormat}\" TextElement.Foreground=\"{TemplateBinding Foreground}\"/>" +
             "<Popup x:Name=\"PART_Popup\" AllowsTransparency=\"True\" Focusable=\"False\" Placement=\"Bottom\" IsOpen=\"{Binding IsDropDownOpen, Mode=TwoWay, RelativeSource={RelativeSource TemplatedParent}}\">" +
             "<Border Background=\"#172333\" BorderBrush=\"#344760\" BorderThickness=\"1\" CornerRadius=\"6\" Padding=\"2\" MinWidth=\"{Binding ActualWidth, RelativeSource={RelativeSource TemplatedParent}}\" MaxHeight=\"{TemplateBinding MaxDropDownHeight}\">" +
+            "<Border.Resources><Style TargetType=\"ComboBoxItem\"><Setter Property=\"Foreground\" Value=\"#EDF3FF\"/></Style></Border.Resources>" +
             "<ScrollViewer><ItemsPresenter KeyboardNavigation.DirectionalNavigation=\"Contained\"/></ScrollViewer></Border></Popup></Grid></ControlTemplate>");
     }
 
