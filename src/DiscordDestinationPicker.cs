@@ -13,14 +13,16 @@ internal sealed class DiscordDestinationPicker
     sealed record ServerChoice(string Id, string Name, ChannelChoice[] Channels);
 
     readonly MainWindow owner;
-    readonly ComboBox servers = OverlayUi.Input(new ComboBox { DisplayMemberPath = "Name", MinWidth = 220, Margin = new(0, 3, 0, 6) });
-    readonly ComboBox channels = OverlayUi.Input(new ComboBox { DisplayMemberPath = "Name", MinWidth = 220, Margin = new(0, 3, 0, 6) });
+    readonly ComboBox servers = new() { DisplayMemberPath = "Name", MinWidth = 220, Margin = new(0, 3, 0, 6) };
+    readonly ComboBox channels = new() { DisplayMemberPath = "Name", MinWidth = 220, Margin = new(0, 3, 0, 6) };
     readonly TextBlock note = OverlayUi.Label("Connecte ton compte Obronex pour choisir un salon.");
     readonly StackPanel view = new();
 
     internal DiscordDestinationPicker(MainWindow owner)
     {
         this.owner = owner;
+        OverlayUi.Input(servers);
+        OverlayUi.Input(channels);
         view.Children.Add(OverlayUi.Label("Serveur Discord"));
         view.Children.Add(servers);
         view.Children.Add(OverlayUi.Label("Salon"));
