@@ -89,26 +89,7 @@ internal sealed class A2ToolsCapture : IDisposable
             petSession = continuity.Session;
             return;
         }
-        using var stream = typeof(A2ToolsCapture).Assembly.GetManifestResourceStream("Obronex.A2Tools.dll")
-            ?? throw new FileNotFoundException("Le moteur AionLive manque dans cette version.");
-        using var buffer = new MemoryStream();
-        stream.CopyTo(buffer);
-        var bytes = buffer.ToArray();
-        // The folder is named after the SHA-256 of the embedded DLL. Different builds therefore
-        // never overwrite a library that another process may have loaded.
-        var location = Path.Combine(Regions.Root, "native", Convert.ToHexString(SHA256.HashData(bytes)));
-        Directory.CreateDirectory(location);
-        var path = Path.Combine(location, "obronex_a2tools.dll");
-        // An existing file is reused only if its hash matches the embedded bytes. A truncated or
-        // altered copy is rewritten.
-        if (!File.Exists(path) || !SHA256.HashData(File.ReadAllBytes(path)).SequenceEqual(SHA256.HashData(bytes)))
-        {
-            // Writes to a uniquely named temp file and then moves it over the target. Concurrent
-            // starts never load a partly written DLL.
-            var temporaryFile = path + "." + Guid.NewGuid().ToString("N");
-            File.WriteAllBytes(temporaryFile, bytes);
-            File.Move(temporaryFile, path, true);
-        }
+        var path = StageEngine(true);
         // Caches one handle per path for the whole process, so repeated captures load the library
         // once and never unload it.
         library = Modules.GetOrAdd(path, NativeLibrary.Load);
@@ -129,6 +110,35 @@ internal sealed class A2ToolsCapture : IDisposable
         {
             throw;
         }
+    }
+
+    /// <summary>
+    /// Writes the embedded engine to its folder under Regions.Root and returns its path; verify
+    /// also reads back a copy already there.
+    /// </summary>
+    internal static string StageEngine(bool verify)
+    {
+        using var stream = typeof(A2ToolsCapture).Assembly.GetManifestResourceStream("Obronex.A2Tools.dll")
+            ?? throw new FileNotFoundException("Le moteur AionLive manque dans cette version.");
+        using var buffer = new MemoryStream();
+        stream.CopyTo(buffer);
+        var bytes = buffer.ToArray();
+        // The folder is named after the SHA-256 of the embedded DLL. Different builds therefore
+        // never overwrite a library that another process may have loaded.
+        var location = Path.Combine(Regions.Root, "native", Convert.ToHexString(SHA256.HashData(bytes)));
+        Directory.CreateDirectory(location);
+        var path = Path.Combine(location, "obronex_a2tools.dll");
+        // An existing file is reused only if its hash matches the embedded bytes. A truncated or
+        // altered copy is rewritten.
+        if (!File.Exists(path) || verify && !SHA256.HashData(File.ReadAllBytes(path)).SequenceEqual(SHA256.HashData(bytes)))
+        {
+            // Writes to a uniquely named temp file and then moves it over the target. Concurrent
+            // starts never load a partly written DLL.
+            var temporaryFile = path + "." + Guid.NewGuid().ToString("N");
+            File.WriteAllBytes(temporaryFile, bytes);
+            File.Move(temporaryFile, path, true);
+        }
+        return path;
     }
 
     public void Start()
