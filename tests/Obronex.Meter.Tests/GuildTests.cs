@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Obronex.Meter.Tests;
 
+[Collection("Profile")]
 public class GuildTests
 {
     static SiteCharacter Saved(string name = "Kaël", string classLabel = "Clerc", string server = "Siel") =>

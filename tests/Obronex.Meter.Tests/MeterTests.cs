@@ -16,6 +16,7 @@ namespace Obronex.Meter.Tests;
 /// process (a custom root) and fed engine frames as the network would feed the real one. MeterRuntime
 /// captures only while a process named AION2 runs: a renamed sleep stands in for the game.
 /// </summary>
+[Collection("Profile")]
 public sealed class MeterTests : IDisposable
 {
     static readonly string Temp = Path.Combine(Path.GetTempPath(), "obronex-meter-tests");
