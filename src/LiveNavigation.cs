@@ -41,13 +41,13 @@ public sealed class LiveNavigation : Window
     public event Action<string>? ShareGuildRequested;
 
     /// <summary>
-    /// The route guide window for a route handed over by obronex.fr (FromLink). sample gives the
-    /// live combat totals the route's DPS is taken from; the session and the map opacity are saved
-    /// in settingsRoot, the profile folder when null.
+    /// The route guide window for a route handed over by obronex.fr (FromLink). combat names the
+    /// current fight and sample gives its live totals, which the route's DPS is taken from; the
+    /// session and the map opacity are saved in settingsRoot, the profile folder when null.
     /// </summary>
-    public LiveNavigation(LiveRoute route, Func<LiveCombatSample?> sample, string? settingsRoot = null)
+    public LiveNavigation(LiveRoute route, string? settingsRoot, Func<string> combat, Func<LiveCombatSample?> sample)
     {
-        this.route = route; this.sample = sample; this.settingsRoot = settingsRoot;
+        this.route = route; this.settingsRoot = settingsRoot; this.combat = combat; this.sample = sample;
         progress = new LiveProgress();
         savePath = Path.Combine(settingsRoot ?? Regions.Root, "live-route-session.json");
         mode = "Complet";
@@ -115,7 +115,8 @@ public sealed class LiveNavigation : Window
         clock.Text = $"Étape {TimeSpan.FromMilliseconds(progress.StepMs):mm\\:ss} · total {TimeSpan.FromMilliseconds(progress.ElapsedMs):hh\\:mm\\:ss}";
         var damage = combats.Values.Sum(c => c.Damage);
         var seconds = combats.Values.Sum(c => c.Seconds);
-        performance.Text = seconds > 0 ? $"{MeterMath.DpsLabel(damage / seconds)} DPS sur la route · meilleur intervalle {MeterMath.DpsLabel(bestDps)} DPS" : "DPS de la route · en attente de dégâts";
+        performance.Text = (seconds > 0 ? $"{MeterMath.DpsLabel(damage / seconds)} DPS sur la route · meilleur intervalle {MeterMath.DpsLabel(bestDps)} DPS" : "DPS de la route · en attente de dégâts")
+            + (combat() is { Length: > 0 } fight ? " · combat : " + FrenchTargetNames.Display(fight) : "");
     }
 
     public int CurrentStep { get { return progress.Step; } }
