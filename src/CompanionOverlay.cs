@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -9,8 +10,8 @@ namespace Obronex.Meter;
 
 /// <summary>
 /// A floating side panel of the main window: the performance comparison of a player against the
-/// same target in earlier combats, or the saved guild roster. Its place is kept in WidgetLayouts
-/// under its layout id and saved with the preferences.
+/// same target in earlier combats, or the saved guild roster. Its place is kept in
+/// &lt;root&gt;/&lt;layout id&gt;.json.
 /// </summary>
 internal sealed class CompanionOverlay : Window
 {
@@ -23,7 +24,10 @@ internal sealed class CompanionOverlay : Window
         WindowStyle = WindowStyle.None; AllowsTransparency = true; Background = Brushes.Transparent;
         ShowInTaskbar = false; Topmost = preferences.AlwaysOnTop; ResizeMode = ResizeMode.CanResizeWithGrip;
         MinWidth = 280; MinHeight = 180;
-        var layout = preferences.WidgetLayouts.GetValueOrDefault(layoutId);
+        var file = Path.Combine(root ?? Regions.Root, layoutId + ".json");
+        WidgetLayout? layout = null;
+        try { if (File.Exists(file)) layout = JsonSerializer.Deserialize<WidgetLayout>(File.ReadAllText(file)); }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
         Width = layout?.Width ?? 360; Height = layout?.Height ?? 320;
         if (layout?.Left is { } left && layout.Top is { } top) { Left = left; Top = top; }
         else WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -34,11 +38,15 @@ internal sealed class CompanionOverlay : Window
         header.Children.Add(close);
         var heading = new TextBlock { Text = title, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Cursor = Cursors.SizeAll };
         header.Children.Add(heading);
-        // The place is saved when a move or a resize ends; a failed save keeps it in memory only.
+        // The place is saved after a move and on closing; a failed save only loses the place.
         void Save()
         {
-            preferences.WidgetLayouts[layoutId] = new WidgetLayout { Width = Width, Height = Height, Left = Left, Top = Top };
-            try { preferences.Save(root); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                File.WriteAllText(file, JsonSerializer.Serialize(new WidgetLayout { Width = Width, Height = Height, Left = Left, Top = Top }));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         OverlayWidget.Drag(this, heading, () => preferences.PositionLocked, Save);
         Closing += (_, _) => Save();
