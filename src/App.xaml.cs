@@ -25,6 +25,15 @@ public partial class App : Application
   internal bool Updating { get; set; }
   internal bool ResetLocalProfile { get; set; }
   /// <summary>
+  /// Opens a companion page in the default browser; kind only says which page it is ("discord").
+  /// False when Windows could not start a browser.
+  /// </summary>
+  internal bool OpenCompanionUrl(string kind, string url)
+  {
+    try { BrowserLauncher.Open(url); return true; }
+    catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { return false; }
+  }
+  /// <summary>
   /// The pipe and mutex name is derived from the user name, so each Windows user gets a separate
   /// single-instance channel; 16 hex characters keep the first 8 bytes of the hash.
   /// </summary>

@@ -166,6 +166,8 @@ public partial class MainWindow : Window
             overlay?.SetStatus(Status.Text);
             UpdateCharacterViews();
         };
+        // Picking a fight shows it in place of the live one, through HistoryView.
+        histories.SelectionChanged += new HistoryView { owner = this, histories = histories, refresh = refresh, totals = totals }.HistorySelected;
         history.Children.Add(histories);
         var historyActions = new WrapPanel();
         historyActions.Children.Add(OverlayUi.Action("Exporter en JSON", Export));

@@ -320,9 +320,9 @@ private sealed partial class ShareDialogScope
   if(!group.IsChecked.GetValueOrDefault())
   {
    var rows=MeterMath.Players(shared);
-   var players=payload["players"]!.AsArray();
+   var players=payload["Players"]!.AsArray();
    // Walks backwards so each RemoveAt leaves the indexes still to visit unchanged; this assumes
-   // the "players" array comes out in the same order as MeterMath.Players, so index i names the
+   // the "Players" array comes out in the same order as MeterMath.Players, so index i names the
    // same player in both.
    for(int i=rows.Count-1;i>=0;i--)
    {
@@ -332,7 +332,7 @@ private sealed partial class ShareDialogScope
   }
   // With the group box unchecked only the user's own rows survive, so an unidentified character
   // leaves the array empty and the share is refused instead of sending no players.
-  if(payload["players"]!.AsArray().Count==0)
+  if(payload["Players"]!.AsArray().Count==0)
    throw new InvalidOperationException("Ton personnage n’est pas identifié dans ce combat. Attends son identification avant de partager.");
   // Ping figures are added only for a live local capture; demo data and browsed history never
   // carry network stats.

@@ -26,38 +26,38 @@ namespace Obronex.Meter;
 
 public partial class MainWindow
 {
-    private sealed partial class DiscordShare
+    private sealed partial class ShareDialogScope
     {
-        internal async Task Share(bool toGuild)
+        internal async Task ShareAsync(bool toGuild)
         {
             // This guard, together with the sending flag, stops a second click from starting a
             // parallel send. The finally block always clears the flag, even when the request
             // throws.
             if (sending || closed) return;
             sending = true;
-            window.UpdateDiscordViews();
+            owner.UpdateDiscordViews();
             try
             {
                 var channel = destinationPicker.Channel;
                 if (!toGuild && channel is null) throw new InvalidOperationException("Choisis un salon Discord.");
 
-                var summary = BuildSummary();
+                var summary = BuildPayload();
                 var serverId = destinationPicker.ServerId;
-                var token = window.companionToken;
+                var token = owner.companionToken;
                 string? image = null;
                 if (!toGuild)
                 {
                     note.Text = "Préparation du bilan en image…";
-                    image = Convert.ToBase64String(await DiscordReportImage.Create(summary, window.discordAvatar, lifetime.Token));
+                    image = Convert.ToBase64String(await DiscordReportImage.Create(summary, owner.discordAvatar, lifetime.Token));
                 }
 
                 lifetime.Token.ThrowIfCancellationRequested();
                 // The token is read before the image is rendered and compared again here, so a
                 // report built for one account is never posted after the user has switched to
                 // another during the await.
-                if (window.companionToken != token) throw new InvalidOperationException("Le compte a changé. Relance le partage depuis ton compte connecté.");
+                if (owner.companionToken != token) throw new InvalidOperationException("Le compte a changé. Relance le partage depuis ton compte connecté.");
 
-                using var reply = await window.CompanionRequest(toGuild ? "reports" : "share", new
+                using var reply = await owner.CompanionRequest(toGuild ? "reports" : "share", new
                 {
                     id = requestId,
                     summary,
@@ -84,33 +84,33 @@ public partial class MainWindow
             finally
             {
                 sending = false;
-                if (!closed) window.UpdateDiscordViews();
+                if (!closed) owner.UpdateDiscordViews();
             }
         }
-        internal async Task InitializeConnection()
+        internal async Task LoadDestinationsAsync()
         {
             // The method returns early once this exact token has already been synchronised. A new
             // or changed token runs the load again.
-            if (!loadConnection || closed || window.companionToken is null || initializedConnection && synchronizedToken == window.companionToken) return;
+            if (!loadConnection || closed || owner.companionToken is null || initializedConnection && synchronizedToken == owner.companionToken) return;
             // The flags are set before the first await, so a call that overlaps this one returns
             // at the guard instead of loading twice.
             initializedConnection = true;
-            synchronizedToken = window.companionToken;
+            synchronizedToken = owner.companionToken;
             try
             {
-                await window.RefreshDiscordAccount();
+                await owner.RefreshDiscordAccount();
                 // The view may close while the account refresh is awaited. Nothing more is loaded
                 // or written to the UI after that.
                 if (closed) return;
                 await destinationPicker.Load();
-                if (!closed && window.companionToken is not null) note.Text = "";
+                if (!closed && owner.companionToken is not null) note.Text = "";
             }
             catch (OperationCanceledException)
             {
             }
             finally
             {
-                if (!closed) window.UpdateDiscordViews();
+                if (!closed) owner.UpdateDiscordViews();
             }
         }
     }

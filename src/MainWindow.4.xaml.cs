@@ -20,7 +20,7 @@ namespace Obronex.Meter;
 
 public partial class MainWindow : Window
 {
-  private sealed partial class ol
+  private sealed partial class HomeCharacterPanel
   {
     internal void ToggleOtherCharacters()
     {
@@ -45,29 +45,29 @@ public partial class MainWindow : Window
     {
       if (System.Windows.Window.GetWindow(this.sheet) is OverlayWidget window)
         this.sheet.AttachSummary(window);
-      this.duw.RefreshHomeCharacter(false);
+      this.window.RefreshHomeCharacter(false);
     }
 
-    internal FrameworkElement BuildDailyPage() => this.duw.BuildDaily(false);
+    internal FrameworkElement BuildDailyPage() => this.window.BuildDaily(false);
 
     internal FrameworkElement BuildGuildPage()
     {
       this.guild = new GuildWorkspaceView(this.RequestBrowserSession, this.ConnectAccount);
-      this.duw.activeGuildWorkspace = this.guild;
-      this.guild.ShowEvent(this.duw.pendingGuildEvent);
+      this.window.activeGuildWorkspace = this.guild;
+      this.guild.ShowEvent(this.window.pendingGuildEvent);
       return this.guild;
     }
 
     internal async Task<JsonDocument> RequestBrowserSession(CancellationToken cancellation)
     {
-      string account = this.duw.companionToken;
+      string account = this.window.companionToken;
       if (account == null)
         throw new InvalidOperationException("Connecte ton compte Obronex dans les paramètres.");
-      JsonDocument document = await this.duw.CompanionRequest("browser-session", new bi(), cancellation);
+      JsonDocument document = await this.window.CompanionRequest("browser-session", new bi(), cancellation);
       // The token is captured before the request; if the account changed while it was in flight,
       // the document belongs to the previous account, so it is disposed here and the call reports
       // cancellation.
-      if (account != this.duw.companionToken)
+      if (account != this.window.companionToken)
       {
         document.Dispose();
         throw new OperationCanceledException();
@@ -75,15 +75,15 @@ public partial class MainWindow : Window
       return document;
     }
 
-    internal void ConnectAccount() => this.duw.ConnectOverlay(this.duw.overlay?.SettingsOwner);
+    internal void ConnectAccount() => this.window.ConnectOverlay(this.window.overlay?.SettingsOwner);
 
     internal void RefreshCharacterView()
     {
       if (this.connectButton != null)
-        this.connectButton.Visibility = this.duw.companionToken == null ? Visibility.Visible : Visibility.Collapsed;
+        this.connectButton.Visibility = this.window.companionToken == null ? Visibility.Visible : Visibility.Collapsed;
       if (this.otherCharactersButton != null)
-        this.otherCharactersButton.Visibility = this.duw.companionToken == null ? Visibility.Collapsed : Visibility.Visible;
-      SiteCharacter homeCharacterForDisplay = this.duw.HomeCharacterForDisplay;
+        this.otherCharactersButton.Visibility = this.window.companionToken == null ? Visibility.Collapsed : Visibility.Visible;
+      SiteCharacter homeCharacterForDisplay = this.window.HomeCharacterForDisplay;
       // ObservedAt is cleared before comparing, so a new observation time alone does not repaint
       // the sheet; an absent character compares as the empty string.
       string painted = homeCharacterForDisplay != null ? JsonSerializer.Serialize<SiteCharacter>(homeCharacterForDisplay with {
@@ -95,14 +95,14 @@ public partial class MainWindow : Window
         this.paintedCharacter = painted;
       }
       if (this.characterStatus != null)
-        this.characterStatus.Text = this.duw.PublicHomeNote;
+        this.characterStatus.Text = this.window.PublicHomeNote;
       if (this.characterRefresh != null)
-        this.characterRefresh.IsEnabled = !this.duw.publicHomeBusy && !this.duw.characterRefreshing;
+        this.characterRefresh.IsEnabled = !this.window.publicHomeBusy && !this.window.characterRefreshing;
       // Everything below runs only when the connected account differs from the last one seen; it
       // clears guild and browser state and restores the default character layout.
-      if (!(this.guildAccount != this.duw.companionToken))
+      if (!(this.guildAccount != this.window.companionToken))
         return;
-      this.guildAccount = this.duw.companionToken;
+      this.guildAccount = this.window.companionToken;
       this.guild?.ResetAccount();
       if (this.browser != null)
         this.browser.Visibility = Visibility.Collapsed;
@@ -127,20 +127,20 @@ public partial class MainWindow : Window
     {
       // Delegates built from the same target and method compare equal, so this Contains check, and
       // Remove on unload, find the delegate registered earlier and avoid duplicate registrations.
-      if (!this.duw.characterViews.Contains(new Action(this.RefreshCharacterView)))
-        this.duw.characterViews.Add(new Action(this.RefreshCharacterView));
+      if (!this.window.characterViews.Contains(new Action(this.RefreshCharacterView)))
+        this.window.characterViews.Add(new Action(this.RefreshCharacterView));
       this.RefreshCharacterView();
     }
 
     internal void CharacterViewUnloaded(object sender, RoutedEventArgs e)
     {
-      this.duw.characterViews.Remove(new Action(this.RefreshCharacterView));
+      this.window.characterViews.Remove(new Action(this.RefreshCharacterView));
     }
 
     internal void TabChanged(string name)
     {
       if (name == "Personnage")
-        this.duw.RefreshHomeCharacter(false);
+        this.window.RefreshHomeCharacter(false);
       if (this.sheet == null)
         return;
       this.sheet.Summary.Visibility = name == "Personnage" ? Visibility.Visible : Visibility.Collapsed;
@@ -148,12 +148,12 @@ public partial class MainWindow : Window
 
     internal async Task<SiteCharacter> RefreshCharacter(string id, CancellationToken cancel)
     {
-      string account = this.duw.companionToken;
-      using (JsonDocument document = await this.duw.CompanionRequest("character?id=" + Uri.EscapeDataString(id) + "&refresh=1", null, cancel))
+      string account = this.window.companionToken;
+      using (JsonDocument document = await this.window.CompanionRequest("character?id=" + Uri.EscapeDataString(id) + "&refresh=1", null, cancel))
       {
         // The same account check as in RequestBrowserSession, so a refresh started under one
         // account never returns a character to another.
-        if (account != this.duw.companionToken)
+        if (account != this.window.companionToken)
           throw new OperationCanceledException();
         return SiteCharacter.Read(document.RootElement);
       }

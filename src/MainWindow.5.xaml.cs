@@ -206,8 +206,11 @@ public partial class MainWindow
             {
                 bool? menu = CompassCaptureGate.TryCapture(game.Handle, out Mat capture, out _) && menuDetector != null
                     ? menuDetector.Read(capture, overlays) : null;
-                if (preferences.DaevaAlerts && !verificationBusy && GameTrackerCapture.TryGetWindowsCaptureInFront(game.Handle))
-                    capture.Dispose();
+                // When a verification read is due, the same frame goes on to the scan, which
+                // disposes it; otherwise it is released here.
+                if (readVerification && GameTrackerCapture.TryGetWindowsCaptureInFront(game.Handle))
+                    return (menu, capture);
+                capture?.Dispose();
                 return (menu, null);
             });
             // A failed capture reports "unknown" rather than "closed", and only while ready and

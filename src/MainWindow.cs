@@ -79,23 +79,6 @@ public partial class MainWindow : Window
     bool checkingUpdate, updatesStarted;
     string companionToken = "";
 
-    internal ComboBox RegionBox;
-    internal Button StartButton;
-    internal Button StopButton;
-    internal TextBlock Status;
-    internal TextBlock Compatibility;
-    internal CheckBox Experimental;
-    internal TextBlock Target;
-    internal TextBlock Identity;
-    internal TextBlock Total;
-    internal TextBlock Duration;
-    internal DataGrid Players;
-    internal TextBlock SkillHeading;
-    internal DataGrid Skills;
-    internal ComboBox HistoryFilter;
-    internal ListBox HistoryList;
-    internal TextBlock MetricAvailability;
-
     [DllImport("user32.dll")]
     static extern bool IsWindow(nint hwnd);
 
@@ -233,7 +216,7 @@ public partial class MainWindow : Window
         stack.Children.Add(note);
         var actions = new WrapPanel();
         var refresh = OverlayUi.Action("↻ Synchroniser", () => _ = RefreshSiteCharacter(), false); actions.Children.Add(refresh);
-        actions.Children.Add(OverlayUi.Action("Ouvrir sur le site", () => OpenWebPage(Regions.WebUrl(Region).BaseAddress
+        actions.Children.Add(OverlayUi.Action("Ouvrir sur le site", () => Open(Regions.WebUrl(Region).BaseAddress
             + $"/character?account={Uri.EscapeDataString(characterAccount)}&id={Uri.EscapeDataString(characterId)}"), false));
         var unlink = OverlayUi.Action("Délier", ClearSiteCharacter, false); actions.Children.Add(unlink);
         stack.Children.Add(actions);
@@ -370,9 +353,10 @@ public partial class MainWindow : Window
         stack.Children.Add(new TextBlock { Text = "Télécharge ton roster sur Obronex, puis importe sa copie ici. Les groupes restent consultables hors ligne.",
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) });
         void Action(string text, Action action) => stack.Children.Add(OverlayUi.Action(text, action, false));
-        Action("1 · Ouvrir mes rosters sur Obronex", () => OpenWebPage(Site.WebUrl(Region) + "/roster"));
-        Action("2 · Importer / actualiser le roster", ImportRoster);
-        Action("Afficher le roster enregistré", ShowRoster);
+        var roster = new RosterDialog { stack = stack, window = this, dialog = dialog };
+        Action("1 · Ouvrir mes rosters sur Obronex", () => Open(Site.WebUrl(Region) + "/roster"));
+        Action("2 · Importer / actualiser le roster", roster.ImportRoster);
+        Action("Afficher le roster enregistré", roster.LoadRoster);
         dialog.Content = stack; dialog.ShowDialog();
     }
 
@@ -437,7 +421,7 @@ public partial class MainWindow : Window
         {
             // An empty token means unlinked. Connect is shown only then; the account actions are
             // shown only when linked.
-            var linked = companionToken.Length > 0;
+            var linked = companionToken is { Length: > 0 };
             var account = DiscordLink.FreshView(Site, companionToken);
             connect.Visibility = linked ? Visibility.Collapsed : Visibility.Visible;
             choose.Visibility = refresh.Visibility = unlink.Visibility = linked ? Visibility.Visible : Visibility.Collapsed;

@@ -94,7 +94,7 @@ public partial class MainWindow : Window
 
     private void ConnectOverlay(Window connectionOwner = null)
     {
-        var prompt = new ConnectionPrompt { owner = this };
+        var prompt = new CompanionDialogScope { owner = this };
         prompt.dialog = new Window
         {
             Title = "AionLive · Connexion",
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         prompt.cancel = CancellationTokenSource.CreateLinkedTokenSource(companionLifetime.Token);
         try
         {
-            prompt.dialog.Closed += prompt.DialogClosed;
+            prompt.dialog.Closed += prompt.CancelPairing;
             prompt.status = OverlayUi.Label("");
             prompt.open = OverlayUi.Action("Ouvrir Obronex et autoriser", () => { }, true);
             content.Children.Add(prompt.open);
@@ -124,9 +124,9 @@ public partial class MainWindow : Window
             prompt.open.Click += prompt.OpenClicked;
             var codePanel = new StackPanel();
             codePanel.Children.Add(OverlayUi.Label("Tu peux aussi coller un code privé créé sur la page AionLive."));
-            prompt.codeField = new PasswordBox { Height = 34 };
-            OverlayUi.Input(prompt.codeField);
-            codePanel.Children.Add(prompt.codeField);
+            prompt.code = new PasswordBox { Height = 34 };
+            OverlayUi.Input(prompt.code);
+            codePanel.Children.Add(prompt.code);
             prompt.save = OverlayUi.Action("Connecter avec ce code", () => { }, false);
             prompt.save.Click += prompt.SaveClicked;
             codePanel.Children.Add(prompt.save);
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
 
     internal Window BuildShareReportWindow(HistorySessionSnapshot snapshot, bool sharedDemo, bool loadConnection = true)
     {
-        var share = new SharePrompt
+        var share = new ShareDialogScope
         {
             owner = this,
             loadConnection = loadConnection,
@@ -319,13 +319,13 @@ public partial class MainWindow : Window
         share.closed = false;
         share.synchronizedToken = null;
         share.initializedConnection = false;
-        share.discord.Click += share.DiscordClicked;
-        share.guild.Click += share.GuildClicked;
+        share.discord.Click += share.ShareToChannelClicked;
+        share.guild.Click += share.ShareToGuildClicked;
         share.dialog.Loaded += share.DialogLoaded;
-        share.dialog.Activated += share.DialogActivated;
+        share.dialog.Activated += share.ConnectionChanged;
         share.dialog.Closed += share.DialogClosed;
         // Sets the initial button and note state before the caller shows the window.
-        share.Refresh();
+        share.UpdateState();
         return share.dialog;
     }
 

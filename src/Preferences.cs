@@ -26,6 +26,7 @@ public sealed partial class MeterPreferences
     public bool WorldFarmPings { get; set; } = false;
     public bool DaevaDiscord { get; set; } = false;
     public bool DaevaStopGame { get; set; } = false;
+    public bool DaevaDiagnostics { get; set; } = false;
 
     public bool BossPhaseAlerts { get; set; } = false;
     public bool BossObservedThresholds { get; set; } = false;
