@@ -127,6 +127,7 @@ public partial class MainWindow : Window
         actions.Children.Add(OverlayUi.Action("Partager · Discord / Guilde", ShareOverlayReport, primary: true));
         actions.Children.Add(OverlayUi.Action("Revenir au direct", () =>
         {
+            LiveClicked(this, new RoutedEventArgs());
             sessionHistory = null;
             // histories is assigned further down; this handler runs only on click, after that
             // assignment.
