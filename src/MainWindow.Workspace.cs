@@ -59,11 +59,15 @@ public partial class MainWindow
     FrameworkElement BuildHome()
     {
         var panel = new HomeCharacterPanel { window = this };
-        var character = panel.Build();
-        character.Loaded += panel.CharacterViewLoaded;
-        character.Unloaded += panel.CharacterViewUnloaded;
-        panel.sheet.Loaded += panel.SheetLoaded;
-        return activeHomeTabs = new HomeTabsView(character, panel.BuildGuildPage, panel.BuildDailyPage, panel.TabChanged);
+        FrameworkElement Character()
+        {
+            var character = panel.Build();
+            character.Loaded += panel.CharacterViewLoaded;
+            character.Unloaded += panel.CharacterViewUnloaded;
+            panel.sheet.Loaded += panel.SheetLoaded;
+            return character;
+        }
+        return activeHomeTabs = new HomeTabsView(Character, panel.BuildGuildPage, panel.BuildDailyPage, panel.TabChanged);
     }
 
     /// <summary>The live loop: tick the capture, show the fight and hand the rest to the overlay.</summary>
@@ -393,7 +397,7 @@ public partial class MainWindow
         if (overlay is null) return;
         overlay.AttachToolbar();
         overlay.OpenHome();
-        activeHomeTabs?.SelectTab("Guilde");
+        activeHomeTabs?.Select("Guilde");
         activeGuildWorkspace?.ShowEvent(id ?? "");
     }
 
