@@ -139,7 +139,10 @@ public partial class MainWindow
                 .Select(s => new { s.Name, s.Damage, s.Hits, s.CriticalRate }).ToList();
         MetricAvailability.Text = preferences.ShowAdjustedDps ? "aDPS / rDPS · pas encore de calcul validé." : "";
         UpdateSessionSummary(rows);
-        overlay?.Refresh(shown, Target.Text, Status.Text, Region, Duration.Text, Identity.Text);
+        var state = demo ? "Démonstration" : browsing ? "Historique" : runtime?.Running != true ? "Arrêté"
+            : runtime.Manager.IsPaused ? "En pause" : "En direct";
+        overlay?.SetSnapshot(snapshot);
+        overlay?.Refresh(shown, Target.Text, state, Region, Duration.Text, Identity.Text);
         RefreshPerformance();
     }
 
@@ -425,7 +428,10 @@ public partial class MainWindow
     SiteCharacter? HomeCharacterForDisplay => publicHomeCharacter is { } read && read.Id == siteCharacter?.Id
         ? read : siteCharacter ?? LivePublicCharacter;
 
-    /// <summary>The Quotidien page: each activity of the day, the week and the events, as last read in the game.</summary>
+    /// <summary>
+    /// The Quotidien page: each activity of the day, the week and the events as last read in the
+    /// game; what the game does not report is ticked by hand.
+    /// </summary>
     FrameworkElement BuildDaily(bool standalone)
     {
         var stack = new StackPanel();
@@ -434,6 +440,7 @@ public partial class MainWindow
         stack.Children.Add(note);
         var cards = new StackPanel();
         stack.Children.Add(cards);
+        var checklist = dailyChecklist ??= new DailyChecklistStore(root ?? Regions.Root);
         void Update()
         {
             var value = Routines.Current;
@@ -457,6 +464,13 @@ public partial class MainWindow
                     DockPanel.SetDock(icon, Dock.Left); line.Children.Add(icon);
                     var amount = new TextBlock { Text = summary, FontSize = 11, Foreground = OverlayUi.Color(hasProgress ? "#EDD394" : "#91A7C2") };
                     DockPanel.SetDock(amount, Dock.Right); line.Children.Add(amount);
+                    // What the game does not report is ticked by hand, until the row's next reset.
+                    if (!hasProgress)
+                    {
+                        var tick = new CheckBox { IsChecked = checklist.Done(activity, preferences.TimerRegion, now), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+                        tick.Click += (_, _) => checklist.Set(activity, tick.IsChecked == true, DateTimeOffset.UtcNow);
+                        DockPanel.SetDock(tick, Dock.Right); line.Children.Add(tick);
+                    }
                     line.Children.Add(new TextBlock { Text = activity.Label, FontSize = 11, Foreground = OverlayUi.Color("#EDF3FF"), TextTrimming = TextTrimming.CharacterEllipsis });
                     card.Children.Add(line);
                     if (fraction is { } done) card.Children.Add(new ProgressBar { Minimum = 0, Maximum = 1, Value = done, Height = 3, Margin = new Thickness(21, 0, 0, 4) });
