@@ -1,6 +1,9 @@
 namespace Obronex.Meter;
 
-/// <summary>The Obronex companion site pages that the meter opens in the browser.</summary>
+/// <summary>
+/// The Obronex companion site: BaseAddress is its AION 2 section, below which the character and
+/// roster pages hang; the site's API sits at the root of the same host.
+/// </summary>
 internal sealed record CompanionSite(Uri BaseAddress)
 {
     /// <summary>"Global" is the only region (any other throws), so it adds nothing to the address.</summary>

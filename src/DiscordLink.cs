@@ -94,7 +94,7 @@ internal static class DiscordLink
         finally { reading.TryRemove(key, out _); }
     }
 
-    static string Base(CompanionSite site) => site.BaseAddress.ToString().TrimEnd('/');
+    static string Base(CompanionSite site) => site.BaseAddress.GetLeftPart(UriPartial.Authority);
 
     static async Task<JsonDocument> Get(CompanionSite site, string token, string path)
     {
