@@ -17,7 +17,10 @@ sealed class NearbyCompassAxes
         // A missing or malformed file leaves the axes empty, so only the 1110 fallback remains.
         try
         {
-            using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(Regions.Root, "pet-game-map.json")));
+            // A new profile starts from the bundled map settings, which frame the minimap.
+            var path = Path.Combine(Regions.Root, "pet-game-map.json");
+            if (!File.Exists(path)) { Directory.CreateDirectory(Regions.Root); File.Copy(Path.Combine(AppContext.BaseDirectory, "CombatData", "pet-game-map.json"), path); }
+            using var doc = JsonDocument.Parse(File.ReadAllText(path));
             if (doc.RootElement.TryGetProperty("PositionCalibrations", out var calibrations))
                 foreach (var calibration in calibrations.EnumerateObject())
                     if (calibration.Value.TryGetProperty("Matrix", out var array))
