@@ -42,6 +42,9 @@ public class VisionRadarTests
         using var blank = new Mat(1080, 1920, MatType.CV_8UC1, Scalar.All(20));
         Assert.False(detector.Read(blank));
         Assert.Null(detector.LastMatch);
+        // The placeholder templates shipped in CombatData recognise nothing.
+        using var shipped = new GameMenuDetector(null);
+        Assert.False(shipped.Read(menu));
     }
 
     static readonly Lazy<bool> catalogs = new(() =>

@@ -130,6 +130,9 @@ public class VisionTests
         Assert.NotEmpty(heatmap.Png);
         using var empty = new Mat(1080, 1920, MatType.CV_8UC3, new Scalar(60, 70, 80));
         Assert.False(detector.Read(empty));
+        // The placeholder template shipped in CombatData recognises nothing.
+        using var shipped = new DaevaVerificationDetector();
+        Assert.False(shipped.Read(frame));
 
         var gate = new DaevaVerificationGate();
         Assert.False(gate.Observe(true, 0));
