@@ -6,8 +6,19 @@ using Xunit;
 
 namespace Obronex.Meter.Tests;
 
-public class VisionRadarTests
+[Collection("Profile")]
+public sealed class VisionRadarTests : IDisposable
 {
+    /// <summary>A fresh profile: the position reader writes its status there, the compass reads its map settings.</summary>
+    readonly string profile = Path.Combine(Path.GetTempPath(), "obronex-vision-tests", Guid.NewGuid().ToString("N"));
+
+    public VisionRadarTests() => Regions.TestRoot = profile;
+
+    public void Dispose()
+    {
+        if (Directory.Exists(profile)) Directory.Delete(profile, true);
+    }
+
     static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
     /// <summary>The close cross of a game window, as cut from a 1920-wide client.</summary>
@@ -128,8 +139,11 @@ public class VisionRadarTests
         Assert.Equal(("client", 1000d, 2000d), (own.Source, own.X, own.Y));
         Assert.Equal(7, merged.ClientPosition.LocalId);
         Assert.Same(frame.Candidates, capture.Merge(frame with { LocalId = 0 })!.Candidates);
-        // The wolf at (4000, 5000) is 3000 and 3000 native units away: 42.4 m.
-        var bearing = NearbyRadar.Bearing(merged, 500, Now, new NearbyCompassAxes());
+        Assert.True(File.Exists(Path.Combine(Regions.Root, "radar-reader-status.json")));
+        // The wolf at (4000, 5000) is 3000 and 3000 native units away: 42.4 m. A new profile gets
+        // the bundled map settings, and world 1110 its built-in axes.
+        var bearing = NearbyRadar.Bearing(merged, 500, Now, NearbyCompassAxes.Load());
+        Assert.True(File.Exists(Path.Combine(Regions.Root, "pet-game-map.json")));
         Assert.Equal(11, bearing!.Entity);
         Assert.Equal(Math.Sqrt(2) * 30, bearing.Distance, 6);
         Assert.Equal(Math.PI / 4, bearing.Angle!.Value, 6);
