@@ -4,8 +4,9 @@ using System.Text.Json;
 namespace Obronex.Meter;
 
 /// <summary>
-/// A route guide handed over by obronex.fr: its steps in order, each with an optional database
-/// entry ({type, id}) that the route window opens on the site.
+/// A route guide handed over by obronex.fr: its steps in order, each with its place in world
+/// coordinates (x, y) for the map and an optional database entry ({type, id}) that the route
+/// window opens on the site.
 /// </summary>
 public sealed class LiveRoute
 {
@@ -27,6 +28,8 @@ public sealed class LiveRoute
     public sealed class RoutePoint
     {
         public string Name { get; set; } = "";
+        public double X { get; set; }
+        public double Y { get; set; }
         public RouteEntity? Entity { get; set; }
     }
 

@@ -127,6 +127,7 @@ public partial class MainWindow : Window
         actions.Children.Add(OverlayUi.Action("Partager · Discord / Guilde", ShareOverlayReport, primary: true));
         actions.Children.Add(OverlayUi.Action("Revenir au direct", () =>
         {
+            LiveClicked(this, new RoutedEventArgs());
             sessionHistory = null;
             // histories is assigned further down; this handler runs only on click, after that
             // assignment.
@@ -166,6 +167,8 @@ public partial class MainWindow : Window
             overlay?.SetStatus(Status.Text);
             UpdateCharacterViews();
         };
+        // Picking a fight shows it in place of the live one, through HistoryView.
+        histories.SelectionChanged += new HistoryView { owner = this, histories = histories, refresh = refresh, totals = totals }.HistorySelected;
         history.Children.Add(histories);
         var historyActions = new WrapPanel();
         historyActions.Children.Add(OverlayUi.Action("Exporter en JSON", Export));

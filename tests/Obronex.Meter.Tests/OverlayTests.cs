@@ -163,10 +163,10 @@ public class OverlayTests
     public void RouteGuideNeedsNamedSteps()
     {
         var route = LiveRoute.Parse("""
-            {"points": [{"name": "Forêt d’Elten", "entity": {"type": "npcs", "id": "210123"}}, {"name": "Retour au village"}]}
+            {"points": [{"name": "Forêt d’Elten", "x": 1520.5, "y": -88, "entity": {"type": "npcs", "id": "210123"}}, {"name": "Retour au village"}]}
             """);
         Assert.Equal(2, route.Points.Count);
-        Assert.Equal(("npcs", "210123"), (route.Points[0].Entity!.Type, route.Points[0].Entity!.Id));
+        Assert.Equal(("npcs", "210123", 1520.5, -88d), (route.Points[0].Entity!.Type, route.Points[0].Entity!.Id, route.Points[0].X, route.Points[0].Y));
         Assert.Null(route.Points[1].Entity);
         Assert.Throws<InvalidDataException>(() => LiveRoute.Parse("""{"points": []}"""));
         Assert.Throws<InvalidDataException>(() => LiveRoute.Parse("""{"points": [{"name": " "}]}"""));
