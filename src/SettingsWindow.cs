@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -275,6 +276,9 @@ public sealed class SettingsWindow : Window
             RepairButton=OverlayUi.Action("Réparer AionLive",()=>RepairLocal());
             SetIconLabel(RepairButton,"Réparer AionLive",SettingsSections.Icon("Assistance"));
             p3.Children.Add(RepairButton);p3.Children.Add(RepairResult);
+            var p5=Card("Assistance","Diagnostic de la mini-carte","Deux captures du même endroit, avant et après un changement de taille ou de zoom dans AION 2, jointes au diagnostic local de la capture.");
+            var minimap=new MiniMapDiagnosticCapture();var bundled=OverlayUi.Label("");p5.Children.Add(minimap);
+            p5.Children.Add(OverlayUi.Action("Enregistrer le diagnostic local",()=>{var path=Path.Combine(AppContext.BaseDirectory,"Diagnostic-capture-AionLive.json");try{File.Delete(Path.ChangeExtension(path,"zip"));bundled.Text=File.Exists(path)?"Diagnostic enregistré : "+minimap.Bundle(path):"Aucun diagnostic local : la capture locale n’a pas encore démarré.";}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){bundled.Text="Diagnostic non enregistré : "+ex.Message;}}));p5.Children.Add(bundled);
             var p2=Card("Assistance","Mises à jour","Version "+LiveUpdate.InstalledVersion+" · Une vérification automatique est effectuée au démarrage puis régulièrement. La proposition attend une pause dans les échanges de combat.");
             p2.Children.Add(OverlayUi.Action("Vérifier les mises à jour",()=>UpdateRequested?.Invoke()));
             var p4=Card("Assistance","Repartir de zéro","Efface l’historique, les réglages, les zones de capture, les caches et la connexion sur ce PC. Tes personnages et builds sur le site sont conservés. Les fichiers exportés hors du logiciel restent à leur emplacement."); p4.Children.Add(OverlayUi.Action("Réinitialiser AionLive",()=>ResetProfileRequested?.Invoke()));

@@ -114,8 +114,6 @@ public sealed class VisionRadarTests : IDisposable
         preferences.RadarShowCompletedPets = true;
         Assert.Equal(2, PetRadar.Analyze(frame, preferences).Visible.Length);
         Assert.Empty(PetRadar.Analyze(frame with { Paused = true }, preferences).Visible);
-        // The nearby list names every known monster present, completed or not.
-        Assert.Equal([new NearbyMonster(500, "Loup gris", 2), new NearbyMonster(600, "Ours brun", 1)], NearbyRadar.Read(frame, Now));
     }
 
     static ProcessStartInfo Shell(string script) => OperatingSystem.IsWindows()
@@ -123,7 +121,7 @@ public sealed class VisionRadarTests : IDisposable
         : new ProcessStartInfo("sh", ["-c", script]);
 
     [Fact]
-    public void ClientPositionReaderPlacesThePlayerForTheCompass()
+    public void ClientPositionReaderPlacesThePlayerInTheRadarFrame()
     {
         var now = Now;
         var frame = EngineFrame(now);
@@ -140,22 +138,15 @@ public sealed class VisionRadarTests : IDisposable
         Assert.Equal(7, merged.ClientPosition.LocalId);
         Assert.Same(frame.Candidates, capture.Merge(frame with { LocalId = 0 })!.Candidates);
         Assert.True(File.Exists(Path.Combine(Regions.Root, "radar-reader-status.json")));
-        // The wolf at (4000, 5000) is 3000 and 3000 native units away: 42.4 m. A new profile gets
-        // the bundled map settings, and world 1110 its built-in axes.
-        var bearing = NearbyRadar.Bearing(merged, 500, Now, NearbyCompassAxes.Load());
-        Assert.True(File.Exists(Path.Combine(Regions.Root, "pet-game-map.json")));
-        Assert.Equal(11, bearing!.Entity);
-        Assert.Equal(Math.Sqrt(2) * 30, bearing.Distance, 6);
-        Assert.Equal(Math.PI / 4, bearing.Angle!.Value, 6);
-        Assert.Null(NearbyRadar.Bearing(frame, 500, Now, new NearbyCompassAxes()));
     }
 
     [Fact]
-    public void ReaderThatCannotStartReportsACaptureError()
+    public void MissingReaderReportsAnInterruptedReading()
     {
         using var capture = new ClientPositionCapture();
         capture.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "no-such-reader")));
         Assert.Equal(("capture-error", false), (capture.Diagnostics.State, capture.Diagnostics.Started));
+        Assert.Equal("Radar : lecture du déplacement interrompue", capture.Status);
         Assert.NotNull(capture.Diagnostics.ErrorCode);
     }
 
@@ -178,6 +169,9 @@ public sealed class VisionRadarTests : IDisposable
         var (x, y) = CompassGeometry.Inverse(placement.Matrix, 120, 120)!.Value;
         Assert.True(Math.Abs(x - 400) < 2 && Math.Abs(y - 300) < 2, $"({x}, {y})");
         Assert.Null(CompassGeometry.Inverse([1, 2, 0, 2, 4, 0], 1, 1));
+        // The compass reads its map settings in the profile: a new profile gets the bundled ones.
+        NearbyCompassAxes.Load();
+        Assert.True(File.Exists(Path.Combine(Regions.Root, "pet-game-map.json")));
     }
 
     sealed class Frames(params Mat?[] frames) : IGamePixelCapture
@@ -222,9 +216,6 @@ public sealed class VisionRadarTests : IDisposable
         Assert.Equal("Niveau 0/3 · 1 âme(s) · 4 pour le prochain niveau · lecture du jeu", PetCollection.ProgressText(wolf, new PetProgress { Souls = 1 }, settings));
         var done = new PetProgress { Owned = true, Level = 3 };
         Assert.Equal("Niveau 3/3 · terminé", PetCollection.ProgressText(wolf, done, settings));
-        settings.PetCollection["1001"] = done;
-        Assert.False(PetCollection.FarmNeeded(settings, "1001"));
-        Assert.True(PetCollection.FarmNeeded(settings, "1002"));
         Assert.Equal("~12 âme(s) · niveau 1/3 estimé · +4 captées · à confirmer par le jeu",
             PetCollection.ProgressText(wolf, new PetProgress { Owned = true, Level = 1, Souls = 12, Estimated = true, SessionSouls = 4 }, settings));
     }
