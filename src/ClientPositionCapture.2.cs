@@ -25,7 +25,7 @@ internal sealed partial class ClientPositionCapture
     info.UseShellExecute = false;
     info.CreateNoWindow = true;
     info.RedirectStandardOutput = info.RedirectStandardError = info.RedirectStandardInput = true;
-    var next = new Process { StartInfo = info, EnableRaisingEvents = true };
+    var next = new Process { StartInfo = info };
     next.OutputDataReceived += Read;
     next.ErrorDataReceived += ReadError;
     next.Exited += Exited;
@@ -41,6 +41,8 @@ internal sealed partial class ClientPositionCapture
       lock (gate) started = true;
       next.BeginOutputReadLine();
       next.BeginErrorReadLine();
+      // Exit is watched only once both outputs are read, so Exited can wait for their last lines.
+      next.EnableRaisingEvents = true;
     }
     catch (Win32Exception error)
     {
