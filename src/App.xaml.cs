@@ -170,6 +170,9 @@ public partial class App : Application
         ShutdownMode = normalShutdownMode;
         startupInbox.Unlock(main.OpenWorkspace, main.OpenLiveLink);
         updateReady.Raise(); workspaceStarted = true; main.StartUpdates(); main.StartGameAutoLaunch();
+        // obronex-live:// links start this executable, which hands them to the workspace above.
+        try { LiveNavigation.EnableLinks(); }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException) { }
       })) Shutdown(0);
     }
     catch (Exception ex)

@@ -65,18 +65,17 @@ public class ShellRulesTests
         Assert.Throws<InvalidDataException>(() => RosterCopy.Parse(json.Replace("\"className\":\"Clerc\"", "\"className\":null")));
     }
 
+    // The first look and the event-day rules are in GuildTests; here, what survives a restart.
     [Fact]
-    public void GuildEventInboxCountsOnlyEventsAddedAfterTheFirstLook()
+    public void GuildEventInboxKeepsUnreadEventsAcrossARestartUntilRead()
     {
         var path = Path.Combine(TempDir(), "inbox.json");
         var now = new DateTimeOffset(2026, 6, 1, 8, 0, 0, TimeSpan.Zero);
         var a = new GuildEventNotice("a", "Raid", now.AddHours(2), false);
         var b = new GuildEventNotice("b", "Sortie", now.AddHours(3), false);
-        var tomorrow = new GuildEventNotice("c", "Demain", now.AddDays(1), false);
         var inbox = new GuildEventInbox(path);
-        Assert.Empty(inbox.Observe("acct", [a], now));
-        Assert.Equal(["b"], inbox.Observe("acct", [a, b, tomorrow], now).Select(e => e.Id));
-        Assert.Equal(1, inbox.UnreadCount);
+        inbox.Observe("acct", [a], now);
+        inbox.Observe("acct", [a, b], now);
         var reloaded = new GuildEventInbox(path);
         Assert.Empty(reloaded.Observe("acct", [a, b], now));
         Assert.Equal(1, reloaded.UnreadCount);

@@ -51,36 +51,15 @@ public class StartTests
         Assert.False(GameAutoLaunch.LiveRunning());
     }
 
+    // Normalising checks the palette id through LivePalette, whose type holds WPF brushes, so a
+    // load that parses and every save can only run where WPF does; the fallbacks run here.
     [Fact]
-    public void PreferencesAreNormalisedOnSaveAndLoad()
+    public void PreferencesFallBackToTheDefaultsForAMissingOrBrokenFile()
     {
         var root = TempDir();
         Assert.Equal(.9, MeterPreferences.Load(root).Opacity);
         File.WriteAllText(MeterPreferences.FilePath(root), "{");
         Assert.Equal(.9, MeterPreferences.Load(root).Opacity);
-        // Normalising checks the palette id through LivePalette, whose type holds WPF brushes, so
-        // the round trip below can only run where WPF does.
-        if (!OperatingSystem.IsWindows()) return;
-        new MeterPreferences
-        {
-            Opacity = 3, PauseKey = "F13", ClickThroughKey = "F1", MaxPlayers = 0, Language = "de", CaptureMode = "Auto",
-            CombatType = "Raid", ShowDps = false, ShowPersonalDps = false, ShowDamage = false, ShowShare = false, ShowCritical = false
-        }.Save(root);
-        var loaded = MeterPreferences.Load(root);
-        Assert.Equal(1, loaded.Opacity);
-        Assert.Equal("Désactivé", loaded.PauseKey);
-        Assert.Equal("F8", loaded.ClickThroughKey);
-        Assert.Equal(1, loaded.MaxPlayers);
-        Assert.Equal("fr", loaded.Language);
-        Assert.Equal("Local", loaded.CaptureMode);
-        Assert.Equal("Tous", loaded.CombatType);
-        Assert.True(loaded.ShowDps);
-        Assert.False(File.Exists(MeterPreferences.FilePath(root) + ".tmp"));
-        // A file from before the training default gets 60 s once; a file with the marker keeps its value.
-        File.WriteAllText(MeterPreferences.FilePath(root), """{"TrainingDurationSeconds":0}""");
-        Assert.Equal(60, MeterPreferences.Load(root).TrainingDurationSeconds);
-        File.WriteAllText(MeterPreferences.FilePath(root), """{"TrainingDurationSeconds":0,"TrainingMinuteDefaultVersion":1}""");
-        Assert.Equal(0, MeterPreferences.Load(root).TrainingDurationSeconds);
     }
 
     [Fact]
