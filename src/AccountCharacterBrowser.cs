@@ -9,7 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 namespace Obronex.Meter;
 /// <summary>Browses public sheets of the account's other characters without changing the Home target or Session reset.</summary>
-sealed partial class AccountCharacterBrowser : StackPanel
+sealed class AccountCharacterBrowser : StackPanel
 {
   readonly Func<IReadOnlyList<SiteCharacterChoice>> choices;
   readonly Func<string> scope;

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Obronex.Meter;
 
-internal static partial class CompanionCredentials
+internal static class CompanionCredentials
 {
     /// <summary>
     /// A valid token is "olm_" followed by exactly 73 lowercase hex digits or hyphens.

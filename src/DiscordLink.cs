@@ -75,16 +75,16 @@ internal static class DiscordLink
         var key = Base(site) + "\n" + token;
         var found = views.TryGetValue(key, out var kept);
         if (!found || DateTimeOffset.UtcNow - kept.At >= TimeSpan.FromMinutes(1))
-            reading.GetOrAdd(key, _ => Read(site, token, key));
+            reading.GetOrAdd(key, _ => Read(token, key));
         return found ? kept.Value : null;
     }
 
-    static async Task Read(CompanionSite site, string token, string key)
+    static async Task Read(string token, string key)
     {
         try
         {
-            using var profile = await Get(site, token, "profile");
-            using var destination = await Get(site, token, "destination");
+            using var profile = await Get(token, "profile");
+            using var destination = await Get(token, "destination");
             var place = destination.RootElement.TryGetProperty("serverName", out var server)
                 ? server.GetString() + " · #" + destination.RootElement.GetProperty("channelName").GetString() : "";
             views[key] = (DateTimeOffset.UtcNow, new View(profile.RootElement.GetProperty("avatarUrl").GetString() ?? "",
@@ -96,9 +96,12 @@ internal static class DiscordLink
 
     static string Base(CompanionSite site) => site.BaseAddress.GetLeftPart(UriPartial.Authority);
 
-    static async Task<JsonDocument> Get(CompanionSite site, string token, string path)
+    /// <summary>
+    /// The account API that MainWindow.CompanionRequest reads the same profile and destination from.
+    /// </summary>
+    static async Task<JsonDocument> Get(string token, string path)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, Base(site) + "/api/games/aion2/meter/" + path);
+        using var request = new HttpRequestMessage(HttpMethod.Get, "https://obronex.fr/api/games/aion2/meter/" + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await http.SendAsync(request);
         response.EnsureSuccessStatusCode();

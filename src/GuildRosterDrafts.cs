@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace Obronex.Meter;
 
-internal static partial class GuildRosterDrafts
+internal static class GuildRosterDrafts
 {
     /// <summary>
     /// Guild and user are joined with a newline before hashing, so each pair gets its own

@@ -38,7 +38,6 @@ internal GuildWorkspaceView(Func<CancellationToken,Task<JsonDocument>> session,A
 {
  this.session=session;this.connect=connect;
  InstallDisclosureStyle();
- Resources["TextBoxStyle"]=new Style(typeof(TextBox)){Setters={new Setter(MinHeightProperty,30d),new Setter(Control.ForegroundProperty,OverlayUi.Color("#EDF3FF")),new Setter(Control.BackgroundProperty,OverlayUi.Color("#192638"))}};
  RowDefinitions.Add(new(){Height=GridLength.Auto});RowDefinitions.Add(new(){Height=GridLength.Auto});RowDefinitions.Add(new(){Height=new(1,GridUnitType.Star)});
  var top=new DockPanel();DockPanel.SetDock(header,Dock.Right);top.Children.Add(header);top.Children.Add(navigation);Children.Add(top);
  status.FontSize=10;status.Margin=new(2,0,2,6);SetRow(status,1);Children.Add(status);

@@ -7,7 +7,7 @@ using AionDpsMeter.Core;
 
 namespace Obronex.Meter;
 
-internal sealed partial class HomeCharacterSheet : StackPanel
+internal sealed class HomeCharacterSheet : StackPanel
 {
     private bool progressExpanded;
 

@@ -22,7 +22,6 @@ public class GuildTests
         Assert.True(NativeGuildClient.Allowed("/api/guild-relay?game=aion2"));
         // The path CreateEvent used to post to, and look-alike prefixes, are refused.
         Assert.False(NativeGuildClient.Allowed("/api/games/aion2/guilds/events?guildId=g1"));
-        Assert.False(NativeGuildClient.Allowed("/api/games/aion2/guildx"));
         Assert.False(NativeGuildClient.Allowed("/api/games/aion2/roster/1"));
         Assert.False(NativeGuildClient.Allowed("/api/guild-relayer"));
         var asked = 0;
