@@ -89,7 +89,7 @@ internal static class OverlayUi
         if (input is TextBoxBase text) text.CaretBrush = Brushes.White;
         if (input is PasswordBox secret) secret.CaretBrush = Brushes.White;
         // The system ComboBox draws its own light face whatever the background, so it gets a flat
-        // template that uses the colours above.
+        // template that uses the colours above; with nothing selected it shows its Tag as a prompt.
         if (input is ComboBox box) box.Template = choice ??= (ControlTemplate)XamlReader.Parse(
             "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" TargetType=\"ComboBox\"><Grid>" +
             "<Grid.ColumnDefinitions><ColumnDefinition/><ColumnDefinition Width=\"20\"/></Grid.ColumnDefinitions>" +
@@ -97,10 +97,12 @@ internal static class OverlayUi
             "<ToggleButton.Template><ControlTemplate TargetType=\"ToggleButton\"><Border CornerRadius=\"6\" Background=\"{TemplateBinding Background}\" BorderBrush=\"{TemplateBinding BorderBrush}\" BorderThickness=\"{TemplateBinding BorderThickness}\">" +
             "<Path Data=\"M0,0 L4,4 L8,0\" Stroke=\"#96A5C0\" StrokeThickness=\"1.4\" HorizontalAlignment=\"Right\" VerticalAlignment=\"Center\" Margin=\"0,0,7,0\"/></Border></ControlTemplate></ToggleButton.Template></ToggleButton>" +
             "<ContentPresenter Margin=\"{TemplateBinding Padding}\" IsHitTestVisible=\"False\" VerticalAlignment=\"{TemplateBinding VerticalContentAlignment}\" Content=\"{TemplateBinding SelectionBoxItem}\" ContentTemplate=\"{TemplateBinding SelectionBoxItemTemplate}\" ContentStringFormat=\"{TemplateBinding SelectionBoxItemStringFormat}\" TextElement.Foreground=\"{TemplateBinding Foreground}\"/>" +
+            "<TextBlock x:Name=\"Hint\" Text=\"{Binding Tag, RelativeSource={RelativeSource TemplatedParent}}\" Margin=\"{TemplateBinding Padding}\" IsHitTestVisible=\"False\" VerticalAlignment=\"Center\" Foreground=\"#7F93AE\" Visibility=\"Collapsed\"/>" +
             "<Popup x:Name=\"PART_Popup\" AllowsTransparency=\"True\" Focusable=\"False\" Placement=\"Bottom\" IsOpen=\"{Binding IsDropDownOpen, Mode=TwoWay, RelativeSource={RelativeSource TemplatedParent}}\">" +
             "<Border Background=\"#172333\" BorderBrush=\"#344760\" BorderThickness=\"1\" CornerRadius=\"6\" Padding=\"2\" MinWidth=\"{Binding ActualWidth, RelativeSource={RelativeSource TemplatedParent}}\" MaxHeight=\"{TemplateBinding MaxDropDownHeight}\">" +
             "<Border.Resources><Style TargetType=\"ComboBoxItem\"><Setter Property=\"Foreground\" Value=\"#EDF3FF\"/></Style></Border.Resources>" +
-            "<ScrollViewer><ItemsPresenter KeyboardNavigation.DirectionalNavigation=\"Contained\"/></ScrollViewer></Border></Popup></Grid></ControlTemplate>");
+            "<ScrollViewer><ItemsPresenter KeyboardNavigation.DirectionalNavigation=\"Contained\"/></ScrollViewer></Border></Popup></Grid>" +
+            "<ControlTemplate.Triggers><Trigger Property=\"SelectedItem\" Value=\"{x:Null}\"><Setter TargetName=\"Hint\" Property=\"Visibility\" Value=\"Visible\"/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
     }
 
     /// <summary>
