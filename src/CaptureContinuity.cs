@@ -47,8 +47,9 @@ public sealed class CaptureContinuity : IDisposable
             try { pipe.Connect(start ? 500 : (int)ConnectTimeout.TotalMilliseconds); }
             catch (TimeoutException) when (start)
             {
-                using var host = Process.Start(new ProcessStartInfo(Environment.ProcessPath ?? throw new IOException("Exécutable introuvable."), ["--capture-host", name])
-                { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = AppContext.BaseDirectory });
+                var program = StageHost(false);
+                using var host = Process.Start(new ProcessStartInfo(program, ["--capture-host", name])
+                { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(program) });
                 pipe.Connect((int)ConnectTimeout.TotalMilliseconds);
             }
             reader = new StreamReader(pipe, Utf8, false, 4096, leaveOpen: true);
@@ -155,9 +156,29 @@ public sealed class CaptureContinuity : IDisposable
     }
 
     /// <summary>
-    /// Writes the local engine where the capture host loads it from; verify also checks a copy already
-    /// there against the one this program embeds and rewrites it when they differ. A running host
-    /// keeps the engine it loaded: the next capture start uses this one.
+    /// Copies this program's files to the folder the capture host runs from, under Regions.Root, and
+    /// writes the local engine it loads, so that no file of the install folder is in use while a host
+    /// kept for an update goes on capturing. A copy of another size or date is rewritten; verify also
+    /// compares the bytes of the files and of the engine. A running host keeps the files it loaded:
+    /// the next capture start uses these. Returns the host's executable.
     /// </summary>
-    public static void StageHost(bool verify) => A2ToolsCapture.StageEngine(verify);
+    public static string StageHost(bool verify)
+    {
+        A2ToolsCapture.StageEngine(verify);
+        var program = Environment.ProcessPath ?? throw new IOException("Exécutable introuvable.");
+        var installed = AppContext.BaseDirectory;
+        var folder = Path.Combine(Regions.Root, "capture-host");
+        foreach (var file in Directory.EnumerateFiles(installed, "*", SearchOption.AllDirectories))
+        {
+            var origin = new FileInfo(file);
+            var copy = new FileInfo(Path.Combine(folder, Path.GetRelativePath(installed, file)));
+            if (copy.Exists && copy.Length == origin.Length && copy.LastWriteTimeUtc == origin.LastWriteTimeUtc
+                && (!verify || File.ReadAllBytes(copy.FullName).AsSpan().SequenceEqual(File.ReadAllBytes(file)))) continue;
+            // Copied beside its place, then moved over it, so a host never starts from a partial file.
+            Directory.CreateDirectory(copy.DirectoryName!);
+            File.Copy(file, copy.FullName + ".tmp", true);
+            File.Move(copy.FullName + ".tmp", copy.FullName, true);
+        }
+        return Path.Combine(folder, Path.GetRelativePath(installed, program));
+    }
 }

@@ -228,6 +228,8 @@ public sealed class MeterRuntime : IDisposable
                 a2tools.Start();
                 a2tools.SetPaused(Manager.IsPaused);
                 localStarted = true;
+                // The user kept by PreserveIdentityForUpdate is known again before the engine names them.
+                if (UpdatePlayerIdentity.Take(identityRoot) is { } kept) Entities.SetSessionPlayerName(kept.SessionId, kept.Name, 0, "", true);
             }
             catch (Exception error)
             {

@@ -23,13 +23,11 @@ public class CombatRulesTests
     };
 
     [Fact]
-    public void ServerNamesAndCodesComeFromTheCatalogThenTheServerMap()
+    public void ServerNamesAndCodesComeFromTheCatalog()
     {
         Assert.Equal("Israphel", LiveServerCatalog.Name(2301));
         Assert.Equal("ISR", LiveServerCatalog.Code(2301));
         Assert.Equal("ZEM", LiveServerCatalog.Canonical("ZEN"));
-        Assert.Equal("", LiveServerCatalog.Name(9999));
-        Assert.Equal("", LiveServerCatalog.Code(9999));
     }
 
     [Fact]

@@ -51,6 +51,7 @@ public sealed class MeterTests : IDisposable
         return (runtime, Engine(runtime));
     }
 
+    /// <summary>MeterRuntime hands its engine to no one; only a test feeds it, so it is reached here.</summary>
     static A2ToolsCapture Engine(MeterRuntime runtime) =>
         (A2ToolsCapture)typeof(MeterRuntime).GetField("a2tools", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(runtime)!;
 
@@ -134,9 +135,9 @@ public sealed class MeterTests : IDisposable
     [Fact]
     public void TheJsonExportHoldsPlayersAndSkills()
     {
-        var (runtime, engine) = Capture();
+        using var engine = new A2ToolsCapture();
         Feed(engine, Frame(330000));
-        using var json = JsonDocument.Parse(MeterMath.Json(runtime.TickSnapshot()!, "Global", false));
+        using var json = JsonDocument.Parse(MeterMath.Json(engine.Poll(new EntityTracker())!, "Global", false));
         var export = json.RootElement;
         Assert.Equal(("obronex-combat-v1", "GROUP", "CAPTURE_GLOBAL", "Gardien"),
             (export.GetProperty("Schema").GetString(), export.GetProperty("Mode").GetString(), export.GetProperty("Source").GetString(), export.GetProperty("Target").GetString()));
@@ -177,7 +178,7 @@ public sealed class MeterTests : IDisposable
     [Fact]
     public void PvpExchangesBecomeThePvpSnapshot()
     {
-        var (runtime, engine) = Capture();
+        using var engine = new A2ToolsCapture();
         var now = Ms(DateTime.Now);
         Feed(engine, Frame(1000, extra: $$"""
             ,"names":{"7":"Moi","8":"Rival"},"mobs":{"50":1234},
@@ -186,8 +187,8 @@ public sealed class MeterTests : IDisposable
                {"actor":7,"target":8,"skill":202,"name":"Riposte","damage":800,"at":{{now - 1000}}},
                {"actor":7,"target":50,"skill":202,"name":"Riposte","damage":500,"at":{{now}} }]}
             """));
-        runtime.TickSnapshot();
-        var pvp = runtime.PvpSnapshot!;
+        engine.Poll(new EntityTracker());
+        var pvp = engine.Pvp!;
         Assert.Equal([("Rival", 1200L, 800L, 100d), ("Moi", 800L, 1200L, 0d)], pvp.Players.Select(p => (p.Name, p.Damage, p.Received, p.CriticalRate)));
         Assert.Equal((4000L, 10000L), (pvp.Players[0].HpCurrent, pvp.Players[0].HpTotal));
         Assert.Equal([("Moi", "Rival", 800L), ("Rival", "Moi", 1200L)], pvp.Recent.Select(e => (e.Attacker, e.Target, e.Damage)));
@@ -203,6 +204,20 @@ public sealed class MeterTests : IDisposable
         runtime.TickSnapshot();
         Assert.Equal(42, runtime.NetworkPing.CurrentMs);
         Assert.Equal([(1000L, 40), (2000L, 42)], runtime.PingHistory(1000, 2000));
+    }
+
+    [Fact]
+    public void TheUserKeptForAnUpdateIsKnownAsSoonAsCaptureStartsAgain()
+    {
+        var (runtime, engine) = Capture();
+        Feed(engine, Frame(1000));
+        runtime.TickSnapshot();
+        runtime.PreserveIdentityForUpdate();
+        runtime.Dispose();
+        var next = new MeterRuntime("Global", root);
+        owned.Add(next);
+        next.Start();
+        Assert.Equal(("Moi", 7), (next.PlayerName, next.Entities.GetCurrentUserPlayer()!.Id));
     }
 
     [Fact]
