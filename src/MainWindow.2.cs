@@ -228,11 +228,12 @@ public partial class MainWindow : Window
         if (receptionWindow is null)
         {
             var popup = receptionWindow = new CaptureReceptionWindow(preferences);
+            var scope = new ReceptionPopupScope { owner = this, popup = popup, overlayOwner = overlay };
             overlay.AppearanceChanged += popup.Apply;
-            // Closing the main window also closes the reminder popup, and the field is cleared
-            // when the popup closes so the next reminder builds a new one.
-            Closed += (_, _) => popup.Close();
-            popup.Closed += (_, _) => receptionWindow = null;
+            // Closing the main window also closes the reminder popup; closing the popup dismisses
+            // the reminder and clears the field.
+            Closed += scope.ClosePopup;
+            popup.Closed += scope.PopupClosed;
         }
         receptionWindow.Update(data);
         if (!receptionWindow.IsVisible) receptionWindow.Show();

@@ -165,7 +165,7 @@ public sealed partial class OverlayWindow
             profile.Items.Add(load); profile.Items.Add(save); profiles.Items.Add(profile);
         }
         menu.Items.Add(profiles);
-        AddMenuItem(menu, "Paramètres", () => MessageBox.Show(this, "Les paramètres persistants d’AionLive (chemins de dump et préférences locales) seront câblés ici.", "Obronex AionLive", MessageBoxButton.OK, MessageBoxImage.Information));
+        AddMenuItem(menu, "Paramètres", ToolbarSettings);
         // The labels for capture and lock are fixed when the menu is built, from the state at that
         // time.
         AddMenuItem(menu, capturePaused ? "Reprendre la capture" : "Mettre la capture en pause", RequestPause);
