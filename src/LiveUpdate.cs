@@ -13,10 +13,9 @@ internal sealed record UpdatePlan(string Target, string Payload, string Sha256, 
 /// <summary>
 /// Software updates. The running app downloads the new AionLive.exe to UpdateRoot\&lt;nonce&gt;\update.exe,
 /// writes plan.json beside it and starts that download as the helper (--apply-update). The helper
-/// writes "ready", waits for "go" and for the app to exit, releases the capture host the app kept
-/// for the update, swaps the install, checks that the new version starts (--update-probe) and
-/// relaunches it with --update-ack, which marks the download completed. A failed check puts the
-/// previous version back and starts it again.
+/// writes "ready", waits for "go" and for the app to exit, swaps the install, checks that the new
+/// version starts (--update-probe) and relaunches it with --update-ack, which marks the download
+/// completed. A failed check puts the previous version back and starts it again.
 /// </summary>
 internal static class LiveUpdate
 {
@@ -166,34 +165,7 @@ internal static class LiveUpdate
             if (waited >= 60_000) throw new IOException("L’ancienne version ne s’est pas fermée.");
             await Task.Delay(200);
         }
-        ReleaseCaptureHost(plan.Target);
         Install(plan, folder);
-    }
-
-    /// <summary>
-    /// The capture host the app kept for the update runs from the installed executable, which the
-    /// swap moves and CleanUpdateFolder refuses while in use: the helper takes the host's next
-    /// connection, releases it and waits for it to exit. The new version starts its own host.
-    /// </summary>
-    private static void ReleaseCaptureHost(string target)
-    {
-        var running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(target));
-        foreach (var process in running) process.Dispose();
-        if (running.Length == 0) return;
-        int id;
-        try
-        {
-            using var host = new CaptureContinuity(null, false);
-            id = host.ProcessId;
-            host.CancelPreservation();
-        }
-        catch (IOException) { return; }
-        try
-        {
-            using var process = Process.GetProcessById(id);
-            process.WaitForExit(10_000);
-        }
-        catch (ArgumentException) { }
     }
 
     /// <summary>The parent is matched by id and start time, so a reused process id is not waited for.</summary>
