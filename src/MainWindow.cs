@@ -396,6 +396,7 @@ public partial class MainWindow : Window
                 if (!(App.Current as App)!.OpenCompanionUrl("discord", connection.Url))
                     throw new InvalidOperationException("Navigateur Windows indisponible");
                 await DiscordLink.WaitForConnection(Site, connection.Code);
+                companionToken = CompanionCredentials.Load(root);
                 InitializeDiscordConnection();
                 await RefreshDiscordAccount();
             }
