@@ -8,13 +8,6 @@ namespace Obronex.Meter.Tests;
 
 public class OverlayTests
 {
-    static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "obronex-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     static OverlaySchedule Entry(string id, string region = "Europe", int group = 1) =>
         OverlaySchedules.Entries(region, group).Single(e => e.Id == id);
 
@@ -139,7 +132,7 @@ public class OverlayTests
     [Fact]
     public void ArenaRewardsAreCreditedFromTheWeeksBaselineAndSurviveACounterReset()
     {
-        var root = TempDir();
+        var root = TestFolders.TempDir();
         var store = new AutoRoutineStore(root);
         var now = DateTimeOffset.UtcNow;
         var reset = OverlaySchedules.Window(Entry("weekly"), "Europe", now.AddTicks(1)).Start.AddDays(-7);
@@ -177,7 +170,7 @@ public class OverlayTests
     [Fact]
     public void QuestTextIsMatchedToAQuestAndStepThenConfirmedAfterThreeSightings()
     {
-        var dir = TempDir();
+        var dir = TestFolders.TempDir();
         File.WriteAllText(Path.Combine(dir, "aion2_asmodian_mythic_quests_lvl1-45.json"), """
             {"quests": [
               {"id": "q1", "title": "Le secret de la forge", "recommendedLevel": 12, "routeIndex": 2,

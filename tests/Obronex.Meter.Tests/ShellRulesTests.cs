@@ -6,17 +6,10 @@ namespace Obronex.Meter.Tests;
 
 public class ShellRulesTests
 {
-    static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "obronex-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     [Fact]
     public void TutorialUnlocksOnlyAfterEveryPageWasVisited()
     {
-        var root = TempDir();
+        var root = TestFolders.TempDir();
         var session = new TutorialSession();
         Assert.False(session.Visit(2));
         Assert.Throws<InvalidOperationException>(() => TutorialCompletion.Complete(root, session));
@@ -32,7 +25,7 @@ public class ShellRulesTests
     [Fact]
     public void TutorialReceiptWithOtherStepsIsRefused()
     {
-        var root = TempDir();
+        var root = TestFolders.TempDir();
         var steps = TutorialGuide.Pages.Select(p => p.Id).ToArray();
         File.WriteAllText(TutorialCompletion.PathFor(root), JsonSerializer.Serialize(new TutorialReceipt(TutorialGuide.Revision, true, DateTimeOffset.UtcNow, steps[..^1])));
         Assert.False(TutorialCompletion.IsComplete(root));
@@ -69,7 +62,7 @@ public class ShellRulesTests
     [Fact]
     public void GuildEventInboxKeepsUnreadEventsAcrossARestartUntilRead()
     {
-        var path = Path.Combine(TempDir(), "inbox.json");
+        var path = Path.Combine(TestFolders.TempDir(), "inbox.json");
         var now = new DateTimeOffset(2026, 6, 1, 8, 0, 0, TimeSpan.Zero);
         var a = new GuildEventNotice("a", "Raid", now.AddHours(2), false);
         var b = new GuildEventNotice("b", "Sortie", now.AddHours(3), false);

@@ -8,13 +8,6 @@ namespace Obronex.Meter.Tests;
 
 public class StartTests
 {
-    static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "obronex-start-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     [Fact]
     public void LaterLaunchesWaitInTheInboxUntilTheWorkspaceUnlocksIt()
     {
@@ -56,7 +49,7 @@ public class StartTests
     [Fact]
     public void PreferencesFallBackToTheDefaultsForAMissingOrBrokenFile()
     {
-        var root = TempDir();
+        var root = TestFolders.TempDir();
         Assert.Equal(.9, MeterPreferences.Load(root).Opacity);
         File.WriteAllText(MeterPreferences.FilePath(root), "{");
         Assert.Equal(.9, MeterPreferences.Load(root).Opacity);
@@ -94,7 +87,7 @@ public class StartTests
         Assert.False((identity with { Name = "L" }).Matches((42, 1000), saved));
         Assert.False((identity with { SessionId = 0 }).Matches((42, 1000), saved));
         // No game runs here, so the saved identity no longer matches, and it is consumed anyway.
-        var root = TempDir();
+        var root = TestFolders.TempDir();
         File.WriteAllText(UpdatePlayerIdentity.FilePath(root), JsonSerializer.Serialize(identity));
         Assert.Null(UpdatePlayerIdentity.Take(root));
         Assert.False(File.Exists(UpdatePlayerIdentity.FilePath(root)));
@@ -103,7 +96,7 @@ public class StartTests
     [Fact]
     public void TheInstallFolderIsSwappedAndRolledBackOrCompleted()
     {
-        var dir = TempDir();
+        var dir = TestFolders.TempDir();
         var app = Path.Combine(dir, "AionLive");
         Directory.CreateDirectory(app);
         var exe = Path.Combine(app, "AionLive.exe");
@@ -136,7 +129,7 @@ public class StartTests
     [Fact]
     public async Task TheUpdateHelperAcceptsOnlyItsOwnPlanAndWaitsForGo()
     {
-        var dir = TempDir();
+        var dir = TestFolders.TempDir();
         var nonce = Guid.NewGuid().ToString("N");
         var folder = Path.Combine(dir, nonce);
         Directory.CreateDirectory(folder);
@@ -171,10 +164,10 @@ public class StartTests
     [Fact]
     public void ProfileResetDeletesOnlyTheAllowedFolder()
     {
-        var allowed = TempDir();
+        var allowed = TestFolders.TempDir();
         Directory.CreateDirectory(Path.Combine(allowed, "Global"));
         File.WriteAllText(Path.Combine(allowed, "Global", "combats.db"), "fights");
-        var other = TempDir();
+        var other = TestFolders.TempDir();
         Assert.Throws<IOException>(() => LocalProfileReset.Delete(other, allowed));
         Assert.True(Directory.Exists(other));
         LocalProfileReset.Delete(allowed, allowed);
