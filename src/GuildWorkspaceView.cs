@@ -158,7 +158,7 @@ Button Action(string label,Func<Task> work,bool primary=false)=>OverlayUi.Action
 /// A non-empty warning in the reply is shown but does not stop the reload that Run performs after
 /// the work.
 /// </summary>
-void Mutate(WrapPanel actions,string label,string path,object data,string method="POST",bool confirm=false,bool solid=false)=>actions.Children.Add(Action(label,async()=>{if(confirm&&!Confirm(label+" ?"))return;var r=await Api(path,method,data);if(S(r,"warning","").Length>0)LiveMessageBox.Show(S(r,"warning",""),"AionLive",MessageBoxButton.OK,MessageBoxImage.None,MessageBoxResult.None,MessageBoxOptions.None);},solid));
+void Mutate(WrapPanel actions,string label,string path,object data,string method="POST",bool confirm=false,bool solid=false)=>actions.Children.Add(Action(label,async()=>{if(confirm&&!Confirm(label+" ?"))return;await Mutate(path,data,method);},solid));
 /// <summary>
 /// Dates that do not parse are shown as the raw text; parsed ones are converted to local time with
 /// French day and month names.

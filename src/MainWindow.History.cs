@@ -58,10 +58,10 @@ public partial class MainWindow
     void InstallInsights(StackPanel panel)
     {
         var combat = new StackPanel();
-        combat.Children.Add(Caption("TON DERNIER COMBAT"));
+        combat.Children.Add(HomeSurface.Caption("TON DERNIER COMBAT"));
         combat.Children.Add(combatInsight);
         var training = new StackPanel();
-        training.Children.Add(Caption("ENTRAÎNEMENT SUR MANNEQUIN"));
+        training.Children.Add(HomeSurface.Caption("ENTRAÎNEMENT SUR MANNEQUIN"));
         training.Children.Add(trainingInsight);
         training.Children.Add(trainingAutosaveStatus);
         foreach (var content in new[] { combat, training })
@@ -71,8 +71,6 @@ public partial class MainWindow
             panel.Children.Add(card);
         }
     }
-
-    static TextBlock Caption(string text) => new() { Text = text, FontSize = 9, Foreground = OverlayUi.Color("#91A7C2"), Margin = new Thickness(0, 0, 0, 6) };
 
     /// <summary>Search text, duration and favourites, read by HistorySearchFilter.</summary>
     void InstallHistoryTools(StackPanel panel)

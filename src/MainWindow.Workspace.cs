@@ -372,10 +372,10 @@ public partial class MainWindow
                 && guild.TryGetProperty("events", out var events) && events.ValueKind == JsonValueKind.Array)
                 foreach (var entry in events.EnumerateArray())
                 {
-                    if (entry.ValueKind != JsonValueKind.Object || !DateTimeOffset.TryParse(Text(entry, "date"), out var date)) continue;
+                    if (entry.ValueKind != JsonValueKind.Object || !DateTimeOffset.TryParse(GameArtwork.Text(entry, "date"), out var date)) continue;
                     var signedUp = entry.TryGetProperty("signups", out var signups) && signups.ValueKind == JsonValueKind.Array
                         && signups.EnumerateArray().Any(s => s.ValueKind == JsonValueKind.Object && s.TryGetProperty("isMe", out var me) && me.ValueKind == JsonValueKind.True);
-                    notices.Add(new GuildEventNotice(Text(entry, "id"), Text(entry, "name"), date, signedUp));
+                    notices.Add(new GuildEventNotice(GameArtwork.Text(entry, "id"), GameArtwork.Text(entry, "name"), date, signedUp));
                 }
             guildInbox ??= new GuildEventInbox(Path.Combine(root ?? Regions.Root, "guild-events.json"));
             var fresh = guildInbox.Observe(account, notices, DateTimeOffset.UtcNow);
@@ -386,9 +386,6 @@ public partial class MainWindow
         // A failed poll waits for the next tick.
         catch (Exception ex) when (ex is not OutOfMemoryException) { }
         finally { guildEventBusy = false; }
-
-        static string Text(JsonElement element, string name) =>
-            element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
     }
 
     /// <summary>Opens Home › Guilde on the event and marks the guild notifications read.</summary>
