@@ -14,7 +14,7 @@ namespace Obronex.Meter;
 
 public sealed record LiveCombatSample(string Id, double Damage, double Seconds);
 
-public sealed partial class LiveNavigation : Window
+public sealed class LiveNavigation : Window
 {
     readonly LiveRoute route;
     readonly LiveProgress progress;

@@ -5,7 +5,7 @@ using System.IO;
 
 namespace Obronex.Meter;
 
-public sealed partial class MeterPreferences
+public sealed class MeterPreferences
 {
     public int RoutineCompactVersion { get; set; } = 0;
     public int RadarSetupVersion { get; set; } = 0;
