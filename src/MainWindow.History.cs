@@ -135,7 +135,6 @@ public partial class MainWindow
     void LiveClicked(object sender, RoutedEventArgs e)
     {
         browsing = demo = false;
-        sessionHistory = null;
         sessionHistoryRefreshing = true;
         try
         {

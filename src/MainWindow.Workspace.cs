@@ -12,7 +12,7 @@ public partial class MainWindow
 {
     /// <summary>The page the Session view shows instead of the routes; no route page is open here.</summary>
     FrameworkElement? primary;
-    /// <summary>The fight picked on the Session page; "Revenir au direct" clears it.</summary>
+    /// <summary>Cleared by the Session page's "Revenir au direct"; a picked fight is shown through browsing, so nothing reads it.</summary>
     HistorySessionSnapshot? sessionHistory;
     NativeGuildClient? guildClient;
 
