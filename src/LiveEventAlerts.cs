@@ -21,9 +21,9 @@ internal sealed class EventAlertGate
             // Started events are announced only within 60 seconds of opening. Upcoming events are
             // announced once they fall inside the lead time.
             bool current = active ? (now - opening).TotalSeconds <= 60 : delay.TotalMinutes <= settings.EventLeadMinutes;
-            // The key is built from the label, the notice kind and the opening ticks, so each
-            // occurrence of a recurring event is announced once as upcoming and once as started.
-            string key = entry.Label + "|" + active + "|" + opening.Ticks;
+            // The key is built from the label and the opening ticks, so each occurrence of a
+            // recurring event is announced once.
+            string key = entry.Label + "|" + opening.Ticks;
             if (!current || !sent.Add(key)) continue;
             found.Add(new(entry, opening, active));
         }

@@ -8,7 +8,7 @@ internal sealed class LiveGroupView : StackPanel
 {
     private string key = "";
 
-    internal void Update(LiveGroup group, string source, bool paused)
+    internal void Update(LiveGroup? group, string source, bool paused)
     {
         // The key folds source, pause state and the serialized group into one string, so an
         // identical snapshot skips rebuilding the children and keeps layout stable.

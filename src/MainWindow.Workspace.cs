@@ -105,7 +105,7 @@ public partial class MainWindow
             if (active.PvpSnapshot is { } pvp) shown.SetPvpSnapshot(pvp);
             shown.RefreshPvpCooldowns(DateTime.Now);
             if (data is not null) shown.SetGameData(data);
-            if (active.Group is { } group) shown.SetGroup(group, active.Source, paused);
+            shown.SetGroup(active.Group, active.Source, paused);
             if (active.Radar is { } radar) shown.SetRadar(radar, active.Source, paused);
             if (radarProgressTracker.Apply(preferences, active.Pets)) shown.RefreshRadarProgress();
             var liveView = running && !paused && !demo && !browsing;

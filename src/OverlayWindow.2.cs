@@ -271,7 +271,7 @@ public sealed partial class OverlayWindow : Window
     }
 
     internal void SetGameData(LiveGameData data) { toolbar?.UpdateGameData(data); UpdateResurrectionCounter(data); }
-    internal void SetGroup(LiveGroup group, string source, bool paused) => toolbar?.SetGroup(group, source, paused);
+    internal void SetGroup(LiveGroup? group, string source, bool paused) => toolbar?.SetGroup(group, source, paused);
     internal void RefreshRadarProgress() => toolbar?.RefreshRadarProgress();
     internal void SetRadar(RadarFrame frame, string source, bool paused) => toolbar?.SetRadar(frame, source, paused);
     internal void ShowToolbar() => toolbar?.Show();

@@ -59,7 +59,7 @@ public sealed partial class OverlayWindow : Window
         var current=user==null?0:training.Observe(snapshot,user.Id,user.Damage,DateTime.Now);
         // Current DPS is forced to zero while paused, or when the session is not capturing and
         // combat is not in its waiting phase, so a stale rate is never shown.
-        if(capturePaused||snapshot?.State!=SessionState.Capturing&&!CombatActivity.Waiting(snapshot,DateTime.Now))current=0;
+        if(capturePaused||snapshot?.State is not (SessionState.Capturing or SessionState.Active)&&!CombatActivity.Waiting(snapshot,DateTime.Now))current=0;
         var skills=user==null?Array.Empty<SkillStats>():snapshot!.SkillStatsByPlayer.GetValueOrDefault(user.Id)??Array.Empty<SkillStats>();
         // The key folds in every value the panel displays, with numbers already compacted, so a
         // rebuild happens only when the visible text would change; one more shown field must be
@@ -70,7 +70,7 @@ public sealed partial class OverlayWindow : Window
         // The cached heading stays as the first child and everything after it is removed, so the
         // combo box keeps its state across rebuilds instead of being recreated.
         if(rows.Children.Count==0||rows.Children[0]!=heading){rows.Children.Clear();rows.Children.Add(heading);}else while(rows.Children.Count>1)rows.Children.RemoveAt(rows.Children.Count-1);
-        trainingHeadingText!.Text="MANNEQUIN · VOUS"+(!capturePaused&&snapshot?.State==SessionState.Capturing?"":" · EN PAUSE");
+        trainingHeadingText!.Text="MANNEQUIN · VOUS"+(!capturePaused&&snapshot?.State is SessionState.Capturing or SessionState.Active?"":" · EN PAUSE");
         if(user==null){Line("En attente de ton personnage. Seuls tes dégâts seront enregistrés.",false);FitCombatHeight(0);return true;}
         Grid Columns(){var g=new Grid{Margin=new Thickness(4,2,4,2)};foreach(var width in new[]{new GridLength(23),new GridLength(1,GridUnitType.Star),new GridLength(55),new GridLength(44),new GridLength(34),new GridLength(45)})g.ColumnDefinitions.Add(new ColumnDefinition{Width=width});return g;}
         var hero=new Grid{Margin=new Thickness(0,1,0,4)};for(var i=0;i<3;i++)hero.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});

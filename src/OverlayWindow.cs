@@ -438,14 +438,17 @@ public sealed partial class OverlayWindow : Window
         // Event alerts are only polled from the main overlay, never from the toolbar mode or a
         // satellite window, so each notice appears once.
         if (toolbar != null || satelliteWindow) return;
-        foreach (var notice in eventAlerts.Poll(DateTime.Now, preferences))
-        {
-            string title = notice.Entry.Icon + " " + notice.Entry.Label;
-            string body = notice.Started
-                ? (notice.Entry == LiveEvents.ShopReset ? "La boutique shugo se réinitialise maintenant" : "Ouverture prévue maintenant")
-                : $"{(notice.Entry == LiveEvents.ShopReset ? "Reset prévu" : "Ouverture prévue")} dans {Math.Max(1, (int)Math.Ceiling((notice.Opening - DateTime.Now).TotalMinutes))} min";
-            notifications.Push(title, body, notice.Entry.Color, preferences.EventSound, preferences.EventVolume, null, "Ouvrir");
-        }
+        foreach (var notice in eventAlerts.Poll(DateTime.Now, preferences)) PushEventNotice(notice);
+    }
+
+    /// <summary>Shows an event alert; the toolbar hands on the ones it polls in toolbar mode.</summary>
+    internal void PushEventNotice(EventNotice notice)
+    {
+        string title = notice.Entry.Icon + " " + notice.Entry.Label;
+        string body = notice.Started
+            ? (notice.Entry == LiveEvents.ShopReset ? "La boutique shugo se réinitialise maintenant" : "Ouverture prévue maintenant")
+            : $"{(notice.Entry == LiveEvents.ShopReset ? "Reset prévu" : "Ouverture prévue")} dans {Math.Max(1, (int)Math.Ceiling((notice.Opening - DateTime.Now).TotalMinutes))} min";
+        notifications.Push(title, body, notice.Entry.Color, preferences.EventSound, preferences.EventVolume, null, "Ouvrir");
     }
 
     public void NotifyCombat(string message)

@@ -56,16 +56,14 @@ public class OverlayTests
     }
 
     [Fact]
-    public void AnAlertWarnsBeforeTheOpeningThenAgainWhenItOpensOnlyOnce()
+    public void EachOpeningIsAnnouncedOnce()
     {
         var settings = new MeterPreferences { EventLeadMinutes = 5, TimerRegion = "Europe" };
         var gate = new EventAlertGate();
         var soon = Assert.Single(gate.Poll(At(10, 26), settings));
         Assert.Equal(("Beritra", false, At(10, 30)), (soon.Entry.Label, soon.Started, soon.Opening));
         Assert.Empty(gate.Poll(At(10, 27), settings));
-        var started = Assert.Single(gate.Poll(At(10, 30, 10), settings));
-        Assert.Equal(("Beritra", true, At(10, 30)), (started.Entry.Label, started.Started, started.Opening));
-        Assert.Empty(gate.Poll(At(10, 30, 20), settings));
+        Assert.Empty(gate.Poll(At(10, 30, 10), settings));
         // Disabled events and, unless asked for, the shop reset stay silent; a lead of 0 only
         // announces openings.
         settings.DisabledEvents.Add("Shugo");
