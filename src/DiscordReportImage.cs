@@ -31,11 +31,11 @@ internal static class DiscordReportImage{
  /// traffic. Each distinct icon is fetched once, with at most six requests running at a time.
  /// </summary>
  internal static async Task<byte[]> Create(JsonNode report,string avatar,CancellationToken cancel=default){
-  var players=report["players"]!.AsArray();
+  var players=report["Players"]!.AsArray();
   // Same limits as Render (20 players, 190 skill rows), checked here so the user gets the longer
   // advice message.
-  if(players.Count>20||players.Sum(p=>(p?["skills"]as JsonArray)?.Count??0)>190)throw new InvalidOperationException("Ce combat est trop long pour une image lisible. Exporte le JSON ou partage uniquement ton personnage.");
-  var urls=players.SelectMany(p=>(p?["skills"]as JsonArray)??new JsonArray()).Select(s=>(string?)s?["SkillIcon"]).Where(s=>Allowed(s)).Select(s=>s!).Distinct().ToList();
+  if(players.Count>20||players.Sum(p=>(p?["Skills"]as JsonArray)?.Count??0)>190)throw new InvalidOperationException("Ce combat est trop long pour une image lisible. Exporte le JSON ou partage uniquement ton personnage.");
+  var urls=players.SelectMany(p=>(p?["Skills"]as JsonArray)??new JsonArray()).Select(s=>(string?)s?["SkillIcon"]).Where(s=>Allowed(s)).Select(s=>s!).Distinct().ToList();
   if(Allowed(avatar,true))urls.Add(avatar);
   using var slots=new SemaphoreSlim(6);var images=new ConcurrentDictionary<string,ImageSource>();
   // The avatar may equal an icon URL already in the list, hence the second Distinct.
@@ -49,7 +49,7 @@ internal static class DiscordReportImage{
  /// Can be called directly with preloaded images, so it repeats the limit checks itself.
  /// </summary>
  internal static byte[] Render(JsonNode report,string avatar,IReadOnlyDictionary<string,ImageSource> images){
-  var players=report["players"]!.AsArray().Where(p=>p is not null).OrderByDescending(p=>(long?)p?["Damage"]??0).ToArray();var skillCount=players.Sum(p=>(p?["skills"]as JsonArray)?.Count??0);Brush Color(string bar)=>(Brush)new BrushConverter().ConvertFromString(bar)!;
+  var players=report["Players"]!.AsArray().Where(p=>p is not null).OrderByDescending(p=>(long?)p?["Damage"]??0).ToArray();var skillCount=players.Sum(p=>(p?["Skills"]as JsonArray)?.Count??0);Brush Color(string bar)=>(Brush)new BrushConverter().ConvertFromString(bar)!;
   if(players.Length>20||skillCount>190)throw new InvalidOperationException("Bilan trop grand pour une image.");
   // Layout height: 220 for the header and footer, 174 per player (112 card, 12 gap, 34 column
   // titles, 16 trailing) and 44 per skill row. For example, 2 players with 10 skills give
@@ -61,21 +61,21 @@ internal static class DiscordReportImage{
    Brush muted=Color("#B7C7DB"),white=Color("#F4F7FC"),blue=Color("#B9CDFB"),gold=Color("#F1D38F");
    dc.DrawRoundedRectangle(Color("#111C2B"),new Pen(Color("#354862"),1),new Rect(0,0,1600,height),18,18);dc.DrawImage(UiAssets.Brand,new Rect(28,24,42,42));
    Text("OBRONEX · BILAN DE COMBAT",84,28,26,white,1100,true);if(images.TryGetValue(avatar,out var head)){dc.PushClip(new EllipseGeometry(new Rect(1510,22,60,60)));dc.DrawImage(head,new Rect(1510,22,60,60));dc.Pop();}
-   var mode=(string?)report["mode"];var self=(string?)report["scope"]=="SELF_TRAINING";Text(mode=="DEMONSTRATION"?"DÉMONSTRATION · données fictives":mode=="GFN_OCR_ESTIMATE"?"ESTIMATION OCR · dégâts visibles":self?"MANNEQUIN · TON PERSONNAGE UNIQUEMENT":"CAPTURE · COMBAT DE GROUPE",28,82,16,muted,1000);
+   var mode=(string?)report["Source"];var self=(string?)report["Mode"]=="SELF_TRAINING";Text(mode=="DEMONSTRATION"?"DÉMONSTRATION · données fictives":mode=="GFN_OCR_ESTIMATE"?"ESTIMATION OCR · dégâts visibles":self?"MANNEQUIN · TON PERSONNAGE UNIQUEMENT":"CAPTURE · COMBAT DE GROUPE",28,82,16,muted,1000);
    // Duration is at least 1 second, so the DPS divisions never divide by zero.
-   Text((string?)report["target"],28,111,24,white,1490,bold:true);var seconds=Math.Max(1,Number(report,"durationSeconds"));var total=players.Sum(p=>Number(p,"Damage"));Text($"{seconds.ToString("0.#",french)} secondes    ·    {Format(total)} dégâts    ·    {Format(total/seconds)} DPS",28,150,22,blue,1490,bold:true);
-   double y=196;int rank=0;foreach(var p in players){var skills=(p!["skills"]as JsonArray)??new JsonArray();dc.DrawRoundedRectangle(Color("#213249"),null,new Rect(22,y,1556,112),10,10);Text($"{++rank}. {p["player"]} · {p["Class"]}",36,y+10,24,white,850,true);Text($"{Format(Number(p,"Damage")/seconds)} DPS    ·    {Format(Number(p,"Damage"))} dégâts",910,y+12,22,gold,620,true);
-    Text($"GS {Known(p,"GearScore")}   ·   Puissance {Known(p,"CombatPower")}   ·   {Format(Stat("HitCount"))} coups   ·   {Pct(p,"Critical")} critiques   ·   {p["Deaths"]?.ToString()??"—"} mort(s)",36,y+47,19,muted,1490);
+   Text((string?)report["Target"],28,111,24,white,1490,bold:true);var seconds=Math.Max(1,Number(report,"DurationSeconds"));var total=players.Sum(p=>Number(p,"Damage"));Text($"{seconds.ToString("0.#",french)} secondes    ·    {Format(total)} dégâts    ·    {Format(total/seconds)} DPS",28,150,22,blue,1490,bold:true);
+   double y=196;int rank=0;foreach(var p in players){var skills=(p!["Skills"]as JsonArray)??new JsonArray();dc.DrawRoundedRectangle(Color("#213249"),null,new Rect(22,y,1556,112),10,10);Text($"{++rank}. {p["Name"]} · {p["Class"]}",36,y+10,24,white,850,true);Text($"{Format(Number(p,"Damage")/seconds)} DPS    ·    {Format(Number(p,"Damage"))} dégâts",910,y+12,22,gold,620,true);
+    Text($"GS {Known(p,"GearScore")}   ·   Puissance {Known(p,"CombatPower")}   ·   {Format(Stat("Hits"))} coups   ·   {Pct(p,"Critical")} critiques   ·   {p["Deaths"]?.ToString()??"—"} mort(s)",36,y+47,19,muted,1490);
     // Column widths add up to 1311 beside the skill column. The skill column is the only one with
     // a null key; every other key is read from the skill node.
-    Text($"Dos {Format(Stat("BackAttacks"))}   ·   Face {Format(Stat("FrontAttacks"))}   ·   Parfaits {Format(Stat("PerfectHits"))}   ·   Doubles {Format(Stat("DoubleDamageHits"))}   ·   Parades {Format(Stat("ParryHits"))}",36,y+77,18,muted,1490);   y+=124;(string Title,string? Key,int Width)[] headers={("Compétence",null,292),("Dégâts","TotalDamage",129),("DPS","dps",96),("Part","Share",74),("Coups","HitCount",68),("Crit.","CriticalRate",74),("Dos","BackAttackRate",65),("Face","FrontAttackRate",65),("Parfait","PerfectRate",78),("Double","DoubleDamageRate",78),("Parade","ParryRate",78),("Min.","MinHit",95),("Max.","MaxHit",95),("Moy.","AverageDamage",104)};
+    Text($"Dos {Format(Stat("BackAttacks"))}   ·   Face {Format(Stat("FrontAttacks"))}   ·   Parfaits {Format(Stat("PerfectHits"))}   ·   Doubles {Format(Stat("DoubleDamageHits"))}   ·   Parades {Format(Stat("ParryHits"))}",36,y+77,18,muted,1490);   y+=124;(string Title,string? Key,int Width)[] headers={("Compétence",null,292),("Dégâts","Damage",129),("DPS","dps",96),("Part","Share",74),("Coups","Hits",68),("Crit.","CritRate",74),("Dos","BackAttackRate",65),("Face","FrontAttackRate",65),("Parfait","PerfectRate",78),("Double","DoubleDamageRate",78),("Parade","ParryRate",78),("Min.","Min",95),("Max.","Max",95),("Moy.","AverageDamage",104)};
     double x=34;foreach(var(title,_,width)in headers){Text(title,x,y+1,17,muted,width-8,true);x+=width;}y+=34;int row=0;
      // Keys ending in "Rate" and "Share" are shown as percentages, and "dps" is derived from the
      // total. A missing value shows "—" rather than 0.
-     foreach(var s in skills.OrderByDescending(k=>Number(k,"TotalDamage"))){if(s is null)continue;dc.DrawRectangle(Color((row++)%2==0?"#18283B":"#142234"),null,new Rect(24,y,1552,42));var icon=(string?)s["SkillIcon"];dc.DrawImage(icon!=null&&images.TryGetValue(icon,out var skillIcon)?skillIcon:UiAssets.Unknown,new Rect(34,y+7,28,28));Text((string?)s["SkillName"]??"Sort inconnu",72,y+10,18,white,244,true);x=34+headers[0].Width;foreach(var col in headers.Skip(1)){var key=col.Key!;Text(key=="dps"?Format(Number(s,"TotalDamage")/seconds):key.EndsWith("Rate")||key=="Share"?Pct(s,key):s[key]==null?"—":Format(Number(s,key)),x,y+11,17,key=="TotalDamage"?gold:muted,col.Width-8,key=="TotalDamage");x+=col.Width;}y+=44;}y+=16;
+     foreach(var s in skills.OrderByDescending(k=>Number(k,"Damage"))){if(s is null)continue;dc.DrawRectangle(Color((row++)%2==0?"#18283B":"#142234"),null,new Rect(24,y,1552,42));var icon=(string?)s["SkillIcon"];dc.DrawImage(icon!=null&&images.TryGetValue(icon,out var skillIcon)?skillIcon:UiAssets.Unknown,new Rect(34,y+7,28,28));Text((string?)s["Name"]??"Sort inconnu",72,y+10,18,white,244,true);x=34+headers[0].Width;foreach(var col in headers.Skip(1)){var key=col.Key!;Text(key=="dps"?Format(Number(s,"Damage")/seconds):key.EndsWith("Rate")||key=="Share"?Pct(s,key):s[key]==null?"—":Format(Number(s,key)),x,y+11,17,key=="Damage"?gold:muted,col.Width-8,key=="Damage");x+=col.Width;}y+=44;}y+=16;
     // Uses the player's own statistics when that key is present, and otherwise sums the same key
     // over the player's skills.
-    double Stat(string key)=>p["statistics"]?[key]==null?skills.Sum(k=>Number(k,key)):Number(p["statistics"],key);
+    double Stat(string key)=>p["Statistics"]?[key]==null?skills.Sum(k=>Number(k,key)):Number(p["Statistics"],key);
    }
    Text("DPS = dégâts / durée du combat · — : donnée indisponible · toutes les compétences du bilan sont affichées",28,height-28,15,muted,1544);
    // Newlines are flattened and text is clipped to a single ellipsised line, so one long value

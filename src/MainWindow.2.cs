@@ -136,6 +136,9 @@ public partial class MainWindow : Window
             UpdateCharacterViews();
             overlay?.SetStatus(Status.Text);
         }));
+        actions.Children.Add(OverlayUi.Action("Performances", () => PerformanceClicked(this, new RoutedEventArgs())));
+        actions.Children.Add(OverlayUi.Action("Roster", () => RosterClicked(this, new RoutedEventArgs())));
+        actions.Children.Add(OverlayUi.Action("Démo", () => DemoClicked(this, new RoutedEventArgs())));
         session.Children.Add(actions);
         InstallInsights(session);
 

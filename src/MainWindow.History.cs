@@ -72,9 +72,17 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Search text, duration and favourites, read by HistorySearchFilter.</summary>
+    /// <summary>
+    /// The kind filter, moved here from the hidden window, then search text, duration and
+    /// favourites, read by HistorySearchFilter.
+    /// </summary>
     void InstallHistoryTools(StackPanel panel)
     {
+        OverlayWidget.Detach(HistoryFilter);
+        HistoryFilter.Margin = new Thickness(0, 8, 0, 0);
+        OverlayUi.Input(HistoryFilter);
+        HistoryFilter.SelectionChanged += (_, _) => UpdateHistoryViews();
+        panel.Children.Add(HistoryFilter);
         historySearch = new TextBox { Tag = "Rechercher un combat", Margin = new Thickness(0, 8, 0, 0) };
         OverlayUi.Input(historySearch);
         historyDuration = new ComboBox

@@ -346,7 +346,7 @@ public partial class MainWindow : Window
 
     void RosterClicked(object sender, RoutedEventArgs e)
     {
-        var dialog = new Window { Title = "Roster de guilde", Owner = this, Width = 440, Height = 290,
+        var dialog = new Window { Title = "Roster de guilde", Owner = VisiblePopupOwner(), Width = 440, Height = 290,
             ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Background, Foreground = Foreground, Icon = UiAssets.Brand };
         var stack = new StackPanel { Margin = new Thickness(20) };

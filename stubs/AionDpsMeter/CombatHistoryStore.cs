@@ -11,7 +11,7 @@ namespace AionDpsMeter.Services.Services.Session.Persistence
 
     public interface ICombatHistoryStore
     {
-        /// <summary>Queues the fight as it stands now; a later save of the same SessionId replaces it.</summary>
+        /// <summary>Queues the fight as it stands now; a later save of the same SessionId replaces it. Reads flush the queue first.</summary>
         void Save(HistorySessionSnapshot snapshot);
         /// <summary>Writes every queued fight to the file, in one transaction.</summary>
         void FlushPendingSaves();
@@ -83,6 +83,7 @@ namespace AionDpsMeter.Services.Services.Session.Persistence
         {
             lock (gate)
             {
+                FlushPendingSaves();
                 using var query = connection.CreateCommand();
                 query.CommandText = "SELECT SessionId, SessionStart, TargetName, Duration, TotalDamage FROM Sessions ORDER BY SessionStart DESC LIMIT $take OFFSET $skip";
                 query.Parameters.AddWithValue("$take", take);
@@ -99,6 +100,7 @@ namespace AionDpsMeter.Services.Services.Session.Persistence
         {
             lock (gate)
             {
+                FlushPendingSaves();
                 using var query = connection.CreateCommand();
                 query.CommandText = sql;
                 query.Parameters.AddWithValue("$value", value);

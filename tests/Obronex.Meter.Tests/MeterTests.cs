@@ -115,10 +115,12 @@ public sealed class MeterTests : IDisposable
         var (runtime, engine) = Capture();
         Feed(engine, Frame(100000, Started - 60000));
         var first = runtime.TickSnapshot()!;
-        // A fight with a new start is a new session: the finished one is saved.
+        // A fight with a new target or start is a new session: the finished one is saved and
+        // listed at once.
         Feed(engine, Frame(250000));
         var second = runtime.TickSnapshot()!;
         Assert.NotEqual(first.SessionId, second.SessionId);
+        Assert.Equal([first.SessionId], runtime.History.GetRecentSummaries(10).Select(s => s.SessionId));
         // New combat saves the current fight and clears the engine.
         runtime.NewCombat();
         Assert.Null(runtime.TickSnapshot());
