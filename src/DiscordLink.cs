@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 
@@ -9,8 +8,8 @@ namespace Obronex.Meter;
 
 /// <summary>
 /// Links the program to the Obronex account of the site: the browser authorises a pairing code,
-/// the token it gives is stored, and the account's Discord identity and sharing channel are read
-/// for the account card.
+/// the token it gives is stored, and the account's Discord identity and sharing channel, as
+/// RefreshDiscordAccount reads them, are kept for the account card.
 /// </summary>
 internal static class DiscordLink
 {
@@ -19,8 +18,7 @@ internal static class DiscordLink
 
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 3_000_000 };
     static readonly ConcurrentDictionary<string, string> verifiers = new();
-    static readonly ConcurrentDictionary<string, (DateTimeOffset At, View Value)> views = new();
-    static readonly ConcurrentDictionary<string, Task> reading = new();
+    static readonly ConcurrentDictionary<string, View> views = new();
 
     /// <summary>
     /// The secret stays here; the page only receives its SHA-256 challenge.
@@ -66,45 +64,13 @@ internal static class DiscordLink
     }
 
     /// <summary>
-    /// The account as last read, null before the first reading or without a token. A reading
-    /// older than a minute starts a new one in the background; the next call shows it.
+    /// The account as RefreshDiscordAccount last read it for this token, null before that or
+    /// without a token.
     /// </summary>
-    internal static View? FreshView(CompanionSite site, string token)
-    {
-        if (string.IsNullOrEmpty(token)) return null;
-        var key = Base(site) + "\n" + token;
-        var found = views.TryGetValue(key, out var kept);
-        if (!found || DateTimeOffset.UtcNow - kept.At >= TimeSpan.FromMinutes(1))
-            reading.GetOrAdd(key, _ => Read(token, key));
-        return found ? kept.Value : null;
-    }
+    internal static View? FreshView(CompanionSite site, string? token)
+        => !string.IsNullOrEmpty(token) && views.TryGetValue(Base(site) + "\n" + token, out var kept) ? kept : null;
 
-    static async Task Read(string token, string key)
-    {
-        try
-        {
-            using var profile = await Get(token, "profile");
-            using var destination = await Get(token, "destination");
-            var place = destination.RootElement.TryGetProperty("serverName", out var server)
-                ? server.GetString() + " · #" + destination.RootElement.GetProperty("channelName").GetString() : "";
-            views[key] = (DateTimeOffset.UtcNow, new View(profile.RootElement.GetProperty("avatarUrl").GetString() ?? "",
-                profile.RootElement.GetProperty("username").GetString() ?? "Discord", place));
-        }
-        catch (Exception ex) when (ex is HttpRequestException or JsonException or KeyNotFoundException or InvalidOperationException or TaskCanceledException) { }
-        finally { reading.TryRemove(key, out _); }
-    }
+    internal static void Keep(CompanionSite site, string token, View value) => views[Base(site) + "\n" + token] = value;
 
     static string Base(CompanionSite site) => site.BaseAddress.GetLeftPart(UriPartial.Authority);
-
-    /// <summary>
-    /// The account API that MainWindow.CompanionRequest reads the same profile and destination from.
-    /// </summary>
-    static async Task<JsonDocument> Get(string token, string path)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://obronex.fr/api/games/aion2/meter/" + path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await http.SendAsync(request);
-        response.EnsureSuccessStatusCode();
-        return JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-    }
 }

@@ -332,6 +332,7 @@ public partial class MainWindow : Window
         this.preferences.DiscordServerId = serverId.GetString() ?? "";
         this.preferences.DiscordChannelId = rootElement.GetProperty("channelId").GetString() ?? "";
       }
+      DiscordLink.Keep(this.Site, account, new DiscordLink.View(this.discordAvatar, this.discordName, this.discordDestination));
       this.overlay?.SetConnectionState(true);
     }
     catch (Exception ex)

@@ -197,7 +197,7 @@ public partial class MainWindow
                 .Where(WindowPresentation.ContributesPixels)
                 .Select(w => new WindowInteropHelper(w).Handle)
                 .Where(h => h != IntPtr.Zero)
-                .Select(ScreenBounds)
+                .Select(new MenuCheck { game = game, window = this }.MenuRectangle)
                 .Where(r => r.Width > 0 && r.Height > 0)
                 .ToArray();
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();

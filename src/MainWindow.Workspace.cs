@@ -265,10 +265,6 @@ public partial class MainWindow
         overlayVisibilityMask.Apply(Application.Current.Windows.OfType<Window>().Where(w => !ReferenceEquals(w, this)), _ => outside || behindMenu);
     }
 
-    static OpenCvSharp.Rect ScreenBounds(nint hwnd) => ReadMenuWindowBounds(hwnd, out var bounds)
-        ? new OpenCvSharp.Rect(bounds.Left, bounds.Top, Math.Max(0, bounds.Right - bounds.Left), Math.Max(0, bounds.Bottom - bounds.Top))
-        : default;
-
     /// <summary>A second look at the captcha on a fresh frame of the game window in front.</summary>
     bool RerunDaevaVerificationFocusedFrame(nint game, out bool matched)
     {

@@ -249,9 +249,9 @@ public partial class MainWindow : Window
             else if (siteCharacters.Count == 1) summary.Text = siteCharacters[0].Label;
             else if (siteCharacters.Count > 1) summary.Text = siteCharacters.Count + " personnages disponibles";
             else summary.Text = string.IsNullOrWhiteSpace(characterAccount) ? "Compte Obronex requis." : "Aucun personnage enregistré.";
-            // Details are rebuilt for a collection card only when a different character list is
-            // bound, or when the loaded character's revision differs from the one shown.
-            if (collectionOnly && siteCharacter is not null && !ReferenceEquals(shownChoices, siteCharacters) || collectionOnly && siteCharacter is not null && shownRevision is not null && siteCharacter.Revision != shownRevision)
+            // Details are rebuilt for the card that shows them only when a different character
+            // list is bound, or when the loaded character's revision differs from the one shown.
+            if (!collectionOnly && siteCharacter is not null && !ReferenceEquals(shownChoices, siteCharacters) || !collectionOnly && siteCharacter is not null && shownRevision is not null && siteCharacter.Revision != shownRevision)
             {
                 shownChoices = siteCharacters; shownRevision = siteCharacter.Revision; details.Children.Clear();
                 foreach (var view in SiteRosterViews.Collection(siteCharacter)) details.Children.Add(view);
@@ -408,9 +408,9 @@ public partial class MainWindow : Window
         var choose = OverlayUi.Action("Choisir le salon", () => ChooseDiscordDestination(owner), false);
         actions.Children.Add(choose);
         var unlink = OverlayUi.Action("Déconnecter", async () => {
-            try { await DiscordLink.Disconnect(Site, companionToken); CompanionCredentials.Clear(root); companionToken = ""; }
+            try { await DiscordLink.Disconnect(Site, companionToken); }
             catch { }
-            UpdateDiscordViews();
+            new DiscordAccountView { window = this }.Disconnect();
         }, false); actions.Children.Add(unlink);
         stack.Children.Add(actions);
         FrameworkElement panel = OverlayUi.Card(stack);

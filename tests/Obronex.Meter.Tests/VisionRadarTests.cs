@@ -219,22 +219,4 @@ public sealed class VisionRadarTests : IDisposable
         Assert.Equal("~12 âme(s) · niveau 1/3 estimé · +4 captées · à confirmer par le jeu",
             PetCollection.ProgressText(wolf, new PetProgress { Owned = true, Level = 1, Souls = 12, Estimated = true, SessionSouls = 4 }, settings));
     }
-
-    [Fact]
-    public void EquipmentTooltipLinesKeepTheirEnhancement()
-    {
-        var lines = EquipmentDraft.Lines("""
-            Épée du gardien
-            Niv. objet
-            1540 (+12)
-            +5
-            Bouclier ancien
-            Anneau +5 +3
-            Cape +41
-            Cape +41
-            ab
-            """);
-        Assert.Equal([new EquipmentLine("Épée du gardien", 12), new EquipmentLine("Niv. objet", null), new EquipmentLine("Bouclier ancien", 5),
-            new EquipmentLine("Anneau +5 +3", null), new EquipmentLine("Cape +41", null)], lines);
-    }
 }

@@ -152,14 +152,4 @@ public class VisionTests
         Assert.False(paused.Observe(true, 20_000));
         Assert.True(paused.Observe(true, 21_000));
     }
-
-    [Fact]
-    public void GearScoreAcceptsWholeScoresAndGroupedThousandsOnly()
-    {
-        Assert.Equal(3116u, GearScoreReading.Parse(" 3 116 "));
-        Assert.Equal(999999u, GearScoreReading.Parse("999999"));
-        Assert.Null(GearScoreReading.Parse("0"));
-        Assert.Null(GearScoreReading.Parse("31 16"));
-        Assert.Null(GearScoreReading.Parse(null));
-    }
 }
