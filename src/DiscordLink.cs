@@ -59,7 +59,7 @@ internal static class DiscordLink
     /// </summary>
     internal static Task Disconnect(CompanionSite site, string token)
     {
-        views.TryRemove(Base(site) + "\n" + token, out _);
+        views.TryRemove(Key(site, token), out _);
         return Task.CompletedTask;
     }
 
@@ -68,9 +68,11 @@ internal static class DiscordLink
     /// without a token.
     /// </summary>
     internal static View? FreshView(CompanionSite site, string? token)
-        => !string.IsNullOrEmpty(token) && views.TryGetValue(Base(site) + "\n" + token, out var kept) ? kept : null;
+        => !string.IsNullOrEmpty(token) && views.TryGetValue(Key(site, token), out var kept) ? kept : null;
 
-    internal static void Keep(CompanionSite site, string token, View value) => views[Base(site) + "\n" + token] = value;
+    internal static void Keep(CompanionSite site, string token, View value) => views[Key(site, token)] = value;
 
     static string Base(CompanionSite site) => site.BaseAddress.GetLeftPart(UriPartial.Authority);
+
+    static string Key(CompanionSite site, string? token) => Base(site) + "\n" + token;
 }
