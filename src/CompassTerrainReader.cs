@@ -18,10 +18,11 @@ internal sealed class CompassTerrainReader:IDisposable
  internal int CaptureCount{get;private set;}
  internal async Task<object> Probe()
  {
-  // This makes up to 20 attempts 500 ms apart and stops once placement is confirmed.
-  for(var i=0;i<20 && !PlacementConfirmed;i++)
+  // This makes up to 20 attempts 500 ms apart and stops once placement is confirmed. An attempt
+  // is skipped while another read runs, and none starts once the reader is closed.
+  for(var i=0;i<20 && !PlacementConfirmed && !closed;i++)
   {
-   await Task.Run(()=>ReadCore(new RadarFrame(DateTime.Now,false,new Dictionary<int,int>()){Session=Guid.NewGuid()},0));
+   if(!busy){busy=true;try{await Task.Run(()=>ReadCore(new RadarFrame(DateTime.Now,false,new Dictionary<int,int>()){Session=Guid.NewGuid()},0));}finally{busy=false;if(closed){Release();capture.Dispose();}}}
    if(!PlacementConfirmed)await Task.Delay(500);
   }
   return new{Status,PlacementConfirmed,CameraConfirmed,CaptureCount};

@@ -134,9 +134,9 @@ sealed class PetMiniMapTracking : IDisposable
     ResourceMapTransform? Follow(Mat image)
     {
         if (current == null || points.Length < 8) return null;
-        // This is the mean L2 difference per pixel. Below .25 the frame counts as unchanged and
-        // the anchor is returned without optical flow.
-        double change = Cv2.Norm(previous, image, NormTypes.L2) / image.Total();
+        // This is the root-mean-square difference per pixel. Below .25 the frame counts as
+        // unchanged and the anchor is returned without optical flow.
+        double change = Cv2.Norm(previous, image, NormTypes.L2) / Math.Sqrt(image.Total());
         // A still frame needs no new seed, so small motions stay measured from the same baseline
         // frame.
         if (change < .25) return motionAnchor ?? current;

@@ -149,7 +149,7 @@ internal sealed class PetCompassWindow : Window
                 // While the slider thumb is being dragged the value is applied live but saved only
                 // once, through the DragCompleted handler below; keyboard or track clicks save at
                 // once.
-                if (!slider.IsMouseCaptureWithin) Persist();
+                if (Mouse.Captured is not Thumb) Persist();
             };
             slider.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => Persist()));
             menu.Items.Add(new MenuItem { Header = panel, StaysOpenOnClick = true });

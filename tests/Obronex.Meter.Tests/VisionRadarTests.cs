@@ -168,6 +168,11 @@ public sealed class VisionRadarTests : IDisposable
         // The view's centre is the player's place on the map.
         var (x, y) = CompassGeometry.Inverse(placement.Matrix, 120, 120)!.Value;
         Assert.True(Math.Abs(x - 400) < 2 && Math.Abs(y - 300) < 2, $"({x}, {y})");
+        // The minimap scrolls 4 px: the next frame is followed, not taken for the still one.
+        using var moved = new Mat();
+        using (var area = new Mat(map, new Rect(255, 150, 300, 300))) Cv2.Resize(area, moved, new Size(240, 240), 0, 0, InterpolationFlags.Area);
+        var followed = tracking.Read(moved, null!, DateTime.UtcNow, allowGlobal: false);
+        Assert.True(tracking.Following && Math.Abs(followed!.Matrix[2] - -204) < 1, $"m[2] = {followed?.Matrix[2]}");
         Assert.Null(CompassGeometry.Inverse([1, 2, 0, 2, 4, 0], 1, 1));
         // The compass reads its map settings in the profile: a new profile gets the bundled ones.
         NearbyCompassAxes.Load();
