@@ -25,7 +25,8 @@ internal static class BossHealthPhases
             p.Names.Contains(value.TargetName, StringComparer.OrdinalIgnoreCase))?.Phases ?? [];
     }
     internal static string Source(HistorySessionSnapshot value, MeterPreferences preferences) => preferences.BossCustomThresholds.Length == 0
-        ? profiles.Value.FirstOrDefault(p => p.Names.Contains(value.TargetName, StringComparer.OrdinalIgnoreCase))?.Source ?? ""
+        ? profiles.Value.FirstOrDefault(p => (p.Difficulty == "Toutes" && preferences.BossDifficulty != "Non renseignée" || p.Difficulty == preferences.BossDifficulty) &&
+            p.Names.Contains(value.TargetName, StringComparer.OrdinalIgnoreCase))?.Source ?? ""
         : "Repères personnels · aucune mécanique confirmée";
 }
 internal sealed class BossPhaseGate

@@ -180,8 +180,9 @@ internal static class LivePalette
         Current = Normalize(id);
         if (Application.Current is { } app)
         {
-            // "obronex" uses #9AA8FF as its scroll accent instead of its listed Accent.
-            var accent = Read(Current == "obronex" ? "#9AA8FF" : All.First(p => p.Id == Current).Accent);
+            // "obronex" uses #9AA8FF as its scroll accent instead of its listed Accent; "farever",
+            // absent from All, uses the gold its accents are tinted to.
+            var accent = Read(Current == "obronex" ? "#9AA8FF" : Current == "farever" ? "#E4C782" : All.First(p => p.Id == Current).Accent);
             // Blends the accent toward white; 0.12 is a slight lightening and 0.65 is near white.
             Color Light(double blend) => Color.FromRgb((byte)(accent.R + (255 - accent.R) * blend), (byte)(accent.G + (255 - accent.G) * blend), (byte)(accent.B + (255 - accent.B) * blend));
             app.Resources["ScrollGripBrush"] = new SolidColorBrush(Light(0.12));

@@ -47,7 +47,7 @@ internal static class WindowAppearance
         var handle = new WindowInteropHelper(window).Handle;
         HideBorder(handle);
         var dark = 1;
-        DwmSetWindowAttribute(handle, 38, ref dark, sizeof(int));
+        DwmSetWindowAttribute(handle, 20, ref dark, sizeof(int));
         var blur = new BlurBehind { Flags = 1, Enable = true };
         DwmEnableBlurBehindWindow(handle, ref blur);
         var accent = new Accent { State = 3 };

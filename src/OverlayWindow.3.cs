@@ -37,10 +37,10 @@ public sealed partial class OverlayWindow : Window
     internal void OpenTrainingDetails()=>OpenTrainingDetails(snapshot);
     private void OpenTrainingDetails(HistorySessionSnapshot? shown)
     {
-        // Details open only for a dummy target where the user dealt damage; Single below then
-        // assumes exactly one user row and throws if there are several.
+        // Details open only for a dummy target where the user dealt damage; with several user rows
+        // the filtered snapshot holds no player, so the details wait as the panel does.
         if(shown?.TargetIsDummy!=true||!shown.PlayerStats.Any(p=>p.IsUser&&p.TotalDamage>0))return;
-        AttachToolbar(true).ShowTrainingDetails(TrainingPersonalScope.Filter(shown),shown.PlayerStats.Single(p=>p.IsUser).PlayerId);
+        AttachToolbar(true).ShowTrainingDetails(TrainingPersonalScope.Filter(shown),shown.PlayerStats.First(p=>p.IsUser).PlayerId);
     }
     internal bool TrainingVisible{get;private set;}
     internal bool RenderTraining(IReadOnlyList<MeterRow> players)

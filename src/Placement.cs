@@ -60,7 +60,8 @@ internal static class PopupDocking
             ("Bas", Math.Abs(own.Top - peer.Bottom - 4), verticalOverlap),
             ("Haut", Math.Abs(own.Bottom - peer.Top + 4), verticalOverlap)
         }.Where(e => e.Item3 && e.Item2 <= threshold).OrderBy(static e => e.Item2).ToArray();
-        return edges.Length == 0 ? null : (edges[0].Item1, edges[0].Item2);
+        // The offset is the shift along the edge that Place takes back, not the gap.
+        return edges.Length == 0 ? null : (edges[0].Item1, edges[0].Item1 is "Droite" or "Gauche" ? own.Top - peer.Top : own.Left - peer.Left);
     }
 }
 

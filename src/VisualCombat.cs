@@ -70,7 +70,8 @@ public sealed class VisualLogTracker
         for(var size=Math.Min(previous.Length,keys.Length);size>0;size--)
             if(previous.TakeLast(size).SequenceEqual(keys.Take(size))){overlap=size;break;}
         // Trou de capture : reprendre le flux plutôt que d'injecter un historique fabriqué.
-        if(overlap==0&&previous.Length>0){previous=keys;Suppressed+=lines.Length;return [];}
+        // An empty previous capture (HUD hidden) is no anchor either: the lines then shown are history.
+        if(overlap==0){previous=keys;Suppressed+=lines.Length;return [];}
         // Only lines after the overlap are parsed; lines that fail Parse drop out through OfType,
         // and every event gets the same capture time.
         var output=lines.Skip(overlap).Select(x=>VisualCombatParser.Parse(x,now)).OfType<VisualDamage>().ToArray();
@@ -106,8 +107,9 @@ public sealed class VisualCombatSession
         // cleared so a stale tick cannot extend it.
         if(events.Count==0){id=Guid.NewGuid();first=hit.Time;observedAt=default;}
         // Plafond technique SEULEMENT en Auto : en maintien manuel l'utilisateur contrôle l'arrêt
-        // (sinon un fight continu finalisait/coupait à 50000 — combat volontairement limité).
-        if(!ManualReset&&events.Count>=50000){Finish();return;}
+        // (sinon un fight continu finalisait/coupait à 50000 — combat volontairement limité). The hit
+        // past the cap opens the next fight.
+        if(!ManualReset&&events.Count>=50000){Finish();events.Clear();completed=false;id=Guid.NewGuid();first=hit.Time;observedAt=default;}
         events.Add(hit);last=hit.Time;cached=null;
     }}
     /// <summary>Rend la main au timeout si l'HUD disparaît sans fichier de log.</summary>

@@ -131,5 +131,8 @@ public class CombatRulesTests
         var player = Assert.Single(fight.PlayerStats);
         Assert.Equal((1200, 1, 1), (player.TotalDamage, player.HitCount, player.CriticalHits));
         Assert.Equal("Frappe", fight.SkillStatsByPlayer[-9001].Single().SkillName);
+        // A capture with the HUD hidden, then the whole log shown again: old lines are no new hits.
+        Assert.Empty(log.Observe("", Start.AddSeconds(20)));
+        Assert.Empty(log.Observe(lines, Start.AddSeconds(21)));
     }
 }
