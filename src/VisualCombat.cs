@@ -109,7 +109,7 @@ public sealed class VisualCombatSession
         // Plafond technique SEULEMENT en Auto : en maintien manuel l'utilisateur contrôle l'arrêt
         // (sinon un fight continu finalisait/coupait à 50000 — combat volontairement limité). The hit
         // past the cap opens the next fight.
-        if(!ManualReset&&events.Count>=50000){Finish();events.Clear();completed=false;id=Guid.NewGuid();first=hit.Time;observedAt=default;}
+        if(!ManualReset&&events.Count>=50000){Finish();Accept(hit);return;}
         events.Add(hit);last=hit.Time;cached=null;
     }}
     /// <summary>Rend la main au timeout si l'HUD disparaît sans fichier de log.</summary>
