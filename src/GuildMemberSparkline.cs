@@ -20,7 +20,7 @@ public sealed class GuildMemberSparkline : FrameworkElement
         if (DataContext is not GuildWorkspaceView.MemberRow row) return;
         // Only points with a parseable day are plotted, the last 90 in day order.
         var values = (row.History ?? Array.Empty<CharacterProgressPoint>())
-            .Where(p => DateTime.TryParse(p.Day, out _))
+            .Where(p => DateTime.TryParse(p.Day, System.Globalization.CultureInfo.InvariantCulture, out _))
             .OrderBy(p => p.Day).TakeLast(90).ToArray();
         if (values.Length == 0) return;
         DateTime first = DateTime.Parse(values[0].Day, System.Globalization.CultureInfo.InvariantCulture);

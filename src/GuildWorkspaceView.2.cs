@@ -180,11 +180,13 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    // On failure the disclosure is collapsed and the error is shown in its place.
+                    // On failure the disclosure is collapsed, so opening it again retries, and the
+                    // error is kept in its panel and shown on the status line unless the view stopped.
                     disclosure.IsExpanded = false;
                     builtDetails = false;
                     details.Children.Clear();
                     details.Children.Add(OverlayUi.Label("Actualisation impossible : " + ex.Message));
+                    if (ex is not OperationCanceledException) status.Text = "Actualisation impossible : " + ex.Message;
                 }
             }
             disclosure.Expanded += async (_, _) =>
@@ -258,9 +260,9 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         var charts = new WrapPanel();
         foreach (var metric in new[] { ("Gear Score", "#EBCF8C", (Func<CharacterProgressPoint, double?>)(p => p.GearScore)), ("Puissance de combat", "#8AAEE8", (Func<CharacterProgressPoint, double?>)(p => p.CombatPower)) })
         {
-            // Dates are checked with the current culture but parsed with the invariant culture. A
-            // day that passes the check can still fail or differ when parsed.
-            charts.Children.Add(new ProgressChart(metric.Item1, progress.Where(p => DateTime.TryParse(p.Day, out _)).Select(p => new ProgressPoint(DateTime.Parse(p.Day, System.Globalization.CultureInfo.InvariantCulture), metric.Item3(p))), metric.Item2) { Width = 280, Margin = new Thickness(0, 0, 10, 8) });
+            // Dates are checked and parsed with the invariant culture, so a day that passes the
+            // check parses to the same date.
+            charts.Children.Add(new ProgressChart(metric.Item1, progress.Where(p => DateTime.TryParse(p.Day, System.Globalization.CultureInfo.InvariantCulture, out _)).Select(p => new ProgressPoint(DateTime.Parse(p.Day, System.Globalization.CultureInfo.InvariantCulture), metric.Item3(p))), metric.Item2) { Width = 280, Margin = new Thickness(0, 0, 10, 8) });
         }
         content.Children.Add(charts);
 

@@ -274,8 +274,10 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 picker.SelectionChanged += (_, _) => refresh();
             }
             // Each group gets its own timer. It refreshes the button every second, because
-            // selectedPlayer changes without raising any event here.
-            new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => refresh(), Dispatcher).Start();
+            // selectedPlayer changes without raising any event here. It stops when the card unloads,
+            // on leaving the page or on removing the group.
+            var groupTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => refresh(), Dispatcher);
+            card.Unloaded += (_, _) => groupTimer.Stop();
         }
 
         foreach (var group in Rows(P(roster, "groups")))
@@ -294,9 +296,11 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         groupTools.Children.Add(OverlayUi.Action("+ Ajouter un groupe", () => AddRosterGroup(default), false));
         groupTools.Children.Add(OverlayUi.Action("Retirer le dernier groupe", () =>
         {
-            // At least one group card is always kept.
+            // At least one group card is always kept. The editor goes with its card, so the removed
+            // group is neither saved nor drafted.
             if (groupsList.Children.Count > 1)
             {
+                editors.RemoveAt(editors.Count - 1);
                 groupsList.Children.RemoveAt(groupsList.Children.Count - 1);
             }
         }, false));

@@ -231,11 +231,12 @@ internal sealed class HomeRankingsView : HomeSiteView {
             // again.
             bool auto = root.TryGetProperty("automatic", out var policy) && policy.ValueKind == JsonValueKind.Object;
             rankingRefresh.Interval = TimeSpan.FromSeconds(auto ? 15 : 60);
-            if (auto && policy.TryGetProperty("status", out var adaptive) && adaptive.GetString() == "disabled")
+            bool disabled = auto && policy.TryGetProperty("status", out var adaptive) && adaptive.GetString() == "disabled";
+            if (disabled)
                 rankingRefresh.Stop();
-            Status.Text = Number(root, "total") + " personnages · Chargé à " + DateTime.Now.ToString("HH:mm") + " · Actualisation auto";
-            Status.ToolTip = "Même classement Obronex, avec les filtres choisis. Rafraîchissement toutes les " +
-                rankingRefresh.Interval.TotalSeconds + " secondes tant que l’onglet est visible.";
+            Status.Text = Number(root, "total") + " personnages · Chargé à " + DateTime.Now.ToString("HH:mm") + (disabled ? "" : " · Actualisation auto");
+            Status.ToolTip = "Même classement Obronex, avec les filtres choisis." + (disabled ? "" : " Rafraîchissement toutes les " +
+                rankingRefresh.Interval.TotalSeconds + " secondes tant que l’onglet est visible.");
         }
         finally { activeRankingReads--; }
     }

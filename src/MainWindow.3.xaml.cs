@@ -479,7 +479,7 @@ public partial class MainWindow
                     Foreground = OverlayUi.Color("#F1F5FF"),
                     FontSize = 11
                 };
-                if (showBrowser && browser.Characters.Count > window.siteCharacters.Count) _ = browser.Initialize();
+                if (showBrowser && browser.Characters.Count != window.siteCharacters.Count) _ = browser.Initialize();
             }, false);
             otherCharactersButton.Content = new TextBlock
             {

@@ -235,13 +235,13 @@ public partial class MainWindow : Window
             loading = true; picker.ItemsSource = siteCharacters; picker.SelectedValue = characterId; loading = false;
             var selected = siteCharacters.FirstOrDefault(c => c.Id == characterId);
             // Characters exist but none is selected, which means the link is left to live
-            // matching, so the picker stays hidden.
+            // matching or to the user's choice in the picker.
             var automatic = selected is null && siteCharacters.Count > 0;
             var hidden = collectionOnly && siteCharacters.Count == 0;
             var visible = !hidden && (selected is not null || automatic);
             var collection = visible && collectionOnly;
             // The picker is shown only when characters exist and none is linked or pending.
-            picker.Visibility = hidden || !string.IsNullOrWhiteSpace(characterId) || automatic ? Visibility.Collapsed : Visibility.Visible;
+            picker.Visibility = hidden || !string.IsNullOrWhiteSpace(characterId) || siteCharacters.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             refresh.Visibility = unlink.Visibility = hidden || characterId.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
             note.Text = characterNote;
             fold.Visibility = collection ? Visibility.Collapsed : Visibility.Visible;

@@ -34,11 +34,14 @@ internal sealed class ProgressChart : FrameworkElement
         // with the drawn points; Math.Max(1, ...) keeps a narrow control from dividing by zero or
         // a negative width.
         var ratio = Math.Clamp((position.X - 48) / Math.Max(1, ActualWidth - 68), 0, 1);
-        var start = points[0].Day;
+        // Like Map, the span runs from the first to the last real reading; a series with none
+        // falls back to every point.
+        var drawn = points.Any(p => p.Value is not null) ? points.Where(p => p.Value is not null).ToArray() : points;
+        var start = drawn[0].Day;
         // The ratio is turned back into a date so the nearest point is found by date, not by
         // index. For example, with points from day 0 to day 10 and a ratio of 0.5, day 5 is the
         // target.
-        var day = start.AddDays((points[^1].Day - points[0].Day).TotalDays * ratio);
+        var day = start.AddDays((drawn[^1].Day - drawn[0].Day).TotalDays * ratio);
         var nearest = points.MinBy(p => Math.Abs((p.Day - day).TotalDays));
         ToolTip = nearest is null ? null : $"{title} · {nearest.Day:dd/MM/yyyy} : {nearest.Value?.ToString("#,0.###") ?? "non relevé"}";
     }
@@ -113,9 +116,9 @@ internal static class ProgressCharts
         for (var row = 0; row < metrics.Length; row++)
         {
             var metric = metrics[row];
-            // TryParse uses the current culture but Parse uses the invariant culture, so a day
-            // string has to parse both ways or the Parse call throws.
-            panel.Children.Add(new ProgressChart(metric.Title, values.Where(p => DateTime.TryParse(p.Day, out _)).Select(p => new ProgressPoint(DateTime.Parse(p.Day, System.Globalization.CultureInfo.InvariantCulture), metric.Select(p))), metric.Color) { Width = 280, Margin = new Thickness(0, 3, 9, 8) });
+            // TryParse and Parse both use the invariant culture, so a day that passes the filter
+            // parses to the same date.
+            panel.Children.Add(new ProgressChart(metric.Title, values.Where(p => DateTime.TryParse(p.Day, System.Globalization.CultureInfo.InvariantCulture, out _)).Select(p => new ProgressPoint(DateTime.Parse(p.Day, System.Globalization.CultureInfo.InvariantCulture), metric.Select(p))), metric.Color) { Width = 280, Margin = new Thickness(0, 3, 9, 8) });
         }
         root.Children.Add(panel);
         return root;
