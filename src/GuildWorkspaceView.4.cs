@@ -274,9 +274,10 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 picker.SelectionChanged += (_, _) => refresh();
             }
             // Each group gets its own timer. It refreshes the button every second, because
-            // selectedPlayer changes without raising any event here. It stops when the card unloads,
-            // on leaving the page or on removing the group.
+            // selectedPlayer changes without raising any event here. It runs while the card is
+            // loaded: leaving the page or removing the group stops it, showing the card restarts it.
             var groupTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => refresh(), Dispatcher);
+            card.Loaded += (_, _) => groupTimer.Start();
             card.Unloaded += (_, _) => groupTimer.Stop();
         }
 
