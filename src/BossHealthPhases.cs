@@ -19,15 +19,16 @@ internal static class BossHealthPhases
         // Personal marks override known boss data and are flagged as not approximate.
         if (preferences.BossCustomThresholds.Length > 0)
             return preferences.BossCustomThresholds.Select(p => new BossPhase(p, "Repère personnel", false)).ToArray();
-        // Profiles for every difficulty apply only once the user has chosen a difficulty; the
-        // first matching profile in file order wins.
-        return profiles.Value.FirstOrDefault(p => (p.Difficulty == "Toutes" && preferences.BossDifficulty != "Non renseignée" || p.Difficulty == preferences.BossDifficulty) &&
-            p.Names.Contains(value.TargetName, StringComparer.OrdinalIgnoreCase))?.Phases ?? [];
+        return Profile(value, preferences)?.Phases ?? [];
     }
     internal static string Source(HistorySessionSnapshot value, MeterPreferences preferences) => preferences.BossCustomThresholds.Length == 0
-        ? profiles.Value.FirstOrDefault(p => (p.Difficulty == "Toutes" && preferences.BossDifficulty != "Non renseignée" || p.Difficulty == preferences.BossDifficulty) &&
-            p.Names.Contains(value.TargetName, StringComparer.OrdinalIgnoreCase))?.Source ?? ""
+        ? Profile(value, preferences)?.Source ?? ""
         : "Repères personnels · aucune mécanique confirmée";
+    // Profiles for every difficulty apply only once the user has chosen a difficulty; the first
+    // matching profile in file order wins.
+    private static BossPhaseProfile? Profile(HistorySessionSnapshot value, MeterPreferences preferences) =>
+        profiles.Value.FirstOrDefault(p => (p.Difficulty == "Toutes" && preferences.BossDifficulty != "Non renseignée" || p.Difficulty == preferences.BossDifficulty) &&
+            p.Names.Contains(value.TargetName, StringComparer.OrdinalIgnoreCase));
 }
 internal sealed class BossPhaseGate
 {
