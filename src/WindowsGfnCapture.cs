@@ -362,12 +362,12 @@ internal sealed class WindowsGfnCapture : IGamePixelCapture, IDisposable
             if (size.Width <= 0 || size.Height <= 0 || size.Width > 7680 || size.Height > 4320) return null;
             var access = (IWinRTObject)frame.Surface;
             var accessId = new Guid("a9b3d012-3df2-4ee3-b8d1-8695f457d3c1");
-            Check(Marshal.QueryInterface(access.NativeObject.ThisPtr, in accessId, out var access3));
+            Check(Marshal.QueryInterface(access.NativeObject.ThisPtr, in accessId, out var dxgiAccess));
             nint texture = 0;
             try
             {
                 var textureId = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
-                Check(Method<GetInterface>(access3, 3)(access3, ref textureId, out texture));
+                Check(Method<GetInterface>(dxgiAccess, 3)(dxgiAccess, ref textureId, out texture));
                 Method<GetDesc>(texture, 10)(texture, out var desc);
                 Diagnostic += $", texture {desc.Width}x{desc.Height}";
                 // The content may be smaller than the texture, but never larger; reading past the
@@ -417,7 +417,7 @@ internal sealed class WindowsGfnCapture : IGamePixelCapture, IDisposable
             finally
             {
                 if (texture != 0) Marshal.Release(texture);
-                Marshal.Release(access3);
+                Marshal.Release(dxgiAccess);
             }
         }
         finally
