@@ -42,7 +42,7 @@ public partial class MainWindow
         var kind = new HistoryKindFilter { filter = (HistoryFilter.SelectedItem as ComboBoxItem)?.Content as string ?? "Tous" };
         var search = new HistorySearchFilter { window = this, selected = (list.SelectedItem as HistoryChoice)?.Id };
         var choices = performanceHistory.Where(kind.Matches)
-            .Select(h => new bo<HistorySessionSnapshot, string>(h, ToHistoryChoice(h).Label))
+            .Select(h => new LabelledFight<HistorySessionSnapshot, string>(h, ToHistoryChoice(h).Label))
             .Where(search.Matches).Select(search.ToChoice).ToList();
         sessionHistoryRefreshing = true;
         try

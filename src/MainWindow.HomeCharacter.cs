@@ -63,7 +63,7 @@ public partial class MainWindow : Window
       string account = this.window.companionToken;
       if (account == null)
         throw new InvalidOperationException("Connecte ton compte Obronex dans les paramètres.");
-      JsonDocument document = await this.window.CompanionRequest("browser-session", new bi(), cancellation);
+      JsonDocument document = await this.window.CompanionRequest("browser-session", new EmptyBody(), cancellation);
       // The token is captured before the request; if the account changed while it was in flight,
       // the document belongs to the previous account, so it is disposed here and the call reports
       // cancellation.
@@ -166,7 +166,7 @@ public partial class MainWindow : Window
 
     public Guid? selected;
 
-    internal bool Matches(bo<HistorySessionSnapshot, string> x)
+    internal bool Matches(LabelledFight<HistorySessionSnapshot, string> x)
     {
       string label = x.Label;
       double totalSeconds = x.Snapshot.Duration.TotalSeconds;
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
       return LiveHistorySearch.Matches(label, totalSeconds, text, selectedItem, favoritesOnly, favorite);
     }
 
-    internal HistoryChoice ToChoice(bo<HistorySessionSnapshot, string> x) => new HistoryChoice(x.Snapshot.SessionId, (this.window.preferences.FavoriteCombats.Contains(x.Snapshot.SessionId) ? "★ " : "") + x.Label);
+    internal HistoryChoice ToChoice(LabelledFight<HistorySessionSnapshot, string> x) => new HistoryChoice(x.Snapshot.SessionId, (this.window.preferences.FavoriteCombats.Contains(x.Snapshot.SessionId) ? "★ " : "") + x.Label);
 
     /// <summary>
     /// Without HasValue, an unset selection would read as Guid.Empty and match a choice whose Id is
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
     try
     {
       // A fresh GUID is sent with each alert, and the response body is not read, only disposed.
-      using (JsonDocument result = await this.CompanionRequest("verification-alert", new bp<string, string>(Guid.NewGuid().ToString(), "daeva-verification"), default(CancellationToken)))
+      using (JsonDocument result = await this.CompanionRequest("verification-alert", new VerificationAlertBody<string, string>(Guid.NewGuid().ToString(), "daeva-verification"), default(CancellationToken)))
       {
       }
     }

@@ -357,7 +357,7 @@ public partial class MainWindow
             if (guildEventAccount != account || guildClient is null)
             {
                 guildClient?.Dispose();
-                guildClient = new NativeGuildClient(cancel => CompanionRequest("browser-session", new bi(), cancel));
+                guildClient = new NativeGuildClient(cancel => CompanionRequest("browser-session", new EmptyBody(), cancel));
                 guildEventAccount = account;
                 guildInbox?.ClearAccount();
             }
