@@ -135,8 +135,8 @@ public sealed class SettingsWindow : Window
         toggleTemplate=(ControlTemplate)System.Windows.Markup.XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='CheckBox'><Grid Background='Transparent' MinHeight='32'><Grid.ColumnDefinitions><ColumnDefinition Width='*'/><ColumnDefinition Width='40'/></Grid.ColumnDefinitions><ContentPresenter VerticalAlignment='Center' Margin='0,0,12,0'/><Border x:Name='Track' Grid.Column='1' Width='36' Height='20' CornerRadius='10' Background='#263B56' BorderBrush='#47617F' BorderThickness='1'><Ellipse x:Name='Knob' Width='12' Height='12' Fill='#AABCD4' HorizontalAlignment='Left' Margin='3,0'/></Border></Grid><ControlTemplate.Triggers><Trigger Property='IsChecked' Value='True'><Setter TargetName='Track' Property='Background' Value='#536FBA'/><Setter TargetName='Knob' Property='HorizontalAlignment' Value='Right'/><Setter TargetName='Knob' Property='Fill' Value='White'/></Trigger><Trigger Property='IsKeyboardFocused' Value='True'><Setter TargetName='Track' Property='BorderBrush' Value='#F2D799'/></Trigger><Trigger Property='IsEnabled' Value='False'><Setter Property='Opacity' Value='.5'/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
         pageBuilders["Apparence"]=() =>
         {
-            var p=Card("Apparence","Langue / Language","Choisis la langue de l’application, des compétences et des équipements. Les identifiants AION 2 restent inchangés.");
-            Select(p,"Langue d’AionLive · FR / EN",["fr","en"],Result.Language,v=>{Result.Language=v;LiveLanguage.Set(v);LiveLocalization.Apply(this);});
+            var language=Card("Apparence","Langue / Language","Choisis la langue de l’application, des compétences et des équipements. Les identifiants AION 2 restent inchangés.");
+            Select(language,"Langue d’AionLive · FR / EN",["fr","en"],Result.Language,v=>{Result.Language=v;LiveLanguage.Set(v);LiveLocalization.Apply(this);});
             var colors=Card("Apparence","Palette de couleurs","Choisis une ambiance sombre. L’aperçu est immédiat ; Enregistrer conserve la palette et Annuler restaure la précédente.");
             var swatches=new System.Windows.Controls.Primitives.UniformGrid{Columns=3};colors.Children.Add(swatches);
             var paletteButtons=new Dictionary<string,Button>();
@@ -160,58 +160,58 @@ public sealed class SettingsWindow : Window
                 }
             }
             RefreshPaletteButtons();
-            var p2=Card("Apparence","Un overlay à ton goût","L’opacité change en direct pendant le réglage.");
-            Toggle(p2,"Compatibilité partage d’écran Discord (redémarrage nécessaire)",Result.StreamCompatibility,v=>Result.StreamCompatibility=v);
-            p2.Children.Add(Caption(""));
-            Slider(p2,"Opacité",Result.Opacity*100,25,100,v=>PreviewOpacity(v/100)," %");
-            var toolbarSize = Caption($"Taille de la barre · {Result.ToolbarScale*100:0} %"); p2.Children.Add(toolbarSize);
-            var sizeBar=new DockPanel{Margin=new Thickness(0,2,0,8)}; var sizeSlider=new Slider{Minimum=70,Maximum=150,Value=Result.ToolbarScale*100,TickFrequency=10,IsSnapToTickEnabled=true,VerticalAlignment=VerticalAlignment.Center}; sizeSlider.ValueChanged+=(_,e)=>{Result.ToolbarScale=e.NewValue/100;toolbarSize.Text=$"Taille de la barre · {e.NewValue:0} %";}; var minus=OverlayUi.Action("−",()=>sizeSlider.Value=Math.Max(70,sizeSlider.Value-10));minus.ToolTip="Réduire la taille de la barre";DockPanel.SetDock(minus,Dock.Left);sizeBar.Children.Add(minus); var plus=OverlayUi.Action("+",()=>sizeSlider.Value=Math.Min(150,sizeSlider.Value+10));plus.ToolTip="Agrandir la barre";DockPanel.SetDock(plus,Dock.Right);sizeBar.Children.Add(plus);sizeBar.Children.Add(sizeSlider);p2.Children.Add(sizeBar);
-            Slider(p2,"Joueurs affichés",Result.MaxPlayers,1,6,v=>Result.MaxPlayers=(int)v,"");
-            Toggle(p2,"Toujours au premier plan",Result.AlwaysOnTop,v=>Result.AlwaysOnTop=v);
-            Toggle(p2,"Ouvrir la barre au démarrage",Result.OpenOverlayOnStart,v=>Result.OpenOverlayOnStart=v);
+            var overlay=Card("Apparence","Un overlay à ton goût","L’opacité change en direct pendant le réglage.");
+            Toggle(overlay,"Compatibilité partage d’écran Discord (redémarrage nécessaire)",Result.StreamCompatibility,v=>Result.StreamCompatibility=v);
+            overlay.Children.Add(Caption(""));
+            Slider(overlay,"Opacité",Result.Opacity*100,25,100,v=>PreviewOpacity(v/100)," %");
+            var toolbarSize = Caption($"Taille de la barre · {Result.ToolbarScale*100:0} %"); overlay.Children.Add(toolbarSize);
+            var sizeBar=new DockPanel{Margin=new Thickness(0,2,0,8)}; var sizeSlider=new Slider{Minimum=70,Maximum=150,Value=Result.ToolbarScale*100,TickFrequency=10,IsSnapToTickEnabled=true,VerticalAlignment=VerticalAlignment.Center}; sizeSlider.ValueChanged+=(_,e)=>{Result.ToolbarScale=e.NewValue/100;toolbarSize.Text=$"Taille de la barre · {e.NewValue:0} %";}; var minus=OverlayUi.Action("−",()=>sizeSlider.Value=Math.Max(70,sizeSlider.Value-10));minus.ToolTip="Réduire la taille de la barre";DockPanel.SetDock(minus,Dock.Left);sizeBar.Children.Add(minus); var plus=OverlayUi.Action("+",()=>sizeSlider.Value=Math.Min(150,sizeSlider.Value+10));plus.ToolTip="Agrandir la barre";DockPanel.SetDock(plus,Dock.Right);sizeBar.Children.Add(plus);sizeBar.Children.Add(sizeSlider);overlay.Children.Add(sizeBar);
+            Slider(overlay,"Joueurs affichés",Result.MaxPlayers,1,6,v=>Result.MaxPlayers=(int)v,"");
+            Toggle(overlay,"Toujours au premier plan",Result.AlwaysOnTop,v=>Result.AlwaysOnTop=v);
+            Toggle(overlay,"Ouvrir la barre au démarrage",Result.OpenOverlayOnStart,v=>Result.OpenOverlayOnStart=v);
         };
         pageBuilders["Fenêtres"]=() =>
         {
-            var p=Card("Fenêtres","Raccourcis","La souris traversante te permet de cliquer dans le jeu à travers l’overlay.");
-            Select(p,"Raccourci · Ctrl + Alt +",["F6","F7","F8","F9","F10"],Result.ClickThroughKey,v=>Result.ClickThroughKey=v);
+            var shortcuts=Card("Fenêtres","Raccourcis","La souris traversante te permet de cliquer dans le jeu à travers l’overlay.");
+            Select(shortcuts,"Raccourci · Ctrl + Alt +",["F6","F7","F8","F9","F10"],Result.ClickThroughKey,v=>Result.ClickThroughKey=v);
             var fn=Enumerable.Range(1,12).Select(n=>"F"+n).Prepend("Désactivé").ToArray();
-            Select(p,"Pause / reprendre · Ctrl + Alt +",fn,Result.PauseKey,v=>Result.PauseKey=v);
-            Select(p,"Réinitialiser · Ctrl + Alt +",fn,Result.ResetKey,v=>Result.ResetKey=v);
-            Select(p,"Masquer / afficher · Ctrl + Alt +",fn,Result.HideKey,v=>Result.HideKey=v);
-            Select(p,"Onglet suivant · Ctrl + Alt +",fn,Result.TabKey,v=>Result.TabKey=v);
-            var p2=Card("Fenêtres","Placement et ancrage","Glisse une fenêtre près d’une autre ou du bord du jeu pour l’ancrer. Le clic droit propose Ancrer à une fenêtre et le verrouillage indépendant. Positions et ancrages sont conservés.");
-            Toggle(p2,"Activer l’ancrage des fenêtres",Result.WindowAnchoring,v=>Result.WindowAnchoring=v);
-            var detachNote = Caption(""); var detach=OverlayUi.Action("Désancrer toutes les fenêtres",() => { Result.DetachWindows(); DetachRequested = true; detachNote.Text = LiveLanguage.Ui("Les fenêtres seront désancrées à l’enregistrement."); }); p2.Children.Add(detach);p2.Children.Add(detachNote);
-            Toggle(p2,"Ouvrir le DPS Meter au démarrage",Result.OpenDpsOnStart,v=>Result.OpenDpsOnStart=v);
-            Toggle(p2,"Masquer AionLive quand je quitte le jeu",Result.HideOutsideGame,v=>Result.HideOutsideGame=v);
-            Toggle(p2,"Passer AionLive derrière les menus du jeu",Result.HideInGameMenus,v=>Result.HideInGameMenus=v);
-            p2.Children.Add(Caption("")); p2.Children.Add(Caption(""));
+            Select(shortcuts,"Pause / reprendre · Ctrl + Alt +",fn,Result.PauseKey,v=>Result.PauseKey=v);
+            Select(shortcuts,"Réinitialiser · Ctrl + Alt +",fn,Result.ResetKey,v=>Result.ResetKey=v);
+            Select(shortcuts,"Masquer / afficher · Ctrl + Alt +",fn,Result.HideKey,v=>Result.HideKey=v);
+            Select(shortcuts,"Onglet suivant · Ctrl + Alt +",fn,Result.TabKey,v=>Result.TabKey=v);
+            var placement=Card("Fenêtres","Placement et ancrage","Glisse une fenêtre près d’une autre ou du bord du jeu pour l’ancrer. Le clic droit propose Ancrer à une fenêtre et le verrouillage indépendant. Positions et ancrages sont conservés.");
+            Toggle(placement,"Activer l’ancrage des fenêtres",Result.WindowAnchoring,v=>Result.WindowAnchoring=v);
+            var detachNote = Caption(""); var detach=OverlayUi.Action("Désancrer toutes les fenêtres",() => { Result.DetachWindows(); DetachRequested = true; detachNote.Text = LiveLanguage.Ui("Les fenêtres seront désancrées à l’enregistrement."); }); placement.Children.Add(detach);placement.Children.Add(detachNote);
+            Toggle(placement,"Ouvrir le DPS Meter au démarrage",Result.OpenDpsOnStart,v=>Result.OpenDpsOnStart=v);
+            Toggle(placement,"Masquer AionLive quand je quitte le jeu",Result.HideOutsideGame,v=>Result.HideOutsideGame=v);
+            Toggle(placement,"Passer AionLive derrière les menus du jeu",Result.HideInGameMenus,v=>Result.HideInGameMenus=v);
+            placement.Children.Add(Caption("")); placement.Children.Add(Caption(""));
         };
         pageBuilders["Alertes"]=() =>
         {
-            var p=Card("Alertes","Alertes d’événements","Un popup discret apparaît sans prendre le focus du jeu. Les alertes suivent les horaires prévus des compteurs, en heure locale.");
-            Toggle(p,"Activer les alertes",Result.EventAlerts,v=>Result.EventAlerts=v);
-            Toggle(p,"Jouer le bruitage discret Obronex",Result.EventSound,v=>Result.EventSound=v);
+            var events=Card("Alertes","Alertes d’événements","Un popup discret apparaît sans prendre le focus du jeu. Les alertes suivent les horaires prévus des compteurs, en heure locale.");
+            Toggle(events,"Activer les alertes",Result.EventAlerts,v=>Result.EventAlerts=v);
+            Toggle(events,"Jouer le bruitage discret Obronex",Result.EventSound,v=>Result.EventSound=v);
             var guild=Card("Alertes","Événements de guilde","Les nouvelles sorties de ta guilde apparaissent dans AionLive, avec un accès aux inscriptions et un badge sur la barre.");
             Toggle(guild,"Recevoir les nouveaux événements",Result.GuildEventAlerts,v=>Result.GuildEventAlerts=v);
             Toggle(guild,"Jouer le son de notification de guilde",Result.GuildEventSound,v=>Result.GuildEventSound=v);
             Slider(guild,"Volume des notifications de guilde",Result.GuildEventVolume,0,100,v=>Result.GuildEventVolume=(int)v," %");
             guild.Children.Add(OverlayUi.Action("Tester le son de guilde",()=>GuildEventSound.Play(Result.GuildEventVolume)));
-            var dae=Card("Alertes","Vérification de Daeva","Reconnaît la fenêtre de vérification et émet un son. Le captcha reste à remplir dans le jeu.");
-            Toggle(dae,"Alerte sonore à la détection d’un captcha",Result.DaevaAlerts,v=>Result.DaevaAlerts=v);
-            Toggle(dae,"M’avertir en message privé Discord",Result.DaevaDiscord,v=>Result.DaevaDiscord=v);
-            dae.Children.Add(OverlayUi.Label("Nécessite le compte Obronex connecté et les messages privés Discord ouverts."));
-            Toggle(dae,"Fermer automatiquement AION à la détection",Result.DaevaStopGame,v=>Result.DaevaStopGame=v);
-            dae.Children.Add(OverlayUi.Label("Cette option arrête immédiatement le jeu et déconnecte ta session. Aucun redémarrage automatique."));
-            Slider(dae,"Volume du captcha",Result.DaevaVolume,0,100,v=>{Result.DaevaVolume=(int)v;CaptchaAlarmSound.SetVolume(Result.DaevaVolume);}," %");
-            dae.Children.Add(OverlayUi.Label("0 % coupe uniquement le son. Le volume des minuteurs reste indépendant."));
-            dae.Children.Add(OverlayUi.Action("Arrêter le son du captcha",CaptchaAlarmSound.Stop));
-            VerificationTestButton=OverlayUi.Action("Tester l’alerte captcha",()=>TestVerification());dae.Children.Add(VerificationTestButton);
-            dae.Children.Add(OverlayUi.Label("Simulation : son et MP de test si Discord est activé. Le jeu reste ouvert, même si la fermeture automatique est cochée."));
-            dae.Children.Add(VerificationTestResult);
-            Slider(p,"Volume du bruitage",Result.EventVolume,0,100,v=>Result.EventVolume=(int)v," %");
-            p.Children.Add(OverlayUi.Action("Tester le son",()=>EventAlertSound.Play(Result.EventVolume)));
-            Slider(p,"Prévenir avant l’ouverture",Result.EventLeadMinutes,0,30,v=>Result.EventLeadMinutes=(int)v," min");
+            var verification=Card("Alertes","Vérification de Daeva","Reconnaît la fenêtre de vérification et émet un son. Le captcha reste à remplir dans le jeu.");
+            Toggle(verification,"Alerte sonore à la détection d’un captcha",Result.DaevaAlerts,v=>Result.DaevaAlerts=v);
+            Toggle(verification,"M’avertir en message privé Discord",Result.DaevaDiscord,v=>Result.DaevaDiscord=v);
+            verification.Children.Add(OverlayUi.Label("Nécessite le compte Obronex connecté et les messages privés Discord ouverts."));
+            Toggle(verification,"Fermer automatiquement AION à la détection",Result.DaevaStopGame,v=>Result.DaevaStopGame=v);
+            verification.Children.Add(OverlayUi.Label("Cette option arrête immédiatement le jeu et déconnecte ta session. Aucun redémarrage automatique."));
+            Slider(verification,"Volume du captcha",Result.DaevaVolume,0,100,v=>{Result.DaevaVolume=(int)v;CaptchaAlarmSound.SetVolume(Result.DaevaVolume);}," %");
+            verification.Children.Add(OverlayUi.Label("0 % coupe uniquement le son. Le volume des minuteurs reste indépendant."));
+            verification.Children.Add(OverlayUi.Action("Arrêter le son du captcha",CaptchaAlarmSound.Stop));
+            VerificationTestButton=OverlayUi.Action("Tester l’alerte captcha",()=>TestVerification());verification.Children.Add(VerificationTestButton);
+            verification.Children.Add(OverlayUi.Label("Simulation : son et MP de test si Discord est activé. Le jeu reste ouvert, même si la fermeture automatique est cochée."));
+            verification.Children.Add(VerificationTestResult);
+            Slider(events,"Volume du bruitage",Result.EventVolume,0,100,v=>Result.EventVolume=(int)v," %");
+            events.Children.Add(OverlayUi.Action("Tester le son",()=>EventAlertSound.Play(Result.EventVolume)));
+            Slider(events,"Prévenir avant l’ouverture",Result.EventLeadMinutes,0,30,v=>Result.EventLeadMinutes=(int)v," min");
             var timing=Card("Alertes","Minuteurs","Les horaires sont regroupés dans le panneau compact. Choisis ici la région et les événements qui doivent te prévenir.");
             StackPanel perEvent=new StackPanel();StackPanel groupOptions=new StackPanel();
             void RefreshTimerRows()
@@ -227,70 +227,70 @@ public sealed class SettingsWindow : Window
             Select(timing,"Région des minuteurs",OverlaySchedules.Regions,Result.TimerRegion,v=>{Result.TimerRegion=v;RefreshTimerRows();});
             Select(groupOptions,"Groupe de matchmaking",["Groupe 1","Groupe 2","Groupe 3"],"Groupe "+Result.TimerMatchGroup,v=>{Result.TimerMatchGroup=int.Parse(v[^1].ToString());RefreshTimerRows();});
             timing.Children.Add(groupOptions);timing.Children.Add(perEvent);RefreshTimerRows();
-            Toggle(p,"Reset boutique shugo · chaque heure pile",Result.ShugoShopResetAlert,v=>Result.ShugoShopResetAlert=v);
-            p.Children.Add(Caption(""));
-            p.Children.Add(OverlayUi.Action("Replacer les alertes sous la barre",()=>{Result.AlertLeft=null;Result.AlertTop=null;if(Owner is OverlayWindow widget)widget.SaveAlertPosition(null);}));
+            Toggle(events,"Reset boutique shugo · chaque heure pile",Result.ShugoShopResetAlert,v=>Result.ShugoShopResetAlert=v);
+            events.Children.Add(Caption(""));
+            events.Children.Add(OverlayUi.Action("Replacer les alertes sous la barre",()=>{Result.AlertLeft=null;Result.AlertTop=null;if(Owner is OverlayWindow widget)widget.SaveAlertPosition(null);}));
             var testNotifications=new LiveNotifications{BackgroundOpacity=()=>Result.Opacity,Anchor=()=>Owner is OverlayWindow widget?widget.NotificationAnchor():(new Rect(Left,Top,ActualWidth,ActualHeight),SystemParameters.WorkArea),SavedPosition=()=>Result.AlertLeft is { } x&&Result.AlertTop is { } y?new System.Windows.Point(x,y):null,PositionChanged=p=>{Result.AlertLeft=p?.X;Result.AlertTop=p?.Y;if(Owner is OverlayWindow widget)widget.SaveAlertPosition(p);}};
             Closed += (_,_)=>testNotifications.Dispose();
-            p.Children.Add(OverlayUi.Action("Tester le popup et le son",()=>testNotifications.Push("✧ Faille · aperçu","Ouverture prévue dans 5 min",LiveEvents.All[0].Color,Result.EventSound,Result.EventVolume,null,"Ouvrir")));
+            events.Children.Add(OverlayUi.Action("Tester le popup et le son",()=>testNotifications.Push("✧ Faille · aperçu","Ouverture prévue dans 5 min",LiveEvents.All[0].Color,Result.EventSound,Result.EventVolume,null,"Ouvrir")));
         };
         pageBuilders["Combat"]=() =>
         {
-            var p=Card("Combat","Tes performances","Le bilan et l’objectif concernent uniquement ton personnage identifié. L’entraînement compare les combats sur le même mannequin.");
-            Toggle(p,"Popup du bilan en fin de combat",Result.CombatSummaryPopup,v=>Result.CombatSummaryPopup=v);
-            Toggle(p,"Mode mannequin automatique · DPS et compétences",Result.AutoTraining,v=>Result.AutoTraining=v);
-            Toggle(p,"Enregistrer automatiquement la session mannequin",Result.AutoSaveTraining,v=>Result.AutoSaveTraining=v);
-            Toggle(p,"Comparer les combats sur mannequin",Result.TrainingMode,v=>Result.TrainingMode=v);
-            p.Children.Add(Caption("")); p.Children.Add(Caption(""));
-            var goal=new TextBox {Text=Result.DpsGoal.ToString("0"),Margin=new Thickness(0,4,0,8)};OverlayUi.Input(goal);p.Children.Add(goal);
-            var goalError=Caption("");p.Children.Add(goalError);
+            var performance=Card("Combat","Tes performances","Le bilan et l’objectif concernent uniquement ton personnage identifié. L’entraînement compare les combats sur le même mannequin.");
+            Toggle(performance,"Popup du bilan en fin de combat",Result.CombatSummaryPopup,v=>Result.CombatSummaryPopup=v);
+            Toggle(performance,"Mode mannequin automatique · DPS et compétences",Result.AutoTraining,v=>Result.AutoTraining=v);
+            Toggle(performance,"Enregistrer automatiquement la session mannequin",Result.AutoSaveTraining,v=>Result.AutoSaveTraining=v);
+            Toggle(performance,"Comparer les combats sur mannequin",Result.TrainingMode,v=>Result.TrainingMode=v);
+            performance.Children.Add(Caption("")); performance.Children.Add(Caption(""));
+            var goal=new TextBox {Text=Result.DpsGoal.ToString("0"),Margin=new Thickness(0,4,0,8)};OverlayUi.Input(goal);performance.Children.Add(goal);
+            var goalError=Caption("");performance.Children.Add(goalError);
             goal.TextChanged+=(_,__)=>{if(double.TryParse(goal.Text,out var value) && double.IsFinite(value) && value>=0 && value<=1_000_000_000){Result.DpsGoal=value;validGoal=true;goalError.Text="";}else{validGoal=false;goalError.Text="Saisis un nombre entre 0 et 1 000 000 000.";}};
-            var p0=Card("Combat","Joueurs suivis","Tous les joueurs détectés sont affichés par défaut. Groupe conserve uniquement ton personnage et les membres confirmés de ton groupe, sans fusionner les classes.");
-            Select(p0,"Afficher les DPS",["Tous les joueurs","Groupe"],Result.GroupOnly?"Groupe":"Tous les joueurs",v=>Result.GroupOnly=v=="Groupe");
-            p0.Children.Add(Caption(""));
-            var p2=Card("Combat","Ton classement","Choisis les informations visibles dans l’overlay.");
-            Toggle(p2,"DPS · durée commune du combat",Result.ShowDps,v=>Result.ShowDps=v);
-            Toggle(p2,"DPS personnel · entre tes impacts",Result.ShowPersonalDps,v=>Result.ShowPersonalDps=v);
-            Toggle(p2,"Dégâts totaux",Result.ShowDamage,v=>Result.ShowDamage=v);
-            Toggle(p2,"Part des dégâts (%)",Result.ShowShare,v=>Result.ShowShare=v);
-            Toggle(p2,"Coups critiques (%)",Result.ShowCritical,v=>Result.ShowCritical=v);
-            Select(p2,"Trier les joueurs par",["DPS","DPS personnel","Dégâts"],Result.Sort,v=>Result.Sort=v);
-            var p3=Card("Combat","Combats suivis","Ce filtre s’applique aux prochains dégâts. Le compteur reste conservé jusqu’au reset manuel.");
-            Select(p3,"Type de cible",["Tous","Boss","Mannequin"],Result.CombatType,v=>Result.CombatType=v);
-            var p4=Card("Combat","Soins des Clercs","Affiche les soins de groupe observés à côté du DPS moyen. Le HPS est disponible au survol. Les soins sur la durée, les soins personnels et le sursoin restent à valider en groupe.");
-            Toggle(p4,"Afficher les soins et le HPS des Clercs",Result.ShowHps,v=>Result.ShowHps=v);
-            var p5=Card("Combat","Mesures non disponibles","Les bonus aDPS / rDPS ne disposent pas encore d’un calcul validé.");
-            Toggle(p5,"Afficher la disponibilité aDPS / rDPS",Result.ShowAdjustedDps,v=>Result.ShowAdjustedDps=v);
+            var players=Card("Combat","Joueurs suivis","Tous les joueurs détectés sont affichés par défaut. Groupe conserve uniquement ton personnage et les membres confirmés de ton groupe, sans fusionner les classes.");
+            Select(players,"Afficher les DPS",["Tous les joueurs","Groupe"],Result.GroupOnly?"Groupe":"Tous les joueurs",v=>Result.GroupOnly=v=="Groupe");
+            players.Children.Add(Caption(""));
+            var ranking=Card("Combat","Ton classement","Choisis les informations visibles dans l’overlay.");
+            Toggle(ranking,"DPS · durée commune du combat",Result.ShowDps,v=>Result.ShowDps=v);
+            Toggle(ranking,"DPS personnel · entre tes impacts",Result.ShowPersonalDps,v=>Result.ShowPersonalDps=v);
+            Toggle(ranking,"Dégâts totaux",Result.ShowDamage,v=>Result.ShowDamage=v);
+            Toggle(ranking,"Part des dégâts (%)",Result.ShowShare,v=>Result.ShowShare=v);
+            Toggle(ranking,"Coups critiques (%)",Result.ShowCritical,v=>Result.ShowCritical=v);
+            Select(ranking,"Trier les joueurs par",["DPS","DPS personnel","Dégâts"],Result.Sort,v=>Result.Sort=v);
+            var trackedFights=Card("Combat","Combats suivis","Ce filtre s’applique aux prochains dégâts. Le compteur reste conservé jusqu’au reset manuel.");
+            Select(trackedFights,"Type de cible",["Tous","Boss","Mannequin"],Result.CombatType,v=>Result.CombatType=v);
+            var healing=Card("Combat","Soins des Clercs","Affiche les soins de groupe observés à côté du DPS moyen. Le HPS est disponible au survol. Les soins sur la durée, les soins personnels et le sursoin restent à valider en groupe.");
+            Toggle(healing,"Afficher les soins et le HPS des Clercs",Result.ShowHps,v=>Result.ShowHps=v);
+            var unavailable=Card("Combat","Mesures non disponibles","Les bonus aDPS / rDPS ne disposent pas encore d’un calcul validé.");
+            Toggle(unavailable,"Afficher la disponibilité aDPS / rDPS",Result.ShowAdjustedDps,v=>Result.ShowAdjustedDps=v);
         };
         pageBuilders["Connexion"]=() =>
         {
-            var p=Card("Connexion","Compte Obronex et Discord","Ouvre ton compte Obronex dans le navigateur et autorise AionLive. Le Discord déjà associé au site sera retrouvé dans Session.");
-            p.Children.Add(connectionState);p.Children.Add(OverlayUi.Action("Connecter mon compte Obronex",()=>ConnectRequested?.Invoke(),true));
-            p.Children.Add(OverlayUi.Label("La connexion est conservée sur ce PC pendant 30 jours. Session affiche ton profil Discord et permet de choisir le serveur et le salon, synchronisés avec ton compte Obronex."));
+            var account=Card("Connexion","Compte Obronex et Discord","Ouvre ton compte Obronex dans le navigateur et autorise AionLive. Le Discord déjà associé au site sera retrouvé dans Session.");
+            account.Children.Add(connectionState);account.Children.Add(OverlayUi.Action("Connecter mon compte Obronex",()=>ConnectRequested?.Invoke(),true));
+            account.Children.Add(OverlayUi.Label("La connexion est conservée sur ce PC pendant 30 jours. Session affiche ton profil Discord et permet de choisir le serveur et le salon, synchronisés avec ton compte Obronex."));
         };
         pageBuilders["Assistance"]=() =>
         {
-            var p=Card("Assistance","Présentation d’AionLive","Retrouve toutes les fonctions et leurs exemples. Cette relecture ne bloque pas ton accès déjà validé.");
-            p.Children.Add(OverlayUi.Action("Revoir le tutoriel",()=> { new TutorialWindow(Regions.Root,false){Owner=this,WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog(); }));
-            var p3=Card("Assistance","Réparer AionLive","Vérifie et reconstruit le moteur local à partir des fichiers installés. Tes réglages, ton historique et ta connexion sont conservés. Le jeu reste ouvert.");
+            var tutorial=Card("Assistance","Présentation d’AionLive","Retrouve toutes les fonctions et leurs exemples. Cette relecture ne bloque pas ton accès déjà validé.");
+            tutorial.Children.Add(OverlayUi.Action("Revoir le tutoriel",()=> { new TutorialWindow(Regions.Root,false){Owner=this,WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog(); }));
+            var repair=Card("Assistance","Réparer AionLive","Vérifie et reconstruit le moteur local à partir des fichiers installés. Tes réglages, ton historique et ta connexion sont conservés. Le jeu reste ouvert.");
             RepairButton=OverlayUi.Action("Réparer AionLive",()=>RepairLocal());
             SetIconLabel(RepairButton,"Réparer AionLive",SettingsSections.Icon("Assistance"));
-            p3.Children.Add(RepairButton);p3.Children.Add(RepairResult);
-            var p5=Card("Assistance","Diagnostic de la mini-carte","Deux captures du même endroit, avant et après un changement de taille ou de zoom dans AION 2, jointes au diagnostic local de la capture.");
-            var minimap=new MiniMapDiagnosticCapture();var bundled=OverlayUi.Label("");p5.Children.Add(minimap);
-            p5.Children.Add(OverlayUi.Action("Enregistrer le diagnostic local",()=>{var path=Path.Combine(AppContext.BaseDirectory,"Diagnostic-capture-AionLive.json");try{File.Delete(Path.ChangeExtension(path,"zip"));bundled.Text=File.Exists(path)?"Diagnostic enregistré : "+minimap.Bundle(path):"Aucun diagnostic local : la capture locale n’a pas encore démarré.";}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){bundled.Text="Diagnostic non enregistré : "+ex.Message;}}));p5.Children.Add(bundled);
-            var p2=Card("Assistance","Mises à jour","Version "+LiveUpdate.InstalledVersion+" · Une vérification automatique est effectuée au démarrage puis régulièrement. La proposition attend une pause dans les échanges de combat.");
-            p2.Children.Add(OverlayUi.Action("Vérifier les mises à jour",()=>UpdateRequested?.Invoke()));
-            var p4=Card("Assistance","Repartir de zéro","Efface l’historique, les réglages, les zones de capture, les caches et la connexion sur ce PC. Tes personnages et builds sur le site sont conservés. Les fichiers exportés hors du logiciel restent à leur emplacement."); p4.Children.Add(OverlayUi.Action("Réinitialiser AionLive",()=>ResetProfileRequested?.Invoke()));
+            repair.Children.Add(RepairButton);repair.Children.Add(RepairResult);
+            var minimapDiagnostic=Card("Assistance","Diagnostic de la mini-carte","Deux captures du même endroit, avant et après un changement de taille ou de zoom dans AION 2, jointes au diagnostic local de la capture.");
+            var minimap=new MiniMapDiagnosticCapture();var bundled=OverlayUi.Label("");minimapDiagnostic.Children.Add(minimap);
+            minimapDiagnostic.Children.Add(OverlayUi.Action("Enregistrer le diagnostic local",()=>{var path=Path.Combine(AppContext.BaseDirectory,"Diagnostic-capture-AionLive.json");try{File.Delete(Path.ChangeExtension(path,"zip"));bundled.Text=File.Exists(path)?"Diagnostic enregistré : "+minimap.Bundle(path):"Aucun diagnostic local : la capture locale n’a pas encore démarré.";}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){bundled.Text="Diagnostic non enregistré : "+ex.Message;}}));minimapDiagnostic.Children.Add(bundled);
+            var updates=Card("Assistance","Mises à jour","Version "+LiveUpdate.InstalledVersion+" · Une vérification automatique est effectuée au démarrage puis régulièrement. La proposition attend une pause dans les échanges de combat.");
+            updates.Children.Add(OverlayUi.Action("Vérifier les mises à jour",()=>UpdateRequested?.Invoke()));
+            var reset=Card("Assistance","Repartir de zéro","Efface l’historique, les réglages, les zones de capture, les caches et la connexion sur ce PC. Tes personnages et builds sur le site sont conservés. Les fichiers exportés hors du logiciel restent à leur emplacement."); reset.Children.Add(OverlayUi.Action("Réinitialiser AionLive",()=>ResetProfileRequested?.Invoke()));
         };
         pageBuilders["Capture"]=() =>
         {
-            var p=Card("Capture","Identification automatique","En mode Local, le moteur Obronex lit ton pseudo, ta classe et les cibles automatiquement. Aucune zone de pseudo à calibrer.");
-            var pd=Card("Capture","Démarrage automatique","À l’ouverture d’Obronex, le personnage et les combats sont recherchés automatiquement. La veille légère lance l’overlay quand AION 2 démarre sur ce PC, après une première ouverture d’Obronex. Tu peux désactiver cette option ici.");
-            Toggle(pd,"Lancer AionLive avec AION 2",Result.LaunchWithGame,v=>Result.LaunchWithGame=v);
-            Toggle(pd,"Fermer AionLive quand AION 2 est quitté",Result.CloseWithGame,v=>Result.CloseWithGame=v);
-            pd.Children.Add(OverlayUi.Label("La fermeture suit le processus du jeu après quelques secondes de confirmation. Les menus, chargements et changements de personnage ne ferment pas AionLive."));
-            var p5=Card("Capture","Npcap · capture locale","Vérifie le pilote utilisé pour la lecture locale des combats.");p5.Children.Add(NpcapUpdates.Settings(url=>Process.Start(new ProcessStartInfo(url){UseShellExecute=true})));
+            var identification=Card("Capture","Identification automatique","En mode Local, le moteur Obronex lit ton pseudo, ta classe et les cibles automatiquement. Aucune zone de pseudo à calibrer.");
+            var autoStart=Card("Capture","Démarrage automatique","À l’ouverture d’Obronex, le personnage et les combats sont recherchés automatiquement. La veille légère lance l’overlay quand AION 2 démarre sur ce PC, après une première ouverture d’Obronex. Tu peux désactiver cette option ici.");
+            Toggle(autoStart,"Lancer AionLive avec AION 2",Result.LaunchWithGame,v=>Result.LaunchWithGame=v);
+            Toggle(autoStart,"Fermer AionLive quand AION 2 est quitté",Result.CloseWithGame,v=>Result.CloseWithGame=v);
+            autoStart.Children.Add(OverlayUi.Label("La fermeture suit le processus du jeu après quelques secondes de confirmation. Les menus, chargements et changements de personnage ne ferment pas AionLive."));
+            var npcap=Card("Capture","Npcap · capture locale","Vérifie le pilote utilisé pour la lecture locale des combats.");npcap.Children.Add(NpcapUpdates.Settings(url=>Process.Start(new ProcessStartInfo(url){UseShellExecute=true})));
         };
         SelectSection = name =>
         {
