@@ -310,7 +310,7 @@ internal static class LiveGlass
             WindowAppearance.RoundOverlay(helper.Handle);
             // Position before the first Show so the backdrop cannot flash at
             // its initial 1x1 placement.
-            SetWindowPos((IntPtr)helper.Handle, after,
+            SetWindowPos(helper.Handle, after,
                 (int)Math.Round(origin.X), (int)Math.Round(origin.Y), pixelW, pixelH, noactivate | noownerzorder);
             if (glass.Visibility != Visibility.Visible) glass.Show();
             // Keep the owning overlay window foreground; each backdrop is

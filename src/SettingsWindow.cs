@@ -94,8 +94,8 @@ public sealed class SettingsWindow : Window
         var header=new StackPanel();
         var content=PanelHeader; content.Children.Add(OverlayUi.Action("×",()=>DialogResult=false,false));
         ((Button)content.Children[^1]).ToolTip="Fermer les paramètres";
-        System.Windows.Automation.AutomationProperties.SetName((Button)content.Children[^1],"Fermer les paramètres");
-        DockPanel.SetDock((UIElement)content.Children[^1],Dock.Right);
+        System.Windows.Automation.AutomationProperties.SetName(content.Children[^1],"Fermer les paramètres");
+        DockPanel.SetDock(content.Children[^1],Dock.Right);
         content.Children.Add(new System.Windows.Controls.Image{Source=UiAssets.Brand,Width=20,Height=20,Margin=new Thickness(0,0,8,0)});
         var title=new TextBlock{Text="Paramètres",FontSize=18,FontWeight=FontWeights.Bold,Foreground=Brushes.AliceBlue};
         OverlayWidget.Drag(this,title,()=>PositionLocked,()=>DragFinished?.Invoke());content.Children.Add(title);
