@@ -51,10 +51,10 @@ internal sealed class CleanUpdateFolder
     // Returns null and touches nothing unless the running AionLive.exe lives in the registered
     // install folder.
     if (string.IsNullOrWhiteSpace(registered) || !Same(root, registered) || !Path.GetFileName(executable).Equals("AionLive.exe", StringComparison.OrdinalIgnoreCase)) return null;
-    string[] protected_ = [Path.GetPathRoot(root)!, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.Windows), Regions.Root, Path.GetDirectoryName(Regions.Root)!];
+    string[] protectedFolders = [Path.GetPathRoot(root)!, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.Windows), Regions.Root, Path.GetDirectoryName(Regions.Root)!];
     // The whole root is later moved and deleted, so drive roots, user or system folders, and any
     // folder holding Regions.Root are refused.
-    if (protected_.Where(p => p.Length > 0).Any(p => Same(root, p)) || Regions.Root.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Choisis un dossier réservé à AionLive.");
+    if (protectedFolders.Where(p => p.Length > 0).Any(p => Same(root, p)) || Regions.Root.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Choisis un dossier réservé à AionLive.");
     // 32 lowercase hex characters only, so the nonce cannot add separators or ".." to the sibling
     // folder names.
     if (!System.Text.RegularExpressions.Regex.IsMatch(nonce, "^[a-f0-9]{32}$")) throw new IOException("Identifiant de mise à jour invalide.");
