@@ -181,11 +181,11 @@ public partial class MainWindow
     private async Task RefreshMenuState(GameFrame game)
     {
         menuScanBusy = true; int generation = menuFocus.Generation;
-        const double menuRefreshIntervalMs = 900;
+        const double verificationScanIntervalMs = 900;
         // Verification scans are throttled to one every 900 ms and are skipped while one is still
         // running or alerts are off.
         bool readVerification = preferences.DaevaAlerts && !verificationBusy && DateTime.UtcNow >= nextVerificationScan;
-        if (readVerification) nextVerificationScan = DateTime.UtcNow.AddMilliseconds(menuRefreshIntervalMs);
+        if (readVerification) nextVerificationScan = DateTime.UtcNow.AddMilliseconds(verificationScanIntervalMs);
         // The game process is read once here and handed to the scan. It stays null when no
         // verification read is due.
         VerifiedGameProcess? verificationProcess = readVerification ? VerifiedGameTermination.Read(game.Handle) : null;
