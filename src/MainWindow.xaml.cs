@@ -392,7 +392,7 @@ public partial class MainWindow : Window
     /// memory.
     /// </summary>
     private readonly HttpClient companionHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 3000000 };
-    private readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+    private readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(LiveRefreshMilliseconds) };
     private string renderedIdentity = "";
     private long renderedRosterRevision = -1;
     private readonly DispatcherTimer overlayVisibilityTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
