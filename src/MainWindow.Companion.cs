@@ -55,7 +55,7 @@ public partial class MainWindow : Window
     GuildWorkspaceView? activeGuildWorkspace;
     string? pendingGuildEvent;
     PersonalCombat? latestInsight;
-    AionDpsMeter.Services.Services.Session.HistorySessionSnapshot? observedFight;
+    HistorySessionSnapshot? observedFight;
     TextBox? historySearch;
     ComboBox? historyDuration;
     CheckBox? historyFavorites;
@@ -206,8 +206,7 @@ public partial class MainWindow : Window
     {
         var stack = new StackPanel();
         stack.Children.Add(OverlayUi.Heading("Mon personnage", collectionOnly ? "Personnage associé à cette collection." : "Équipement et build enregistrés sur Obronex."));
-        ComboBox? picker = null;
-        picker = new() { DisplayMemberPath="Label", SelectedValuePath="Id", Tag="Choisir mon personnage", Margin=new(0,0,0,6) };
+        ComboBox picker = new() { DisplayMemberPath="Label", SelectedValuePath="Id", Tag="Choisir mon personnage", Margin=new(0,0,0,6) };
         OverlayUi.Input(picker);
         stack.Children.Add(picker);
         var summary = new TextBlock { FontSize=12, FontWeight=FontWeights.SemiBold, Foreground=OverlayUi.Color("#EDD394"), TextWrapping=TextWrapping.Wrap, Margin=new(0,2,0,4) };
