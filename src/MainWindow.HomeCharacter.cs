@@ -31,7 +31,7 @@ public partial class MainWindow : Window
       {
         Text = this.browser.Visibility == Visibility.Visible ? "Personnage en jeu" : "Mes autres personnages",
         Foreground = OverlayUi.Color("#F1F5FF"),
-        FontSize = 11d
+        FontSize = 11
       };
       if (this.sheet != null)
         this.sheet.Visibility = this.browser.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
 
     internal void SheetLoaded(object sender, RoutedEventArgs e)
     {
-      if (System.Windows.Window.GetWindow(this.sheet) is OverlayWidget window)
+      if (Window.GetWindow(this.sheet) is OverlayWidget window)
         this.sheet.AttachSummary(window);
       this.window.RefreshHomeCharacter(false);
     }
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         this.characterRefresh.IsEnabled = !this.window.publicHomeBusy && !this.window.characterRefreshing;
       // Everything below runs only when the connected account differs from the last one seen; it
       // clears guild and browser state and restores the default character layout.
-      if (!(this.guildAccount != this.window.companionToken))
+      if (this.guildAccount == this.window.companionToken)
         return;
       this.guildAccount = this.window.companionToken;
       this.guild?.ResetAccount();
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
       {
         Text = "Mes autres personnages",
         Foreground = OverlayUi.Color("#F1F5FF"),
-        FontSize = 11d
+        FontSize = 11
       };
     }
 
@@ -170,14 +170,9 @@ public partial class MainWindow : Window
     {
       string label = x.Label;
       double totalSeconds = x.Snapshot.Duration.TotalSeconds;
-      string text = this.window.historySearch?.Text;
-      if (text == null)
-        text = "";
-      string selectedItem = this.window.historyDuration?.SelectedItem as string;
-      if (selectedItem == null)
-        selectedItem = "Toutes les durées";
-      CheckBox historyFavorites = this.window.historyFavorites;
-      bool favoritesOnly = historyFavorites != null && historyFavorites.IsChecked.GetValueOrDefault();
+      string text = this.window.historySearch?.Text ?? "";
+      string selectedItem = this.window.historyDuration?.SelectedItem as string ?? "Toutes les durées";
+      bool favoritesOnly = this.window.historyFavorites?.IsChecked == true;
       bool favorite = this.window.preferences.FavoriteCombats.Contains(x.Snapshot.SessionId);
       return LiveHistorySearch.Matches(label, totalSeconds, text, selectedItem, favoritesOnly, favorite);
     }
@@ -290,7 +285,7 @@ public partial class MainWindow : Window
       {
       }
     }
-    catch (Exception ex) when (!(ex is OutOfMemoryException))
+    catch (Exception ex) when (ex is not OutOfMemoryException)
     {
       this.overlay?.SetStatus("Alerte captcha · notification Discord indisponible : " + ex.Message);
     }
