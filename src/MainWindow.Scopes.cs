@@ -45,15 +45,15 @@ private sealed class HistoryView
 
  internal void AddTotal(string label,TextBlock value)
  {
-  value.FontSize=20d;
+  value.FontSize=20;
   value.FontWeight=FontWeights.SemiBold;
   value.Foreground=OverlayUi.Color("#EDD394");
   var panel=new StackPanel();
-  panel.Children.Add(new TextBlock{Text=label,FontSize=9d,Foreground=OverlayUi.Color("#94ADCE"),Margin=new Thickness(0d,0d,0d,8d)});
+  panel.Children.Add(new TextBlock{Text=label,FontSize=9,Foreground=OverlayUi.Color("#94ADCE"),Margin=new Thickness(0,0,0,8)});
   panel.Children.Add(value);
   var card=OverlayUi.Card(panel);
-  card.Margin=new Thickness(2d,3d,2d,8d);
-  card.Padding=new Thickness(10d);
+  card.Margin=new Thickness(2,3,2,8);
+  card.Padding=new Thickness(10);
   totals.Children.Add(card);
  }
 
@@ -202,7 +202,7 @@ private sealed class CompanionDialogScope
    {
     owner.Open("https://meter-site.example/aion-2/live?meter_connect="+connectCode+"&meter_challenge="+challenge+"#companion");
     status.Text="Dans ton navigateur, clique sur Autoriser AionLive. Tu as 5 minutes.";
-    var expires=DateTime.UtcNow.AddMinutes(5d);
+    var expires=DateTime.UtcNow.AddMinutes(5);
     while(DateTime.UtcNow<expires)
     {
      // Cancelling the dialog throws here, which the empty OperationCanceledException catch
