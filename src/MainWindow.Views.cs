@@ -117,7 +117,7 @@ public partial class MainWindow
     private sealed class SiteCharacterView
     {
         public MainWindow window;
-        public System.Windows.Controls.StackPanel details;
+        public StackPanel details;
         public bool loading;
         public IReadOnlyList<SiteCharacterChoice>? shownChoices;
         public ComboBox picker;
@@ -469,8 +469,7 @@ public partial class MainWindow
             otherCharactersButton = OverlayUi.Action("Consulter mes autres personnages", () =>
             {
                 var displayed = browser.Visibility == Visibility.Visible;
-                bool showBrowser;
-                showBrowser = !displayed;
+                bool showBrowser = !displayed;
                 sheet.Visibility = showBrowser ? Visibility.Collapsed : Visibility.Visible;
                 browser.Visibility = showBrowser ? Visibility.Visible : Visibility.Collapsed;
                 otherCharactersButton.Content = new TextBlock
