@@ -90,7 +90,7 @@ internal static class GameAutoLaunch
         using var _ = Process.Start(start);
     }
 
-    internal static async Task WatchAsync(System.Threading.CancellationToken token,
+    internal static async Task WatchAsync(CancellationToken token,
         bool ignoreCurrentGame = false, string? isolatedWatchKey = null)
     {
         // Only the first owner of the mutex watches; others return at once. The mutex stays held
