@@ -86,7 +86,7 @@ public partial class MainWindow : Window
       SiteCharacter homeCharacterForDisplay = this.window.HomeCharacterForDisplay;
       // ObservedAt is cleared before comparing, so a new observation time alone does not repaint
       // the sheet; an absent character compares as the empty string.
-      string painted = homeCharacterForDisplay != null ? JsonSerializer.Serialize<SiteCharacter>(homeCharacterForDisplay with {
+      string painted = homeCharacterForDisplay != null ? JsonSerializer.Serialize(homeCharacterForDisplay with {
         ObservedAt = null
       }) : "";
       if (this.sheet != null && this.paintedCharacter != painted)

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         UpdateSessionSummary(current is null ? [] : MeterMath.Players(current));
     }
 
-    private void UpdateSessionSummary(System.Collections.Generic.IReadOnlyList<MeterRow> players)
+    private void UpdateSessionSummary(IReadOnlyList<MeterRow> players)
     {
         if (!demo && !browsing && current is not null)
         {
