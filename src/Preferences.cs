@@ -283,7 +283,7 @@ public sealed class MeterPreferences
         File.WriteAllText(temp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         File.Move(temp, path, true);
     }
-    public System.Collections.Generic.List<MeterRow> Visible(IEnumerable<MeterRow> rows)
+    public List<MeterRow> Visible(IEnumerable<MeterRow> rows)
     {
         var ordered = Sort switch
         {
