@@ -16,8 +16,8 @@ static class PlayerNames
         var profile = root.TryGetProperty("profile", out var p) ? p : default;
         var names = root.TryGetProperty("names", out var n) ? n : default;
         var entity = entities.GetPlayerEntity(id);
-        return new[] { id == local ? biz(profile, "name") : "", biz(names, id.ToString()), biz(actor, "nickname"), biz(row, "nickname"), entity?.IsIdentified == true ? entity.Name : "" }
+        return new[] { id == local ? Text(profile, "name") : "", Text(names, id.ToString()), Text(actor, "nickname"), Text(row, "nickname"), entity?.IsIdentified == true ? entity.Name : "" }
             .FirstOrDefault(name => Known(name, id))?.Trim() ?? "Player_" + id;
     }
-    internal static string biz(JsonElement node, string key) => node.ValueKind == JsonValueKind.Object && node.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
+    internal static string Text(JsonElement node, string key) => node.ValueKind == JsonValueKind.Object && node.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
 }
