@@ -407,7 +407,7 @@ internal sealed class A2ToolsCapture : IDisposable
         if (startMs <= 0) { Current = null; RememberFrame(frame, entities, groupOnly); return null; }
         var start = Time(startMs);
         var end = Time(startMs + Number(dps, "battleTime"));
-        DateTime? loadSessionLastHit = null;
+        DateTime? trainingLastHit = null;
         // For training dummies, the session span is narrowed to the first and last damaging hit by
         // the player or their summons on this target since startMs. It is not taken from the
         // reported battle time.
@@ -420,8 +420,7 @@ internal sealed class A2ToolsCapture : IDisposable
                 var rawMs = Number(hit, "at");
                 if (Number(hit, "target") != targetId || Number(hit, "damage") <= 0 || rawMs < startMs) continue;
                 if (actor != local && Number(summons, actor.ToString()) != local) continue;
-                var ms = rawMs;
-                var hitAt = Time(ms);
+                var hitAt = Time(rawMs);
                 if (trainingTimes.TryGetValue(training, out var interval))
                     trainingTimes[training] = (hitAt < interval.First ? hitAt : interval.First, hitAt > interval.Last ? hitAt : interval.Last);
                 else
@@ -436,7 +435,7 @@ internal sealed class A2ToolsCapture : IDisposable
             {
                 start = exact.First;
                 end = exact.Last;
-                loadSessionLastHit = exact.Last;
+                trainingLastHit = exact.Last;
             }
         }
         var deaths = Array(Child(root, "deaths"));
@@ -490,15 +489,15 @@ internal sealed class A2ToolsCapture : IDisposable
         }
         // Actors with jobId 17 who dealt no damage in the map still get a row when healing data
         // exists. This way a pure healer appears in the meter.
-        foreach (var paladin in actors.Where(a => Number(a.Value, "jobId") == 17
+        foreach (var cleric in actors.Where(a => Number(a.Value, "jobId") == 17
             && (!Flag(root, "isDummy") || local > 0 && a.Key == local)
             && !players.Any(p => p.PlayerId == a.Key)))
         {
-            var healing = HealingMetrics.ReadActor(paladin.Value);
+            var healing = HealingMetrics.ReadActor(cleric.Value);
             if (healing is null) continue;
-            var name = PlayerNames.Resolve(paladin.Key, local, root, paladin.Value, default, entities);
-            if (groupOnly && paladin.Key != local && !partyNames.Contains(name)) continue;
-            players.Add(new PlayerStats { PlayerId = paladin.Key, PlayerName = name, IsUser = paladin.Key == local, IsIdentified = !name.StartsWith("Player_"), ClassId = 17, ClassName = AionDpsMeter.Core.GameData.Services.GameDataProvider.Instance.Classes.GetById(17)?.Name ?? "Clerc", ObservedHealing = healing, FirstHit = start, LastHit = end });
+            var name = PlayerNames.Resolve(cleric.Key, local, root, cleric.Value, default, entities);
+            if (groupOnly && cleric.Key != local && !partyNames.Contains(name)) continue;
+            players.Add(new PlayerStats { PlayerId = cleric.Key, PlayerName = name, IsUser = cleric.Key == local, IsIdentified = !name.StartsWith("Player_"), ClassId = 17, ClassName = AionDpsMeter.Core.GameData.Services.GameDataProvider.Instance.Classes.GetById(17)?.Name ?? "Clerc", ObservedHealing = healing, FirstHit = start, LastHit = end });
         }
         var key = (targetId, startMs);
         // Session ids stay stable per (target, start) pair. The map is wiped once it holds more
@@ -513,7 +512,7 @@ internal sealed class A2ToolsCapture : IDisposable
             TargetHpMaximumKnown = Flag(root, "maxHpConfirmed"), TargetHpMaximumEstimated = maxHp > 0 && !Flag(root, "maxHpConfirmed"),
             TargetHpObservedAt = currentHp < 0 || Number(root, "hpObservedAt") <= 0 ? null : Time(Number(root, "hpObservedAt")), TargetIsBoss = Flag(dps, "targetIsBoss"), TargetIsDummy = Flag(root, "isDummy"),
             SessionStart = start, SessionEnd = end, State = SessionState.Completed, ObservedCombatClock = true,
-            LastPersonalHit = Flag(root, "isDummy") ? loadSessionLastHit : lastPersonalHit is not null && lastPersonalHit >= start ? lastPersonalHit : null,
+            LastPersonalHit = Flag(root, "isDummy") ? trainingLastHit : lastPersonalHit is not null && lastPersonalHit >= start ? lastPersonalHit : null,
             PlayerStats = players, SkillStatsByPlayer = skillsByPlayer
         };
         RememberFrame(frame, entities, groupOnly);
