@@ -21,9 +21,9 @@ internal sealed class NativePvpTracker
     /// Missing keys yield an Undefined element, so chained lookups fall back instead of throwing.
     /// </summary>
     private static JsonElement Child(JsonElement e,string k)=> e.ValueKind==JsonValueKind.Object&&e.TryGetProperty(k,out var v)?v:default;
-    private static long N(JsonElement e,string k,long fallback=0)=>Child(e,k).TryNumber(fallback);
-    private static string S(JsonElement e,string k)=>Child(e,k).ValueKind==JsonValueKind.String?Child(e,k).GetString()?? "":"";
-    private static JsonElement[] A(JsonElement e)=>e.ValueKind==JsonValueKind.Array?e.EnumerateArray().ToArray():[];
+    private static long Number(JsonElement e,string k,long fallback=0)=>Child(e,k).TryNumber(fallback);
+    private static string Text(JsonElement e,string k)=>Child(e,k).ValueKind==JsonValueKind.String?Child(e,k).GetString()?? "":"";
+    private static JsonElement[] Array(JsonElement e)=>e.ValueKind==JsonValueKind.Array?e.EnumerateArray().ToArray():[];
     /// <summary>
     /// revision is bumped rather than cleared, so a reset still reads as a change.
     /// </summary>
@@ -32,27 +32,27 @@ internal sealed class NativePvpTracker
         var pvp=Child(root,"pvp"); if(pvp.ValueKind!=JsonValueKind.Object){Current=null;return;}
         // A new positive resetAt marker, or a change between two known local ids, starts a fresh
         // session; resetAt and local themselves survive Reset.
-        var id=N(pvp,"resetAt"); var loc=(int)N(root,"localId"); if((id>0&&id!=resetAt)||(local>0&&loc>0&&loc!=local))Reset(); resetAt=id; local=loc;
-        Dropped+=N(pvp,"dropped"); var names=Child(root,"names"); var mobs=Child(root,"mobs"); var summons=Child(pvp,"summons");
-        var spawned=A(Child(pvp,"summonSpawns")).Select(x=>(int)x.GetInt64()).ToHashSet();
-        var players=A(Child(pvp,"players")).ToDictionary(x=>(int)N(x,"id"));
-        var partyNames=A(Child(root,"party")).Select(p=>S(p,"name").Trim().Normalize()).Where(n=>n.Length>0).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        bool OwnSummon(int id)=>id!=local&&partyNames.Contains(S(names,id.ToString()).Trim().Normalize());
-        bool Mob(int id)=>N(mobs,id.ToString())>0;
+        var resetMarker=Number(pvp,"resetAt"); var localId=(int)Number(root,"localId"); if((resetMarker>0&&resetMarker!=resetAt)||(local>0&&localId>0&&localId!=local))Reset(); resetAt=resetMarker; local=localId;
+        Dropped+=Number(pvp,"dropped"); var names=Child(root,"names"); var mobs=Child(root,"mobs"); var summons=Child(pvp,"summons");
+        var spawned=Array(Child(pvp,"summonSpawns")).Select(x=>(int)x.GetInt64()).ToHashSet();
+        var players=Array(Child(pvp,"players")).ToDictionary(x=>(int)Number(x,"id"));
+        var partyNames=Array(Child(root,"party")).Select(p=>Text(p,"name").Trim().Normalize()).Where(n=>n.Length>0).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        bool OwnSummon(int id)=>id!=local&&partyNames.Contains(Text(names,id.ToString()).Trim().Normalize());
+        bool Mob(int id)=>Number(mobs,id.ToString())>0;
         // Summon ids map to their owner only when the owner id fits a positive int.
-        int Resolve(int id){var owner=N(summons,id.ToString());return owner is>0 and<=int.MaxValue?(int)N(summons,id.ToString()):id;}
-        string Name(int id)=>S(names,id.ToString()).Length==0?$"Joueur {id} · pseudo en attente":S(names,id.ToString());
+        int Resolve(int id){var owner=Number(summons,id.ToString());return owner is>0 and<=int.MaxValue?(int)Number(summons,id.ToString()):id;}
+        string Name(int id)=>Text(names,id.ToString()).Length==0?$"Joueur {id} · pseudo en attente":Text(names,id.ToString());
         bool Valid(Hit hit){if(local<=0||(hit.Actor!=local&&hit.Target!=local)||OwnSummon(hit.Actor)||OwnSummon(hit.Target)||!players.ContainsKey(hit.Actor)||!players.ContainsKey(hit.Target))return false;return players.ContainsKey(hit.Actor);}
-        foreach(var h in A(Child(pvp,"hits"))){
-            var actor=(int)N(h,"actor"); var target=(int)N(h,"target"); actor=Resolve(actor); target=Resolve(target);
-            var skill=(int)N(h,"skill"); var resolved=PvpSkillCatalog.ResolveId(skill); var normalized=resolved>0?resolved:skill;
-            if(N(h,"damage")<=0||actor==target||OwnSummon(actor)||OwnSummon(target)||Mob(actor)||Mob(target)||
-               (spawned.Contains((int)N(h,"actor"))&&actor==N(h,"actor"))||spawned.Contains((int)N(h,"target"))||GameDataProvider.Instance.IsHealingSkill(normalized)||GameDataProvider.Instance.IsHealingSkill(skill)||GameDataProvider.Instance.IsHealingSkill(GameDataProvider.Instance.Skills.NormalizeSkillCode(skill))||
+        foreach(var h in Array(Child(pvp,"hits"))){
+            var actor=(int)Number(h,"actor"); var target=(int)Number(h,"target"); actor=Resolve(actor); target=Resolve(target);
+            var skill=(int)Number(h,"skill"); var resolved=PvpSkillCatalog.ResolveId(skill); var normalized=resolved>0?resolved:skill;
+            if(Number(h,"damage")<=0||actor==target||OwnSummon(actor)||OwnSummon(target)||Mob(actor)||Mob(target)||
+               (spawned.Contains((int)Number(h,"actor"))&&actor==Number(h,"actor"))||spawned.Contains((int)Number(h,"target"))||GameDataProvider.Instance.IsHealingSkill(normalized)||GameDataProvider.Instance.IsHealingSkill(skill)||GameDataProvider.Instance.IsHealingSkill(GameDataProvider.Instance.Skills.NormalizeSkillCode(skill))||
                normalized==17290000||GameDataProvider.Instance.Skills.NormalizeSkillCode(skill)==17290000||(skill>=16990000&&skill<=16990009))continue;
             // Timestamps above this bound are skipped so that FromUnixTimeMilliseconds, whose
             // range ends there, does not throw.
-            if(N(h,"heal")>0)continue; var at=N(h,"at"); if(at<=0||at>253402300799999)continue;
-            var hit=new Hit(actor,target,normalized,S(h,"name"),N(h,"damage"),DateTimeOffset.FromUnixTimeMilliseconds(at).LocalDateTime,Child(h,"dot").ValueKind==JsonValueKind.True,Child(h,"crit").ValueKind==JsonValueKind.True);
+            if(Number(h,"heal")>0)continue; var at=Number(h,"at"); if(at<=0||at>253402300799999)continue;
+            var hit=new Hit(actor,target,normalized,Text(h,"name"),Number(h,"damage"),DateTimeOffset.FromUnixTimeMilliseconds(at).LocalDateTime,Child(h,"dot").ValueKind==JsonValueKind.True,Child(h,"crit").ValueKind==JsonValueKind.True);
             // A gap of over 30 seconds after the last counted hit starts a new session. Hits whose
             // players are not listed yet wait in pending, capped at 256 with the oldest dropped
             // first.
@@ -67,7 +67,7 @@ internal sealed class NativePvpTracker
         if(totals.Keys.Where(id=>Mob(id)||OwnSummon(id)).Any())Reset(); var duration=first.HasValue&&last.HasValue?last.Value-first.Value:TimeSpan.Zero;
         // DPS divides by at least one second, so a single hit of 1200 with zero duration reports
         // 1200, not infinity. A missing hp reads as -1 and becomes null.
-        Current=new(revision,duration,totals.Select(p=>{var pl=players.GetValueOrDefault(p.Key); var hp=N(pl,"hp",-1);var max=N(pl,"maxHp");return new PvpPlayerSnapshot(p.Key,Name(p.Key),p.Key==local,p.Value.Damage,p.Value.Received,p.Value.Damage/Math.Max(1,duration.TotalSeconds),p.Value.Hits>0?p.Value.Crit*100.0/p.Value.Hits:0){HpCurrent=hp<0?null:hp,HpTotal=max>0?max:null,HpMaximumEstimated=max>0,HpObservedAt=hp<0?null:now};}).OrderByDescending(p=>p.Damage).ToArray(),recent.Reverse().Select(e=>new PvpExchangeSnapshot(e.At,Name(e.Actor),Name(e.Target),e.Amount)).ToArray()){ObservedHits=observed,PendingHits=pending.Count,Skills=skills.ToDictionary(p=>p.Key,p=>(IReadOnlyList<PvpSkillSnapshot>)p.Value.Values.OrderByDescending(s=>s.Damage).Select(s=>new PvpSkillSnapshot(s.Id,s.Name,CombatSkillIcons.Url(s.Id),s.Damage,s.Hits,s.Crit*100.0/Math.Max(1,s.Hits),s.Min,s.Max,s.Last){CooldownSeconds=s.Cd,CooldownEndsAt=s.End}).ToArray())};
+        Current=new(revision,duration,totals.Select(p=>{var player=players.GetValueOrDefault(p.Key); var hp=Number(player,"hp",-1);var max=Number(player,"maxHp");return new PvpPlayerSnapshot(p.Key,Name(p.Key),p.Key==local,p.Value.Damage,p.Value.Received,p.Value.Damage/Math.Max(1,duration.TotalSeconds),p.Value.Hits>0?p.Value.Crit*100.0/p.Value.Hits:0){HpCurrent=hp<0?null:hp,HpTotal=max>0?max:null,HpMaximumEstimated=max>0,HpObservedAt=hp<0?null:now};}).OrderByDescending(p=>p.Damage).ToArray(),recent.Reverse().Select(e=>new PvpExchangeSnapshot(e.At,Name(e.Actor),Name(e.Target),e.Amount)).ToArray()){ObservedHits=observed,PendingHits=pending.Count,Skills=skills.ToDictionary(p=>p.Key,p=>(IReadOnlyList<PvpSkillSnapshot>)p.Value.Values.OrderByDescending(s=>s.Damage).Select(s=>new PvpSkillSnapshot(s.Id,s.Name,CombatSkillIcons.Url(s.Id),s.Damage,s.Hits,s.Crit*100.0/Math.Max(1,s.Hits),s.Min,s.Max,s.Last){CooldownSeconds=s.Cd,CooldownEndsAt=s.End}).ToArray())};
     }
     /// <summary>
     /// Only non-DoT hits open a cooldown, and only when none is running. With a 12 s cooldown, a
