@@ -6,7 +6,7 @@ namespace Obronex.Meter;
 /// Tries the exact code, then the normalized code, then that code rounded down to a multiple of
 /// 10000 (1234567 becomes 1230000). Returns 0 when none is listed.
 /// </summary>
-internal static class PvpSkillCatalog{internal static int ResolveId(int id){if(entries.Value.ContainsKey(id))return id;var n=GameDataProvider.Instance.Skills.NormalizeSkillCode(id);if(entries.Value.ContainsKey(n))return n;var b=n/10000*10000;return entries.Value.ContainsKey(b)?b:0;}
+internal static class PvpSkillCatalog{internal static int ResolveId(int id){if(entries.Value.ContainsKey(id))return id;var normalized=GameDataProvider.Instance.Skills.NormalizeSkillCode(id);if(entries.Value.ContainsKey(normalized))return normalized;var rounded=normalized/10000*10000;return entries.Value.ContainsKey(rounded)?rounded:0;}
 
     internal static Entry? Find(int id) => entries.Value.GetValueOrDefault(ResolveId(id));
 
@@ -23,11 +23,11 @@ internal static class PvpSkillCatalog{internal static int ResolveId(int id){if(e
 
     internal static System.Windows.Media.ImageSource Icon(int id)
     {
-        var i = ResolveId(id);
+        var resolved = ResolveId(id);
         // The local file is named after the resolved id, but the fallback icon lookup uses the raw
         // id.
-        return Find(i)?.LocalIcon == true
-            ? LocalSkillImages.Load(i + ".png") ?? UiAssets.Unknown
+        return Find(resolved)?.LocalIcon == true
+            ? LocalSkillImages.Load(resolved + ".png") ?? UiAssets.Unknown
             : CombatSkillIcons.Local(id) ?? UiAssets.Unknown;
     }
 
