@@ -12,7 +12,7 @@ internal sealed class TrainingMeter
 {
     Guid session;
     long actor, total;
-    readonly Queue<(DateTime, long)> samples = new();
+    readonly Queue<(DateTime At, long Damage)> samples = new();
 
     internal bool Active(HistorySessionSnapshot snapshot) => snapshot?.TargetIsDummy == true;
 
@@ -25,9 +25,9 @@ internal sealed class TrainingMeter
         }
         if (damage > total) samples.Enqueue((now, damage - total));
         total = damage;
-        while (samples.TryPeek(out var sample) && now - sample.Item1 >= TimeSpan.FromSeconds(3)) samples.Dequeue();
+        while (samples.TryPeek(out var sample) && now - sample.At >= TimeSpan.FromSeconds(3)) samples.Dequeue();
         // The sum is always divided by three, even early on, so the first seconds read low: 600
         // damage after one second gives 200.
-        return samples.Sum(s => s.Item2) / 3.0;
+        return samples.Sum(s => s.Damage) / 3.0;
     }
 }
