@@ -42,10 +42,10 @@ internal sealed class TrainingDetailsView : DockPanel
         Table.ColumnHeaderStyle = header;
         var cell = new Style(typeof(DataGridCell)); cell.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(6, 2, 6, 2))); cell.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0))); Table.CellStyle = cell;
         var template = new DataTemplate();
-        var stack = new FrameworkElementFactory(typeof(DockPanel));
-        var image = new FrameworkElementFactory(typeof(System.Windows.Controls.Image)); image.SetBinding(System.Windows.Controls.Image.SourceProperty, new Binding("Value.Icon")); image.SetValue(WidthProperty, 22D); image.SetValue(HeightProperty, 22D); image.SetValue(MarginProperty, new Thickness(0, 0, 7, 0)); image.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center); stack.AppendChild(image);
-        var name = new FrameworkElementFactory(typeof(TextBlock)); name.SetBinding(TextBlock.TextProperty, new Binding("Value.Name")); name.SetBinding(ToolTipProperty, new Binding("Value.Name")); name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis); name.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center); stack.AppendChild(name);
-        template.VisualTree = stack;
+        var panel = new FrameworkElementFactory(typeof(DockPanel));
+        var image = new FrameworkElementFactory(typeof(System.Windows.Controls.Image)); image.SetBinding(System.Windows.Controls.Image.SourceProperty, new Binding("Value.Icon")); image.SetValue(WidthProperty, 22D); image.SetValue(HeightProperty, 22D); image.SetValue(MarginProperty, new Thickness(0, 0, 7, 0)); image.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center); panel.AppendChild(image);
+        var name = new FrameworkElementFactory(typeof(TextBlock)); name.SetBinding(TextBlock.TextProperty, new Binding("Value.Name")); name.SetBinding(ToolTipProperty, new Binding("Value.Name")); name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis); name.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center); panel.AppendChild(name);
+        template.VisualTree = panel;
         Table.Columns.Add(new DataGridTemplateColumn { Header = "SORT", CellTemplate = template, Width = new(210), MinWidth = 120 });
         // Minimum and Maximum bind to the line itself; every other property binds through Value,
         // the shared skill row.
@@ -109,8 +109,8 @@ internal sealed class TrainingDetailsView : DockPanel
         {
             // A MinHit of long.MaxValue means the skill never recorded a hit, so a dash is shown
             // instead of that value.
-            var has = source.TryGetValue(row.Id, out var skill) && skill.MinHit != long.MaxValue;
-            return new TrainingDetailLine(row, has ? row.Min.ToString("N0") : "—", row.Max > 0 ? row.Max.ToString("N0") : "—");
+            var hasHit = source.TryGetValue(row.Id, out var skill) && skill.MinHit != long.MaxValue;
+            return new TrainingDetailLine(row, hasHit ? row.Min.ToString("N0") : "—", row.Max > 0 ? row.Max.ToString("N0") : "—");
         }).ToArray();
         Table.ItemsSource = lines;
     }
