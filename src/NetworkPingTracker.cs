@@ -198,8 +198,8 @@ public sealed class NetworkPingTracker
             Expire(monoMs);
             // If wall clock and monotonic clock drifted more than 25 ms apart since the offset was
             // learned, the system clock jumped and the offset is stale.
-            if (clockOffset is long d && lastOffsetUnix is long du && lastOffsetMono is long dm &&
-                Math.Abs(unixMs - du - (monoMs - dm)) > 25)
+            if (clockOffset is long _ && lastOffsetUnix is long offsetUnix && lastOffsetMono is long offsetMono &&
+                Math.Abs(unixMs - offsetUnix - (monoMs - offsetMono)) > 25)
                 ClearOffset();
             int? perf = perfDistrusted ? null : Rtt(counterMs - ((decimal)sent -
                 UnrealClockOffsetMs));
@@ -210,9 +210,9 @@ public sealed class NetworkPingTracker
                 // With a known offset, the request whose capture time matches the reply's send
                 // time within 15 ms is chosen; earlier unmatched requests are discarded as lost.
                 // Without one, the oldest request is used.
-                if (clockOffset is long o)
+                if (clockOffset is long offset)
                     for (int i = 0; i < known.Length; i++)
-                        if (Math.Abs(known[i].Unix - sent - o) <= 15) { selected = i; break; }
+                        if (Math.Abs(known[i].Unix - sent - offset) <= 15) { selected = i; break; }
                 var request = known[selected];
                 for (int i = 0; i <= selected; i++) requests.Dequeue();
                 int? primary = Difference(unixMs, request.Unix);
