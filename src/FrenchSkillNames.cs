@@ -74,8 +74,8 @@ public static class FrenchSkillNames
         if (LiveLanguage.English) return EnglishName(id, string.IsNullOrWhiteSpace(raw) ? "Unknown skill" : raw);
         if (catalog.Value.Ids.TryGetValue(id, out var name) && !string.IsNullOrWhiteSpace(name)) return name;
         if (catalog.Value.Names.TryGetValue(raw.Trim(), out name) && !string.IsNullOrWhiteSpace(name)) return name;
-        var variantName = BaseName(raw);
-        if (normalizedNames.Value.TryGetValue(NameKey(variantName), out name)) return name;
+        var baseName = BaseName(raw);
+        if (normalizedNames.Value.TryGetValue(NameKey(baseName), out name)) return name;
         // A raw name that already looks French, because it has accented letters or a known French
         // prefix, is shown as logged instead of the placeholder.
         if (frenchNames.Value.Contains(raw) || frenchPattern.IsMatch(raw)) return raw;
