@@ -54,21 +54,21 @@ internal static class RoutineArenaTracker
             string key = Kind(id);
             int configuredWins = id == 3 ? 3 : 30;
             int configuredMatches = id == 3 ? 3 : 10;
-            if (!ledger.Rows.TryGetValue(id, out var start2))
+            if (!ledger.Rows.TryGetValue(id, out var baseline))
             {
                 var old = previous?.Arenas?.GetValueOrDefault(id);
                 // A snapshot from the week just ended becomes the baseline; older than five
                 // seconds before the reset it is flagged as estimated.
                 if (old is not null && old.At < previousWeeklyReset.ToUnixTimeMilliseconds()
                     && old.At >= previousWeeklyReset.AddDays(-7).ToUnixTimeMilliseconds())
-                    start2 = new(old.Wins, old.Losses, 0, 0, old.At < previousWeeklyReset.AddSeconds(-5).ToUnixTimeMilliseconds());
+                    baseline = new(old.Wins, old.Losses, 0, 0, old.At < previousWeeklyReset.AddSeconds(-5).ToUnixTimeMilliseconds());
                 else
-                    start2 = new(arena.Wins, arena.Losses, 0, 0, arena.Wins > 0 || arena.Losses > 0);
+                    baseline = new(arena.Wins, arena.Losses, 0, 0, arena.Wins > 0 || arena.Losses > 0);
             }
             var oldArena = previous?.Arenas?.GetValueOrDefault(id);
             // A count going down, below the baseline or a newer read, means the game counters were
             // reset; rebase and carry the credit already shown.
-            if (arena.Wins < start2.Wins || arena.Losses < start2.Losses
+            if (arena.Wins < baseline.Wins || arena.Losses < baseline.Losses
                 || oldArena is not null && oldArena.At < arena.At && (arena.Wins < oldArena.Wins || arena.Losses < oldArena.Losses))
             {
                 var oldWins = previous?.Gains.GetValueOrDefault(key);
@@ -77,17 +77,17 @@ internal static class RoutineArenaTracker
                 long matched = oldMatches is not null && AutoRoutineStore.SamePeriod(oldMatches.At, region, "weekly", now) ? oldMatches.Value ?? 0 : 0;
                 // Carried credit is capped at the game limits, 30 wins and 10 matches, or 3 and 3
                 // for id 3.
-                start2 = new(arena.Wins, arena.Losses,
+                baseline = new(arena.Wins, arena.Losses,
                     Math.Min(credited, configuredWins),
                     Math.Min(matched, configuredMatches),
                     credited > 0 || matched > 0 || arena.Wins > 0 || arena.Losses > 0);
             }
-            ledger.Rows[id] = start2;
+            ledger.Rows[id] = baseline;
             // Wins credited = carried + wins since the baseline; baseline 4 with 9 now and 2
             // carried gives 7.
-            gains[key] = new(start2.CarriedWins + arena.Wins - start2.Wins, configuredWins, arena.At, start2.Estimated);
+            gains[key] = new(baseline.CarriedWins + arena.Wins - baseline.Wins, configuredWins, arena.At, baseline.Estimated);
             // Matches count wins and losses since the baseline plus the carried matches.
-            gains[key + "Matches"] = new(start2.CarriedMatches + (arena.Wins - start2.Wins) + (arena.Losses - start2.Losses), configuredMatches, arena.At, start2.Estimated);
+            gains[key + "Matches"] = new(baseline.CarriedMatches + (arena.Wins - baseline.Wins) + (arena.Losses - baseline.Losses), configuredMatches, arena.At, baseline.Estimated);
         }
         return value with { Gains = gains };
     }
