@@ -96,21 +96,21 @@ internal static class RoutineActivities
 
         if (row.Counters.Length != 0 && value is not null)
         {
-            var gains = row.Counters.Select(id => value.Counters.GetValueOrDefault(id)).ToArray();
+            var counters = row.Counters.Select(id => value.Counters.GetValueOrDefault(id)).ToArray();
             // Every counter of the row must report its field; one missing makes the whole row
             // unavailable rather than a partial sum.
-            if (gains.All(c => row.Timed ? c.TimeLeftMs is not null : c.Left is not null))
+            if (counters.All(c => row.Timed ? c.TimeLeftMs is not null : c.Left is not null))
             {
                 // Timed rows add the time left in milliseconds, others the uses left; the bar is
                 // this remainder over the limit.
-                long pris = gains.Sum(c => row.Timed ? c.TimeLeftMs!.Value : c.Left!.Value);
-                long charge = gains.Sum(c => row.Timed ? c.ChargedTimeMs ?? 0 : c.Charged ?? 0);
-                string gap = row.Timed ? OverlaySchedules.Remaining(TimeSpan.FromMilliseconds(pris)) : Format(pris);
-                if (charge > 0)
-                    gap += "  (+" + (row.Timed ? OverlaySchedules.Remaining(TimeSpan.FromMilliseconds(charge)) : Format(charge)) + ")";
+                long left = counters.Sum(c => row.Timed ? c.TimeLeftMs!.Value : c.Left!.Value);
+                long charged = counters.Sum(c => row.Timed ? c.ChargedTimeMs ?? 0 : c.Charged ?? 0);
+                string summary = row.Timed ? OverlaySchedules.Remaining(TimeSpan.FromMilliseconds(left)) : Format(left);
+                if (charged > 0)
+                    summary += "  (+" + (row.Timed ? OverlaySchedules.Remaining(TimeSpan.FromMilliseconds(charged)) : Format(charged)) + ")";
                 if (row.Limit is > 0)
-                    gap += " / " + (row.Timed ? OverlaySchedules.Remaining(TimeSpan.FromMilliseconds((double)row.Limit)) : Format(row.Limit.Value));
-                return (gap, row.Limit is > 0 ? Math.Clamp((double)pris / row.Limit.Value, 0, 1) : null, true);
+                    summary += " / " + (row.Timed ? OverlaySchedules.Remaining(TimeSpan.FromMilliseconds((double)row.Limit)) : Format(row.Limit.Value));
+                return (summary, row.Limit is > 0 ? Math.Clamp((double)left / row.Limit.Value, 0, 1) : null, true);
             }
         }
 
