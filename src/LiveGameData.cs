@@ -110,15 +110,15 @@ internal sealed record LiveGameData(
                 specializations[cid] = groups;
             }
         }
-        var energyElement = data.TryGetProperty("odyleEnergy", out var e)
+        var odyleEnergy = data.TryGetProperty("odyleEnergy", out var e)
             && e.ValueKind == JsonValueKind.Number
             && e.TryGetInt64(out var energy) && energy >= 0 && energy <= 1000000
                 ? energy : (long?)null;
-        var stonesElement = data.TryGetProperty("shugoRewardKeys", out var k)
+        var shugoKeys = data.TryGetProperty("shugoRewardKeys", out var k)
             && k.ValueKind == JsonValueKind.Number
-            && k.TryGetInt64(out var stones) && stones >= 0 && stones <= 1000000
-                ? stones : (long?)null;
-        var reserveElement = data.TryGetProperty("odyleReserve", out var r)
+            && k.TryGetInt64(out var rewardKeys) && rewardKeys >= 0 && rewardKeys <= 1000000
+                ? rewardKeys : (long?)null;
+        var odyleReserve = data.TryGetProperty("odyleReserve", out var r)
             && r.ValueKind == JsonValueKind.Number
             && r.TryGetInt64(out var reserve) && reserve >= 0 && reserve <= 1000000
                 ? reserve : (long?)null;
@@ -130,16 +130,16 @@ internal sealed record LiveGameData(
             // a counter without Left leaves both game-data values in place.
             if (ody.Left is { } left)
             {
-                energyElement = left;
-                reserveElement = ody.Charged;
+                odyleEnergy = left;
+                odyleReserve = ody.Charged;
             }
         }
         // A routine counter 1 with a Left value overrides the shugoRewardKeys game-data value,
         // mirroring the energy rule.
         if (routine?.Counters.GetValueOrDefault(1u) is { } shugo
             && shugo.Left is { } shugoLeft)
-            stonesElement = shugoLeft;
-        var resurrectionElement = data.TryGetProperty("resurrectionStones", out var rs)
+            shugoKeys = shugoLeft;
+        var resurrectionStones = data.TryGetProperty("resurrectionStones", out var rs)
             && rs.ValueKind == JsonValueKind.Number
             && rs.TryGetInt64(out var resurrection)
             && resurrection >= 0 && resurrection <= 5L * 512L * 1_000_000L
@@ -150,16 +150,16 @@ internal sealed record LiveGameData(
             Vitals = vitals,
             Routine = routine,
             OwnerKey = owner,
-            OdyleEnergy = energyElement,
-            OdyleReserve = reserveElement,
-            OdyleAt = energyElement is null ? 0
+            OdyleEnergy = odyleEnergy,
+            OdyleReserve = odyleReserve,
+            OdyleAt = odyleEnergy is null ? 0
                 : Math.Max(Number("odyleAt"),
                     routine?.Counters.GetValueOrDefault(60000001u)?.At ?? 0),
-            ShugoRewardKeys = stonesElement,
-            ShugoAt = stonesElement is null ? 0
+            ShugoRewardKeys = shugoKeys,
+            ShugoAt = shugoKeys is null ? 0
                 : Math.Max(Number("shugoAt"),
                     routine?.Counters.GetValueOrDefault(1u)?.At ?? 0),
-            ResurrectionStones = resurrectionElement,
+            ResurrectionStones = resurrectionStones,
             ResurrectionAt = Number("resurrectionAt")
         };
 
