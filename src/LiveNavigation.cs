@@ -193,8 +193,8 @@ public sealed class LiveNavigation : Window
         var seconds = Math.Max(0, sample.Seconds - (previous?.Seconds ?? 0));
         // Skipping zero-second deltas keeps damage / seconds from dividing by zero.
         if (damage <= 0 || seconds <= 0) return;
-        combats.TryGetValue(sample.Id, out var base1);
-        combats[sample.Id] = new(sample.Id, damage + (base1?.Damage ?? 0), seconds + (base1?.Seconds ?? 0));
+        combats.TryGetValue(sample.Id, out var accrued);
+        combats[sample.Id] = new(sample.Id, damage + (accrued?.Damage ?? 0), seconds + (accrued?.Seconds ?? 0));
         // Best DPS is per interval, not per total: 1 200 damage over 4 s gives 300 even if the
         // running total averages lower.
         bestDps = Math.Max(bestDps, damage / seconds);
