@@ -63,16 +63,16 @@ internal static class RoutineVisuals
             // An invisible 24x24 rectangle fixes the drawing bounds. Without it, each shape's own
             // extent would size the image and icons would scale unevenly.
             g.DrawRectangle(Brushes.Transparent, null, new Rect(0,0,24,24));
-            void G(string path, Brush fill, Pen pen)
+            void Draw(string path, Brush fill, Pen pen)
             {
                 g.DrawGeometry(fill, pen, System.Windows.Media.Geometry.Parse(path));
             }
             switch (icon)
             {
                 case "crystal":
-                    G("M13,1 L20,7 L15,21 L8,24 L4,16 L8,5 Z", cyan, null);
-                    G("M13,1 L13,16 L8,24 L4,16 L8,5 Z", gold, null);
-                    G("M13,1 L8,12 L15,21 M8,12 L20,7", null, new Pen(Brushes.LightCyan,.8));
+                    Draw("M13,1 L20,7 L15,21 L8,24 L4,16 L8,5 Z", cyan, null);
+                    Draw("M13,1 L13,16 L8,24 L4,16 L8,5 Z", gold, null);
+                    Draw("M13,1 L8,12 L15,21 M8,12 L20,7", null, new Pen(Brushes.LightCyan,.8));
                     break;
                 case "coins":
                     // Three coins stacked up and to the right. Coin i is centred at (9+3i, 15-4i),
@@ -83,30 +83,30 @@ internal static class RoutineVisuals
                     }
                     break;
                 case "abyss":
-                    G("M12,2 L20,6 L19,15 L12,22 L5,15 L4,6 Z", new SolidColorBrush(Color.FromArgb(70,75,185,245)), accent);
-                    G("M12,5 L12,19 M8,10 L16,10", null, accent);
+                    Draw("M12,2 L20,6 L19,15 L12,22 L5,15 L4,6 Z", new SolidColorBrush(Color.FromArgb(70,75,185,245)), accent);
+                    Draw("M12,5 L12,19 M8,10 L16,10", null, accent);
                     break;
                 case "key":
-                    G("M5,2 L11,2 L12,8 L9,11 L9,22 L6,22 L6,18 L3,18 L3,15 L6,15 L6,11 L3,8 Z", gold, line);
+                    Draw("M5,2 L11,2 L12,8 L9,11 L9,22 L6,22 L6,18 L3,18 L3,15 L6,15 L6,11 L3,8 Z", gold, line);
                     g.DrawEllipse(new SolidColorBrush(Color.FromRgb(91,66,34)), null, new Point(7.5,6), 1.8, 2);
                     break;
                 case "ticket":
-                    G("M7,2 L21,6 L16,22 L2,18 L4,13 L6,12 L5,9 Z", gold, line);
-                    G("M11,6 L8,17 M14,7 L11,18", null, new Pen(Brushes.Orange,1.1));
+                    Draw("M7,2 L21,6 L16,22 L2,18 L4,13 L6,12 L5,9 Z", gold, line);
+                    Draw("M11,6 L8,17 M14,7 L11,18", null, new Pen(Brushes.Orange,1.1));
                     break;
                 case "blade":
-                    G("M18,1 L21,3 L11,16 L8,14 Z M5,12 L13,18 L11,20 L3,14 Z M6,16 L9,19 L5,23 L2,21 Z", gold, line);
+                    Draw("M18,1 L21,3 L11,16 L8,14 Z M5,12 L13,18 L11,20 L3,14 Z M6,16 L9,19 L5,23 L2,21 Z", gold, line);
                     break;
                 case "swords":
-                    G("M3,2 L8,4 L21,20 L19,22 L5,7 Z M21,2 L16,4 L3,20 L5,22 L19,7 Z", new SolidColorBrush(Color.FromArgb(100,78,186,235)), accent);
-                    G("M2,16 L9,22 M15,22 L22,16", null, accent);
+                    Draw("M3,2 L8,4 L21,20 L19,22 L5,7 Z M21,2 L16,4 L3,20 L5,22 L19,7 Z", new SolidColorBrush(Color.FromArgb(100,78,186,235)), accent);
+                    Draw("M2,16 L9,22 M15,22 L22,16", null, accent);
                     break;
                 case "flag":
-                    G("M5,23 L5,2 L20,5 L17,10 L6,9", new SolidColorBrush(Color.FromArgb(100,78,186,235)), accent);
+                    Draw("M5,23 L5,2 L20,5 L17,10 L6,9", new SolidColorBrush(Color.FromArgb(100,78,186,235)), accent);
                     break;
                 case "portal":
                     g.DrawEllipse(null, accent, new Point(12,12), 7, 10);
-                    G("M8,16 L16,8 M12,8 L16,8 L16,12", null, accent);
+                    Draw("M8,16 L16,8 M12,8 L16,8 L16,12", null, accent);
                     break;
                 case "sun":
                     // Eight rays spaced 45 degrees apart, each rotated about the centre (12,12).
@@ -120,15 +120,15 @@ internal static class RoutineVisuals
                     break;
                 case "pumpkin":
                     g.DrawEllipse(Brushes.DarkOrange, new Pen(Brushes.Orange,1), new Point(12,14),9,8);
-                    G("M11,7 L12,2 L16,1 M6,12 L9,11 M15,11 L18,12 M8,17 L12,19 L16,17", null, new Pen(Brushes.Goldenrod,1.6));
+                    Draw("M11,7 L12,2 L16,1 M6,12 L9,11 M15,11 L18,12 M8,17 L12,19 L16,17", null, new Pen(Brushes.Goldenrod,1.6));
                     break;
                 case "identity":
-                    G("M12,1 L15,8 L23,12 L15,15 L12,23 L9,15 L1,12 L9,8 Z", new SolidColorBrush(Color.FromRgb(173,107,214)), null);
+                    Draw("M12,1 L15,8 L23,12 L15,15 L12,23 L9,15 L1,12 L9,8 Z", new SolidColorBrush(Color.FromRgb(173,107,214)), null);
                     g.DrawEllipse(new SolidColorBrush(Color.FromRgb(237,191,255)), null, new Point(12,12),2.5,2.5);
                     break;
                 default:
-                    G("M6,3 L21,3 L18,20 L3,20 Z", gold, line);
-                    G("M8,7 L16,7 M7,11 L15,11 M6,15 L13,15", null, new Pen(Brushes.SaddleBrown,1.1));
+                    Draw("M6,3 L21,3 L18,20 L3,20 Z", gold, line);
+                    Draw("M8,7 L16,7 M7,11 L15,11 M6,15 L13,15", null, new Pen(Brushes.SaddleBrown,1.1));
                     break;
             }
         }
