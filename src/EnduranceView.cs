@@ -122,6 +122,6 @@ internal sealed class EnduranceView : StackPanel
         for (var index = 0; index < size; index++) { var fill = Math.Clamp(ratio * size - index, 0, 1); fills[index].Width = new GridLength(fill, GridUnitType.Star); ((Grid)((Border)segments.Children[index]).Child).ColumnDefinitions[1].Width = new GridLength(1 - fill, GridUnitType.Star); }
         var flight = active?.FlightAt > 0 ? active.Flight : null; var flightRatio = LiveVitals.Ratio(flight, active?.FlightMax);
         // Ratios from 0.999 up read "Plein" instead of a rounded percentage.
-        FlightBar.Value = flightRatio ?? 0; flightValue.Text = flightRatio is { } value2 ? value2 >= .999 ? "Plein" : value2.ToString("P0") : "—";
+        FlightBar.Value = flightRatio ?? 0; flightValue.Text = flightRatio is { } filled ? filled >= .999 ? "Plein" : filled.ToString("P0") : "—";
     }
 }
