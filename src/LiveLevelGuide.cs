@@ -198,12 +198,11 @@ internal static class LiveCombatVisuals
         fraction = Math.Clamp(fraction, 0, 1);
         fill.ColumnDefinitions.Add(new() { Width = new GridLength(fraction, GridUnitType.Star) });
         fill.ColumnDefinitions.Add(new() { Width = new GridLength(1 - fraction, GridUnitType.Star) });
-        var swatch = (Color)ColorConverter.ConvertFromString(accent);
         fill.Children.Add(new Border
         {
             Background = new LinearGradientBrush(
-                Color.FromArgb(95, swatch.R, swatch.G, swatch.B),
-                Color.FromArgb(45, swatch.R, swatch.G, swatch.B), 90)
+                Color.FromArgb(95, color.R, color.G, color.B),
+                Color.FromArgb(45, color.R, color.G, color.B), 90)
         });
         surface.Children.Add(fill);
         // The clip is rebuilt on every resize so the rounded corners follow the actual size and
