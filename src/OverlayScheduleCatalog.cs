@@ -22,7 +22,7 @@ internal static class OverlaySchedules
         // Group numbers outside 1..3 are pinned to that range, so offsets below never exceed two
         // extra half-hours.
         group = Math.Clamp(group, 1, 3);
-        var seige = (korean ? new[] { DayOfWeek.Wednesday, DayOfWeek.Saturday } : new[] { DayOfWeek.Monday, DayOfWeek.Thursday, DayOfWeek.Saturday })!;
+        var siegeDays = korean ? new[] { DayOfWeek.Wednesday, DayOfWeek.Saturday } : new[] { DayOfWeek.Monday, DayOfWeek.Thursday, DayOfWeek.Saturday };
         // Offsets are minutes past 21:00; e.g. Corée group 3 gives 80, so the siege starts at
         // 22:20 (80 % 60, 21 + 80 / 60).
         var offset = region == "Corée" ? 20 + 30 * (group - 1) : region == "Taïwan" ? 30 : 0;
@@ -34,8 +34,8 @@ internal static class OverlaySchedules
             new("invasion", "Invasion dimensionnelle", "ϟ", 30, 15, Enumerable.Range(0, 24).ToArray(), null),
             new("festival", "Festival Shugo", "✦", 0, 10, Enumerable.Range(0, 24).ToArray(), null),
             new("kaira", "Kaira le Guetteur", "◇", 0, 30, korean ? [0, 4, 8, 12, 16, 20] : [1, 4, 7, 10, 13, 16, 19, 22], null),
-            new("siege", "Siège d’artefacts", "♜", offset % 60, 30, [21 + offset / 60], seige, false),
-            new("bosses", "Boss de siège", "♟", bossOffset % 60, 30, [21 + bossOffset / 60], seige, false),
+            new("siege", "Siège d’artefacts", "♜", offset % 60, 30, [21 + offset / 60], siegeDays, false),
+            new("bosses", "Boss de siège", "♟", bossOffset % 60, 30, [21 + bossOffset / 60], siegeDays, false),
             new("nahma", "Seigneur gardien Nahma", "♧", nahmaOffset % 60, 30, [(korean ? 22 : 21) + nahmaOffset / 60], [DayOfWeek.Friday, DayOfWeek.Sunday], false),
             new("daily", "Réinitialisation quotidienne", "↻", 0, 0, [korean ? 5 : 7], null, !korean),
             new("weekly", "Réinitialisation hebdomadaire", "▦", 0, 0, [korean ? 5 : 7], [DayOfWeek.Wednesday], !korean)
