@@ -39,18 +39,18 @@ public sealed partial class OverlayWindow
         // The expanded content, size, limits and resize mode are kept so that
         // RestoreFromBackground can put the full overlay back.
         Border border = (Border)Content;
-        expandedContent = (FrameworkElement)((Decorator)border).Child;
+        expandedContent = (FrameworkElement)border.Child;
         expandedWidth = Width;
         expandedHeight = Height;
         expandedMinWidth = MinWidth;
         expandedMinHeight = MinHeight;
         expandedResize = ResizeMode;
-        ((Decorator)border).Child = null;
+        border.Child = null;
         // ReducedOnGame is set before the timer copy, and UpdateGameBar relies on it to keep
         // barTimer in step from then on.
         ReducedOnGame = true;
         barTimer.Text = combatTimer.Text;
-        ((Decorator)border).Child = GameBar();
+        border.Child = GameBar();
         // The minimum sizes are lowered before Width and Height, so the 260×44 bar is not clamped
         // by the larger expanded minimums.
         MinWidth = 240;
@@ -105,7 +105,7 @@ public sealed partial class OverlayWindow
             Placement = System.Windows.Controls.Primitives.PlacementMode.Top
         };
         // Dark surface instead of WPF's light menu popup.
-        ((Control)menu).Template = (ControlTemplate)XamlReader.Parse(@"<ControlTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" TargetType=""ContextMenu"">
+        menu.Template = (ControlTemplate)XamlReader.Parse(@"<ControlTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" TargetType=""ContextMenu"">
  <Border Background=""{TemplateBinding Background}"" BorderBrush=""{TemplateBinding BorderBrush}"" BorderThickness=""1"" CornerRadius=""9"" Padding=""4""><ScrollViewer VerticalScrollBarVisibility=""Auto"" HorizontalScrollBarVisibility=""Disabled"" CanContentScroll=""True""><ItemsPresenter/></ScrollViewer></Border>
 </ControlTemplate>");
         var itemStyle = new Style(typeof(MenuItem));
