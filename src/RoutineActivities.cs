@@ -73,8 +73,7 @@ internal static class RoutineActivities
         // row's period.
         if (row.Gain == "duty" && value?.DutyCompleted is { } duty && Fresh(value.DutyAt))
         {
-            long fait = duty;
-            return ($"{fait} / 5", Math.Clamp(fait / 5d, 0, 1), true);
+            return ($"{duty} / 5", Math.Clamp(duty / 5d, 0, 1), true);
         }
 
         // Only a value read in the current cycle counts; a stale gain falls through to counters or
