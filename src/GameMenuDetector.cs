@@ -142,14 +142,14 @@ internal sealed class GameMenuDetector : IDisposable
         // A match is covered when its center, in source pixels, falls inside an overlay rectangle.
         // This check is ignored for clean captures.
         bool IsCovered(Point at, Size size) => !clean && overlays?.Any(r => r.Contains(new Point((int)((at.X + size.Width / 2) / factor), (int)((at.Y + size.Height / 2) / factor)))) == true;
-        (double Score, Point At, Size Size) Match(Mat glyph, Rect area, double scale)
+        (double Score, Point At, Size Size) Match(Mat panel, Rect area, double scale)
         {
-            var template = Scaled(glyph, new Size(Math.Max(8, (int)Math.Round(glyph.Width * scale)), Math.Max(8, (int)Math.Round(glyph.Height * scale))));
+            var template = Scaled(panel, new Size(Math.Max(8, (int)Math.Round(panel.Width * scale)), Math.Max(8, (int)Math.Round(panel.Height * scale))));
             if (template.Width > area.Width || template.Height > area.Height)
                 return (0, default, default);
             using var roi = new Mat(image, area);
             // Each panel writes to its own score buffer.
-            var scores = ReferenceEquals(glyph, mainStats) ? statsScores : powerScores;
+            var scores = ReferenceEquals(panel, mainStats) ? statsScores : powerScores;
             Cv2.MatchTemplate(roi, template, scores, TemplateMatchModes.CCoeffNormed);
             Cv2.MinMaxLoc(scores, out _, out var score, out _, out var at);
             return (score, new Point(at.X + area.X, at.Y + area.Y), template.Size());
@@ -181,9 +181,9 @@ internal sealed class GameMenuDetector : IDisposable
     private bool IsNotice(Mat image, Point at, Size size) =>
         at.X > image.Width * 0.8 && at.Y < image.Height * 0.12 && MatchesHud(notice, image, at, size, .78);
     private bool IsMail(Mat image, Point at, Size size) => MatchesHud(mail, image, at, size, .73, square: true);
-    private bool MatchesHud(Mat mail, Mat image, Point at, Size size, double threshold, bool square = false)
+    private bool MatchesHud(Mat icon, Mat image, Point at, Size size, double threshold, bool square = false)
     {
-        if (mail.Empty()) return false;
+        if (icon.Empty()) return false;
         // The search area is the hit box grown by one box size on every side, about three times
         // the size, clipped to the image.
         var roi = new Rect(Math.Max(0, at.X - size.Width), Math.Max(0, at.Y - size.Height),
@@ -195,11 +195,11 @@ internal sealed class GameMenuDetector : IDisposable
             var width = Math.Max(12, (int)(size.Width * scale));
             // Square templates use the width for the height. Other templates keep the aspect ratio
             // of the HUD image.
-            var height = square ? width : Math.Max(10, (int)Math.Round((double)(width * mail.Height) / mail.Width));
+            var height = square ? width : Math.Max(10, (int)Math.Round((double)(width * icon.Height) / icon.Width));
             // Templates larger than the clipped area are skipped, since MatchTemplate needs them
             // to fit.
             if (width > area.Width || height > area.Height) continue;
-            var template = Scaled(mail, new Size(width, height));
+            var template = Scaled(icon, new Size(width, height));
             var scores = hudScores;
             Cv2.MatchTemplate(area, template, scores, TemplateMatchModes.CCoeffNormed);
             Cv2.MinMaxLoc(scores, out double _, out double score);
@@ -247,7 +247,7 @@ internal sealed class GameMenuDetector : IDisposable
     }
 }
 
-internal static class GameMenu53SelfTest
+internal static class GameMenuMaskingSelfTest
 {
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint window, int attribute, out int value, int size);
@@ -263,7 +263,7 @@ internal static class GameMenu53SelfTest
         File.WriteAllBytes(Path.Combine(directory, "game-menu-close.png"), glyph);
         using var detector = new GameMenuDetector(glyph);
         var fixtures = new List<object>();
-        var okNatives = true;
+        var passed = true;
         // The empty name reads the screenshot in the report directory itself, which is expected to
         // show no menu.
         foreach (var (name, expected) in new[] { ("abonnement", true), ("inventaire-actuel", true), ("", false) })
@@ -271,7 +271,7 @@ internal static class GameMenu53SelfTest
             using var image = Cv2.ImRead(Path.Combine(directory, name, "live-registration.png"), ImreadModes.Grayscale);
             var value = detector.Read(image, cleanWindowCapture: false);
             fixtures.Add(new { name, expected, value, score = detector.LastScore });
-            okNatives &= value == expected;
+            passed &= value == expected;
         }
         // Rescaled copies of the menu screenshot must still be detected, which exercises the
         // multi-scale search.
@@ -280,13 +280,13 @@ internal static class GameMenu53SelfTest
             using var scaled = new Mat();
             Cv2.Resize(registration, scaled, default, factor, factor, InterpolationFlags.Area);
             var value = detector.Read(scaled, cleanWindowCapture: false);
-            okNatives &= value;
+            passed &= value;
             fixtures.Add(new { name = "menu-scale-" + factor, expected = true, value, score = detector.LastScore, match = detector.LastMatch });
         }
         // A uniform dark frame must not be detected as a menu.
         using var blank = new Mat(registration.Size(), MatType.CV_8UC1, Scalar.All(20));
         var blankValue = detector.Read(blank, cleanWindowCapture: false);
-        okNatives &= !blankValue;
+        passed &= !blankValue;
         fixtures.Add(new { name = "empty", expected = false, value = blankValue, score = detector.LastScore });
         var visibility = new GameMenuVisibilityState();
         // Two open observations should report open. The test then expects the state to stay open
@@ -297,7 +297,7 @@ internal static class GameMenu53SelfTest
         var immediateFalse = visibility.IsOpen;
         visibility.Observe(false, 400); visibility.Observe(false, 1200);
         var closed = !visibility.IsOpen;
-        okNatives &= first && immediateFalse && closed;
+        passed &= first && immediateFalse && closed;
         // The window is off-screen and never activated, so the test does not disturb the user.
         var window = new System.Windows.Window { Width = 100, Height = 50, Left = -10000, Top = -10000,
             ShowActivated = false, ShowInTaskbar = false, WindowStyle = System.Windows.WindowStyle.None };
@@ -316,9 +316,9 @@ internal static class GameMenu53SelfTest
             restored = (excluded & 1) == 0;
         }
         window.Close();
-        okNatives &= captured && restored;
+        passed &= captured && restored;
         // The report is written before throwing, so a failed run still leaves its details.
-        File.WriteAllText(report, System.Text.Json.JsonSerializer.Serialize(new { ok = okNatives, fixtures, first, immediateFalse, closed, captured, restored }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
-        if (!okNatives) throw new InvalidOperationException("Menu detection/masking failed on real menu/gameplay fixtures.");
+        File.WriteAllText(report, System.Text.Json.JsonSerializer.Serialize(new { ok = passed, fixtures, first, immediateFalse, closed, captured, restored }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+        if (!passed) throw new InvalidOperationException("Menu detection/masking failed on real menu/gameplay fixtures.");
     }
 }

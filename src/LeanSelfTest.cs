@@ -17,12 +17,12 @@ internal static class LeanSelfTest
         var reports = new List<string>();
         if (File.Exists(Path.Combine(directory, "cases.json")))
         {
-            GameMenu57SelfTest.Run(Path.Combine(directory, "game-menu-57.json"));
+            GameMenuRegressionSelfTest.Run(Path.Combine(directory, "game-menu-57.json"));
             reports.Add("game-menu-57.json");
         }
         if (File.Exists(Path.Combine(directory, "abonnement", "live-registration.png")))
         {
-            GameMenu53SelfTest.Run(Path.Combine(directory, "game-menu-53.json"));
+            GameMenuMaskingSelfTest.Run(Path.Combine(directory, "game-menu-53.json"));
             reports.Add("game-menu-53.json");
         }
         if (reports.Count == 0)

@@ -10,7 +10,7 @@ namespace Obronex.Meter;
 /// Runs every case before failing, so one report lists all mismatches rather than stopping at the
 /// first.
 /// </summary>
-internal static class GameMenu57SelfTest
+internal static class GameMenuRegressionSelfTest
 {
     internal sealed record Case(string File, bool Expected, int[][]? Overlays,
         bool CleanWindowCapture = false);
