@@ -41,26 +41,26 @@ internal static class PetMiniMapBlips
             var y=moments.M01 / moments.M00;
             // Both rings need at least 7 of 16 samples dark on every channel (below 115).
             // Off-image samples are skipped, so blips near an edge get fewer chances.
-            var outerSupport=Math.Max(box.Width,box.Height)/2.0+scale;
+            var ringRadius=Math.Max(box.Width,box.Height)/2.0+scale;
             var innerSupport=0;
             for(var index=0;index<16;index++)
             {
                 var angle=index*Math.PI/8;
-                var px=(int)Math.Round(x+Math.Cos(angle)*outerSupport);
-                var py=(int)Math.Round(y+Math.Sin(angle)*outerSupport);
+                var px=(int)Math.Round(x+Math.Cos(angle)*ringRadius);
+                var py=(int)Math.Round(y+Math.Sin(angle)*ringRadius);
                 if(px<0||py<0||px>=image.Width||py>=image.Height)continue;
                 var color=image.At<Vec3b>(py,px);if(Math.Max(color.Item0,Math.Max(color.Item1,color.Item2))<115)innerSupport++;
             }
-            var outerSupport2=0;
+            var outerSupport=0;
             for(var index=0;index<16;index++)
             {
                 var angle=index*Math.PI/8;
-                var px=(int)Math.Round(x+Math.Cos(angle)*(outerSupport+.7*scale));
-                var py=(int)Math.Round(y+Math.Sin(angle)*(outerSupport+.7*scale));
+                var px=(int)Math.Round(x+Math.Cos(angle)*(ringRadius+.7*scale));
+                var py=(int)Math.Round(y+Math.Sin(angle)*(ringRadius+.7*scale));
                 if(px<0||py<0||px>=image.Width||py>=image.Height)continue;
-                var color=image.At<Vec3b>(py,px);if(Math.Max(color.Item0,Math.Max(color.Item1,color.Item2))<115)outerSupport2++;
+                var color=image.At<Vec3b>(py,px);if(Math.Max(color.Item0,Math.Max(color.Item1,color.Item2))<115)outerSupport++;
             }
-            if(Math.Max(innerSupport,outerSupport2)>=7)result.Add(new PetMiniBlip(x,y));
+            if(Math.Max(innerSupport,outerSupport)>=7)result.Add(new PetMiniBlip(x,y));
         }
         // The order is stable (top to bottom, then left to right), capped at 128.
         return [.. result.OrderBy(p=>p.Y).ThenBy(p=>p.X).Take(128)];
@@ -80,7 +80,7 @@ internal static class PetMiniMapBlips
         foreach(var peak in peakContours)
         {
             // The distance value at the peak serves as that blip's radius for the rings.
-            var x=crop.X+peak.Average(p=>p.X);var y=crop.Y+peak.Average(p=>p.Y);var local2=(float)distance.At<float>((int)Math.Round(y-crop.Y),(int)Math.Round(x-crop.X));
+            var x=crop.X+peak.Average(p=>p.X);var y=crop.Y+peak.Average(p=>p.Y);var radius=distance.At<float>((int)Math.Round(y-crop.Y),(int)Math.Round(x-crop.X));
             var support=0;
             foreach(var gap in new[]{.5,1.5})
             {
@@ -88,8 +88,8 @@ internal static class PetMiniMapBlips
                 for(var index=0;index<24;index++)
                 {
                     var angle=index*Math.PI/12;
-                    var px=(int)Math.Round(x+Math.Cos(angle)*(local2+gap*scale));
-                    var py=(int)Math.Round(y+Math.Sin(angle)*(local2+gap*scale));
+                    var px=(int)Math.Round(x+Math.Cos(angle)*(radius+gap*scale));
+                    var py=(int)Math.Round(y+Math.Sin(angle)*(radius+gap*scale));
                     if(px<0||py<0||px>=image.Width||py>=image.Height)continue;
                     var color=image.At<Vec3b>(py,px);if(Math.Max(color.Item0,Math.Max(color.Item1,color.Item2))<115)count++;
                 }
