@@ -432,8 +432,8 @@ internal sealed class ResourceMapAlignment : IDisposable
                 Cv2.BitwiseAnd(mask, keep, mask);
             }
         }
-        var ssims = new List<Point>();
-        var spans = new List<double>();
+        var strongCells = new List<Point>();
+        var scores = new List<double>();
         // Plein écran : les marges gauche et haute sont ignorées.
         var (left, top) = image.Width > 800 ? ((int)(size.Width * 0.25), (int)(size.Height * 0.12)) : (5, 5);
         for (var y = top; y < size.Height - 10; y += 32)
@@ -455,17 +455,17 @@ internal sealed class ResourceMapAlignment : IDisposable
                 // skipped.
                 if (n < 80 || saa - sa * sa / n < n * 9 || sbb - sb * sb / n < n * 9) continue;
                 // Pearson correlation of screen against projected terrain, in the range −1 to 1.
-                var ssim = (sab - sa * sb / n) / Math.Sqrt((saa - sa * sa / n) * (sbb - sb * sb / n));
-                spans.Add(ssim);
+                var correlation = (sab - sa * sb / n) / Math.Sqrt((saa - sa * sa / n) * (sbb - sb * sb / n));
+                scores.Add(correlation);
                 // Only cells at 0.8 or above count as support for the spread check in
                 // TerrainVerified.
-                if (ssim >= 0.8) ssims.Add(new Point(x, y));
+                if (correlation >= 0.8) strongCells.Add(new Point(x, y));
             }
-        LastTerrainSupport = ssims.Count == 0 ? (0, 0, 0)
-            : (ssims.Count, (ssims.Max(p => p.X) - ssims.Min(p => p.X)) / (double)size.Width,
-               (ssims.Max(p => p.Y) - ssims.Min(p => p.Y)) / (double)size.Height);
+        LastTerrainSupport = strongCells.Count == 0 ? (0, 0, 0)
+            : (strongCells.Count, (strongCells.Max(p => p.X) - strongCells.Min(p => p.X)) / (double)size.Width,
+               (strongCells.Max(p => p.Y) - strongCells.Min(p => p.Y)) / (double)size.Height);
         // Fewer than 3 usable cells gives 0. With an even count, the upper middle value is taken.
-        return spans.Count < 3 ? 0 : spans.Order().ElementAt(spans.Count / 2);
+        return scores.Count < 3 ? 0 : scores.Order().ElementAt(scores.Count / 2);
     }
 
     public void Dispose()
