@@ -71,7 +71,7 @@ internal sealed class CompassTerrainReader:IDisposable
   var region=JsonSerializer.Deserialize<TrackerRegion>(regionElement.GetRawText());if(region?.Valid!=true)return null;
   // Zone state reloads only when the world id changes. A snapshot or a reference image is
   // required, and either alone suffices.
-  if(this.world!=id){Release();var png=Path.Combine(AppContext.BaseDirectory,"CombatData","PetMaps",id+".webp");var visual=PetMiniMapSnapshot.Load(id);if(!File.Exists(png) && visual is null){Status="Référence de zone indisponible";return null;}reference=File.Exists(png) ? new ResourceMapAlignment(File.ReadAllBytes(png)) : null;tracking=visual?.Tracker() ?? new PetMiniMapTracking();this.world=id;}
+  if(this.world!=id){Release();var mapFile=Path.Combine(AppContext.BaseDirectory,"CombatData","PetMaps",id+".webp");var visual=PetMiniMapSnapshot.Load(id);if(!File.Exists(mapFile) && visual is null){Status="Référence de zone indisponible";return null;}reference=File.Exists(mapFile) ? new ResourceMapAlignment(File.ReadAllBytes(mapFile)) : null;tracking=visual?.Tracker() ?? new PetMiniMapTracking();this.world=id;}
   using var color=capture.Read(window,region,true);if(color is null)return null;CaptureCount++;
   using var image=new Mat();Cv2.CvtColor(color,image,ColorConversionCodes.BGR2GRAY);
   var placement=tracking.Read(image,reference,DateTime.UtcNow,false,false,reference is not null);
