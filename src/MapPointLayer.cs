@@ -139,23 +139,23 @@ internal sealed record LivePetCollection(
             // a 1025th entry, a key outside 1000..99999, or a level outside 0..3. TryAdd fails on
             // keys that parse alike but differ in text is not possible here, since duplicate JSON
             // names share the exact text.
-            if (pets.Count >= 1024 || !int.TryParse(entry.Name, out var characterId) || characterId is < 1000 or > 99999 ||
+            if (pets.Count >= 1024 || !int.TryParse(entry.Name, out var petId) || petId is < 1000 or > 99999 ||
                 entry.Value.ValueKind != System.Text.Json.JsonValueKind.Object ||
                 !entry.Value.TryGetProperty("level", out var level) || level.ValueKind != System.Text.Json.JsonValueKind.Number || !level.TryGetInt32(out var levelValue) || levelValue is < 0 or > 3 ||
                 !entry.Value.TryGetProperty("souls", out var souls) || souls.ValueKind != System.Text.Json.JsonValueKind.Number || !souls.TryGetInt32(out var soulCount) || soulCount is < 0 or > 999999 ||
                 !pets.TryAdd(entry.Name, new LivePetEntry(levelValue, soulCount))) return null;
         }
         var pending = new Dictionary<string, int>();
-        if (collection.TryGetProperty("pendingGains", out var entryGains))
+        if (collection.TryGetProperty("pendingGains", out var gains))
         {
-            if (entryGains.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
-            foreach (var output in entryGains.EnumerateObject())
+            if (gains.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
+            foreach (var gain in gains.EnumerateObject())
             {
-                if (pending.Count >= 1024 || !int.TryParse(output.Name, out var characterId) || characterId is < 1000 or > 99999 ||
-                    output.Value.ValueKind != System.Text.Json.JsonValueKind.Number || !output.Value.TryGetInt32(out var souls) || souls is < 1 or > 999999) return null;
+                if (pending.Count >= 1024 || !int.TryParse(gain.Name, out var petId) || petId is < 1000 or > 99999 ||
+                    gain.Value.ValueKind != System.Text.Json.JsonValueKind.Number || !gain.Value.TryGetInt32(out var souls) || souls is < 1 or > 999999) return null;
                 // A repeated key keeps its last value, unlike pets, where a duplicate rejects the
                 // collection.
-                pending[output.Name] = souls;
+                pending[gain.Name] = souls;
             }
         }
         // Complete is true only with a literal true and a nonzero snapshot time.
