@@ -100,21 +100,21 @@ internal sealed class EquipmentDraft
     {
         var lines = text.Split(['\r', '\n'], System.StringSplitOptions.RemoveEmptyEntries)
             .Select(s => s.Trim()).Where(s => s.Length > 0).Take(120).ToArray();
-        int? item = null;
+        int? fallback = null;
         // An item-level label ("niv. objet", "item level") followed by a line like "1540 (+12)"
         // sets a fallback enhancement, 12 here. A later match overrides an earlier one.
         for (var i = 0; i < lines.Length - 1; i++)
             if (System.Text.RegularExpressions.Regex.IsMatch(lines[i], "(?i)niv[.\\s].*(?:objet|item)|item.*level"))
             {
                 var m = System.Text.RegularExpressions.Regex.Match(lines[i + 1], "^\\d+\\s*\\(\\s*\\+\\s*(\\d{1,2})\\s*\\)$");
-                if (m.Success) item = int.Parse(m.Groups[1].Value);
+                if (m.Success) fallback = int.Parse(m.Groups[1].Value);
             }
         var result = new System.Collections.Generic.List<EquipmentLine>();
         for (var i = 0; i < lines.Length && result.Count < 80; i++)
         {
-            var text2 = lines[i];
-            if (text2.Length < 4 || text2.Length > 200 || !text2.Any(char.IsLetter)) continue;
-            var matches = System.Text.RegularExpressions.Regex.Matches(text2, "\\+\\s*(\\d{1,2})\\b");
+            var line = lines[i];
+            if (line.Length < 4 || line.Length > 200 || !line.Any(char.IsLetter)) continue;
+            var matches = System.Text.RegularExpressions.Regex.Matches(line, "\\+\\s*(\\d{1,2})\\b");
             // The value counts only when exactly one "+N" appears and N is at most 40, so "Épée
             // +7" gives 7 while "+5 +3" gives nothing.
             int? value = matches.Count == 1 && int.TryParse(matches[0].Groups[1].Value, out var v) && v <= 40 ? v : null;
@@ -127,8 +127,8 @@ internal sealed class EquipmentDraft
             }
             // Only the first line receives the item-level fallback, on the assumption that it
             // names the item.
-            if (i == 0) value ??= item;
-            result.Add(new(text2, value));
+            if (i == 0) value ??= fallback;
+            result.Add(new(line, value));
         }
         return result.Distinct().ToArray();
     }
