@@ -142,7 +142,7 @@ static class PetRadarPortraits
                 await File.WriteAllBytesAsync(cached, bytes);
             }
             using var memory = new MemoryStream(bytes);
-            var stream = new BitmapImage(); stream.BeginInit(); stream.CacheOption = BitmapCacheOption.OnLoad; stream.DecodePixelWidth = 48; stream.StreamSource = memory; stream.EndInit(); stream.Freeze(); return stream;
+            var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.DecodePixelWidth = 48; bitmap.StreamSource = memory; bitmap.EndInit(); bitmap.Freeze(); return bitmap;
         }
         catch { return null; }
     }
