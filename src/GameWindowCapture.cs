@@ -8,15 +8,15 @@ using System.Runtime.Versioning;
 namespace Obronex.Meter;
 [SupportedOSPlatform("windows")]
 public static class GameWindowCapture{
- private delegate bool EnumProc(nint h,nint p);
+ private delegate bool EnumProc(nint hwnd,nint param);
  [StructLayout(LayoutKind.Sequential)] private struct Rect{public int Left,Top,Right,Bottom;}
  [StructLayout(LayoutKind.Sequential)] private struct Point{public int X,Y;}
- [DllImport("user32.dll")] private static extern bool EnumWindows(EnumProc callback,nint p);
- [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint h);
- [DllImport("user32.dll")] private static extern bool IsIconic(nint h);
- [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint h,out uint pid);
- [DllImport("user32.dll")] private static extern bool GetClientRect(nint h,out Rect r);
- [DllImport("user32.dll")] private static extern bool ClientToScreen(nint h,ref Point p);
+ [DllImport("user32.dll")] private static extern bool EnumWindows(EnumProc callback,nint param);
+ [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hwnd);
+ [DllImport("user32.dll")] private static extern bool IsIconic(nint hwnd);
+ [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd,out uint pid);
+ [DllImport("user32.dll")] private static extern bool GetClientRect(nint hwnd,out Rect rect);
+ [DllImport("user32.dll")] private static extern bool ClientToScreen(nint hwnd,ref Point point);
  [DllImport("user32.dll")] private static extern nint SetThreadDpiAwarenessContext(nint context);
  /// <summary>
  /// Checks the process names only, with no window lookup. Each Process object is disposed.
