@@ -35,7 +35,7 @@ sealed class PetMiniMapTracking : IDisposable
         using (var area = new Mat(square, new Rect(left, top, crop.Width, crop.Height))) crop.CopyTo(area);
         localImage = square.ToBytes(".png");
         // The padded square is mapped onto a 2048 grid. For a 512 px square the scale is 4.
-        double scale = 2048d / size;
+        double scale = ResourceMapAlignment.MapSize / (double)size;
         worldToSquare = CompassGeometry.Compose([scale,0,left*scale,0,scale,top*scale], matrix);
     }
     internal string Diagnostic { get; private set; } = "Pas encore de lecture de mini-carte.";
@@ -61,7 +61,7 @@ sealed class PetMiniMapTracking : IDisposable
                 int size=Math.Max(previous.Width,previous.Height), left=(size-previous.Width)/2, top=(size-previous.Height)/2;
                 using var square=new Mat(size,size,MatType.CV_8UC1,Scalar.Black); using(var area=new Mat(square,new Rect(left,top,previous.Width,previous.Height))) previous.CopyTo(area);
                 recoveryReference=new(square.ToBytes(".png"),true);
-                double scale=2048d/size;
+                double scale=ResourceMapAlignment.MapSize/(double)size;
                 // This composes against motionAnchor rather than the latest followed result, since
                 // previous holds the frame captured when motionAnchor was seeded.
                 worldToRecovery=CompassGeometry.Compose([scale,0,left*scale,0,scale,top*scale],(motionAnchor??current).Matrix);

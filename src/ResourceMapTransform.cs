@@ -10,8 +10,8 @@ internal sealed record ResourceMapTransform(double[] Matrix, int Inliers, int Ma
     {
         // Maps world -extent..extent onto 0..2048 pixels: x = 0 gives 1024, x = extent gives 2048;
         // y is negated.
-        var imageX = (0.5 + x / (2.0 * extent)) * 2048.0;
-        var imageY = (0.5 - y / (2.0 * extent)) * 2048.0;
+        var imageX = (0.5 + x / (2.0 * extent)) * ResourceMapAlignment.MapSize;
+        var imageY = (0.5 - y / (2.0 * extent)) * ResourceMapAlignment.MapSize;
         return (
             Matrix[0] * imageX + Matrix[1] * imageY + Matrix[2],
             Matrix[3] * imageX + Matrix[4] * imageY + Matrix[5]);
