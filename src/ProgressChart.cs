@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using Obronex.Meter;
 
 namespace Obronex.Meter;
 
@@ -75,10 +74,10 @@ internal sealed class ProgressChart : FrameworkElement
             // Clearing previous at a null leaves a gap instead of joining the readings on either
             // side of it.
             if (point.Value is not double value) { previous = null; continue; }
-            var point2 = new Point(Map(point.Day), Y(value));
-            if (previous is Point p) dc.DrawLine(new Pen(accent, 2), p, point2);
-            dc.DrawEllipse(accent, null, point2, 3, 3);
-            previous = point2;
+            var position = new Point(Map(point.Day), Y(value));
+            if (previous is Point p) dc.DrawLine(new Pen(accent, 2), p, position);
+            dc.DrawEllipse(accent, null, position, 3, 3);
+            previous = position;
         }
         Text(first.ToString("dd/MM"), 48, 150, 9, muted, 900); Text(last.ToString("dd/MM"), Math.Max(82, width - 54), 150, 9, muted, 900);
         if (real.Length == 1) Text("Premier relevé · historique en cours", 12, 57, 10, muted, width - 24);
