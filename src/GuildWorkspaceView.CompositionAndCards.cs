@@ -12,7 +12,7 @@ namespace Obronex.Meter;
 
 internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 {
-    private sealed partial class jf
+    private sealed partial class CompositionEditor
     {
         internal string RoleOf(string id)
         {
@@ -132,7 +132,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
     {
         public List<(string, ComboBox)> slots;
         public StackPanel block;
-        public jf owner;
+        public CompositionEditor owner;
 
         internal void AddSlot(string role, string user)
         {
@@ -376,7 +376,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         }
     }
 
-    private sealed partial class ka
+    private sealed partial class MemberList
     {
         public ListBox list;
         public GuildWorkspaceView view;

@@ -13,7 +13,7 @@ namespace Obronex.Meter;
 
 internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 {
-    private sealed partial class ka
+    private sealed partial class MemberList
     {
         /// <summary>
         /// Persists the current search, sort and scope on the owner before filtering, so they still

@@ -18,11 +18,11 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
     /// </summary>
     private void EditRoster(JsonElement roster, bool restoring, bool resumeDraft = false)
     {
-        var editor = new ir { cwd = new RosterEditScope { roster = roster, cvz = this }, timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) } };
+        var editor = new RosterEditor { scope = new RosterEditScope { roster = roster, view = this }, timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) } };
         editor.recovery = GuildRosterDrafts.Load(S(guild, "id"), MyUser);
         if (resumeDraft && editor.recovery.ValueKind == JsonValueKind.Object)
         {
-            editor.Discard();
+            editor.ResumeDraft();
             return;
         }
         editing = true;
@@ -74,7 +74,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         if (!restoring && editor.recovery.ValueKind == JsonValueKind.Object)
         {
             var draft = new DraftTools { editor = editor, tools = new WrapPanel() };
-            draft.tools.Children.Add(OverlayUi.Action("Reprendre le brouillon local", editor.Discard, true));
+            draft.tools.Children.Add(OverlayUi.Action("Reprendre le brouillon local", editor.ResumeDraft, true));
             draft.tools.Children.Add(OverlayUi.Action("Supprimer le brouillon", draft.DiscardDraft));
             panel.Children.Insert(1, draft.tools);
         }
@@ -144,12 +144,12 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
     private sealed class RosterEditScope
     {
         public JsonElement roster;
-        public GuildWorkspaceView cvz = null!;
+        public GuildWorkspaceView view = null!;
     }
 
-    private sealed partial class ir
+    private sealed partial class RosterEditor
     {
-        public RosterEditScope cwd = null!;
+        public RosterEditScope scope = null!;
         public List<(TextBox, List<(ComboBox Role, ComboBox Person, TextBox Guest)>)> editors = new();
         public (string, string)[] choices = [];
         public UniformGrid groups = null!;
@@ -166,7 +166,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         /// A player holds one place per group: the same player elsewhere in the target's group is
         /// freed first, and the pick is cleared once placed.
         /// </summary>
-        internal void cwh(ComboBox target, string id)
+        internal void AssignPlayer(ComboBox target, string id)
         {
             var lookup = new SlotLookup { target = target };
             foreach (var slot in editors.First(lookup.HoldsTarget).Item2)
@@ -217,7 +217,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
                 person.Margin = new Thickness(0, 2, 0, 2);
                 Grid.SetColumn(person, 1);
                 row.Children.Add(person);
-                BindPlayerDrop(person, SelectedPlayer, id => cwh(person, id));
+                BindPlayerDrop(person, SelectedPlayer, id => AssignPlayer(person, id));
                 var guest = new TextBox { Text = savedGuest.Length > 0 ? savedGuest : "Invité", MaxLength = 60, ToolTip = "Nom du joueur fictif", Visibility = savedGuest.Length > 0 ? Visibility.Visible : Visibility.Collapsed };
                 OverlayUi.Input(guest);
                 AutomationProperties.SetName(guest, "Nom du joueur fictif");
@@ -231,13 +231,13 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
                 row.Children.Add(guestBox);
                 slots.Add((role, person, guest));
                 // Choosing the guest entry shows the name box, and any other choice hides it.
-                // Choosing a real member also goes through cwh, the same call used when a player
+                // Choosing a real member also goes through AssignPlayer, the same call used when a player
                 // is dropped onto the slot.
                 person.SelectionChanged += (_, _) =>
                 {
                     var chosen = Choice(person);
                     guest.Visibility = chosen == "__guest__" ? Visibility.Visible : Visibility.Collapsed;
-                    if (chosen.Length > 0 && chosen != "__guest__") cwh(person, chosen);
+                    if (chosen.Length > 0 && chosen != "__guest__") AssignPlayer(person, chosen);
                 };
                 box.Children.Add(row);
             }
@@ -291,20 +291,20 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
             };
             // The id is sent only when the current roster has one, so a new roster is created
             // rather than updated.
-            if (S(cwd.roster, "id").Length > 0) payload["id"] = S(cwd.roster, "id");
+            if (S(scope.roster, "id").Length > 0) payload["id"] = S(scope.roster, "id");
             return payload;
         }
 
         internal void PersistDraft()
         {
-            // Nothing is written after a save or discard, or while the form still matches the
+            // Nothing is written after a save or a resumed draft, or while the form still matches the
             // state it opened with.
             if (saved || !DraftChanged()) return;
             var signature = DraftSignature();
             // The same unsaved state is never written twice. persisted is updated only when the
             // write succeeds, so a failed write is retried on the next tick.
             if (signature == persisted) return;
-            if (GuildRosterDrafts.Save(S(cwd.cvz.guild, "id"), cwd.cvz.MyUser, Payload()))
+            if (GuildRosterDrafts.Save(S(scope.view.guild, "id"), scope.view.MyUser, Payload()))
             {
                 persisted = signature;
                 draftStatus.Text = "Brouillon local enregistré à " + DateTime.Now.ToString("HH:mm:ss");
@@ -321,17 +321,17 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
             PersistDraft();
         }
 
-        internal void Discard()
+        internal void ResumeDraft()
         {
             timer.Stop();
-            // Setting saved blocks PersistDraft, so a later unload cannot write the discarded
-            // state back as a draft.
+            // Setting saved blocks PersistDraft, so a later unload cannot write the replaced form
+            // back as a draft.
             saved = true;
-            var normal = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(recovery)!;
+            var draft = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(recovery)!;
             // The recovery id is removed when that roster no longer exists on the server, so the
             // reload does not point at a deleted roster.
-            if (normal.TryGetValue("id", out var id) && !Rows(P(cwd.cvz.rosterData, "rosters")).Any(r => S(r, "id") == id.GetString())) normal.Remove("id");
-            cwd.cvz.EditRoster(JsonSerializer.SerializeToElement(normal), true);
+            if (draft.TryGetValue("id", out var id) && !Rows(P(scope.view.rosterData, "rosters")).Any(r => S(r, "id") == id.GetString())) draft.Remove("id");
+            scope.view.EditRoster(JsonSerializer.SerializeToElement(draft), true);
         }
 
         internal async Task Save()
@@ -339,14 +339,14 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
             // Every guest slot must have a non-blank name before anything is sent.
             if (editors.Any(g => g.Item2.Any(s => Choice(s.Item2) == "__guest__" && s.Item3.Text.Trim().Length == 0)))
                 throw new InvalidOperationException("Renseigne le nom de chaque joueur fictif.");
-            var j = await cwd.cvz.Api("/api/games/aion2/roster", "PUT", Payload());
+            var reply = await scope.view.Api("/api/games/aion2/roster", "PUT", Payload());
             // These steps run only after the PUT returns without throwing. If it fails, the draft
             // and timer are kept.
             saved = true;
             timer.Stop();
-            GuildRosterDrafts.Clear(S(cwd.cvz.guild, "id"), cwd.cvz.MyUser);
+            GuildRosterDrafts.Clear(S(scope.view.guild, "id"), scope.view.MyUser);
             // If the response has no id, the current editable roster id is kept.
-            cwd.cvz.editableRosterId = S(j, "id", cwd.cvz.editableRosterId);
+            scope.view.editableRosterId = S(reply, "id", scope.view.editableRosterId);
         }
     }
 
@@ -362,11 +362,11 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
     private sealed class DraftTools
     {
         public WrapPanel tools = null!;
-        public ir editor = null!;
+        public RosterEditor editor = null!;
 
         internal void DiscardDraft()
         {
-            GuildRosterDrafts.Clear(S(editor.cwd.cvz.guild, "id"), editor.cwd.cvz.MyUser);
+            GuildRosterDrafts.Clear(S(editor.scope.view.guild, "id"), editor.scope.view.MyUser);
             // This clears only the stored draft and hides the tools. The controls on screen are
             // left as they are.
             tools.Visibility = Visibility.Collapsed;
@@ -380,49 +380,49 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
 
         internal void Build(StackPanel panel)
         {
-            var scope = new jf { builder = this };
+            var editor = new CompositionEditor { builder = this };
             // For "Ludra" (case-insensitive), the builder does not require the composition to
             // load.
-            scope.free = S(e, "type").Equals("Ludra", StringComparison.OrdinalIgnoreCase);
-            scope.signups = Rows(P(e, "signups"));
-            scope.ids = scope.signups.Select(m => S(m, "user")).ToHashSet();
+            editor.free = S(e, "type").Equals("Ludra", StringComparison.OrdinalIgnoreCase);
+            editor.signups = Rows(P(e, "signups"));
+            editor.ids = editor.signups.Select(m => S(m, "user")).ToHashSet();
             // Only guild members whose user id appears in the signups are offered as choices.
-            scope.people = Rows(P(view.guild, "members")).Where(scope.IsSignedUp).ToArray();
-            scope.groups = GroupCards();
-            scope.editors = new List<(TextBox, List<(string, ComboBox)>)>();
-            scope.selected = "";
-            panel.Children.Add(view.AssignmentLayout(scope.groups, scope.people, scope.SelectPlayer));
-            scope.choices = new[] { ("", "Place libre") }.Concat(scope.people.Select(m => (S(m, "user"), S(m, "name")))).ToArray();
-            scope.roles = Rows(P(e, "composition"));
+            editor.people = Rows(P(view.guild, "members")).Where(editor.IsSignedUp).ToArray();
+            editor.groups = GroupCards();
+            editor.editors = new List<(TextBox, List<(string, ComboBox)>)>();
+            editor.selected = "";
+            panel.Children.Add(view.AssignmentLayout(editor.groups, editor.people, editor.SelectPlayer));
+            editor.choices = new[] { ("", "Place libre") }.Concat(editor.people.Select(m => (S(m, "user"), S(m, "name")))).ToArray();
+            editor.roles = Rows(P(e, "composition"));
             // The composition may come as a JSON array or as a string holding JSON. The parsed
             // rows are cloned because the document is disposed.
-            if (scope.roles.Length == 0)
+            if (editor.roles.Length == 0)
                 try
                 {
                     using var jsonDocument = JsonDocument.Parse(S(e, "composition", ""));
-                    scope.roles = Rows(jsonDocument.RootElement).Select(x => x.Clone()).ToArray();
+                    editor.roles = Rows(jsonDocument.RootElement).Select(x => x.Clone()).ToArray();
                 }
                 catch
                 {
-                    scope.roles = [];
+                    editor.roles = [];
                 }
-            if (scope.roles.Length == 0 && !scope.free)
+            if (editor.roles.Length == 0 && !editor.free)
             {
                 panel.Children.Add(OverlayUi.Label("Composition indisponible. Recharge les activités."));
                 return;
             }
             foreach (var group in Rows(P(P(e, "roster"), "groups")))
-                scope.AddGroup(group);
+                editor.AddGroup(group);
 
             var tools = new WrapPanel();
-            tools.Children.Add(OverlayUi.Action("+ Ajouter un groupe", scope.AddEmptyGroup, false));
-            tools.Children.Add(OverlayUi.Action("Retirer le dernier groupe", scope.RemoveLastGroup, false));
+            tools.Children.Add(OverlayUi.Action("+ Ajouter un groupe", editor.AddEmptyGroup, false));
+            tools.Children.Add(OverlayUi.Action("Retirer le dernier groupe", editor.RemoveLastGroup, false));
             panel.Children.Add(tools);
-            panel.Children.Add(view.Action("Enregistrer la composition", scope.SaveAsync, true));
+            panel.Children.Add(view.Action("Enregistrer la composition", editor.SaveAsync, true));
         }
     }
 
-    private sealed partial class jf
+    private sealed partial class CompositionEditor
     {
         public HashSet<string> ids = null!;
         public string selected = "";

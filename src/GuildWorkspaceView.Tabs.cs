@@ -447,18 +447,18 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 
     private void RenderNativeMembers()
     {
-        var scope = new ka { view = this, members = Rows(P(guild, "members")) };
+        var memberList = new MemberList { view = this, members = Rows(P(guild, "members")) };
         content.Children.Add(OverlayUi.Heading("Membres", "Clique sur un membre pour son évolution et ses inscriptions."));
         var tools = new WrapPanel();
-        scope.search = new TextBox { Text = memberSearch, MaxLength = 60, Width = 180, Margin = new Thickness(0, 3, 8, 6), ToolTip = "Nom ou classe" };
-        OverlayUi.Input(scope.search);
-        scope.sort = Combo([("gs", "Gear Score"), ("cp", "Puissance"), ("activity", "Activité"), ("ludra", "Ludra"), ("raid", "Raid artefact"), ("name", "Nom")], memberSort);
-        scope.role = Combo([("all", "Tous"), ("active", "Actifs · 7 jours"), ("staff", "Encadrement"), ("me", "Moi")], memberScope);
-        tools.Children.Add(scope.search); tools.Children.Add(scope.sort); tools.Children.Add(scope.role);
+        memberList.search = new TextBox { Text = memberSearch, MaxLength = 60, Width = 180, Margin = new Thickness(0, 3, 8, 6), ToolTip = "Nom ou classe" };
+        OverlayUi.Input(memberList.search);
+        memberList.sort = Combo([("gs", "Gear Score"), ("cp", "Puissance"), ("activity", "Activité"), ("ludra", "Ludra"), ("raid", "Raid artefact"), ("name", "Nom")], memberSort);
+        memberList.role = Combo([("all", "Tous"), ("active", "Actifs · 7 jours"), ("staff", "Encadrement"), ("me", "Moi")], memberScope);
+        tools.Children.Add(memberList.search); tools.Children.Add(memberList.sort); tools.Children.Add(memberList.role);
         content.Children.Add(tools);
-        scope.count = OverlayUi.Label("");
-        content.Children.Add(scope.count);
-        scope.list = new ListBox
+        memberList.count = OverlayUi.Label("");
+        content.Children.Add(memberList.count);
+        memberList.list = new ListBox
         {
             Background = System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -472,19 +472,19 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 "<StackPanel Grid.Column=\"2\" VerticalAlignment=\"Center\"><TextBlock Text=\"{Binding Gear}\" Foreground=\"#EBCF8C\" FontSize=\"10\"/><TextBlock Text=\"{Binding Power}\" Foreground=\"#8AAEE8\" FontSize=\"10\"/><local:GuildMemberSparkline Height=\"26\" Margin=\"0,3,0,0\"/></StackPanel>" +
                 "<Button Grid.Column=\"3\" Tag=\"manage-member\" Content=\"Gérer\" Visibility=\"{Binding ManageVisibility}\" Margin=\"8,0,0,0\" Padding=\"8,2\" VerticalAlignment=\"Center\"/></Grid></Border></DataTemplate>")
         };
-        ScrollViewer.SetHorizontalScrollBarVisibility(scope.list, ScrollBarVisibility.Disabled);
-        scope.fit = scope.OnScrollSizeChanged;
-        scope.search.TextChanged += scope.OnSearchChanged;
-        scope.sort.SelectionChanged += scope.OnSortChanged;
-        scope.role.SelectionChanged += scope.OnRoleChanged;
+        ScrollViewer.SetHorizontalScrollBarVisibility(memberList.list, ScrollBarVisibility.Disabled);
+        memberList.fit = memberList.OnScrollSizeChanged;
+        memberList.search.TextChanged += memberList.OnSearchChanged;
+        memberList.sort.SelectionChanged += memberList.OnSortChanged;
+        memberList.role.SelectionChanged += memberList.OnRoleChanged;
         // The manage button is caught before the list selects the row, so it never opens the
         // profile.
-        scope.list.PreviewMouseLeftButtonDown += scope.OnListClick;
-        scope.list.SelectionChanged += scope.OnSelectionChanged;
-        scope.list.Loaded += scope.OnLoaded;
-        scope.list.Unloaded += scope.OnUnloaded;
-        content.Children.Add(scope.list);
-        scope.Refresh();
+        memberList.list.PreviewMouseLeftButtonDown += memberList.OnListClick;
+        memberList.list.SelectionChanged += memberList.OnSelectionChanged;
+        memberList.list.Loaded += memberList.OnLoaded;
+        memberList.list.Unloaded += memberList.OnUnloaded;
+        content.Children.Add(memberList.list);
+        memberList.Refresh();
     }
 
     /// <summary>
