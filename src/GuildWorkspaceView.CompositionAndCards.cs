@@ -105,12 +105,12 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         {
             // The delegate fields are filled once with ??= and reused on later saves.
             await builder.view.Api("/api/games/aion2/guild/events/composition", "POST",
-                new ar<string, au<string, av<string, string>[]>[]>(S(builder.e, "id", ""), editors.Select(cxz ??= GroupPayload).ToArray()));
+                new CompositionBody<string, GroupBody<string, SlotBody<string, string>[]>[]>(S(builder.e, "id", ""), editors.Select(cxz ??= GroupPayload).ToArray()));
         }
 
-        internal au<string, av<string, string>[]> GroupPayload((TextBox, List<(string, ComboBox)>) g)
+        internal GroupBody<string, SlotBody<string, string>[]> GroupPayload((TextBox, List<(string, ComboBox)>) g)
         {
-            return new au<string, av<string, string>[]>(g.Item1.Text, g.Item2.Where(cxx ??= IncludeSlot).Select(cxy ??= SlotPayload).ToArray());
+            return new GroupBody<string, SlotBody<string, string>[]>(g.Item1.Text, g.Item2.Where(cxx ??= IncludeSlot).Select(cxy ??= SlotPayload).ToArray());
         }
 
         internal bool IncludeSlot((string, ComboBox) s)
@@ -120,11 +120,11 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             return !free || Choice(s.Item2).Length > 0;
         }
 
-        internal av<string, string> SlotPayload((string, ComboBox) s)
+        internal SlotBody<string, string> SlotPayload((string, ComboBox) s)
         {
             // An empty choice is sent as null, not as an empty string. In free mode the role comes
             // from the player's signup, not the slot.
-            return new av<string, string>(free ? RoleOf(Choice(s.Item2)) : s.Item1, Choice(s.Item2).Length > 0 ? Choice(s.Item2) : null);
+            return new SlotBody<string, string>(free ? RoleOf(Choice(s.Item2)) : s.Item1, Choice(s.Item2).Length > 0 ? Choice(s.Item2) : null);
         }
     }
 
@@ -203,9 +203,9 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             if (!DateTime.TryParseExact(date.Text, "dd/MM/yyyy HH:mm", CultureInfo.GetCultureInfo("fr-FR"), DateTimeStyles.None, out var when) || when <= DateTime.Now)
                 throw new InvalidOperationException("Renseigne une date future au format jj/mm/aaaa hh:mm.");
             await view.Api("/api/games/aion2/guild/events", "POST",
-                new aw<string, string, string, string, string, int, string, ax<int, int, int, int>>(
+                new NewEventBody<string, string, string, string, string, int, string, RolePlaces<int, int, int, int>>(
                     name.Text, description.Text, Choice(type), new DateTimeOffset(when).ToUniversalTime().ToString("O"),
-                    "Europe/Paris", 1, Choice(roster), new ax<int, int, int, int>(1, 1, 1, 2)));
+                    "Europe/Paris", 1, Choice(roster), new RolePlaces<int, int, int, int>(1, 1, 1, 2)));
         }
     }
 
@@ -275,7 +275,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             {
                 var actions = new WrapPanel();
                 actions.Children.Add(OverlayUi.Action("Modifier les groupes", entry.Edit, false));
-                entry.list.view.Mutate(actions, "Supprimer", "/api/games/aion2/roster", new ay<string>(S(entry.r, "id", "")), "DELETE", true);
+                entry.list.view.Mutate(actions, "Supprimer", "/api/games/aion2/roster", new RosterDeleteBody<string>(S(entry.r, "id", "")), "DELETE", true);
                 details.Children.Add(new Expander
                 {
                     Header = "Gérer ce roster",
@@ -321,7 +321,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 
         internal async Task QuickSignupAsync()
         {
-            await entry.view.Api("/api/games/aion2/guild/events/signup", "POST", new bb<string, string>(id, "auto"));
+            await entry.view.Api("/api/games/aion2/guild/events/signup", "POST", new SignupBody<string, string>(id, "auto"));
         }
 
         internal void BuildDetails()
@@ -372,7 +372,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 
         internal async Task SignupAsync()
         {
-            await owner.entry.view.Api("/api/games/aion2/guild/events/signup", "POST", new bb<string, string>(owner.id, Choice(role)));
+            await owner.entry.view.Api("/api/games/aion2/guild/events/signup", "POST", new SignupBody<string, string>(owner.id, Choice(role)));
         }
     }
 

@@ -49,7 +49,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
             switcher.Children.Add(choice);
         }
         switcher.Children.Add(OverlayUi.Action("+ Nouveau roster", () => { if (!editor.DraftChanged() || Confirm("Quitter les changements non enregistrés ?")) EditRoster(default, false); }));
-        if (current.Length > 0) Mutate(switcher, "Supprimer", "/api/games/aion2/roster", new ay<string>(current), "DELETE", true);
+        if (current.Length > 0) Mutate(switcher, "Supprimer", "/api/games/aion2/roster", new RosterDeleteBody<string>(current), "DELETE", true);
         panel.Children.Add(switcher);
         editor.name = Field(panel, "Nom du roster", S(roster, "name", "Nouveau roster"), 60);
         editor.groups = GroupCards();
@@ -434,9 +434,9 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         public JsonElement[] roles = [];
         public System.Windows.Controls.Primitives.UniformGrid groups = null!;
         public CompositionBuilder builder = null!;
-        public Func<(TextBox, List<(string, ComboBox)>), au<string, av<string, string>[]>>? cxz;
+        public Func<(TextBox, List<(string, ComboBox)>), GroupBody<string, SlotBody<string, string>[]>>? cxz;
         public Func<(string, ComboBox), bool>? cxx;
-        public Func<(string, ComboBox), av<string, string>>? cxy;
+        public Func<(string, ComboBox), SlotBody<string, string>>? cxy;
 
         internal bool IsSignedUp(JsonElement m) => ids.Contains(S(m, "user"));
 
