@@ -103,14 +103,13 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 
         internal async Task SaveAsync()
         {
-            // The delegate fields are filled once with ??= and reused on later saves.
             await builder.view.Api("/api/games/aion2/guild/events/composition", "POST",
-                new CompositionBody<string, GroupBody<string, SlotBody<string, string>[]>[]>(S(builder.e, "id", ""), editors.Select(cxz ??= GroupPayload).ToArray()));
+                new CompositionBody<string, GroupBody<string, SlotBody<string, string>[]>[]>(S(builder.e, "id", ""), editors.Select(GroupPayload).ToArray()));
         }
 
         internal GroupBody<string, SlotBody<string, string>[]> GroupPayload((TextBox, List<(string, ComboBox)>) g)
         {
-            return new GroupBody<string, SlotBody<string, string>[]>(g.Item1.Text, g.Item2.Where(cxx ??= IncludeSlot).Select(cxy ??= SlotPayload).ToArray());
+            return new GroupBody<string, SlotBody<string, string>[]>(g.Item1.Text, g.Item2.Where(IncludeSlot).Select(SlotPayload).ToArray());
         }
 
         internal bool IncludeSlot((string, ComboBox) s)

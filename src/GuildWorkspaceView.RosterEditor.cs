@@ -434,9 +434,6 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         public JsonElement[] roles = [];
         public System.Windows.Controls.Primitives.UniformGrid groups = null!;
         public CompositionBuilder builder = null!;
-        public Func<(TextBox, List<(string, ComboBox)>), GroupBody<string, SlotBody<string, string>[]>>? cxz;
-        public Func<(string, ComboBox), bool>? cxx;
-        public Func<(string, ComboBox), SlotBody<string, string>>? cxy;
 
         internal bool IsSignedUp(JsonElement m) => ids.Contains(S(m, "user"));
 
