@@ -25,62 +25,57 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             view.memberSearch = search.Text;
             view.memberSort = Choice(sort);
             view.memberScope = Choice(role);
-            IEnumerable<JsonElement> source = members.Where(Matches);
+            IEnumerable<JsonElement> matching = members.Where(Matches);
             // "name" sorts A to Z. Any other choice sorts by SortValue, highest first, and equal keys
             // fall back to name so the order is stable.
-            IEnumerable<JsonElement> source2 = ((view.memberSort == "name") ? source.OrderBy((JsonElement m) => S(m, "name", "")) : source.OrderByDescending(SortValue).ThenBy((JsonElement m) => S(m, "name", "")));
-            list.ItemsSource = source2.Select(ToRow).ToArray();
-            count.Text = $"{source2.Count()} / {members.Length} membres · inscriptions passées sur 90 jours";
+            IEnumerable<JsonElement> sorted = view.memberSort == "name" ? matching.OrderBy(m => S(m, "name", "")) : matching.OrderByDescending(SortValue).ThenBy(m => S(m, "name", ""));
+            list.ItemsSource = sorted.Select(ToRow).ToArray();
+            count.Text = $"{sorted.Count()} / {members.Length} membres · inscriptions passées sur 90 jours";
         }
 
         internal bool Matches(JsonElement m)
         {
             // The search text is matched, ignoring case, against name, class and the resolved
             // class label joined with spaces. An empty search matches every member.
-            bool flag = (S(m, "name", "") + " " + S(m, "class", "") + " " + MemberClass(m)).Contains(search.Text, StringComparison.OrdinalIgnoreCase);
-            if (flag)
+            bool matches = (S(m, "name", "") + " " + S(m, "class", "") + " " + MemberClass(m)).Contains(search.Text, StringComparison.OrdinalIgnoreCase);
+            if (matches)
             {
-                string memberScope = view.memberScope;
-                string text = memberScope;
-                bool flag2;
-                switch (text)
+                bool inScope;
+                switch (view.memberScope)
                 {
                     case "active":
                         {
                             // A member with no lastSeen presumably reads as 0, which falls outside
                             // the 7-day window. lastSeen is compared in Unix milliseconds.
-                            double num = MemberNumber(P(m, "activity"), "lastSeen");
-                            DateTimeOffset dateTimeOffset = DateTimeOffset.UtcNow;
-                            flag2 = num >= dateTimeOffset.AddDays(-7.0).ToUnixTimeMilliseconds();
+                            double lastSeen = MemberNumber(P(m, "activity"), "lastSeen");
+                            inScope = lastSeen >= DateTimeOffset.UtcNow.AddDays(-7.0).ToUnixTimeMilliseconds();
                             break;
                         }
                     case "staff":
                         {
                             // The owner counts as staff whatever access_role holds. Otherwise only
                             // deputy, admin or moderator count.
-                            bool flag3 = Yes(m, "isOwner");
-                            if (!flag3)
+                            bool staff = Yes(m, "isOwner");
+                            if (!staff)
                             {
-                                string text2 = S(m, "access_role", "");
-                                string text3 = text2;
-                                bool flag4 = text3 == "deputy" || text3 == "admin" || text3 == "moderator";
-                                flag3 = flag4;
+                                string accessRole = S(m, "access_role", "");
+                                staff = accessRole == "deputy" || accessRole == "admin" || accessRole == "moderator";
                             }
-                            flag2 = flag3;
+                            inScope = staff;
                             break;
                         }
                     case "me":
-                        flag2 = Yes(m, "isMe");
+                        inScope = Yes(m, "isMe");
                         break;
                     // Any unknown scope, including "all", keeps every member that passed the
                     // search.
                     default:
-                        flag2 = true;
+                        inScope = true;
                         break;
                 }
-                flag = flag2;
+                matches = inScope;
             }
-            return flag;
+            return matches;
         }
 
         internal MemberRow ToRow(JsonElement m)
@@ -110,19 +105,19 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 
         internal void OnListClick(object _, MouseButtonEventArgs ev)
         {
-            DependencyObject dependencyObject = ev.OriginalSource as DependencyObject;
+            DependencyObject element = ev.OriginalSource as DependencyObject;
             // Walks up from the clicked element to the nearest Button, so a click on text or an
             // icon inside the button still counts.
-            while (dependencyObject != null && !(dependencyObject is Button))
+            while (element != null && element is not Button)
             {
-                dependencyObject = VisualTreeHelper.GetParent(dependencyObject);
+                element = VisualTreeHelper.GetParent(element);
             }
-            if (dependencyObject is Button button && button.Tag is string text && text == "manage-member" && button.DataContext is MemberRow row)
+            if (element is Button button && button.Tag is string tag && tag == "manage-member" && button.DataContext is MemberRow row)
             {
                 ev.Handled = true;
                 // Single throws if no member, or more than one, has this user value. Rows are
                 // therefore expected to map one-to-one to members by user.
-                view.EditMember(members.Single((JsonElement m) => S(m, "user", "") == row.User));
+                view.EditMember(members.Single(m => S(m, "user", "") == row.User));
             }
         }
 
