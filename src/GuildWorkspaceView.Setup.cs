@@ -40,13 +40,13 @@ sealed partial class GuildWorkspaceView: Grid, IDisposable
   /// Order here sets the order of the class groups; each Id is paired with the label shown for it.
   /// </summary>
   internal static readonly (string Id,string Name)[] ClassSections=new[]{("templar","Templier"),("gladiator","Gladiateur"),("ranger","Ranger"),("chanter","Aède"),("sorcerer","Sorcier"),("elementalist","Spirit"),("cleric","Clerc"),("assassin","Assassin")};
-  void OnSync(object a,RoutedEventArgs b)=>Start();
-  void OnReset(object a,RoutedEventArgs b)=>Stop();
+  void OnLoaded(object sender,RoutedEventArgs e)=>Start();
+  void OnUnloaded(object sender,RoutedEventArgs e)=>Stop();
   /// <summary>
   /// Skips a reload while the user is editing, so typed values are not overwritten, and while a
   /// load is still running, so loads never overlap.
   /// </summary>
-  void OnTick(object a,EventArgs b){if(!editing&&!busy)Load();}
+  void OnTick(object sender,EventArgs e){if(!editing&&!busy)Load();}
 
   internal sealed record Option(string Id, string Label);
   /// <summary>

@@ -42,7 +42,7 @@ internal GuildWorkspaceView(Func<CancellationToken,Task<JsonDocument>> session,A
  var top=new DockPanel();DockPanel.SetDock(header,Dock.Right);top.Children.Add(header);top.Children.Add(navigation);Children.Add(top);
  status.FontSize=10;status.Margin=new(2,0,2,6);SetRow(status,1);Children.Add(status);
  scroll.Content=content;SetRow(scroll,2);Children.Add(scroll);
- refresh.Tick+=OnTick;Loaded+=OnSync;Unloaded+=OnReset;
+ refresh.Tick+=OnTick;Loaded+=OnLoaded;Unloaded+=OnUnloaded;
 }
 /// <summary>
 /// Loaded may fire again while the view is already running; only a stopped view starts.
