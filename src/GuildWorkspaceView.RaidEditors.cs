@@ -130,8 +130,8 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
     /// <summary>Éditeur de groupes et rosters.</summary>
     void GuildRoster(StackPanel panel, JsonElement roster, bool restoring)
     {
-        // The element at index 0 is removed before line 189 inserts the switcher at that index
-        // again.
+        // The element at index 0 is removed before the switcher is inserted at that index again
+        // below.
         if (panel.Children.Count > 0)
         {
             panel.Children.RemoveAt(0);
@@ -149,11 +149,11 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             // A player can occupy only one field per group. Any other field in the target's own
             // group that holds the same id is emptied first. First throws if the target belongs to
             // no editor.
-            foreach (var field in editors.First(editor => editor.Fields.Any(f => f.Item2 == target)).Fields)
+            foreach (var field in editors.First(editor => editor.Fields.Any(f => f.Job == target)).Fields)
             {
-                if (field.Item2 != target && Choice(field.Item2) == id)
+                if (field.Job != target && Choice(field.Job) == id)
                 {
-                    field.Item2.SelectedValue = "";
+                    field.Job.SelectedValue = "";
                 }
             }
             target.SelectedValue = id;
@@ -166,8 +166,8 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         panel.Children.Add(layout);
         editableRosterId = S(roster, "id", "");
         string initialRosterId = editableRosterId;
-        // This stays a placeholder until line 291. The draft signature can only be read once the
-        // editors and the reserve exist.
+        // This stays a placeholder until it is set after the reserve below. The draft signature can
+        // only be read once the editors and the reserve exist.
         Func<bool> draftChanged = () => false;
         bool reverting = false;
         var switcher = new WrapPanel();
@@ -377,7 +377,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             // Groups that need the DPS preset are checked before the roster is sent.
             if (editors.Select(ReadTab).Any(rows => RosterTrackerEditor.RequiresDpsPreset(members, rows)))
             {
-                var preferences = P(par, "preferences");
+                var preferences = P(trackingOptions, "preferences");
                 string? preset = RaidTrackingPresets.Detect(preferences);
                 IReadOnlyList<string> disabled = RaidTrackingPresets.ZeroThreshold(preferences);
                 // The save stops when no preset is detected or when any threshold is zero. The
@@ -400,7 +400,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 name = name.Text.Trim(),
                 groups = editors.Select(ReadTab).ToArray(),
                 reserve = reserve.SelectedItems.OfType<Option>().Select(o => o.Id).Where(id => id.Length > 0).ToArray(),
-                palette = id.Text.Trim(),
+                palette = palette.Text.Trim(),
                 expectedVersion = rosterVersion
             });
             // The order here matters. The saved flag and the new persisted signature let the
@@ -420,8 +420,8 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
     // Used by GuildRoster only: the roster members, the tracking options and the values its form
     // sends.
     JsonElement members => P(rosterData, "members");
-    JsonElement par;
-    readonly TextBox id = new();
+    JsonElement trackingOptions;
+    readonly TextBox palette = new();
     string rosterVersion => S(Rows(P(rosterData, "rosters")).FirstOrDefault(r => S(r, "id") == editableRosterId), "version");
     static string ActiveGameId => "aion2";
     Dictionary<string, (string Name, string ClassName)> menuPlayers =>
@@ -458,7 +458,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 
     JsonElement GuildElement(string key) => key == "active" ? guild : P(guild, key);
 
-    async Task TrackingOptions(string gameId) => par = await Api("/api/games/" + gameId + "/guild/tracking");
+    async Task TrackingOptions(string gameId) => trackingOptions = await Api("/api/games/" + gameId + "/guild/tracking");
 
     Task Page(string name) => Navigate(name.StartsWith("guild-", StringComparison.Ordinal) ? name["guild-".Length..] : name);
 }

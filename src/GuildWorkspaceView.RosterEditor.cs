@@ -150,7 +150,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
     private sealed partial class RosterEditor
     {
         public RosterEditScope scope = null!;
-        public List<(TextBox, List<(ComboBox Role, ComboBox Person, TextBox Guest)>)> editors = new();
+        public List<(TextBox Name, List<(ComboBox Role, ComboBox Person, TextBox Guest)> Slots)> editors = new();
         public (string, string)[] choices = [];
         public UniformGrid groups = null!;
         public string selectedPlayer = "";
@@ -169,8 +169,8 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         internal void AssignPlayer(ComboBox target, string id)
         {
             var lookup = new SlotLookup { target = target };
-            foreach (var slot in editors.First(lookup.HoldsTarget).Item2)
-                if (slot.Item2 != target && Choice(slot.Item2) == id) slot.Item2.SelectedValue = "";
+            foreach (var slot in editors.First(lookup.HoldsTarget).Slots)
+                if (slot.Person != target && Choice(slot.Person) == id) slot.Person.SelectedValue = "";
             target.SelectedValue = id;
             selectedPlayer = "";
         }
@@ -265,7 +265,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         /// reserve ids. The guest text is included even while its box is hidden, so editing it
         /// still counts as a change.
         /// </summary>
-        internal string DraftSignature() => name.Text + "|" + string.Join("|", editors.Select(group => group.Item1.Text + ":" + string.Join(",", group.Item2.Select(slot => Choice(slot.Item1) + "=" + Choice(slot.Item2) + "~" + slot.Item3.Text)))) + "|" + string.Join(",", reserve.SelectedItems.OfType<Option>().Select(o => o.Id));
+        internal string DraftSignature() => name.Text + "|" + string.Join("|", editors.Select(group => group.Name.Text + ":" + string.Join(",", group.Slots.Select(slot => Choice(slot.Role) + "=" + Choice(slot.Person) + "~" + slot.Guest.Text)))) + "|" + string.Join(",", reserve.SelectedItems.OfType<Option>().Select(o => o.Id));
 
         internal bool DraftChanged() => DraftSignature() != originalDraft;
 
@@ -273,18 +273,18 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         {
             // Anyone placed in a slot is filtered out of the reserve below, so a member never
             // appears in both places.
-            var assigned = editors.SelectMany(g => g.Item2).Select(s => Choice(s.Item2)).ToHashSet();
+            var assigned = editors.SelectMany(g => g.Slots).Select(s => Choice(s.Person)).ToHashSet();
             var payload = new Dictionary<string, object?>
             {
                 ["schemaVersion"] = 2,
                 ["name"] = name.Text,
-                ["groups"] = editors.Select(g => new { name = g.Item1.Text, slots = g.Item2.Select(s =>
+                ["groups"] = editors.Select(g => new { name = g.Name.Text, slots = g.Slots.Select(s =>
                 {
-                    var user = Choice(s.Item2);
+                    var user = Choice(s.Person);
                     // The "__guest__" marker is never sent as a user. A guest slot sends user null
                     // plus a trimmed guestName, and an empty choice sends user null alone.
-                    var item = new Dictionary<string, object?> { ["role"] = Choice(s.Item1), ["user"] = user.Length > 0 && user != "__guest__" ? user : null };
-                    if (user == "__guest__") item["guestName"] = s.Item3.Text.Trim();
+                    var item = new Dictionary<string, object?> { ["role"] = Choice(s.Role), ["user"] = user.Length > 0 && user != "__guest__" ? user : null };
+                    if (user == "__guest__") item["guestName"] = s.Guest.Text.Trim();
                     return item;
                 }).ToArray() }).ToArray(),
                 ["reserve"] = reserve.SelectedItems.OfType<Option>().Select(o => o.Id).Where(id => !assigned.Contains(id)).ToArray()
@@ -337,7 +337,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         internal async Task Save()
         {
             // Every guest slot must have a non-blank name before anything is sent.
-            if (editors.Any(g => g.Item2.Any(s => Choice(s.Item2) == "__guest__" && s.Item3.Text.Trim().Length == 0)))
+            if (editors.Any(g => g.Slots.Any(s => Choice(s.Person) == "__guest__" && s.Guest.Text.Trim().Length == 0)))
                 throw new InvalidOperationException("Renseigne le nom de chaque joueur fictif.");
             var reply = await scope.view.Api("/api/games/aion2/roster", "PUT", Payload());
             // These steps run only after the PUT returns without throwing. If it fails, the draft
