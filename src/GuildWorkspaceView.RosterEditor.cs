@@ -432,7 +432,7 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
         public JsonElement[] people = [];
         public (string, string)[] choices = [];
         public JsonElement[] roles = [];
-        public System.Windows.Controls.Primitives.UniformGrid groups = null!;
+        public UniformGrid groups = null!;
         public CompositionBuilder builder = null!;
 
         internal bool IsSignedUp(JsonElement m) => ids.Contains(S(m, "user"));

@@ -39,12 +39,12 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
     /// Default colour is the neutral tag background. The status pill passes a green tone for open
     /// events.
     /// </summary>
-    private static System.Windows.Controls.Border Pill(string text, string color = "#26354B")
+    private static Border Pill(string text, string color = "#26354B")
     {
         var label = OverlayUi.Label(text);
         label.FontSize = 10;
         label.Margin = new Thickness(0);
-        return new System.Windows.Controls.Border
+        return new Border
         {
             VerticalAlignment = VerticalAlignment.Center,
             Background = OverlayUi.Color(color),
@@ -102,7 +102,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             content.Children.Add(OverlayUi.Card(OverlayUi.Heading(eventFilter == "mine" ? "Aucune inscription" : "Pas de sortie ouverte", eventFilter == "mine" ? "Inscris-toi à un événement depuis l’onglet Ouverts." : "Les nouveaux événements de la guilde apparaîtront ici.")));
             return;
         }
-        var list = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
+        var list = new StackPanel { HorizontalAlignment = HorizontalAlignment.Stretch };
         content.Children.Add(list);
         foreach (var e in events)
         {
@@ -118,7 +118,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             calendar.Children.Add(new TextBlock { Text = start == DateTimeOffset.MaxValue ? "—" : start.ToString("dd"), FontSize = 21, FontWeight = FontWeights.SemiBold, Foreground = OverlayUi.Color("#E2CA91"), HorizontalAlignment = HorizontalAlignment.Center });
             calendar.Children.Add(new TextBlock { Text = start == DateTimeOffset.MaxValue ? "" : start.ToString("MMM", System.Globalization.CultureInfo.GetCultureInfo("fr-FR")).ToUpperInvariant(), FontSize = 10, Foreground = OverlayUi.Color("#9DADC6"), HorizontalAlignment = HorizontalAlignment.Center });
             topic.Children.Add(new Border { Background = OverlayUi.Color("#24334B"), CornerRadius = new CornerRadius(11), Padding = new Thickness(5, 8, 5, 8), Margin = new Thickness(0, 0, 10, 0), Child = calendar });
-            var copy = new StackPanel(); System.Windows.Controls.Grid.SetColumn(copy, 1);
+            var copy = new StackPanel(); Grid.SetColumn(copy, 1);
             copy.Children.Add(new TextBlock { Text = S(e, "name"), FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = System.Windows.Media.Brushes.AliceBlue, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 1, 0, 6) });
             var tags = new WrapPanel();
             tags.Children.Add(Pill(S(e, "type", "Sortie de guilde")));
@@ -164,15 +164,14 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             // builtDetails stops repeated Expanded events from reloading. It is reset on failure
             // so that opening the disclosure again retries.
             var builtDetails = false;
-            async System.Threading.Tasks.Task LoadDetails()
+            async Task LoadDetails()
             {
                 builtDetails = true;
                 details.Children.Clear();
                 details.Children.Add(OverlayUi.Label("Actualisation sécurisée…"));
                 try
                 {
-                    var report = RenderGuildEventSecure("event-details", "open-details", id, false);
-                    await report;
+                    await RenderGuildEventSecure("event-details", "open-details", id, false);
                     // The expanded state is remembered only after a successful load, so a failed
                     // load is not reopened on the next rerender.
                     expandedEvents[detailKey] = true;
@@ -229,7 +228,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task RenderMemberProfile(int version, string user)
+    private async Task RenderMemberProfile(int version, string user)
     {
         var report = await Api("/api/games/aion2/guild/member/insights?user=" + Uri.EscapeDataString(user), "GET");
         // The profile request may return after the view has moved on. A changed revision means the
