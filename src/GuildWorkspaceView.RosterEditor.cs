@@ -399,8 +399,8 @@ sealed partial class GuildWorkspaceView : Grid, IDisposable
             if (editor.roles.Length == 0)
                 try
                 {
-                    using var jsonDocument = JsonDocument.Parse(S(e, "composition", ""));
-                    editor.roles = Rows(jsonDocument.RootElement).Select(x => x.Clone()).ToArray();
+                    using var document = JsonDocument.Parse(S(e, "composition", ""));
+                    editor.roles = Rows(document.RootElement).Select(x => x.Clone()).ToArray();
                 }
                 catch
                 {

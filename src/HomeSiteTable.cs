@@ -53,10 +53,10 @@ internal static class HomeSiteTable
         cell.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
         table.CellStyle = cell;
         // A fresh TextBlock style per column, so no column shares a style instance with another.
-        foreach (var (header_text, binding, width) in columns)
+        foreach (var (title, binding, width) in columns)
             table.Columns.Add(new DataGridTextColumn
             {
-                Header = header_text,
+                Header = title,
                 Binding = new System.Windows.Data.Binding(binding),
                 ElementStyle = CellText(),
                 Width = width <= 0 ? new DataGridLength(1, DataGridLengthUnitType.Star) : new DataGridLength(width)
