@@ -28,8 +28,7 @@ internal sealed class HomeCharacterSheet : StackPanel
     /// </summary>
     internal static bool IsLeft(string slot)
     {
-        Span<string> leftSlots = LeftSlots;
-        return leftSlots.Contains(slot);
+        return LeftSlots.Contains(slot);
     }
 
     /// <summary>
@@ -60,7 +59,6 @@ internal sealed class HomeCharacterSheet : StackPanel
         Children.Clear();
         Summary.Children.Clear();
         Background = OverlayUi.Color("#101824");
-        SiteCharacter siteCharacter = character;
         Grid grid = new();
         grid.ColumnDefinitions.Add(new ColumnDefinition
         {
@@ -70,7 +68,7 @@ internal sealed class HomeCharacterSheet : StackPanel
         {
             Width = new GridLength(1.0, GridUnitType.Star)
         });
-        Grid grid2 = new Grid
+        Grid avatar = new Grid
         {
             Width = 48.0,
             Height = 48.0,
@@ -78,9 +76,9 @@ internal sealed class HomeCharacterSheet : StackPanel
             Clip = new EllipseGeometry(new Point(24.0, 24.0), 24.0, 24.0),
             Background = OverlayUi.Color("#304E77")
         };
-        grid2.Children.Add(new TextBlock
+        avatar.Children.Add(new TextBlock
         {
-            Text = ((string.IsNullOrWhiteSpace(siteCharacter?.Name) ? "?" : StringInfo.GetNextTextElement(siteCharacter.Name)) ?? null),
+            Text = string.IsNullOrWhiteSpace(character?.Name) ? "?" : StringInfo.GetNextTextElement(character.Name),
             Foreground = Brushes.White,
             FontSize = 21.0,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -88,134 +86,132 @@ internal sealed class HomeCharacterSheet : StackPanel
         });
         // The portrait image is layered over the initial, so the letter stays visible until the
         // artwork loads or if it never does.
-        if (siteCharacter != null && loadArtwork && SiteCharacter.PortraitAllowed((siteCharacter != null) ? siteCharacter.Portrait : null))
+        if (character != null && loadArtwork && SiteCharacter.PortraitAllowed(character.Portrait))
         {
             Image image = new() { Width = 48.0, Height = 48.0, Stretch = Stretch.UniformToFill };
-            GameArtwork.Bind(image, siteCharacter.Portrait);
-            grid2.Children.Add(image);
+            GameArtwork.Bind(image, character.Portrait);
+            avatar.Children.Add(image);
         }
-        grid.Children.Add(grid2);
-        StackPanel stackPanel = new();
-        Grid.SetColumn(stackPanel, 1);
-        stackPanel.Children.Add(HomeSurface.Caption("MON PERSONNAGE"));
-        stackPanel.Children.Add(HomeSurface.Title(siteCharacter?.Name ?? "Ton aventure commence ici"));
-        string text;
-        if (siteCharacter == null)
+        grid.Children.Add(avatar);
+        StackPanel identity = new();
+        Grid.SetColumn(identity, 1);
+        identity.Children.Add(HomeSurface.Caption("MON PERSONNAGE"));
+        identity.Children.Add(HomeSurface.Title(character?.Name ?? "Ton aventure commence ici"));
+        string subtitle;
+        if (character == null)
         {
-            text = "Connecte ton compte Obronex pour retrouver ton personnage.";
+            subtitle = "Connecte ton compte Obronex pour retrouver ton personnage.";
         }
         else
         {
-            string[] obj = new string[5] { siteCharacter.ClassLabel, " · niveau ", "—", " · ", null };
-            int? num = siteCharacter.Level;
+            string[] parts = new string[] { character.ClassLabel, " · niveau ", "—", " · ", null };
+            int? level = character.Level;
             // A missing level shows "—".
-            obj[2] = ((!num.HasValue) ? null : num.GetValueOrDefault().ToString()) ?? "—";
+            parts[2] = level?.ToString() ?? "—";
             // NCsoft data is labelled "Profil public" instead of showing the character's mode.
-            obj[4] = ((siteCharacter.DataSource == "NCsoft") ? "Profil public" : siteCharacter.Mode);
-            text = string.Concat(obj);
+            parts[4] = ((character.DataSource == "NCsoft") ? "Profil public" : character.Mode);
+            subtitle = string.Concat(parts);
         }
-        stackPanel.Children.Add(OverlayUi.Label(text));
-        if (siteCharacter != null)
+        identity.Children.Add(OverlayUi.Label(subtitle));
+        if (character != null)
         {
-            (string Label, string Value)[] source = [("GS", siteCharacter.GearScore?.ToString("#,0.###") ?? "—"), ("Serveur", string.IsNullOrWhiteSpace(siteCharacter.Server) ? "—" : siteCharacter.Server), ("Rôle", string.IsNullOrWhiteSpace(siteCharacter.Role) ? "—" : siteCharacter.Role), ("Daevanion", siteCharacter.DaevanionSummary ?? siteCharacter.DaevanionPoints.ToString())];
+            (string Label, string Value)[] baseTiles = [("GS", character.GearScore?.ToString("#,0.###") ?? "—"), ("Serveur", string.IsNullOrWhiteSpace(character.Server) ? "—" : character.Server), ("Rôle", string.IsNullOrWhiteSpace(character.Role) ? "—" : character.Role), ("Daevanion", character.DaevanionSummary ?? character.DaevanionPoints.ToString())];
             // The combat power tile is added only when a value exists, so no "—" placeholder
             // appears for it.
-            int? num = siteCharacter.CombatPower;
-            (string Label, string Value)[] array = num.HasValue
-                ? [("Puissance", (num ?? 0).ToString("N0"))]
+            int? power = character.CombatPower;
+            (string Label, string Value)[] powerTile = power.HasValue
+                ? [("Puissance", (power ?? 0).ToString("N0"))]
                 : [];
-            (string, string)[] array2 = source.Concat(array).ToArray();
-            for (int i = 0; i < array2.Length; i++)
+            (string, string)[] tiles = baseTiles.Concat(powerTile).ToArray();
+            for (int i = 0; i < tiles.Length; i++)
             {
-                (string Label, string Value) = array2[i];
-                StackPanel stackPanel2 = new() { MinWidth = 92.0 };
-                stackPanel2.Children.Add(HomeSurface.Caption(Label.ToUpperInvariant()));
-                stackPanel2.Children.Add(new TextBlock
+                (string label, string value) = tiles[i];
+                StackPanel tile = new() { MinWidth = 92.0 };
+                tile.Children.Add(HomeSurface.Caption(label.ToUpperInvariant()));
+                tile.Children.Add(new TextBlock
                 {
-                    Text = Value,
-                    Foreground = OverlayUi.Color((Label == "GS") ? "#E9CE8B" : "#E3EDFA"),
+                    Text = value,
+                    Foreground = OverlayUi.Color((label == "GS") ? "#E9CE8B" : "#E3EDFA"),
                     FontSize = 13.0,
                     FontWeight = FontWeights.SemiBold
                 });
                 Summary.Children.Add(new Border
                 {
-                    Child = stackPanel2,
+                    Child = tile,
                     Padding = new Thickness(10.0, 7.0, 10.0, 7.0),
                     Margin = new Thickness(0.0, 0.0, 6.0, 6.0),
                     Background = OverlayUi.Color("#1F2D40"),
                     CornerRadius = new CornerRadius(5.0)
                 });
             }
-            stackPanel.Children.Add(Summary);
+            identity.Children.Add(Summary);
         }
-        grid.Children.Add(stackPanel);
+        grid.Children.Add(identity);
         Children.Add(HomeSurface.Card(grid));
-        if (siteCharacter != null)
+        if (character != null)
         {
-            Expander child = OverlayUi.LazyFold("Évolution · GS, puissance et niveau", () => ProgressCharts.Character(siteCharacter.History));
+            Expander progress = OverlayUi.LazyFold("Évolution · GS, puissance et niveau", () => ProgressCharts.Character(character.History));
             // The expanded state lives on the sheet, not on the Expander, so the fold keeps its
             // open or closed state when Update rebuilds it.
-            child.IsExpanded = progressExpanded;
-            child.Expanded += delegate
+            progress.IsExpanded = progressExpanded;
+            progress.Expanded += delegate
             {
                 progressExpanded = true;
             };
-            child.Collapsed += delegate
+            progress.Collapsed += delegate
             {
                 progressExpanded = false;
             };
-            Children.Add(child);
+            Children.Add(progress);
         }
-        Grid grid3 = new()
+        Grid equipment = new()
         {
             Margin = new Thickness(0.0, 4.0, 0.0, 0.0)
         };
-        grid3.ColumnDefinitions.Add(new ColumnDefinition
+        equipment.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = new GridLength(1.0, GridUnitType.Star)
         });
-        grid3.ColumnDefinitions.Add(new ColumnDefinition
+        equipment.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = new GridLength(12.0)
         });
-        grid3.ColumnDefinitions.Add(new ColumnDefinition
+        equipment.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = new GridLength(1.0, GridUnitType.Star)
         });
-        StackPanel stackPanel3 = new();
-        StackPanel stackPanel4 = new();
-        Grid.SetColumn(stackPanel4, 2);
-        grid3.Children.Add(stackPanel3);
-        grid3.Children.Add(stackPanel4);
-        stackPanel3.Children.Add(HomeSurface.Caption("ARMES ET ARMURE"));
-        stackPanel4.Children.Add(HomeSurface.Caption("ACCESSOIRES"));
-        foreach (SiteCharacterItem item in (siteCharacter?.Equipment ?? Array.Empty<SiteCharacterItem>()).OrderBy(delegate (SiteCharacterItem i)
+        StackPanel gear = new();
+        StackPanel accessories = new();
+        Grid.SetColumn(accessories, 2);
+        equipment.Children.Add(gear);
+        equipment.Children.Add(accessories);
+        gear.Children.Add(HomeSurface.Caption("ARMES ET ARMURE"));
+        accessories.Children.Add(HomeSurface.Caption("ACCESSOIRES"));
+        foreach (SiteCharacterItem item in (character?.Equipment ?? Array.Empty<SiteCharacterItem>()).OrderBy(delegate (SiteCharacterItem i)
         {
-            bool flag = IsLeft(i.Slot);
-            bool flag2 = flag;
+            bool left = IsLeft(i.Slot);
             // Left slots sort by their LeftSlots index. Accessories sort at 100 plus their index
             // in this list. A slot in neither list gives IndexOf -1, so it sorts at 99, ahead of
             // the known accessories. For example, "ring" becomes 103 and "cape" becomes 9.
-            int result = ((!flag2) ? (100 + Array.IndexOf(new string[10] { "necklace", "earrings", "earrings2", "ring", "ring2", "bracelet", "bracelet2", "amulet", "rune1", "rune2" }, i.Slot)) : Array.IndexOf(LeftSlots, i.Slot));
+            int result = ((!left) ? (100 + Array.IndexOf(new string[] { "necklace", "earrings", "earrings2", "ring", "ring2", "bracelet", "bracelet2", "amulet", "rune1", "rune2" }, i.Slot)) : Array.IndexOf(LeftSlots, i.Slot));
             return result;
         }))
         {
-            bool flag = IsLeft(item.Slot);
-            bool flag2 = flag;
-            (flag2 ? stackPanel3 : stackPanel4).Children.Add(EquipmentTile(item, loadArtwork, siteCharacter?.DataSource == "NCsoft"));
+            bool left = IsLeft(item.Slot);
+            (left ? gear : accessories).Children.Add(EquipmentTile(item, loadArtwork, character?.DataSource == "NCsoft"));
         }
         // A count of 1 means the column holds only its caption, so the placeholder is shown
         // instead.
-        if (stackPanel3.Children.Count == 1)
+        if (gear.Children.Count == 1)
         {
-            stackPanel3.Children.Add(HomeSurface.Card(OverlayUi.Label("Aucun équipement synchronisé.")));
+            gear.Children.Add(HomeSurface.Card(OverlayUi.Label("Aucun équipement synchronisé.")));
         }
-        if (stackPanel4.Children.Count == 1)
+        if (accessories.Children.Count == 1)
         {
-            stackPanel4.Children.Add(HomeSurface.Card(OverlayUi.Label("Aucun accessoire synchronisé.")));
+            accessories.Children.Add(HomeSurface.Card(OverlayUi.Label("Aucun accessoire synchronisé.")));
         }
-        Children.Add(grid3);
-        if (siteCharacter != null && siteCharacter.Incomplete)
+        Children.Add(equipment);
+        if (character != null && character.Incomplete)
         {
             Children.Add(OverlayUi.Label("Build partiel · les données manquantes restent inconnues."));
         }
@@ -244,13 +240,13 @@ internal sealed class HomeCharacterSheet : StackPanel
             GameArtwork.Bind(image, item.Icon);
         }
         grid.Children.Add(image);
-        StackPanel obj = new()
+        StackPanel labels = new()
         {
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(obj, 1);
-        obj.Children.Add(HomeSurface.Caption(item.Label));
-        obj.Children.Add(new TextBlock
+        Grid.SetColumn(labels, 1);
+        labels.Children.Add(HomeSurface.Caption(item.Label));
+        labels.Children.Add(new TextBlock
         {
             Text = item.Name + ((item.Enchant > 0) ? (" +" + item.Enchant) : ""),
             Foreground = OverlayUi.Color("#E3EDFA"),
@@ -258,7 +254,7 @@ internal sealed class HomeCharacterSheet : StackPanel
             FontWeight = FontWeights.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         });
-        grid.Children.Add(obj);
+        grid.Children.Add(labels);
         Border border = HomeSurface.Card(grid);
         border.Padding = new Thickness(9.0, 7.0, 9.0, 7.0);
         border.Margin = new Thickness(0.0, 0.0, 0.0, 5.0);
