@@ -306,11 +306,11 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         var role = S(m, "access_role", "member");
         // The owner flag overrides access_role for the label, but the colour below still follows
         // access_role alone.
-        var owner = Yes(m, "isOwner") ? "Chef de guilde" : role switch { "deputy" => "Adjoint", "admin" => "Administrateur", "moderator" => "Modérateur", _ => "Membre" };
-        var ownerTone = role switch { "deputy" => "#BD9B5E", "admin" => "#9A88D7", "moderator" => "#65A4A3", _ => "#51749A" };
-        var accent = OverlayUi.Color(ownerTone);
+        var rank = Yes(m, "isOwner") ? "Chef de guilde" : role switch { "deputy" => "Adjoint", "admin" => "Administrateur", "moderator" => "Modérateur", _ => "Membre" };
+        var roleTone = role switch { "deputy" => "#BD9B5E", "admin" => "#9A88D7", "moderator" => "#65A4A3", _ => "#51749A" };
+        var accent = OverlayUi.Color(roleTone);
         // The avatar URL is passed on only when GameArtwork allows it, and null otherwise.
-        return new MemberRow(S(m, "user"), name + (Yes(m, "isMe") ? " · toi" : ""), MemberClass(m) + " · niveau " + S(m, "level", "?"), initials, owner, S(m, "dkp", "0"), accent, GameArtwork.GuildAvatarAllowed(S(m, "avatarUrl")) ? S(m, "avatarUrl") : null, Metric(m, "gearScore", "GS"), Metric(m, "combatPower", "Puissance"), Rows(P(m, "history")).Select(p => JsonSerializer.Deserialize<CharacterProgressPoint>(p, SiteCharacter.JsonOptions)).Where(p => p is not null).TakeLast(90).Cast<CharacterProgressPoint>().ToArray(), "0", "0", Visibility.Collapsed);
+        return new MemberRow(S(m, "user"), name + (Yes(m, "isMe") ? " · toi" : ""), MemberClass(m) + " · niveau " + S(m, "level", "?"), initials, rank, S(m, "dkp", "0"), accent, GameArtwork.GuildAvatarAllowed(S(m, "avatarUrl")) ? S(m, "avatarUrl") : null, Metric(m, "gearScore", "GS"), Metric(m, "combatPower", "Puissance"), Rows(P(m, "history")).Select(p => JsonSerializer.Deserialize<CharacterProgressPoint>(p, SiteCharacter.JsonOptions)).Where(p => p is not null).TakeLast(90).Cast<CharacterProgressPoint>().ToArray(), "0", "0", Visibility.Collapsed);
     }
 
     private static string Metric(JsonElement member, string key, string label)
