@@ -39,12 +39,12 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
     /// Default colour is the neutral tag background. The status pill passes a green tone for open
     /// events.
     /// </summary>
-    private static System.Windows.Controls.Border Pill(string text, string color = "#26354B")
+    private static Border Pill(string text, string color = "#26354B")
     {
         var label = OverlayUi.Label(text);
         label.FontSize = 10;
         label.Margin = new Thickness(0);
-        return new System.Windows.Controls.Border
+        return new Border
         {
             VerticalAlignment = VerticalAlignment.Center,
             Background = OverlayUi.Color(color),
@@ -102,7 +102,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             content.Children.Add(OverlayUi.Card(OverlayUi.Heading(eventFilter == "mine" ? "Aucune inscription" : "Pas de sortie ouverte", eventFilter == "mine" ? "Inscris-toi à un événement depuis l’onglet Ouverts." : "Les nouveaux événements de la guilde apparaîtront ici.")));
             return;
         }
-        var list = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
+        var list = new StackPanel { HorizontalAlignment = HorizontalAlignment.Stretch };
         content.Children.Add(list);
         foreach (var e in events)
         {
@@ -118,7 +118,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             calendar.Children.Add(new TextBlock { Text = start == DateTimeOffset.MaxValue ? "—" : start.ToString("dd"), FontSize = 21, FontWeight = FontWeights.SemiBold, Foreground = OverlayUi.Color("#E2CA91"), HorizontalAlignment = HorizontalAlignment.Center });
             calendar.Children.Add(new TextBlock { Text = start == DateTimeOffset.MaxValue ? "" : start.ToString("MMM", System.Globalization.CultureInfo.GetCultureInfo("fr-FR")).ToUpperInvariant(), FontSize = 10, Foreground = OverlayUi.Color("#9DADC6"), HorizontalAlignment = HorizontalAlignment.Center });
             topic.Children.Add(new Border { Background = OverlayUi.Color("#24334B"), CornerRadius = new CornerRadius(11), Padding = new Thickness(5, 8, 5, 8), Margin = new Thickness(0, 0, 10, 0), Child = calendar });
-            var copy = new StackPanel(); System.Windows.Controls.Grid.SetColumn(copy, 1);
+            var copy = new StackPanel(); Grid.SetColumn(copy, 1);
             copy.Children.Add(new TextBlock { Text = S(e, "name"), FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = System.Windows.Media.Brushes.AliceBlue, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 1, 0, 6) });
             var tags = new WrapPanel();
             tags.Children.Add(Pill(S(e, "type", "Sortie de guilde")));
@@ -164,15 +164,14 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
             // builtDetails stops repeated Expanded events from reloading. It is reset on failure
             // so that opening the disclosure again retries.
             var builtDetails = false;
-            async System.Threading.Tasks.Task LoadDetails()
+            async Task LoadDetails()
             {
                 builtDetails = true;
                 details.Children.Clear();
                 details.Children.Add(OverlayUi.Label("Actualisation sécurisée…"));
                 try
                 {
-                    var report = RenderGuildEventSecure("event-details", "open-details", id, false);
-                    await report;
+                    await RenderGuildEventSecure("event-details", "open-details", id, false);
                     // The expanded state is remembered only after a successful load, so a failed
                     // load is not reopened on the next rerender.
                     expandedEvents[detailKey] = true;
@@ -229,7 +228,7 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task RenderMemberProfile(int version, string user)
+    private async Task RenderMemberProfile(int version, string user)
     {
         var report = await Api("/api/games/aion2/guild/member/insights?user=" + Uri.EscapeDataString(user), "GET");
         // The profile request may return after the view has moved on. A changed revision means the
@@ -307,11 +306,11 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
         var role = S(m, "access_role", "member");
         // The owner flag overrides access_role for the label, but the colour below still follows
         // access_role alone.
-        var owner = Yes(m, "isOwner") ? "Chef de guilde" : role switch { "deputy" => "Adjoint", "admin" => "Administrateur", "moderator" => "Modérateur", _ => "Membre" };
-        var ownerTone = role switch { "deputy" => "#BD9B5E", "admin" => "#9A88D7", "moderator" => "#65A4A3", _ => "#51749A" };
-        var accent = OverlayUi.Color(ownerTone);
+        var rank = Yes(m, "isOwner") ? "Chef de guilde" : role switch { "deputy" => "Adjoint", "admin" => "Administrateur", "moderator" => "Modérateur", _ => "Membre" };
+        var roleTone = role switch { "deputy" => "#BD9B5E", "admin" => "#9A88D7", "moderator" => "#65A4A3", _ => "#51749A" };
+        var accent = OverlayUi.Color(roleTone);
         // The avatar URL is passed on only when GameArtwork allows it, and null otherwise.
-        return new MemberRow(S(m, "user"), name + (Yes(m, "isMe") ? " · toi" : ""), MemberClass(m) + " · niveau " + S(m, "level", "?"), initials, owner, S(m, "dkp", "0"), accent, GameArtwork.GuildAvatarAllowed(S(m, "avatarUrl")) ? S(m, "avatarUrl") : null, Metric(m, "gearScore", "GS"), Metric(m, "combatPower", "Puissance"), Rows(P(m, "history")).Select(p => JsonSerializer.Deserialize<CharacterProgressPoint>(p, SiteCharacter.JsonOptions)).Where(p => p is not null).TakeLast(90).Cast<CharacterProgressPoint>().ToArray(), "0", "0", Visibility.Collapsed);
+        return new MemberRow(S(m, "user"), name + (Yes(m, "isMe") ? " · toi" : ""), MemberClass(m) + " · niveau " + S(m, "level", "?"), initials, rank, S(m, "dkp", "0"), accent, GameArtwork.GuildAvatarAllowed(S(m, "avatarUrl")) ? S(m, "avatarUrl") : null, Metric(m, "gearScore", "GS"), Metric(m, "combatPower", "Puissance"), Rows(P(m, "history")).Select(p => JsonSerializer.Deserialize<CharacterProgressPoint>(p, SiteCharacter.JsonOptions)).Where(p => p is not null).TakeLast(90).Cast<CharacterProgressPoint>().ToArray(), "0", "0", Visibility.Collapsed);
     }
 
     private static string Metric(JsonElement member, string key, string label)
@@ -447,18 +446,18 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
 
     private void RenderNativeMembers()
     {
-        var scope = new ka { view = this, members = Rows(P(guild, "members")) };
+        var memberList = new MemberList { view = this, members = Rows(P(guild, "members")) };
         content.Children.Add(OverlayUi.Heading("Membres", "Clique sur un membre pour son évolution et ses inscriptions."));
         var tools = new WrapPanel();
-        scope.search = new TextBox { Text = memberSearch, MaxLength = 60, Width = 180, Margin = new Thickness(0, 3, 8, 6), ToolTip = "Nom ou classe" };
-        OverlayUi.Input(scope.search);
-        scope.sort = Combo([("gs", "Gear Score"), ("cp", "Puissance"), ("activity", "Activité"), ("ludra", "Ludra"), ("raid", "Raid artefact"), ("name", "Nom")], memberSort);
-        scope.role = Combo([("all", "Tous"), ("active", "Actifs · 7 jours"), ("staff", "Encadrement"), ("me", "Moi")], memberScope);
-        tools.Children.Add(scope.search); tools.Children.Add(scope.sort); tools.Children.Add(scope.role);
+        memberList.search = new TextBox { Text = memberSearch, MaxLength = 60, Width = 180, Margin = new Thickness(0, 3, 8, 6), ToolTip = "Nom ou classe" };
+        OverlayUi.Input(memberList.search);
+        memberList.sort = Combo([("gs", "Gear Score"), ("cp", "Puissance"), ("activity", "Activité"), ("ludra", "Ludra"), ("raid", "Raid artefact"), ("name", "Nom")], memberSort);
+        memberList.role = Combo([("all", "Tous"), ("active", "Actifs · 7 jours"), ("staff", "Encadrement"), ("me", "Moi")], memberScope);
+        tools.Children.Add(memberList.search); tools.Children.Add(memberList.sort); tools.Children.Add(memberList.role);
         content.Children.Add(tools);
-        scope.count = OverlayUi.Label("");
-        content.Children.Add(scope.count);
-        scope.list = new ListBox
+        memberList.count = OverlayUi.Label("");
+        content.Children.Add(memberList.count);
+        memberList.list = new ListBox
         {
             Background = System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -472,19 +471,19 @@ internal sealed partial class GuildWorkspaceView : Grid, IDisposable
                 "<StackPanel Grid.Column=\"2\" VerticalAlignment=\"Center\"><TextBlock Text=\"{Binding Gear}\" Foreground=\"#EBCF8C\" FontSize=\"10\"/><TextBlock Text=\"{Binding Power}\" Foreground=\"#8AAEE8\" FontSize=\"10\"/><local:GuildMemberSparkline Height=\"26\" Margin=\"0,3,0,0\"/></StackPanel>" +
                 "<Button Grid.Column=\"3\" Tag=\"manage-member\" Content=\"Gérer\" Visibility=\"{Binding ManageVisibility}\" Margin=\"8,0,0,0\" Padding=\"8,2\" VerticalAlignment=\"Center\"/></Grid></Border></DataTemplate>")
         };
-        ScrollViewer.SetHorizontalScrollBarVisibility(scope.list, ScrollBarVisibility.Disabled);
-        scope.fit = scope.OnScrollSizeChanged;
-        scope.search.TextChanged += scope.OnSearchChanged;
-        scope.sort.SelectionChanged += scope.OnSortChanged;
-        scope.role.SelectionChanged += scope.OnRoleChanged;
+        ScrollViewer.SetHorizontalScrollBarVisibility(memberList.list, ScrollBarVisibility.Disabled);
+        memberList.fit = memberList.OnScrollSizeChanged;
+        memberList.search.TextChanged += memberList.OnSearchChanged;
+        memberList.sort.SelectionChanged += memberList.OnSortChanged;
+        memberList.role.SelectionChanged += memberList.OnRoleChanged;
         // The manage button is caught before the list selects the row, so it never opens the
         // profile.
-        scope.list.PreviewMouseLeftButtonDown += scope.OnListClick;
-        scope.list.SelectionChanged += scope.OnSelectionChanged;
-        scope.list.Loaded += scope.OnLoaded;
-        scope.list.Unloaded += scope.OnUnloaded;
-        content.Children.Add(scope.list);
-        scope.Refresh();
+        memberList.list.PreviewMouseLeftButtonDown += memberList.OnListClick;
+        memberList.list.SelectionChanged += memberList.OnSelectionChanged;
+        memberList.list.Loaded += memberList.OnLoaded;
+        memberList.list.Unloaded += memberList.OnUnloaded;
+        content.Children.Add(memberList.list);
+        memberList.Refresh();
     }
 
     /// <summary>
